@@ -47,7 +47,7 @@ internal static class MonsterRules
     internal const int PigMinFeeds = 3, PigMaxFeeds = 10;
     internal const float PigSpawnChance = 0.11f, PigFoodMaxValue = 3500f, PigFoodMaxMass = 4.5f, PigEatRange = 1.6f, PigSatedAfter = 25f, PigOfferSeconds = 30f;
 
-    internal static bool IsHardControl(Affliction a) => a is Affliction.Stone or Affliction.Chained or Affliction.Venom or Affliction.Constricted or Affliction.Levitated;
+    internal static bool IsHardControl(Affliction a) => a is Affliction.Petrified or Affliction.Seized or Affliction.Venom or Affliction.Constricted or Affliction.Electrified;
     internal static bool CanStartHardControl(float now, float activeUntil, float immuneUntil) => now >= activeUntil && now >= immuneUntil;
     internal static float ImmunityAfter(float endedAt) => endedAt + ControlImmunitySeconds;
     internal static float Refresh(float currentEnd, float now, float seconds) => Math.Max(currentEnd, now + Math.Max(0f, seconds));
