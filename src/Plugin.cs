@@ -87,7 +87,7 @@ namespace IncreaseHardMod
             runtime.AddComponent<Networking.ModNetwork>();
             runtime.AddComponent<Cosmetics.CostumeChannels.Sync>();
             runtime.AddComponent<Upgrades.InventorySlotsUpgrade.Controller>();
-            runtime.AddComponent<Patches.Effects.VoiceRecoveryController>();
+            runtime.AddComponent<VoiceRecoveryController>();
             runtime.AddComponent<Upgrades.TruckUpgrades.SellController>();
             runtime.AddComponent<Patches.Effects.PingHud>();
             runtime.AddComponent<Patches.Effects.LevelInfoHud>();
@@ -98,7 +98,7 @@ namespace IncreaseHardMod
             // rebuilt.
             Patches.Effects.ArmorHud.Register();
             runtime.AddComponent<Patches.Effects.RoundResultsHud>();
-            runtime.AddComponent<Economy.BlackMarketHud>();
+            runtime.AddComponent<ModifierHud.BlackMarketHud>();
             runtime.AddComponent<Patches.Effects.ItemUnstuckController>();
             runtime.AddComponent<Valuables.LootSafetyNet>();
             runtime.AddComponent<Challenges.ChallengeManager>();
@@ -118,7 +118,6 @@ namespace IncreaseHardMod
             runtime.AddComponent<Patches.Effects.PingAssist>();
             runtime.AddComponent<Courier.CourierManager>();
             runtime.AddComponent<Visuals.WingedCircletDriver>();
-            runtime.AddComponent<Patches.Effects.LateJoinDiagnostics>();
             runtime.AddComponent<Economy.MoonSync>();
             runtime.AddComponent<Patches.Effects.HostRunControls>();
             runtime.AddComponent<Skills.SkillStore.HostController>();

@@ -1296,7 +1296,7 @@ namespace IncreaseHardMod.Challenges
                     _reward = ChallengeReward.SkillPoint;          // pool ran dry or spawn failed
             }
             else if (_reward == ChallengeReward.Cosmetic
-                && QuestRewards.SpawnCosmetic(QuestRank.None, at) == null)
+                && QuestRewards.SpawnCosmetic(QuestRank.F, at) == null)
                 _reward = ChallengeReward.SkillPoint;
             if (_reward == ChallengeReward.Costume)
                 CostumeRewards.GrantToAll("shrine " + ChallengeRules.Name(_kind, false));
@@ -1697,7 +1697,7 @@ namespace IncreaseHardMod.Challenges
             {
                 string line = ChallengeRules.FlagStatus(
                     _flagStage, ChallengeRules.MathText(_qa, _qb, _qop),
-                    _carrierView != 0 || (Host && _carrier != null), remaining, Russian);
+                    _carrierView != 0 || (Host && _carrier != null) ? 1 : 0, remaining, Russian);
                 return _flagStage == 1 && _flagGuideMetres >= 0f
                     ? line + "  " + (Russian ? "БАЗА" : "BASE") + " "
                         + Mathf.RoundToInt(_flagGuideMetres) + " " + (Russian ? "М" : "M")

@@ -43,7 +43,7 @@ namespace IncreaseHardMod.Challenges
                 ChallengeProps.Halo(_sparks, Quaternion.Euler(0f, i * 180f, 0f) * new Vector3(0.22f, 0.05f * (i * 2 - 1), 0f), 0.14f, new Color(0.8f, 0.97f, 1f, 0.8f));
 
             _light = ChallengeProps.Lamp(transform, Vector3.zero, ChallengeProps.Wisp, range: 3f, intensity: 1.2f);
-            ChallengeProps.Motes(transform, Vector3.zero, new Color(0.7f, 0.95f, 1f, 0.85f), count: 14, radius: 0.1f, life: 0.08f, size: 0.05f, billboard: true);
+            ChallengeProps.Motes(transform, Vector3.zero, new Color(0.7f, 0.95f, 1f, 0.85f), rate: 14, radius: 0.1f, rise: 0.08f, size: 0.05f, world: true);
 
             TrailRenderer trail = gameObject.AddComponent<TrailRenderer>();
             trail.time = 0.5f;
@@ -121,8 +121,8 @@ namespace IncreaseHardMod.Challenges
                       .ChamferBox(ProcMesh.TRS(new Vector3(-0.262f, 0.3f, 0f), Vector3.zero, new Vector3(0.02f, 0.14f, 0.12f)), 0.3f), 0f), brass);
 
             home._light = ChallengeProps.Lamp(host.transform, new Vector3(0f, 0.35f, 0f), new Color(1f, 0.78f, 0.42f), range: 3f, intensity: 0.9f);
-            ChallengeProps.Motes(host.transform, new Vector3(0f, 0.45f, 0f), new Color(1f, 0.85f, 0.45f, 0.75f), count: 4, radius: 0.7f, life: 0.1f, size: 0.05f);
-            ChallengeProps.Motes(host.transform, new Vector3(0.14f, 0.92f, 0.1f), new Color(0.75f, 0.9f, 1f, 0.45f), count: 3, radius: 0.03f, life: 0.3f, size: 0.08f);
+            ChallengeProps.Motes(host.transform, new Vector3(0f, 0.45f, 0f), new Color(1f, 0.85f, 0.45f, 0.75f), rate: 4, radius: 0.7f, rise: 0.1f, size: 0.05f);
+            ChallengeProps.Motes(host.transform, new Vector3(0.14f, 0.92f, 0.1f), new Color(0.75f, 0.9f, 1f, 0.45f), rate: 3, radius: 0.03f, rise: 0.3f, size: 0.08f);
             ChallengeProps.MapDot(host, ChallengeProps.Wisp);
             return home;
         }
@@ -173,7 +173,7 @@ namespace IncreaseHardMod.Challenges
             ChallengeProps.Part(target._body, "FaceBack",
                 ChallengeProps.Disc("TargetFaceFront", 0.385f, 32, -0.032f), face).transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
 
-            ChallengeProps.Part(target._body, "Rim", ChallengeProps.Mesh("TargetRim", m => ChallengeProps.Ring(m, 0.41f, 0.045f, 20), 4f),
+            ChallengeProps.Part(target._body, "Rim", ChallengeProps.Mesh("TargetRim", m => ChallengeProps.Ring(m, 0.41f, 0.045f, 20, false), 4f),
                 ChallengeProps.Textured("metal", new Color(0.42f, 0.42f, 0.45f), 0.45f, 0.7f, ChallengeTex.Metal));
             ChallengeProps.Lamp(host.transform, new Vector3(0f, 0f, -0.3f), new Color(1f, 0.82f, 0.6f), range: 1.8f, intensity: 0.5f);
             return target;
@@ -282,7 +282,7 @@ namespace IncreaseHardMod.Challenges
                         new Vector3(0f, side * 90f, 0f), new Vector3(s.x * 0.7f, 0.05f, 0.01f)), 0.3f);
                 return m;
             }, 0f), ChallengeProps.Mat(new Color(0.35f, 0.85f, 0.95f), 0.5f, 0.3f));
-            ChallengeProps.Motes(crate._body, new Vector3(0f, s.y * 0.5f, 0f), new Color(0.45f, 0.9f, 1f, 0.5f), count: 3, radius: s.x * 0.45f, life: 0.12f, size: 0.05f);
+            ChallengeProps.Motes(crate._body, new Vector3(0f, s.y * 0.5f, 0f), new Color(0.45f, 0.9f, 1f, 0.5f), rate: 3, radius: s.x * 0.45f, rise: 0.12f, size: 0.05f);
 
             // The collider matches the crate's full Size, with its centre lifted by half the
             // height because the crate's origin is on the floor.
@@ -409,7 +409,7 @@ namespace IncreaseHardMod.Challenges
                 ChallengeProps.Mat(Colour, 1.8f, 0.8f)).transform;
             ChallengeProps.Halo(host.transform, Vector3.zero, 0.55f, new Color(Colour.r, Colour.g, Colour.b, 0.5f));
             spark._light = ChallengeProps.Lamp(host.transform, Vector3.zero, Colour, range: 2.5f, intensity: 1f);
-            ChallengeProps.Motes(host.transform, Vector3.zero, new Color(0.7f, 1f, 0.85f, 0.8f), count: 6, radius: 0.15f, life: 0.2f, size: 0.05f);
+            ChallengeProps.Motes(host.transform, Vector3.zero, new Color(0.7f, 1f, 0.85f, 0.8f), rate: 6, radius: 0.15f, rise: 0.2f, size: 0.05f);
             ChallengeProps.MapDot(host, Colour);
             return spark;
         }
@@ -493,7 +493,7 @@ namespace IncreaseHardMod.Challenges
                 }, 0f), marker._glow).transform;
 
             ChallengeProps.Motes(host.transform, Vector3.zero, new Color(colour.r, colour.g, colour.b, 0.6f),
-                count: radius * 3f, radius: radius, life: 0.25f, size: 0.05f);
+                rate: radius * 3f, radius: radius, rise: 0.25f, size: 0.05f);
             return marker;
         }
 

@@ -61,18 +61,18 @@ namespace IncreaseHardMod.Challenges
             const float height = 0.55f, radius = 0.5f;
             // Chunky toadstool: crystal stem, wide crystal cap and pillow spots.
             ChallengeProps.Part(visual._body, "Stem", ChallengeProps.Mesh("MushroomStem", m => m
-                .Crystal(ProcMesh.TRS(new Vector3(0, height * 0.5f, 0), Vector3.zero, new Vector3(0.30f, height, 0.30f)), sides: 10, rise: -0.5f, taper: 0.5f)
-                .Crystal(ProcMesh.TRS(new Vector3(0, 0.05f, 0), Vector3.zero, new Vector3(0.42f, 0.10f, 0.42f)), sides: 10, rise: -0.5f, taper: 0.5f)),
+                .Crystal(ProcMesh.TRS(new Vector3(0, height * 0.5f, 0), Vector3.zero, new Vector3(0.30f, height, 0.30f)), sides: 10, bodyBottom: -0.5f, bodyTop: 0.5f)
+                .Crystal(ProcMesh.TRS(new Vector3(0, 0.05f, 0), Vector3.zero, new Vector3(0.42f, 0.10f, 0.42f)), sides: 10, bodyBottom: -0.5f, bodyTop: 0.5f)),
                 ChallengeProps.Mat(new Color(0.93f, 0.88f, 0.78f), 0.08f, 0.2f));
             // Gills under the cap rim.
             ChallengeProps.Part(visual._body, "Gills", ChallengeProps.Mesh("MushroomGills", m => m
-                .Crystal(ProcMesh.TRS(new Vector3(0, height + 0.015f, 0), Vector3.zero, new Vector3(radius * 1.9f, 0.04f, radius * 1.9f)), sides: 16, rise: -0.5f, taper: 0.5f)),
+                .Crystal(ProcMesh.TRS(new Vector3(0, height + 0.015f, 0), Vector3.zero, new Vector3(radius * 1.9f, 0.04f, radius * 1.9f)), sides: 16, bodyBottom: -0.5f, bodyTop: 0.5f)),
                 ChallengeProps.Mat(new Color(0.55f, 0.42f, 0.36f), 0f, 0.1f));
             // Kept in a field so Update can drive its emission and OnDestroy can free it; the
             // other parts' materials are not tracked here.
             visual._cap = ChallengeProps.Mat(visual._colour, 0.25f, 0.55f);
             ChallengeProps.Part(visual._body, "Cap", ChallengeProps.Mesh("MushroomCap", m => m
-                .Crystal(ProcMesh.TRS(new Vector3(0, height + 0.14f, 0), Vector3.zero, new Vector3(radius * 2.05f, 0.32f, radius * 2.05f)), sides: 16, rise: -0.5f, taper: -0.22f)), visual._cap);
+                .Crystal(ProcMesh.TRS(new Vector3(0, height + 0.14f, 0), Vector3.zero, new Vector3(radius * 2.05f, 0.32f, radius * 2.05f)), sides: 16, bodyBottom: -0.5f, bodyTop: -0.22f)), visual._cap);
             ChallengeProps.Part(visual._body, "Spots", ChallengeProps.Mesh("MushroomSpots", m =>
             {
                 for (int i = 0; i < 6; i++)
@@ -184,10 +184,10 @@ namespace IncreaseHardMod.Challenges
             visual._goal = at;
 
             ChallengeProps.Part(go.transform, "Pole", ChallengeProps.Mesh("FlagPole", m => m
-                .Crystal(ProcMesh.TRS(new Vector3(0, 0.8f, 0), Vector3.zero, new Vector3(0.045f, 1.6f, 0.045f)), sides: 8, rise: -0.5f, taper: 0.5f)),
+                .Crystal(ProcMesh.TRS(new Vector3(0, 0.8f, 0), Vector3.zero, new Vector3(0.045f, 1.6f, 0.045f)), sides: 8, bodyBottom: -0.5f, bodyTop: 0.5f)),
                 ChallengeProps.Textured("metal", new Color(0.42f, 0.42f, 0.45f), 0.45f, 0.7f, ChallengeTex.Metal));
             ChallengeProps.Part(go.transform, "Finial", ChallengeProps.Mesh("FlagFinial", m => m
-                .Crystal(ProcMesh.TRS(new Vector3(0, 1.66f, 0), Vector3.zero, new Vector3(0.09f, 0.16f, 0.09f)), sides: 6, rise: -0.3f, taper: 0.22f)),
+                .Crystal(ProcMesh.TRS(new Vector3(0, 1.66f, 0), Vector3.zero, new Vector3(0.09f, 0.16f, 0.09f)), sides: 6, bodyBottom: -0.3f, bodyTop: 0.22f)),
                 ChallengeProps.Mat(ChallengeProps.Gold, 0.8f, 0.7f, 0.6f));
 
             // A 9 by 5 vertex grid holding 8 by 4 quads; the index is row * 9 + col.

@@ -17,7 +17,7 @@ internal sealed class CourierCoin : MonoBehaviour
         var coin = root.AddComponent<CourierCoin>();
         // _home is the bob centre; the moving position drifts from it.
         coin._home = at;
-        var donor = Visuals.ItemArt.WeaponMaterialDonor();
+        var donor = Visuals.ItemArt.WeaponMaterialDonor(null);
         if (donor != null)
         {
             // Materials are shared by all coins and made once; if no donor is found, parts keep

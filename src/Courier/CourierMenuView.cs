@@ -8,8 +8,6 @@ using UnityEngine.UI;
 
 namespace IncreaseHardMod.Courier
 {
-    public enum CourierItemKind { Tile, Card, Row, Link }
-
     // The menu: a dark plate with bracket borders, two columns of square tiles, a row of
     // cards, list rows, links, an optional coins line and one hint line. Rebuilt only when
     // the set of items changes; filled every time it is shown, which is where the live text

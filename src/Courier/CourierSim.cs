@@ -125,14 +125,14 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryStash(PhysGrabObject item) {
         if (!(HeldByOwner(item))) {
-            return CourierReason.NotHeld;
+            return CourierReason.NotHolding;
         }
         if (item.GetComponent<ValuableObject>() != null) {
             return CourierReason.Valuable;
         }
         _stash.RemoveAll(stored => stored == null);
         if (_stash.Count >= Slots) {
-            return CourierReason.LoadTooLarge;
+            return CourierReason.BackpackFull;
         }
         if (TooHeavy(item)) {
             return CourierReason.TooHeavy;
@@ -192,8 +192,8 @@ internal sealed class CourierSim {
         (Flying ? CourierFlags.Flying : CourierFlags.None) |
         (Down ? CourierFlags.Down : CourierFlags.None) |
         (Time.time < DashUntil ? CourierFlags.Dashing : CourierFlags.None) |
-        (Time.time < HitUntil ? CourierFlags.Hurt : CourierFlags.None) |
-        (_phase == Phase.Warn && _warnArrived ? CourierFlags.Alert : CourierFlags.None) |
+        (Time.time < HitUntil ? CourierFlags.Hit : CourierFlags.None) |
+        (_phase == Phase.Warn && _warnArrived ? CourierFlags.Pointing : CourierFlags.None) |
         // a soul is held out in front of the snout
         ((Job == CourierJob.Soul && Carrying) ? CourierFlags.InFront : CourierFlags.None);
 
@@ -215,7 +215,7 @@ internal sealed class CourierSim {
     // the order matters: already full, then no charger worth using, then too heavy.
     internal CourierReason? TryCharge(PhysGrabObject item, bool pickUp) {
         if (item == null || item.dead) {
-            return CourierReason.Unknown;
+            return CourierReason.Gone;
         }
         if (pickUp) {
             if (!(CanPickUp(item))) {
@@ -223,7 +223,7 @@ internal sealed class CourierSim {
             }
             const float reachable = 10f;
             if ((item.midPoint - Owner.transform.position).sqrMagnitude > reachable * reachable) {
-                return CourierReason.Unknown;
+                return CourierReason.Gone;
             }
         } else {
             CourierReason? carry = HandoffProblem(item);
@@ -233,13 +233,13 @@ internal sealed class CourierSim {
         }
         ItemBattery battery = item.GetComponent<ItemBattery>();
         if (battery == null) {
-            return CourierReason.NotBattery;
+            return CourierReason.NoBattery;
         }
         if (battery.batteryLife >= 100f) {
-            return CourierReason.Full;
+            return CourierReason.BatteryFull;
         }
         if (PoweredChargeArea() == null) {
-            return CourierReason.ChargerPower;
+            return CourierReason.NoStation;
         }
         if (TooHeavy(item)) {
             return CourierReason.TooHeavy;
@@ -254,7 +254,7 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryStore(PhysGrabObject item) {
         if (item == null || item.dead) {
-            return CourierReason.NotHeld;
+            return CourierReason.NotHolding;
         }
         CourierReason? carry = HandoffProblem(item);
         if (carry != null) {
@@ -283,7 +283,7 @@ internal sealed class CourierSim {
     private CourierReason? HandoffProblem(PhysGrabObject item) {
         PhysGrabber hands = Owner != null ? Owner.physGrabber : null;
         if (hands == null || !item.playerGrabbing.Contains(hands)) {
-            return CourierReason.NotHeld;
+            return CourierReason.NotHolding;
         }
         // An item grabbed by anyone else as well as the owner is refused as busy.
         if (!item.playerGrabbing.Exists(grabber => grabber != null && grabber != hands)) {
@@ -294,7 +294,7 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryFetch(PhysGrabObject item) {
         if (item == null) {
-            return CourierReason.Unknown;
+            return CourierReason.Gone;
         }
         RoomVolumeCheck room = item.GetComponent<RoomVolumeCheck>();
         if (room == null || !room.inTruck || item.grabbed) {
@@ -313,16 +313,16 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryAlly(PhysGrabObject item, PlayerAvatar ally) {
         if (Level("IHM_ST_CourierAlly") <= 0) {
-            return CourierReason.NoSkill;
+            return CourierReason.NeedPerk;
         }
         if (!HeldByOwner(item)) {
-            return CourierReason.NotHeld;
+            return CourierReason.NotHolding;
         }
         if (item.GetComponent<ValuableObject>() != null) {
             return CourierReason.Valuable;
         }
         if (ally == null || ally == Owner || ally.isDisabled) {
-            return CourierReason.NoAlly;
+            return CourierReason.NoTeammate;
         }
         if (TooHeavy(item)) {
             return CourierReason.TooHeavy;
@@ -336,7 +336,7 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryCart() {
         if (Level("IHM_ST_CourierCart") <= 0) {
-            return CourierReason.NoSkill;
+            return CourierReason.NeedPerk;
         }
         PhysGrabCart nearest = null;
         float nearestDistance = 80f;
@@ -368,10 +368,10 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryDash() {
         if (Level("IHM_ST_CourierDash") <= 0) {
-            return CourierReason.NoSkill;
+            return CourierReason.NeedPerk;
         }
         if (Time.time < DashReadyAt) {
-            return CourierReason.DashCooling;
+            return CourierReason.Cooldown;
         }
         DashUntil = Time.time + 6f;
         DashReadyAt = Time.time + 30f;
@@ -380,7 +380,7 @@ internal sealed class CourierSim {
 
     internal CourierReason? TryFly(bool on) {
         if (on && Level("IHM_ST_CourierFlight") <= 0) {
-            return CourierReason.NoSkill;
+            return CourierReason.NeedPerk;
         }
         Flying = on;
         return null;
@@ -478,7 +478,7 @@ internal sealed class CourierSim {
             Hp = MaxHp;
             Pos = Ground(truck);
             _happyUntil = Time.time + 1.5f;
-            return (CourierNotice.Recovered, null);
+            return (CourierNotice.Back, null);
         }
 
         // traps and monsters only get to him while he is out on a job
@@ -602,7 +602,7 @@ internal sealed class CourierSim {
                 bool satisfiedOnTheWay = Battery() >= 100f;
                 if (satisfiedOnTheWay || receipt == null) {
                     BeginChargeReturn(satisfiedOnTheWay
-                        ? null : CourierReason.ChargerPower);
+                        ? null : CourierReason.NoStation);
                     return null;
                 }
                 Hold(_item, HoldPoint(), dt);
@@ -616,7 +616,7 @@ internal sealed class CourierSim {
                 Hold(_item, HoldPoint(), dt);
                 if (Job == CourierJob.Ally && (_ally == null || _ally.isDisabled)) {
                     Cancel();
-                    return (CourierNotice.Refused, ((byte)CourierReason.NoAlly).ToString());
+                    return (CourierNotice.Refused, ((byte)CourierReason.NoTeammate).ToString());
                 }
                 // When the owner is down, a charged battery or a head goes to the truck instead.
                 bool toTruck = Job == CourierJob.Store ||
@@ -640,7 +640,7 @@ internal sealed class CourierSim {
                     CourierJob done = Job;
                     Cancel();
                     _happyUntil = Time.time + 1.5f;
-                    return (CourierNotice.Delivered, ((byte)done) + "|" + label);
+                    return (CourierNotice.Done, ((byte)done) + "|" + label);
                 }
                 return null;
 
@@ -649,9 +649,9 @@ internal sealed class CourierSim {
                 if (Battery() >= 100f) {
                     BeginChargeReturn(null);
                 } else if (chargeArea == null) {
-                    BeginChargeReturn(CourierReason.ChargerPower);
+                    BeginChargeReturn(CourierReason.NoStation);
                 } else if (Time.time - _chargeStarted > 45f) {
-                    BeginChargeReturn(CourierReason.ChargerStalled);
+                    BeginChargeReturn(CourierReason.ChargeTimedOut);
                 } else {
                     Hold(_item, chargeArea.position, dt);
                     FaceTowards(chargeArea.position, dt);
@@ -706,7 +706,7 @@ internal sealed class CourierSim {
                     _phase = Phase.Follow;
                     _cart = null;
                     _happyUntil = Time.time + 1.5f;
-                    return (CourierNotice.Delivered, ((byte)(CourierJob.Cart)) + "|");
+                    return (CourierNotice.Done, ((byte)(CourierJob.Cart)) + "|");
                 }
                 return null;
         }
@@ -1001,7 +1001,7 @@ internal sealed class CourierSim {
                 return null;
             }
             _happyUntil = Time.time + 1.5f;
-            return (CourierNotice.Delivered, ((byte)CourierJob.Soul) + "|$" +
+            return (CourierNotice.Done, ((byte)CourierJob.Soul) + "|$" +
                 SemiFunc.DollarGetString(Mathf.RoundToInt(tendered)));
         }
         ValuableObject valuable = SoulCartHatch.SoulValue(_item);
@@ -1124,7 +1124,7 @@ internal sealed class CourierSim {
         Hp = 0f;
         float respawn = CourierRules.Respawn(Level("IHM_ST_CourierRecovery"));
         DownUntil = Time.time + respawn;
-        return (CourierNotice.Downed, Mathf.RoundToInt(respawn).ToString());
+        return (CourierNotice.Down, Mathf.RoundToInt(respawn).ToString());
     }
 
     // monsters close enough bite him, and one nearby may come to investigate

@@ -5,7 +5,6 @@ using UnityEngine;
 using Random = UnityEngine.Random;
 using Photon.Pun;
 using IncreaseHardMod.Networking;
-using IncreaseHardMod.Ui;
 
 namespace IncreaseHardMod.Economy;
 

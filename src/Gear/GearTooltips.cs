@@ -66,7 +66,7 @@ internal sealed class ShopItemInfo : MonoBehaviour
         if (_panel == null)
         {
             // The panel is made lazily on first open and reused for later items.
-            _panel = new HudListPanel("item-info", HudCorner.TopRight, priority: 90)
+            _panel = new HudListPanel("item-info", HudCorner.TopRight, order: 90)
             { RowsPerPage = 10, PageKeys = true };
         }
         _panel.Title = QuestRewards.Label(_selected.item);
@@ -120,15 +120,15 @@ internal sealed class ShopItemInfo : MonoBehaviour
         // A fuse row appears only for a positive tick time.
         if (prefab.GetComponent<ItemGrenade>() is { tickTime: > 0f } grenade)
         { Add("FUSE", "ЗАПАЛ", grenade.tickTime.ToString("0.#") + seconds); }
-        // Combat and Hull drones share the active time and target rows; Hull adds the valuable
+        // Silencer and Ghost drones share the active time and target rows; Ghost adds the valuable
         // damage cut.
-        if (prefab.GetComponent<UtilityDrone>() is { kind: DroneKind.Combat or DroneKind.Hull } utility)
-        { Add("BASE ACTIVE TIME", "БАЗОВОЕ ВРЕМЯ РАБОТЫ", ru ? "3 мин" : "3 min"); Add("TARGET", "ЦЕЛЬ", DroneTargets(prefab.GetComponent<ItemDrone>(), ru)); if (utility.kind == DroneKind.Hull) Add("VALUABLE IMPACT DAMAGE", "УРОН ЦЕННОСТИ ОТ УДАРОВ", "−50%"); }
-        // Defence and DefenceDrone have their own rows; any other shield mode shows the reduction
+        if (prefab.GetComponent<UtilityDrone>() is { kind: DroneKind.Silencer or DroneKind.Ghost } utility)
+        { Add("BASE ACTIVE TIME", "БАЗОВОЕ ВРЕМЯ РАБОТЫ", ru ? "3 мин" : "3 min"); Add("TARGET", "ЦЕЛЬ", DroneTargets(prefab.GetComponent<ItemDrone>(), ru)); if (utility.kind == DroneKind.Ghost) Add("VALUABLE IMPACT DAMAGE", "УРОН ЦЕННОСТИ ОТ УДАРОВ", "−50%"); }
+        // DefenceOrb and DefenceDrone have their own rows; any other shield mode shows the reduction
         // percent.
         if (prefab.GetComponent<ShieldItem>() is { } shield)
         {
-            if (shield.mode == ShieldMode.Defence) Add("SHARED VALUE PROTECTION", "ОБЩАЯ ЗАЩИТА ЦЕННОСТЕЙ", "$" + UtilityGearRules.LootCapacity(ModConfig.DefenceItemAbsorb.Value).ToString("N0"));
+            if (shield.mode == ShieldMode.DefenceOrb) Add("SHARED VALUE PROTECTION", "ОБЩАЯ ЗАЩИТА ЦЕННОСТЕЙ", "$" + UtilityGearRules.LootCapacity(ModConfig.DefenceItemAbsorb.Value).ToString("N0"));
             else if (shield.mode == ShieldMode.DefenceDrone) Add("DIRECT DAMAGE ABSORPTION", "ПОГЛОЩЕНИЕ ПРЯМОГО УРОНА", UtilityGearRules.DefenceCapacity(ModConfig.DefenceAbsorb.Value).ToString());
             else Add("DIRECT DAMAGE REDUCTION", "СНИЖЕНИЕ ПРЯМОГО УРОНА", "−" + (UtilityGearRules.Protection(ModConfig.ProtectionReductionPercent.Value) * 100f).ToString("0") + "%");
         }

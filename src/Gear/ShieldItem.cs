@@ -70,10 +70,10 @@ namespace IncreaseHardMod.Gear
             }
         }
 
-        // Protection orb only: whether a position lies inside the active orb.
+        // Defence orb only: whether a position lies inside the active orb.
         public bool CoversObject(Vector3 position)
         {
-            if (mode != ShieldMode.ProtectionOrb || Battery == null || _orb == null
+            if (mode != ShieldMode.DefenceOrb || Battery == null || _orb == null
                 || _orb.currentState != ItemOrb.State.Orb)
             {
                 return false;

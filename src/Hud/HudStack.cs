@@ -15,10 +15,10 @@ namespace IncreaseHardMod.Hud
         /// </summary>
         private static readonly Dictionary<HudCorner, HudStackLayout> Layouts = new Dictionary<HudCorner, HudStackLayout>
         {
-            [HudCorner.TopRight] = new HudStackLayout(slot: 100f, spacing: 12f),
-            [HudCorner.TopLeft] = new HudStackLayout(slot: 300f, spacing: 12f),
-            [HudCorner.UpperCentre] = new HudStackLayout(slot: 270f, spacing: 8f),
-            [HudCorner.BottomCentre] = new HudStackLayout(slot: 180f, spacing: 6f),
+            [HudCorner.TopRight] = new HudStackLayout(start: 100f, gap: 12f),
+            [HudCorner.TopLeft] = new HudStackLayout(start: 300f, gap: 12f),
+            [HudCorner.UpperCentre] = new HudStackLayout(start: 270f, gap: 8f),
+            [HudCorner.BottomCentre] = new HudStackLayout(start: 180f, gap: 6f),
         };
 
         internal static HudStackLayout Layout(HudCorner corner) => Layouts[corner];

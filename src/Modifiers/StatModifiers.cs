@@ -4,25 +4,6 @@ using IncreaseHardMod.Economy;
 
 namespace IncreaseHardMod.Modifiers
 {
-    /// <summary>
-    /// Which dial a modifier turns. Most are a multiplier on something that already exists;
-    /// <see cref="Extractions"/> is the one exception and is added, not multiplied.
-    /// </summary>
-    internal enum StatAxis
-    {
-        LootValue,
-        Quota,
-        EnemyHealth,
-        EnemyDamage,
-        EnemySpeed,
-        EnemyRespawn,
-        EnemyCount,
-        PlayerDamage,
-        Healing,
-        LevelSize,
-        Extractions,
-    }
-
     internal sealed class StatModifier
     {
         public int Id;

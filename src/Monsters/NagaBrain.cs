@@ -75,7 +75,7 @@ namespace IncreaseHardMod.Monsters
 			// Damage wakes a guarding serpent only if a player within 15 units is confirmed;
 			// otherwise it stays on guard.
 			if (State != Guard) return;
-			var noticed = Notice(15f, verify: true);
+			var noticed = Notice(15f, force: true);
 			if (noticed != null)
 			{
 				Target = noticed;
@@ -115,7 +115,7 @@ namespace IncreaseHardMod.Monsters
 			{
 				case Guard:
 					Roam(1.8f);
-					var noticed = Notice(4.5f, verify: false);
+					var noticed = Notice(4.5f, force: false);
 					if (noticed != null) { Target = noticed; SetState(Hunt); }
 					break;
 

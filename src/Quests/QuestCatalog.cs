@@ -109,9 +109,9 @@ namespace IncreaseHardMod.Quests
                 if (ModConfig.QuestShopItemRewardsEnabled.Value) pool.Add(RewardType.ShopItem);
                 if (ModConfig.QuestHealRewardsEnabled.Value) pool.Add(RewardType.Heal);
                 if (ModConfig.QuestTempStatRewardsEnabled.Value) pool.Add(RewardType.TempStat);
-                // Cosmetic and costume rewards join the pool only from rank Alpha.
-                if (q.Rank >= QuestRank.Alpha && ModConfig.QuestCosmeticRewardsEnabled.Value) pool.Add(RewardType.Cosmetic);
-                if (q.Rank >= QuestRank.Alpha && ModConfig.CostumeRewardsEnabled.Value) pool.Add(RewardType.Costume);
+                // Cosmetic and costume rewards join the pool only from rank A.
+                if (q.Rank >= QuestRank.A && ModConfig.QuestCosmeticRewardsEnabled.Value) pool.Add(RewardType.Cosmetic);
+                if (q.Rank >= QuestRank.A && ModConfig.CostumeRewardsEnabled.Value) pool.Add(RewardType.Costume);
                 // Even with a non-empty pool there is a 50% chance of falling through to money.
                 if (pool.Count > 0 && UnityEngine.Random.value < 0.5f)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IncreaseHardMod.Contracts;
 using IncreaseHardMod.Upgrades;
 
 namespace IncreaseHardMod.Skills
@@ -424,7 +423,7 @@ namespace IncreaseHardMod.Skills
                 "+25% damage with everything", "+20% damage taken",
                 "+25% урона всем", "+20% получаемого урона",
                 new (Fx, float)[] {
-                    (Fx.Both, 1.25f), (Fx.PlayerDamageTaken, 1.20f) });
+                    (Fx.DamageDealt, 1.25f), (Fx.DamageTaken, 1.20f) });
             AddTradeOff(boi, 2,
                 Overdrive, "Overdrive", "Форсаж",
                 "Hold monsters in your grab 40% longer; your melee and tranquilizer stuns last 30% longer",
@@ -432,8 +431,8 @@ namespace IncreaseHardMod.Skills
                 "Монстров можно держать захватом на 40% дольше; оглушения в ближнем бою и транквилизатором на 30% дольше",
                 "Все ваши предметы с батареей разряжаются на 25% быстрее",
                 new (Fx, float)[] {
-                    (Fx.StructuralGrabTime, 1.40f), (Fx.StunTime, 1.30f),
-                    (Fx.BatteryDrain, 1.25f), (Fx.ChargeDrain, 1.25f), (Fx.DroneBattery, 1.25f) });
+                    (Fx.GrabHold, 1.40f), (Fx.StunLength, 1.30f),
+                    (Fx.BatteryItems, 1.25f), (Fx.BatteryGuns, 1.25f), (Fx.BatteryDrones, 1.25f) });
             // 100/75 is about 1.333 drain. A charge that gave 100 shots now gives 100 / 1.333 =
             // 75, which is the "25% fewer shots" in the text.
             AddTradeOff(boi, 3,
@@ -441,7 +440,7 @@ namespace IncreaseHardMod.Skills
                 "+35% gun damage", "25% fewer shots per charge",
                 "+35% урона оружием", "На 25% меньше выстрелов на заряд",
                 new (Fx, float)[] {
-                    (Fx.GunDamage, 1.35f), (Fx.CartDamage, 1.35f), (Fx.ChargeDrain, 100f / 75f) });
+                    (Fx.GunDamage, 1.35f), (Fx.CartDamage, 1.35f), (Fx.BatteryGuns, 100f / 75f) });
             // StunBonusSeconds is additive. The 1f here means one extra second, not a multiplier.
             AddTradeOff(boi, 3,
                 Berserker, "Berserker", "Берсерк",
@@ -450,9 +449,9 @@ namespace IncreaseHardMod.Skills
                 "+40% урона в ближнем бою; оглушение в ближнем бою на 1 с дольше",
                 "-30% урона оружием и гранатами; бег тратит на 20% больше стамины",
                 new (Fx, float)[] {
-                    (Fx.MeleeDamage, 1.40f), (Fx.StunBonusSeconds, 1f),
+                    (Fx.MeleeDamage, 1.40f), (Fx.MeleeStunSeconds, 1f),
                     (Fx.GunDamage, 0.70f), (Fx.CartDamage, 0.70f), (Fx.GrenadeDamage, 0.70f),
-                    (Fx.SprintStaminaDrain, 1.20f) });
+                    (Fx.SprintStamina, 1.20f) });
 
             // Бой → Оружие
             SkillPage oruzhie = SkillPage.Arsenal;
@@ -476,7 +475,7 @@ namespace IncreaseHardMod.Skills
                 "Ваши транквилизатор, сеть, заморозка и яд длятся на 25% дольше (предел 10 с вместо 8 с)",
                 "-15% прямого урона оружием и тележкой",
                 new (Fx, float)[] {
-                    (Fx.StatusTime, 1.25f),
+                    (Fx.StatusLength, 1.25f),
                     (Fx.StatusCapSeconds, 10f),
                     (Fx.GunDamage, 0.85f), (Fx.CartDamage, 0.85f) });
             AddTradeOff(oruzhie, 2,
@@ -485,20 +484,20 @@ namespace IncreaseHardMod.Skills
                 "+25% урона оружием и тележкой", "Ваши статусы на 25% короче",
                 new (Fx, float)[] {
                     (Fx.GunDamage, 1.25f), (Fx.CartDamage, 1.25f),
-                    (Fx.StatusTime, 0.75f) });
+                    (Fx.StatusLength, 0.75f) });
             AddTradeOff(oruzhie, 3,
                 Executioner, "Executioner", "Палач",
                 "+50% damage to stunned, frozen, netted or sedated monsters", "-25% damage to every other monster",
                 "+50% урона по оглушённым, замороженным, пойманным в сеть или усыплённым монстрам",
                 "-25% урона по остальным монстрам",
-                new (Fx, float)[] { (Fx.VsControlled, 1.5f), (Fx.VsNormal, 0.75f) });
+                new (Fx, float)[] { (Fx.StunnedTargetDamage, 1.5f), (Fx.OtherTargetDamage, 0.75f) });
             AddTradeOff(oruzhie, 3,
                 Overkill, "Overkill", "Перебор",
                 "+40% gun and cart damage", "Your status effects last half as long",
                 "+40% урона оружием и тележкой", "Ваши статусы длятся вдвое короче",
                 new (Fx, float)[] {
                     (Fx.GunDamage, 1.40f), (Fx.CartDamage, 1.40f),
-                    (Fx.StatusTime, 0.50f)
+                    (Fx.StatusLength, 0.50f)
                 });
 
             // Жизнь → Выживание
@@ -507,18 +506,18 @@ namespace IncreaseHardMod.Skills
                 ThickSkin, "Thick Skin", "Толстая кожа",
                 "-12% damage taken", "8% slower sprint",
                 "-12% получаемого урона", "Бег на 8% медленнее",
-                new (Fx, float)[] { (Fx.PlayerDamageTaken, 0.88f), (Fx.SprintSpeed, 0.92f) });
+                new (Fx, float)[] { (Fx.DamageTaken, 0.88f), (Fx.SprintSpeed, 0.92f) });
             AddTradeOff(vyzhivanie, 1,
                 Sprinter, "Sprinter", "Спринтер",
                 "+10% sprint speed", "Sprinting costs 15% more stamina",
                 "+10% скорости бега", "Бег тратит на 15% больше стамины",
-                new (Fx, float)[] { (Fx.SprintSpeed, 1.10f), (Fx.SprintStaminaDrain, 1.15f) });
+                new (Fx, float)[] { (Fx.SprintSpeed, 1.10f), (Fx.SprintStamina, 1.15f) });
             AddTradeOff(vyzhivanie, 2,
                 Juggernaut, "Juggernaut", "Джаггернаут",
                 "-25% damage taken", "15% slower walking, sprinting and crouching",
                 "-25% получаемого урона", "Ходьба, бег и присед на 15% медленнее",
                 new (Fx, float)[] {
-                    (Fx.PlayerDamageTaken, 0.75f), (Fx.WalkSpeed, 0.85f),
+                    (Fx.DamageTaken, 0.75f), (Fx.WalkSpeed, 0.85f),
                     (Fx.SprintSpeed, 0.85f), (Fx.CrouchSpeed, 0.85f) });
             AddTradeOff(vyzhivanie, 2,
                 Daredevil, "Daredevil", "Сорвиголова",
@@ -526,12 +525,12 @@ namespace IncreaseHardMod.Skills
                 "+20% скорости ходьбы, бега и приседа", "+20% получаемого урона",
                 new (Fx, float)[] {
                     (Fx.WalkSpeed, 1.20f), (Fx.SprintSpeed, 1.20f), (Fx.CrouchSpeed, 1.20f),
-                    (Fx.PlayerDamageTaken, 1.20f) });
+                    (Fx.DamageTaken, 1.20f) });
             AddTradeOff(vyzhivanie, 2,
                 SecondHeart, "Second Heart", "Второе сердце",
                 "HP Regeneration works twice as fast", "Health packs heal you 30% less",
                 "Регенерация HP работает вдвое быстрее", "Аптечки лечат вас на 30% меньше",
-                new (Fx, float)[] { (Fx.RegenRate, 2f), (Fx.HealthPack, 0.70f) });
+                new (Fx, float)[] { (Fx.RegenRate, 2f), (Fx.SelfHeal, 0.70f) });
             // The extra-life effect has no Fx entry. Special marks it for handling elsewhere, and
             // only the stamina penalty is data-driven here.
             AddTradeOff(vyzhivanie, 3,
@@ -543,7 +542,7 @@ namespace IncreaseHardMod.Skills
                 GhostRunner, "Ghost Runner", "Призрак",
                 "Monsters hear you 30% less; +15% crouching speed", "+30% damage taken",
                 "Монстры слышат вас на 30% хуже; +15% скорости в присяде", "+30% получаемого урона",
-                new (Fx, float)[] { (Fx.Noise, 0.70f), (Fx.CrouchSpeed, 1.15f), (Fx.PlayerDamageTaken, 1.30f) });
+                new (Fx, float)[] { (Fx.Noise, 0.70f), (Fx.CrouchSpeed, 1.15f), (Fx.DamageTaken, 1.30f) });
 
             // Жизнь → Разведка
             SkillPage v = SkillPage.Recon;
@@ -551,17 +550,17 @@ namespace IncreaseHardMod.Skills
                 Floodlight, "Floodlight", "Широкий луч",
                 "Flashlight beam 40% wider", "Beam 25% dimmer and shorter",
                 "Луч фонарика на 40% шире", "Луч на 25% тусклее и короче",
-                new (Fx, float)[] { (Fx.FlashAngle, 1.4f), (Fx.FlashRange, 0.75f), (Fx.FlashAttenuation, 0.75f) });
+                new (Fx, float)[] { (Fx.FlashWidth, 1.4f), (Fx.FlashRange, 0.75f), (Fx.FlashBright, 0.75f) });
             AddTradeOff(v, 1,
                 Spotlight, "Spotlight", "Дальний луч",
                 "Flashlight reaches 40% farther and is 25% brighter", "Beam 30% narrower",
                 "Фонарик светит на 40% дальше и на 25% ярче", "Луч на 30% уже",
-                new (Fx, float)[] { (Fx.FlashRange, 1.4f), (Fx.FlashAttenuation, 1.25f), (Fx.FlashAngle, 0.7f) });
+                new (Fx, float)[] { (Fx.FlashRange, 1.4f), (Fx.FlashBright, 1.25f), (Fx.FlashWidth, 0.7f) });
             AddTradeOff(v, 2,
                 Scout, "Scout", "Разведчик",
                 "+50% Autoscan reach", "Monsters hear you 15% more",
                 "+50% радиуса автоскана", "Монстры слышат вас на 15% лучше",
-                new (Fx, float)[] { (Fx.AutoscanRange, 1.5f), (Fx.Noise, 1.15f) });
+                new (Fx, float)[] { (Fx.AutoscanReach, 1.5f), (Fx.Noise, 1.15f) });
             // This has an empty effect list. Both sides rely entirely on Special handling.
             AddTradeOff(v, 2,
                 EchoPing, "Echo Ping", "Эхо-пинг",
@@ -576,7 +575,7 @@ namespace IncreaseHardMod.Skills
                 "+20% damage taken",
                 "Ваша карта показывает все ценности уровня, найденные или нет",
                 "+20% получаемого урона",
-                new (Fx, float)[] { (Fx.PlayerDamageTaken, 1.2f) }).Special = true;
+                new (Fx, float)[] { (Fx.DamageTaken, 1.2f) }).Special = true;
             AddTradeOff(v, 3,
                 HuntersEye, "Hunter's Eye", "Глаз охотника",
                 "Monster dots on your map and monster HP on your pings, as if you had both perks",
@@ -594,17 +593,17 @@ namespace IncreaseHardMod.Skills
                 Tinkerer, "Tinkerer", "Самоделкин",
                 "Battery items drain 20% slower", "Drone batteries last 20% shorter",
                 "Предметы с батареей разряжаются на 20% медленнее", "Батареи дронов на 20% короче",
-                new (Fx, float)[] { (Fx.BatteryDrain, 0.8f), (Fx.DroneBattery, 1.25f) });
+                new (Fx, float)[] { (Fx.BatteryItems, 0.8f), (Fx.BatteryDrones, 1.25f) });
             AddTradeOff(ut, 1,
                 DroneJockey, "Drone Jockey", "Дронщик",
                 "Drone batteries last 25% longer", "Battery items drain 15% faster",
                 "Батареи дронов на 25% дольше", "Предметы с батареей разряжаются на 15% быстрее",
-                new (Fx, float)[] { (Fx.DroneBattery, 0.8f), (Fx.BatteryDrain, 1.15f) });
+                new (Fx, float)[] { (Fx.BatteryDrones, 0.8f), (Fx.BatteryItems, 1.15f) });
             AddTradeOff(ut, 2,
                 MedicsOath, "Medic's Oath", "Клятва медика",
                 "Field Medic gives teammates 50% more", "Health packs heal you 25% less",
                 "Полевой медик даёт союзникам на 50% больше", "Аптечки лечат вас на 25% меньше",
-                new (Fx, float)[] { (Fx.DoctorHeal, 1.5f), (Fx.HealthPack, 0.75f) });
+                new (Fx, float)[] { (Fx.MedicShare, 1.5f), (Fx.SelfHeal, 0.75f) });
             // SkillBoxLuck 1f adds one Lucky Finder level. It is a flat step, not a multiplier.
             AddTradeOff(ut, 2,
                 FortuneSeeker, "Fortune Seeker", "Искатель удачи",
@@ -612,14 +611,14 @@ namespace IncreaseHardMod.Skills
                 "Battery crystals give you half the charge",
                 "Ящики навыков дают очки так, словно у «Везунчика» на один уровень больше",
                 "Энергокристаллы дают вам вдвое меньше заряда",
-                new (Fx, float)[] { (Fx.SkillBoxLuck, 1f), (Fx.Crystal, 0.5f) });
+                new (Fx, float)[] { (Fx.LuckyLevels, 1f), (Fx.CrystalCharge, 0.5f) });
             AddTradeOff(ut, 3,
                 Overclock, "Overclock", "Разгон",
                 "Battery items and guns drain 30% slower",
                 "-20% grab strength",
                 "Предметы с батареей и оружие разряжаются на 30% медленнее", "-20% силы захвата",
                 new (Fx, float)[] {
-                    (Fx.BatteryDrain, 0.7f), (Fx.ChargeDrain, 0.7f), (Fx.GrabStrength, 0.8f)
+                    (Fx.BatteryItems, 0.7f), (Fx.BatteryGuns, 0.7f), (Fx.GrabStrength, 0.8f)
                 });
             AddTradeOff(ut, 3,
                 Salvager, "Salvager", "Сборщик",
@@ -628,7 +627,7 @@ namespace IncreaseHardMod.Skills
                 "Лут в руках теряет на 30% меньше ценности при поломке",
                 "Пока держите лут, вы двигаетесь на 10% медленнее",
                 new (Fx, float)[] {
-                    (Fx.BreakMultiplier, 0.7f), (Fx.HoldingSpeed, 0.9f)
+                    (Fx.LootBreakLoss, 0.7f), (Fx.HoldingLootSpeed, 0.9f)
                 });
         }
 

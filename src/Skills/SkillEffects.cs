@@ -128,7 +128,7 @@ namespace IncreaseHardMod.Skills
             var mod = source.GetComponentInParent<GearGun>();
             if (mod != null)
                 return mod.kind == GearKind.Lightning ? Weapon.WizardStaff
-                     : mod.kind == GearKind.Crossbow ? Weapon.PoisonCrossbow : Weapon.OtherGun;
+                     : mod.kind == GearKind.Poison ? Weapon.PoisonCrossbow : Weapon.OtherGun;
 
             // The item's asset name is preferred; the object's own name is used only when no item
             // is attached.
@@ -320,7 +320,7 @@ namespace IncreaseHardMod.Skills
         internal static int BeamColourIndex(PlayerAvatar avatar)
         {
             if (!Has(avatar, "IHM_ST_BeamColour")) return 0;
-            if (!Upgrades.TryGetUpgrade(BeamColourChoiceId, out var choice)) return 0;
+            if (!REPOLib.Modules.Upgrades.TryGetUpgrade(BeamColourChoiceId, out var choice)) return 0;
             // The stored choice is clamped, so an out-of-range saved level still indexes a valid
             // colour.
             return Mathf.Clamp(choice.GetLevel(avatar.steamID), 0, BeamColours.Length - 1);
@@ -330,7 +330,7 @@ namespace IncreaseHardMod.Skills
         {
             var me = SemiFunc.PlayerAvatarLocal();
             if (me == null || !Has(me, "IHM_ST_BeamColour")) return;
-            if (!Upgrades.TryGetUpgrade(BeamColourChoiceId, out var choice)) return;
+            if (!REPOLib.Modules.Upgrades.TryGetUpgrade(BeamColourChoiceId, out var choice)) return;
             choice.SetLevel(me.steamID, Mathf.Clamp(index, 0, BeamColours.Length - 1));
         }
 

@@ -68,7 +68,7 @@ namespace IncreaseHardMod.Skills
         internal static Damage KindOf(SkillEffects.Weapon weapon)
         {
             // These three weapons count as cart damage; every other weapon is a gun.
-            return weapon == SkillEffects.Weapon.HeavyFire || weapon == SkillEffects.Weapon.GrenadeLauncher
+            return weapon == SkillEffects.Weapon.CartCannon || weapon == SkillEffects.Weapon.CartLaser
                 || weapon == SkillEffects.Weapon.FlameCart ? Damage.Cart : Damage.Gun;
         }
 

@@ -435,9 +435,9 @@ namespace IncreaseHardMod.Upgrades
                 return skill;
             Skills.Fx? quality = c switch
             {
-                Category.Drone => Skills.Fx.DroneBattery,
+                Category.Drone => Skills.Fx.BatteryDrones,
                 var g when IsGun(g) => Skills.Fx.BatteryGuns,
-                Category.Other => Skills.Fx.BatteryTools,
+                Category.Other => Skills.Fx.BatteryItems,
                 _ => (Skills.Fx?)null
             };
             return quality.HasValue ? skill * Skills.TradeOffs.Factor(UserOf(battery), quality.Value) : skill;

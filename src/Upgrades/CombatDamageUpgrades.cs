@@ -198,8 +198,8 @@ namespace IncreaseHardMod.Upgrades
                 {
                     PhysGrabObject grabbed = laserWeapon.GetComponent<PhysGrabObject>();
                     PlayerAvatar shooter = __instance.playerCausingHurt != null ? __instance.playerCausingHurt : grabbed != null ? grabbed.lastPlayerGrabbing : null;
-                    __instance.enemyDamage = Scale(__instance.enemyDamage, TradeOffs.DamageFactor(shooter, TradeOffs.Damage.Gun, _enemy) * BuffPerks.DamageFactorFor(shooter, melee: false, laser: true, transient: true));
-                    BuffPerks.NoteHit(shooter, _enemy, melee: false, laser: true, transient: true);
+                    __instance.enemyDamage = Scale(__instance.enemyDamage, TradeOffs.DamageFactor(shooter, TradeOffs.Damage.Gun, _enemy) * BuffPerks.DamageFactorFor(shooter, melee: false, laser: true, gun: true));
+                    BuffPerks.NoteHit(shooter, _enemy, melee: false, laser: true, gun: true);
                     return;
                 }
 
@@ -208,7 +208,7 @@ namespace IncreaseHardMod.Upgrades
                 {
                     __instance.enemyDamage = Scale(__instance.enemyDamage,
                         SurvivalUpgrades.TumbleDamageMultiplier(tumble) * TradeOffs.DamageFactor(tumble.playerAvatar, TradeOffs.Damage.Tumble, _enemy));
-                    BuffPerks.NoteHit(tumble.playerAvatar, _enemy, melee: false, laser: false, transient: false);
+                    BuffPerks.NoteHit(tumble.playerAvatar, _enemy, melee: false, laser: false, gun: false);
                     return;
                 }
 
@@ -219,8 +219,8 @@ namespace IncreaseHardMod.Upgrades
                 }
 
                 PlayerAvatar avatar = Wielder(melee);
-                __instance.enemyDamage = Scale(__instance.enemyDamage, Multiplier(MeleeId, avatar) * TradeOffs.DamageFactor(avatar, TradeOffs.Damage.Melee, _enemy) * BuffPerks.DamageFactorFor(avatar, melee: true, laser: false, transient: false));
-                BuffPerks.NoteHit(avatar, _enemy, melee: true, laser: false, transient: false);
+                __instance.enemyDamage = Scale(__instance.enemyDamage, Multiplier(MeleeId, avatar) * TradeOffs.DamageFactor(avatar, TradeOffs.Damage.Melee, _enemy) * BuffPerks.DamageFactorFor(avatar, melee: true, laser: false, gun: false));
+                BuffPerks.NoteHit(avatar, _enemy, melee: true, laser: false, gun: false);
                 // Item3 is set only on the melee path, so Vampire and Thorns only fire for melee
                 // hits.
                 __state.Item3 = avatar;

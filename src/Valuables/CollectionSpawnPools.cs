@@ -18,8 +18,8 @@ internal static class CollectionSpawnPools
                 continue;
             }
             var map = CollectionCatalog.Identify(level.name, level.NarrativeName);
-            // LootMap.All is treated as a level with no dedicated map, and it never gets a pool.
-            if (map == LootMap.All)
+            // LootMap.None is treated as a level with no dedicated map, and it never gets a pool.
+            if (map == LootMap.None)
             {
                 continue;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using IncreaseHardMod.Upgrades;
 using UnityEngine;
 
 namespace IncreaseHardMod.Visuals;

@@ -299,7 +299,7 @@ namespace IncreaseHardMod.Visuals
                 _glow.SetParent(_float, false);
                 _glow.localScale = new Vector3(0.85f, 0.45f, 1f);
                 _glowMaterial = GlowTextures.Sprite(GlowTextures.Soft,
-                    "IHM Circlet Glow", renderQueue: 3100);
+                    "IHM Circlet Glow", queue: 3100);
                 var glowRender = _glow.gameObject.AddComponent<MeshRenderer>();
                 _glow.gameObject.AddComponent<MeshFilter>().sharedMesh = _quad;
                 glowRender.sharedMaterial = _glowMaterial;

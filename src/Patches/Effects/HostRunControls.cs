@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using HarmonyLib;
-using IncreaseHardMod.Core;
 using IncreaseHardMod.Hud;
 using IncreaseHardMod.Localization;
 using Photon.Pun;

@@ -938,9 +938,9 @@ namespace IncreaseHardMod.Patches.Effects
 
         private void AddModifier(string name, string description, EconomyTier tier)
         {
-            // Uncommon stays green so the panel keeps at most three colors.
-            string color = tier == EconomyTier.Common || tier == EconomyTier.Uncommon
-                ? "70FF45" : tier == EconomyTier.Rare || tier == EconomyTier.Legendary ? "FF4545" : "FF9E14";
+            // Good stays green so the panel keeps at most three colors.
+            string color = tier == EconomyTier.VeryGood || tier == EconomyTier.Good
+                ? "70FF45" : tier == EconomyTier.Bad || tier == EconomyTier.VeryBad ? "FF4545" : "FF9E14";
             _parts.Add("<color=#" + color + ">" + ModifierText.T(name) + "</color>");
             _effectDescriptions.Add(ModifierText.T(description));
             _effectColors.Add(color);

@@ -104,8 +104,8 @@ internal static class LevelTimerController
         var rm = RunManager.instance;
         if (rm == null) return;
         // Neither completed nor failed: the same run level is reloaded and rerolled, not advanced.
-        rm.ChangeLevel(changeLevelComplete: false, levelFailed: false,
-            changeLevelType: RunManager.ChangeLevelType.RunLevel);
+        rm.ChangeLevel(_completedLevel: false, _levelFailed: false,
+            _changeLevelType: RunManager.ChangeLevelType.RunLevel);
         Plugin.Log.LogInfo("[LevelTimer] Time expired — restarting and rerolling the level.");
     }
 

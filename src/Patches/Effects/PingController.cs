@@ -380,8 +380,8 @@ namespace IncreaseHardMod.Patches.Effects
         {
             switch (monster.difficulty)
             {
-                case EnemyParent.Difficulty.Difficulty2: return new Color(1f, 0.84f, 0.20f);
-                case EnemyParent.Difficulty.Difficulty3: return new Color(1f, 0.32f, 0.30f);
+                case EnemyParent.Difficulty.Medium: return new Color(1f, 0.84f, 0.20f);
+                case EnemyParent.Difficulty.Difficult: return new Color(1f, 0.32f, 0.30f);
                 default: return new Color(0.82f, 0.83f, 0.86f);
             }
         }

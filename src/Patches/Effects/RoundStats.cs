@@ -204,7 +204,7 @@ namespace IncreaseHardMod.Patches.Effects
                 // Packed pieces are observed at their share of the box's present value, since they
                 // no longer appear in valuableList.
                 foreach (var receipt in BoxReceipts(box, box.CurrentValue))
-                    _loot.Observe(receipt.Id, receipt.Value, inspected: true);
+                    _loot.Observe(receipt.Id, receipt.Value, discovered: true);
             }
         }
 
