@@ -205,7 +205,7 @@ namespace IncreaseHardMod.Monsters
 		{
 			var forward = E.transform.forward;
 			// The swipe effect packs range into the forward x/z and the arc angle into y.
-			Fx(Npc.FxSwipe, BodyPosition, new Vector3(forward.x * range, arc, forward.z * range));
+			Fx(3, BodyPosition, new Vector3(forward.x * range, arc, forward.z * range));
 
 			PlayerAvatar closest = null;
 			float best = float.MaxValue;

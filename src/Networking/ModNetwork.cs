@@ -133,7 +133,7 @@ namespace IncreaseHardMod.Networking
             QuestManager.Tick(Time.deltaTime);
             RoundStats.Tick(Time.deltaTime);
             LateJoinCache.Tick();
-            LateJoinController.Tick();
+            LateJoinSession.ReturnLobbyOwnership();
             LateJoinProgress.Tick();
             LateJoinProgress.ReconcileHealth();
             LateJoinBattery.Tick();
@@ -443,6 +443,15 @@ namespace IncreaseHardMod.Networking
             {
                 // Late-join progress request, identified by the Photon sender.
                 LateJoinProgress.OnRequest(photonEvent.Sender);
+                return;
+            }
+            if (photonEvent.Code == 161)
+            {
+                // Late-join batteries: kind 2 is a joiner's request, kind 1 the host's snapshot.
+                if (photonEvent.CustomData is object[] battery && battery.Length > 0 && battery[0] is byte kind && kind == 2)
+                    LateJoinBattery.OnRequest(photonEvent.Sender);
+                else
+                    LateJoinBattery.Receive(photonEvent);
                 return;
             }
             // Host-authoritative sticky beam; only the host's events are accepted.

@@ -106,6 +106,7 @@ internal static class ChangeLevelPatch
             // clients.
             ModifierManager.ApplyReceived(LevelModifiers.Empty);
             Economy.EconomyEvents.Clear();
+            if (SemiFunc.RunIsLobby()) Quests.QuestManager.ResetAll();
             if (SemiFunc.IsMasterClientOrSingleplayer() && SemiFunc.RunIsShop()) Economy.ShopEconomy.RollForShop();
             else if (SemiFunc.IsMasterClientOrSingleplayer()) Economy.ShopEconomy.Clear();
             if (SemiFunc.IsMasterClientOrSingleplayer()) ModNetwork.Instance?.BroadcastModifiers(LevelModifiers.Empty);
@@ -114,6 +115,7 @@ internal static class ChangeLevelPatch
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         ModifierManager.RollForNextLevel(RunManager.instance.levelsCompleted);
         Economy.EconomyEvents.RollForNextLevel(RunManager.instance.levelsCompleted);
+        if (ModifierManager.Current.Has(ModifierType.LevelTimer)) Effects.LevelTimerController.StartForLevel();
     }
 }
 

@@ -161,6 +161,13 @@ namespace IncreaseHardMod.Upgrades
                 // damage and enemy health before the hit, so Postfix can restore and compare them.
                 __state = (__instance.enemyDamage, __instance.enemyStunTime, null, 0,
                     _enemy != null && _enemy.HasHealth && _enemy.Health != null ? _enemy.Health.healthCurrent : 0);
+                // Pit-tanky monsters take the pit's chip damage scaled; instant-kill pits stay lethal.
+                if (__instance.deathPit && !__instance.enemyKill
+                    && IncreaseHardMod.Modifiers.ModifierManager.Current.Has(IncreaseHardMod.Modifiers.ModifierType.MonstersPitTanky))
+                {
+                    __instance.enemyDamage = Scale(__instance.enemyDamage, EnemyBalance.PitDamage);
+                    return;
+                }
                 SkillEffects.Weapon weapon = SkillEffects.WeaponHit(__instance, out PlayerAvatar trader, out bool transient);
                 // Skill weapons return early, so the laser, tumble and melee branches below never
                 // apply to them.

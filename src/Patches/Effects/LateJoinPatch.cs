@@ -331,7 +331,8 @@ namespace IncreaseHardMod.Patches.Effects
             // Marks the level ready before opening, so admission opens only after the cache is
             // updated.
             LateJoinCache.LevelReady();
-            LateJoinController.OpenRoom("generation complete");
+            LateJoinBattery.Begin();
+            LateJoinSession.OpenRoom("generation complete");
         }
     }
 

@@ -110,6 +110,7 @@ namespace IncreaseHardMod.Patches.Effects
                 QuestManager.OnEnemyKilled(enemy, weapon);
                 ChallengeManager.OnEnemyKilled(enemy);
                 BuffPerks.OnKill(baseEnemy);
+                LevelTimerController.AddTime(ModConfig.LevelTimerKillBonus.Value);
                 // A pit touch counts only if the death follows within PitContactWindow seconds;
                 // for example, contact at 10.0 and death at 12.5 counts, while death at 13.1 does
                 // not. The entry is removed either way.
@@ -172,6 +173,7 @@ namespace IncreaseHardMod.Patches.Effects
             {
                 QuestManager.OnPlayerDeath();
                 ChallengeManager.OnPlayerDeath();
+                LevelTimerController.RemoveTime(ModConfig.LevelTimerDeathPenalty.Value);
             }
         }
 
@@ -181,8 +183,10 @@ namespace IncreaseHardMod.Patches.Effects
             [HarmonyPostfix]
             private static void Postfix(ExtractionPoint.State newState)
             {
-                if (newState == ExtractionPoint.State.Success)
-                    QuestManager.OnExtractionSuccess();
+                if (newState != ExtractionPoint.State.Success)
+                    return;
+                QuestManager.OnExtractionSuccess();
+                LevelTimerController.AddTime(ModConfig.LevelTimerQuotaBonus.Value);
             }
         }
 
