@@ -43,9 +43,9 @@ internal static class InventorySlotsUpgrade
     }
     internal static bool InventoryInputActive()
     {
-        if (SemiFunc.InputDown(InputKey.InventorySlot1) ||
-            SemiFunc.InputDown(InputKey.InventorySlot2) ||
-            SemiFunc.InputDown(InputKey.InventorySlot3)) return true;
+        if (SemiFunc.InputDown(InputKey.Inventory1) ||
+            SemiFunc.InputDown(InputKey.Inventory2) ||
+            SemiFunc.InputDown(InputKey.Inventory3)) return true;
         if (SkillTreeScreen.IsOpen) return false;
         for (int i = BaseSlots; i < MaxSlots; i++)
             if (SlotKey(i) != KeyCode.None && Input.GetKeyDown(SlotKey(i))) return true;

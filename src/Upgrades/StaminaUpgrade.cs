@@ -129,8 +129,7 @@ namespace IncreaseHardMod.Upgrades
                 CodeInstruction replacement = new CodeInstruction(OpCodes.Ldarg_0);
                 // Labels and blocks move to the first new instruction so jumps into the old Sub
                 // stay valid.
-                replacement.labels.AddRange(code[index].labels);
-                replacement.blocks.AddRange(code[index].blocks);
+                replacement.MoveLabelsFrom(code[index]).MoveBlocksFrom(code[index]);
                 code[index] = replacement;
                 code.Insert(index + 1, new CodeInstruction(OpCodes.Call,
                     AccessTools.Method(typeof(StaminaUpgrade), nameof(SpendSprintEnergy))));

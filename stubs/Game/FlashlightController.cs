@@ -1,0 +1,24 @@
+// Stand-in for the game's FlashlightController: a player's flashlight, lit while the player is active.
+using UnityEngine;
+
+public class FlashlightController : MonoBehaviour
+{
+    public PlayerAvatar PlayerAvatar;
+    public Light spotlight;
+    public Light halo;
+    public MeshRenderer mesh;
+    public bool LightActive = true;
+
+    public void Start()
+    {
+        if (PlayerAvatar == null) PlayerAvatar = GetComponentInParent<PlayerAvatar>();
+        if (spotlight == null) spotlight = GetComponentInChildren<Light>(true);
+        if (mesh == null) mesh = GetComponentInChildren<MeshRenderer>(true);
+    }
+
+    public void Update()
+    {
+        LightActive = PlayerAvatar != null && !PlayerAvatar.isDisabled && !PlayerAvatar.isTumbling;
+        if (spotlight != null) spotlight.enabled = LightActive;
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the game's InputKey: the actions a key can be bound to.
+public enum InputKey
+{
+    Interact,
+    MouseRight,
+    Sprint,
+    Inventory1,
+    Inventory2,
+    Inventory3,
+    Map
+}

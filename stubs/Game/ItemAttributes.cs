@@ -1,0 +1,57 @@
+// Stand-in for the game's ItemAttributes: an item instance's asset, names and shop price.
+using Photon.Pun;
+using UnityEngine;
+
+public class ItemAttributes : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PhysGrabObject physGrabObject;
+    public Item item;
+    public string instanceName;
+    public string itemName;
+    public string cachedItemName;
+    public ColorPresets colorPreset;
+    public Sprite icon;
+    public int value;
+    public bool shopItem;
+
+    public void Awake()
+    {
+        photonView = GetComponent<PhotonView>();
+        physGrabObject = GetComponent<PhysGrabObject>();
+    }
+
+    public void Start()
+    {
+        if (item != null)
+        {
+            itemName = item.itemName;
+            if (colorPreset == null) colorPreset = item.colorPreset;
+        }
+        shopItem = SemiFunc.RunIsShop();
+        RefreshLocalizations();
+        if (shopItem && SemiFunc.IsMasterClientOrSingleplayer()) GetValue();
+    }
+
+    public void Update()
+    {
+    }
+
+    public void RefreshLocalizations()
+    {
+        cachedItemName = item != null && !string.IsNullOrEmpty(item.itemNameLocalized) ? item.itemNameLocalized : itemName;
+    }
+
+    public void GetValue()
+    {
+        if (item == null || item.value == null) return;
+        value = Mathf.Max(1, Mathf.RoundToInt(Random.Range(item.value.valueMin, item.value.valueMax) / 1000f));
+        if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(GetValueRPC), RpcTarget.Others, value);
+    }
+
+    [PunRPC]
+    public void GetValueRPC(int _value)
+    {
+        value = _value;
+    }
+}
