@@ -33,7 +33,8 @@ namespace REPOLib.Modules
         }
 
         // Binds every registered upgrade to its "playerUpgrade" + id dictionary of the current stats.
-        // Called whenever an upgrade finds itself unbound from the live StatsManager (see PlayerUpgrade).
+        // Called on each scene load and whenever an upgrade finds itself unbound from the live
+        // StatsManager (see PlayerUpgrade.PlayerDictionary).
         internal static void RegisterUpgrades()
         {
             var stats = StatsManager.instance;

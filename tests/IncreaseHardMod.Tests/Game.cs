@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using IncreaseHardMod.Example;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace IncreaseHardMod.Tests
+{
+    /// <summary>
+    /// The one plug-in of the test process, started through the example's own start code in a
+    /// folder of its own, with every log line kept. Each test begins from a freshly loaded level.
+    /// </summary>
+    internal static class Game
+    {
+        internal static readonly List<string> Log = new List<string>();
+        internal static readonly string Root = Path.Combine(Path.GetTempPath(), "ihm-tests-" + Guid.NewGuid().ToString("N"));
+        internal static string ConfigFile => Path.Combine(Root, "BepInEx", "config", "com.lanrorio.increasehardmod.cfg");
+
+        private static bool _started;
+
+        /// <summary>A settings file from before the module switches moved to [Modules].</summary>
+        internal const string LegacyConfig = "[Server Info]\nEnabled = false\n";
+
+        internal static void Start()
+        {
+            if (_started) return;
+            _started = true;
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            File.WriteAllText(ConfigFile, LegacyConfig);
+            BepInEx.Logging.Logger.LogEvent += (_, e) => { lock (Log) Log.Add(e.ToString()); };
+            Application.logMessageReceived += (text, stack, type) => { lock (Log) Log.Add("[Unity " + type + "] " + text); };
+            GameHost.Start(Root);
+            StubHost.RunFrames(5);
+        }
+
+        /// <summary>Loads the level scene again and runs until it is generated.</summary>
+        internal static void FreshLevel()
+        {
+            Start();
+            SceneManager.LoadScene(GameHost.LevelScene);
+            for (int i = 0; i < 120 && (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated); i++)
+                StubHost.RunFrame();
+            StubHost.RunFrames(2);
+        }
+    }
+}
