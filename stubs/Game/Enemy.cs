@@ -40,6 +40,15 @@ public class Enemy : MonoBehaviour
     // Set on each spawn; SemiFunc.EnemySpawn answers true once for it.
     public bool FirstSpawnPending;
 
+    // Walks toward the targeted player at the given speed: the chase step of several enemies' states.
+    public void MoveToTarget(float speed)
+    {
+        if (!HasNavMeshAgent || TargetPlayerAvatar == null)
+            return;
+        NavMeshAgent.SetDestination(TargetPlayerAvatar.transform.position);
+        NavMeshAgent.OverrideAgent(speed, NavMeshAgent.DefaultAcceleration, 0.2f);
+    }
+
     public void Awake()
     {
         EnemyParent = GetComponentInParent<EnemyParent>();

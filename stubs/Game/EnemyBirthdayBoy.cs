@@ -12,24 +12,16 @@ public class EnemyBirthdayBoy : MonoBehaviour
 
     public void StateAttackUnder()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
     }
 
     public void StateAttackUnderEnd()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed);
     }
 
     public void StateAttackOver()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
-    }
-
-    private void MoveToTarget(float speed)
-    {
-        if (enemy == null || !enemy.HasNavMeshAgent || enemy.TargetPlayerAvatar == null)
-            return;
-        enemy.NavMeshAgent.SetDestination(enemy.TargetPlayerAvatar.transform.position);
-        enemy.NavMeshAgent.OverrideAgent(speed, enemy.NavMeshAgent.DefaultAcceleration, 0.2f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
     }
 }

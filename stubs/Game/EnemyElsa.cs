@@ -12,14 +12,6 @@ public class EnemyElsa : MonoBehaviour
 
     public void StateGoToPlayerOverBig()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
-    }
-
-    private void MoveToTarget(float speed)
-    {
-        if (enemy == null || !enemy.HasNavMeshAgent || enemy.TargetPlayerAvatar == null)
-            return;
-        enemy.NavMeshAgent.SetDestination(enemy.TargetPlayerAvatar.transform.position);
-        enemy.NavMeshAgent.OverrideAgent(speed, enemy.NavMeshAgent.DefaultAcceleration, 0.2f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 2f);
     }
 }

@@ -19,24 +19,16 @@ public class EnemyGnome : MonoBehaviour
 
     public void StateMoveUnder()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
     }
 
     public void StateMoveOver()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
     }
 
     public void StateMoveBack()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed);
-    }
-
-    private void MoveToTarget(float speed)
-    {
-        if (enemy == null || !enemy.HasNavMeshAgent || enemy.TargetPlayerAvatar == null)
-            return;
-        enemy.NavMeshAgent.SetDestination(enemy.TargetPlayerAvatar.transform.position);
-        enemy.NavMeshAgent.OverrideAgent(speed, enemy.NavMeshAgent.DefaultAcceleration, 0.2f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed);
     }
 }

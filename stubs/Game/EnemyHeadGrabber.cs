@@ -19,14 +19,6 @@ public class EnemyHeadGrabber : MonoBehaviour
 
     public void GotoOverLogic()
     {
-        MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
-    }
-
-    private void MoveToTarget(float speed)
-    {
-        if (enemy == null || !enemy.HasNavMeshAgent || enemy.TargetPlayerAvatar == null)
-            return;
-        enemy.NavMeshAgent.SetDestination(enemy.TargetPlayerAvatar.transform.position);
-        enemy.NavMeshAgent.OverrideAgent(speed, enemy.NavMeshAgent.DefaultAcceleration, 0.2f);
+        enemy.MoveToTarget(enemy.NavMeshAgent.DefaultSpeed * 1.5f);
     }
 }
