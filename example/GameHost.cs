@@ -135,6 +135,7 @@ namespace IncreaseHardMod.Example
             core.transform.SetParent(enemy.transform, false);
             core.AddComponent<UnityEngine.AI.NavMeshAgent>();
             core.AddComponent<EnemyNavMeshAgent>();
+            core.AddComponent<PhotonView>();
             core.AddComponent<Enemy>();
             core.AddComponent<EnemyVision>();
             core.AddComponent<EnemyStateStunned>();
