@@ -27,6 +27,7 @@ namespace IncreaseHardMod.Example
             StubHost.PersistentDataPath = Path.Combine(root, "PersistentData");
             PhotonNetwork.StartOfflineRoom("Host");
             Managers = MakeManagers();
+            GameContent.MakeItems();
             StubHost.SceneLoading += BuildScene;
 
             var loader = new GameObject("BepInEx_Manager");

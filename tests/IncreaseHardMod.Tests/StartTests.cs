@@ -22,6 +22,7 @@ namespace IncreaseHardMod.Tests
             Assert.NotNull(runtime.GetComponent<Patches.Effects.SpectatorMapHud>());
             Assert.NotNull(runtime.GetComponent<VoiceRecoveryController>());
             Assert.NotNull(runtime.GetComponent<ModifierHud.BlackMarketHud>());
+            Assert.True(REPOLib.Modules.Upgrades.TryGetUpgrade(Upgrades.StaminaUpgrade.Id, out _));
             Assert.True(REPOLib.Modules.Upgrades.TryGetUpgrade(Skills.SkillCatalog.BetterMap, out _));
         }
 

@@ -1,0 +1,240 @@
+// Stand-in for the game's own vanilla items: the Item assets of its item list and their networked prefabs.
+using Photon.Pun;
+using UnityEngine;
+
+namespace IncreaseHardMod.Example
+{
+    /// <summary>
+    /// The game's items that the plug-in builds on, as the game ships them: each prefab kept
+    /// inactive, registered in Photon's prefab pool, and its Item listed in the item dictionary.
+    /// </summary>
+    public static class GameContent
+    {
+        private static GameObject _holder;
+
+        /// <summary>Puts the game's items into StatsManager's item dictionary; called once, after the managers exist.</summary>
+        public static void MakeItems()
+        {
+            _holder = new GameObject("Game Items");
+            _holder.SetActive(false);
+            Object.DontDestroyOnLoad(_holder);
+
+            GameObject bullet = Bullet();
+            Gun("Item Gun Handgun", "Handgun", 6000f, bullet);
+            Gun("Item Gun Tranq", "Tranq Gun", 5000f, bullet).AddComponent<ItemGunTranq>();
+            Gun("Item Gun Revolver", "Revolver", 4500f, bullet).AddComponent<ItemGunRevolver>();
+            Gun("Item Gun Shockwave", "Shockwave Gun", 9000f, bullet);
+            Orb();
+            Drone();
+            Grenade();
+            Sword();
+            Cart("Item Cart Medium", "C.A.R.T.", 3000f, new Vector3(1f, 0.51f, 1.2f));
+            Cart("Item Cart Small", "Small C.A.R.T.", 2000f, new Vector3(0.6f, 0.51f, 0.7f));
+            Cannon(bullet);
+            Hauler();
+            HealthUpgrade();
+        }
+
+        /// <summary>The prefab root with its Item, under the holder so no Awake runs on it.</summary>
+        private static GameObject NewItem(string assetName, string display, SemiFunc.itemType type,
+            SemiFunc.itemVolume volume, float price)
+        {
+            var go = new GameObject(assetName);
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<PhysGrabObject>();
+
+            var value = ScriptableObject.CreateInstance<Value>();
+            value.name = "Value " + display;
+            value.valueMin = price;
+            value.valueMax = price * 1.25f;
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.name = assetName;
+            item.itemName = display;
+            item.itemType = type;
+            item.itemVolume = volume;
+            item.value = value;
+            string path = "Items/" + assetName;
+            ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = go;
+            item.prefab = new PrefabRef { PrefabName = assetName, ResourcePath = path, Prefab = go };
+            go.AddComponent<ItemAttributes>().item = item;
+            StatsManager.instance.itemDictionary[assetName] = item;
+            return go;
+        }
+
+        /// <summary>A box part: a grab collider when solid, otherwise mesh only.</summary>
+        private static Transform Part(Transform parent, string name, Vector3 at, Vector3 size, bool solid)
+        {
+            var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            part.name = name;
+            part.transform.SetParent(parent, false);
+            part.transform.localPosition = at;
+            part.transform.localScale = size;
+            if (solid) part.AddComponent<PhysGrabObjectCollider>();
+            else Object.DestroyImmediate(part.GetComponent<Collider>());
+            return part.transform;
+        }
+
+        private static ItemBattery Battery(GameObject go, int bars)
+        {
+            var battery = go.AddComponent<ItemBattery>();
+            battery.batteryBars = bars;
+            var display = new GameObject("Battery");
+            display.transform.SetParent(go.transform, false);
+            display.transform.localPosition = Vector3.up * battery.upOffset;
+            battery.batteryVisualLogic = display.AddComponent<BatteryVisualLogic>();
+            battery.batteryTransform = display.transform;
+            return battery;
+        }
+
+        /// <summary>The guns' bullet: its hurt collider is switched on where it hits.</summary>
+        private static GameObject Bullet()
+        {
+            var go = new GameObject("Gun Bullet");
+            go.transform.SetParent(_holder.transform, false);
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(go.transform, false);
+            hurt.SetActive(false);
+            hurt.AddComponent<SphereCollider>().isTrigger = true;
+            go.AddComponent<ItemGunBullet>().hurtCollider = hurt.AddComponent<HurtCollider>();
+            return go;
+        }
+
+        private static GameObject Gun(string assetName, string display, float price, GameObject bullet)
+        {
+            var go = NewItem(assetName, display, SemiFunc.itemType.gun, SemiFunc.itemVolume.medium, price);
+            go.AddComponent<ItemToggle>();
+            go.AddComponent<ItemEquippable>();
+            Battery(go, 4);
+            Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.05f, 0.12f, 0.3f), false);
+            var colliders = new GameObject("Colliders").transform;
+            colliders.SetParent(go.transform, false);
+            Part(colliders, "Semi Box Collider", new Vector3(0f, 0.03f, 0.05f), new Vector3(0.05f, 0.06f, 0.3f), true);
+            Part(colliders, "Semi Box Collider (1)", new Vector3(0f, -0.05f, -0.06f), new Vector3(0.04f, 0.12f, 0.06f), true);
+            var muzzle = new GameObject("Muzzle").transform;
+            muzzle.SetParent(go.transform, false);
+            muzzle.localPosition = new Vector3(0f, 0.03f, 0.22f);
+            var gun = go.AddComponent<ItemGun>();
+            gun.gunMuzzle = muzzle;
+            gun.bulletPrefab = bullet;
+            return go;
+        }
+
+        private static void Orb()
+        {
+            var go = NewItem("Item Orb Indestructible", "Indestructible Orb", SemiFunc.itemType.orb, SemiFunc.itemVolume.small, 4000f);
+            go.AddComponent<ItemToggle>();
+            go.AddComponent<ItemEquippable>();
+            Battery(go, 6);
+            Part(go.transform, "Item Orb Mesh", Vector3.zero, Vector3.one * 0.2f, true);
+            go.AddComponent<ItemOrb>();
+        }
+
+        private static void Drone()
+        {
+            var go = NewItem("Item Drone Indestructible", "Indestructible Drone", SemiFunc.itemType.drone, SemiFunc.itemVolume.small, 5000f);
+            go.AddComponent<ItemToggle>();
+            go.AddComponent<ItemEquippable>();
+            Battery(go, 6);
+            Part(go.transform, "Drone", Vector3.zero, new Vector3(0.25f, 0.1f, 0.25f), true);
+            go.AddComponent<ItemDrone>();
+        }
+
+        private static void Grenade()
+        {
+            var go = NewItem("Item Grenade Stun", "Stun Grenade", SemiFunc.itemType.grenade, SemiFunc.itemVolume.small, 1000f);
+            go.AddComponent<ItemToggle>();
+            go.AddComponent<ItemEquippable>();
+            Part(go.transform, "Mesh", Vector3.zero, Vector3.one * 0.12f, true);
+            go.AddComponent<ItemGrenade>();
+            go.AddComponent<ItemGrenadeStun>();
+        }
+
+        /// <summary>The sword: healthy and broken meshes, a grip, its swing hit box and swing point.</summary>
+        private static void Sword()
+        {
+            var go = NewItem("Item Melee Sword", "Sword", SemiFunc.itemType.melee, SemiFunc.itemVolume.large, 4000f);
+            go.AddComponent<ItemEquippable>();
+            Battery(go, 5);
+            Part(go.transform, "Mesh Healthy", new Vector3(0f, 0.1f, 0f), new Vector3(0.06f, 1f, 0.02f), false);
+            Part(go.transform, "Mesh Broken", new Vector3(0f, -0.2f, 0f), new Vector3(0.06f, 0.4f, 0.02f), false).gameObject.SetActive(false);
+            Part(go.transform, "Semi Box Collider", new Vector3(0f, 0.1f, 0f), new Vector3(0.06f, 1f, 0.03f), true);
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(go.transform, false);
+            hurt.SetActive(false);
+            var box = hurt.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(0.2f, 1f, 0.2f);
+            var swing = new GameObject("Swing Point").transform;
+            swing.SetParent(go.transform, false);
+            swing.localPosition = new Vector3(0f, 0.5f, 0f);
+            go.AddComponent<ItemMelee>().hurtCollider = hurt.AddComponent<HurtCollider>();
+        }
+
+        /// <summary>A C.A.R.T.: body mesh, floor and walls from floor (y -0.255) to rim, the load box and the handle.</summary>
+        private static void Cart(string assetName, string display, float price, Vector3 size)
+        {
+            var go = NewItem(assetName, display, SemiFunc.itemType.cart, SemiFunc.itemVolume.large_plus, price);
+            go.GetComponent<Rigidbody>().mass = 8f;
+            float x = size.x / 2f, z = size.z / 2f;
+            Part(go.transform, "Cart Mesh", Vector3.zero, size, false);
+            Part(go.transform, "Cart Floor Collider", new Vector3(0f, -0.245f, 0f), new Vector3(size.x, 0.02f, size.z), true);
+            Part(go.transform, "Cart Wall Collider", new Vector3(-x, 0f, 0f), new Vector3(0.04f, size.y, size.z), true);
+            Part(go.transform, "Cart Wall Collider", new Vector3(x, 0f, 0f), new Vector3(0.04f, size.y, size.z), true);
+            Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, -z), new Vector3(size.x, size.y, 0.04f), true);
+            Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, z), new Vector3(size.x, size.y, 0.04f), true);
+            var load = new GameObject("In Cart");
+            load.transform.SetParent(go.transform, false);
+            var inside = load.AddComponent<BoxCollider>();
+            inside.isTrigger = true;
+            inside.size = size;
+            var handle = Part(go.transform, "Cart Handle", new Vector3(0f, 0.4f, -z - 0.1f), new Vector3(size.x, 0.04f, 0.04f), true);
+            go.AddComponent<PhysGrabCart>().grabMesh.Add(handle);
+        }
+
+        /// <summary>The C.A.R.T. Cannon: a toggled battery item with its barrel and bullet.</summary>
+        private static void Cannon(GameObject bullet)
+        {
+            var go = NewItem("Item Cart Cannon", "C.A.R.T. Cannon", SemiFunc.itemType.cart_cannon, SemiFunc.itemVolume.large, 8000f);
+            go.AddComponent<ItemToggle>();
+            Battery(go, 6);
+            Part(go.transform, "Mesh", new Vector3(0f, 0.2f, 0f), new Vector3(0.6f, 0.4f, 1f), false);
+            Part(go.transform, "Semi Box Collider", new Vector3(0f, 0.2f, 0f), new Vector3(0.6f, 0.4f, 1f), true);
+            var muzzle = new GameObject("Muzzle").transform;
+            muzzle.SetParent(go.transform, false);
+            muzzle.localPosition = new Vector3(0f, 0.5f, 0.6f);
+            var cannon = go.AddComponent<ItemCartCannon>();
+            cannon.muzzle = muzzle;
+            cannon.bulletPrefab = bullet;
+        }
+
+        /// <summary>The Hauler: a vehicle carrying a valuable box with its box checker.</summary>
+        private static void Hauler()
+        {
+            var go = NewItem("Item Vehicle Semiscooter", "Hauler", SemiFunc.itemType.tool, SemiFunc.itemVolume.large_plus, 10000f);
+            Part(go.transform, "Mesh", new Vector3(0f, 0.3f, 0f), new Vector3(0.8f, 0.4f, 1.4f), true);
+            var boxGo = new GameObject("Item Valuable Box");
+            boxGo.transform.SetParent(go.transform, false);
+            boxGo.transform.localPosition = new Vector3(0f, 0.7f, -0.3f);
+            boxGo.AddComponent<PhotonView>();
+            Part(boxGo.transform, "Item Valuable Box Mesh", Vector3.zero, new Vector3(0.7f, 0.4f, 0.7f), true);
+            var checker = new GameObject("Box Checker");
+            checker.transform.SetParent(boxGo.transform, false);
+            var box = boxGo.AddComponent<ItemValuableBox>();
+            box.boxChecker = checker.AddComponent<ValuableBoxChecker>();
+            box.boxChecker.halfExtents = new Vector3(0.33f, 0.2f, 0.33f);
+            go.AddComponent<ItemVehicle>().valuableBox = box;
+        }
+
+        /// <summary>The player health upgrade, its card painted with the game's upgrade art.</summary>
+        private static void HealthUpgrade()
+        {
+            var go = NewItem("Item Upgrade Player Health", "Health Upgrade", SemiFunc.itemType.player_upgrade, SemiFunc.itemVolume.upgrade, 2000f);
+            go.AddComponent<ItemToggle>();
+            var card = Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.3f, 0.3f, 0.05f), true);
+            card.GetComponent<MeshRenderer>().sharedMaterial.SetTexture("_MainTex", new Texture2D(4, 4) { name = "Upgrade_Health_Albedo" });
+            go.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
+        }
+    }
+}
