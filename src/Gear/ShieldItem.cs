@@ -74,7 +74,7 @@ namespace IncreaseHardMod.Gear
         public bool CoversObject(Vector3 position)
         {
             if (mode != ShieldMode.DefenceOrb || Battery == null || _orb == null
-                || _orb.currentState != ItemOrb.State.Orb)
+                || _orb.currentState != ItemOrb.State.Active)
             {
                 return false;
             }
@@ -98,7 +98,7 @@ namespace IncreaseHardMod.Gear
                 return _drone != null && _drone.TargetPlayer == p;
             }
 
-            if (_orb == null || _orb.currentState != ItemOrb.State.Orb)
+            if (_orb == null || _orb.currentState != ItemOrb.State.Active)
             {
                 return false;
             }

@@ -89,6 +89,15 @@ namespace Photon.Pun
             }
         }
 
+        // Host hook: hands the offline room's master client to another actor, adding that player
+        // when missing, so this process plays a guest; 1 makes it the master again.
+        public static void SetOfflineMaster(int actorNumber)
+        {
+            if (!CurrentRoom.Players.ContainsKey(actorNumber))
+                CurrentRoom.Players[actorNumber] = new Player(CurrentRoom, actorNumber, "", false);
+            CurrentRoom.MasterClientId = actorNumber;
+        }
+
         public static int GetPing() => NetworkingClient.LoadBalancingPeer.RoundTripTime;
 
         public static void AddCallbackTarget(object target) => NetworkingClient.AddCallbackTarget(target);
