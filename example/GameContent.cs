@@ -1,4 +1,5 @@
 // Stand-in for the game's own vanilla items: the Item assets of its item list and their networked prefabs.
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -11,10 +12,12 @@ namespace IncreaseHardMod.Example
     public static class GameContent
     {
         private static GameObject _holder;
+        private static Dictionary<string, Item> _items;
 
-        /// <summary>Puts the game's items into StatsManager's item dictionary; called once, after the managers exist.</summary>
-        public static void MakeItems()
+        /// <summary>Puts the game's items into StatsManager's item dictionary, before the managers wake.</summary>
+        public static void MakeItems(StatsManager stats)
         {
+            _items = stats.itemDictionary;
             _holder = new GameObject("Game Items");
             _holder.SetActive(false);
             Object.DontDestroyOnLoad(_holder);
@@ -59,7 +62,7 @@ namespace IncreaseHardMod.Example
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = go;
             item.prefab = new PrefabRef { PrefabName = assetName, ResourcePath = path, Prefab = go };
             go.AddComponent<ItemAttributes>().item = item;
-            StatsManager.instance.itemDictionary[assetName] = item;
+            _items[assetName] = item;
             return go;
         }
 
@@ -235,6 +238,91 @@ namespace IncreaseHardMod.Example
             var card = Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.3f, 0.3f, 0.05f), true);
             card.GetComponent<MeshRenderer>().sharedMaterial.SetTexture("_MainTex", new Texture2D(4, 4) { name = "Upgrade_Health_Albedo" });
             go.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
+        }
+        /// <summary>
+        /// The game's valuables and effect prefabs that the plug-in builds on: a plain vase in every
+        /// run level's valuable preset, the arctic flamethrower valuable and the explosion effect
+        /// that the game loads from its resources.
+        /// </summary>
+        public static void MakeValuables(IEnumerable<Level> levels)
+        {
+            var vase = NewValuable("Valuable Vase Small", ValuableVolume.Type.Small, 800f);
+            vase.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.4f, 0.3f);
+            const string path = "Valuables/02 Small/Valuable Vase Small";
+            ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = vase;
+            var preset = ScriptableObject.CreateInstance<LevelValuables>();
+            preset.name = "Valuables - Generic";
+            preset.small.Add(new PrefabRef { PrefabName = vase.name, ResourcePath = path, Prefab = vase });
+            foreach (Level level in levels)
+                level.ValuablePresets.Add(preset);
+
+            var flamethrower = NewValuable("Valuable Arctic Flamethrower", ValuableVolume.Type.Big, 5000f);
+            var jet = new GameObject("Flames");
+            jet.transform.SetParent(flamethrower.transform, false);
+            var flames = jet.AddComponent<SemiZuperFlames>();
+            flames.pukeParticles.Add(Particles(jet, "Fire"));
+            StubHost.RegisterResource("Valuables/04 Big/Valuable Arctic Flamethrower", flamethrower);
+
+            var explosion = new GameObject("Part Prefab Explosion");
+            explosion.transform.SetParent(_holder.transform, false);
+            var effect = explosion.AddComponent<ParticlePrefabExplosion>();
+            effect.particleFire = Particles(explosion, "Particle Fire");
+            effect.particleSmoke = Particles(explosion, "Particle Smoke");
+            StubHost.RegisterResource("Effects/Part Prefab Explosion", explosion);
+        }
+
+        private static GameObject NewValuable(string name, ValuableVolume.Type volume, float price)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<PhysGrabObject>();
+            go.AddComponent<PhysGrabObjectImpactDetector>();
+            var valuable = go.AddComponent<ValuableObject>();
+            valuable.volumeType = volume;
+            valuable.valuePreset = ScriptableObject.CreateInstance<Value>();
+            valuable.valuePreset.valueMin = price;
+            valuable.valuePreset.valueMax = price * 1.5f;
+            valuable.durabilityPreset = ScriptableObject.CreateInstance<Durability>();
+            valuable.physAttributePreset = ScriptableObject.CreateInstance<PhysAttribute>();
+            valuable.audioPreset = ScriptableObject.CreateInstance<PhysAudio>();
+            valuable.debugValuableMeshes = VolumeMeshes();
+            return go;
+        }
+
+        private static ValuableDebugMeshes _volumes;
+
+        /// <summary>The reference box of each valuable volume size, shared by every valuable.</summary>
+        private static ValuableDebugMeshes VolumeMeshes()
+        {
+            if (_volumes != null)
+                return _volumes;
+            _volumes = ScriptableObject.CreateInstance<ValuableDebugMeshes>();
+            _volumes.tiny = Box(new Vector3(0.2f, 0.2f, 0.2f));
+            _volumes.small = Box(new Vector3(0.4f, 0.4f, 0.4f));
+            _volumes.medium = Box(new Vector3(0.6f, 0.6f, 0.6f));
+            _volumes.big = Box(new Vector3(1f, 1f, 1f));
+            _volumes.wide = Box(new Vector3(1.6f, 0.6f, 0.8f));
+            _volumes.tall = Box(new Vector3(0.6f, 1.2f, 0.6f));
+            _volumes.veryTall = Box(new Vector3(0.8f, 2f, 0.8f));
+            return _volumes;
+        }
+
+        private static Mesh Box(Vector3 size)
+        {
+            var mesh = new Mesh { vertices = new[] { -size * 0.5f, size * 0.5f } };
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        private static ParticleSystem Particles(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            var particles = go.AddComponent<ParticleSystem>();
+            go.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = name };
+            return particles;
         }
     }
 }

@@ -26,27 +26,27 @@ namespace IncreaseHardMod.Example
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             StubHost.PersistentDataPath = Path.Combine(root, "PersistentData");
             PhotonNetwork.StartOfflineRoom("Host");
-            Managers = MakeManagers();
-            GameContent.MakeItems();
-            StubHost.SceneLoading += BuildScene;
-
+            // The loader starts before the game's first scene, so the plug-in wakes first; then the
+            // game's managers wake (a new run starts) and the first level loads.
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             Plugin = loader.AddComponent<Plugin>();
-            // A new run starts, as the menu's new game does, and its first level loads.
-            StatsManager.instance.RunStartStats();
+            StubHost.SceneLoading += BuildScene;
+            Managers = MakeManagers();
             SceneManager.LoadScene(LevelScene);
             return Plugin;
         }
 
         private static GameObject MakeManagers()
         {
+            // Made inactive and filled first, so Awake sees what the scene file would hold.
             var go = new GameObject("Game Managers");
+            go.SetActive(false);
             Object.DontDestroyOnLoad(go);
             go.AddComponent<PhotonView>();
             go.AddComponent<GameManager>();
             go.AddComponent<DataDirector>();
-            go.AddComponent<StatsManager>();
+            GameContent.MakeItems(go.AddComponent<StatsManager>());
             go.AddComponent<MetaManager>();
             go.AddComponent<InputManager>();
             go.AddComponent<AudioManager>();
@@ -60,6 +60,8 @@ namespace IncreaseHardMod.Example
             run.levelLobbyMenu = NewLevel("Level - Lobby Menu");
             run.levelMainMenu = NewLevel("Level - Main Menu");
             run.levelCurrent = run.levels[0];
+            GameContent.MakeValuables(run.levels);
+            go.SetActive(true);
             return go;
         }
 

@@ -1,7 +1,8 @@
-using ExitGames.Client.Photon;
+using System.Linq;
 using IncreaseHardMod.Challenges;
 using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Valuables;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -44,25 +45,30 @@ namespace IncreaseHardMod.Tests
             var run = RunManager.instance;
             run.levelCurrent = run.levels.Find(l => l.name == "Level - Manor");
             Game.FreshLevel();
-            string key = run.levelsCompleted + ":" + run.levelCurrent.name;
-
-            // A mask bit outside the Manor's one goal is refused outright.
-            RitualState(key, 2);
-            StubHost.RunFrame();
-            Assert.Null(GameObject.Find("IHM Map Ritual"));
-
-            RitualState(key, 0);
-            StubHost.RunFrame();
             var altar = GameObject.Find("IHM Map Ritual").transform.Find("Altar");
-            var gem = altar.Find("Gem 0");
+            var gem = altar.Find("Gem 0").GetComponent<Renderer>();
             var light = altar.GetComponentsInChildren<Light>(true)[0];
+            // The chalk on the altar draws the skeleton the ritual asks for.
+            string chalk = altar.Find("Chalk").GetComponent<MeshFilter>().sharedMesh.name;
+            string wanted = RitualLoot.SkeletonKey(int.Parse(chalk.Substring(chalk.LastIndexOf(' ') + 1)));
+            var skeletons = Object.FindObjectsByType<ValuableArtInstance>(FindObjectsSortMode.None)
+                .Where(a => a.assetKey.StartsWith("ritual_bones_")).ToList();
             Assert.False(light.enabled);
-            Assert.False(gem.GetComponent<Renderer>().sharedMaterial.IsKeywordEnabled("_EMISSION"));
 
-            RitualState(key, 1);
-            StubHost.RunFrame();
+            Offer(skeletons.First(a => a.assetKey != wanted), altar);
+            Assert.False(light.enabled);
+            Assert.False(gem.sharedMaterial.IsKeywordEnabled("_EMISSION"));
+
+            Offer(skeletons.First(a => a.assetKey == wanted), altar);
             Assert.True(light.enabled);
-            Assert.True(gem.GetComponent<Renderer>().sharedMaterial.IsKeywordEnabled("_EMISSION"));
+            Assert.True(gem.sharedMaterial.IsKeywordEnabled("_EMISSION"));
+        }
+
+        // Sets the offering down on the altar and lets the host's scan see it.
+        private static void Offer(ValuableArtInstance offering, Transform altar)
+        {
+            offering.transform.position = altar.position + Vector3.up * 0.6f;
+            StubHost.RunFrames(30);
         }
 
         [Fact]
@@ -100,14 +106,6 @@ namespace IncreaseHardMod.Tests
             go.AddComponent<PhysGrabObject>();
             go.AddComponent<ValuableObject>();
             return go;
-        }
-
-        // The Manor's ritual state as the host sends it: an altar, two skeleton offerings, variant 0.
-        private static void RitualState(string key, int accepted)
-        {
-            var data = new object[] { key, new[] { 6f, 0f, -6f, 0f }, 0, accepted, false,
-                new float[0], new[] { 12f, 0f, -6f, 12f, 0f, 0f }, new[] { 0, 0 } };
-            MapRitual.Receive(new EventData { Code = MapRitual.EventCode, Sender = 1, CustomData = data });
         }
     }
 }
