@@ -168,10 +168,27 @@ namespace IncreaseHardMod.Example
             go.AddComponent<T>();
         }
 
-        /// <summary>The local player's avatar with its parts.</summary>
+        private static GameObject _player;
+
+        /// <summary>
+        /// The local player's avatar, spawned through Photon from the game's player prefab, so
+        /// this player owns it as in the game.
+        /// </summary>
         private static PlayerAvatar MakePlayer()
         {
+            if (_player == null)
+                _player = PlayerPrefab();
+            return PhotonNetwork.Instantiate(_player.name, Vector3.zero, Quaternion.identity).GetComponent<PlayerAvatar>();
+        }
+
+        private static GameObject PlayerPrefab()
+        {
+            var holder = new GameObject("Player Prefab");
+            holder.SetActive(false);
+            Object.DontDestroyOnLoad(holder);
             var go = new GameObject("Player");
+            go.transform.SetParent(holder.transform, false);
+            ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[go.name] = go;
             go.AddComponent<PhotonView>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>();
@@ -182,7 +199,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<PhysGrabber>();
             go.AddComponent<PlayerTumble>();
             go.AddComponent<PlayerVoiceChat>();
-            return avatar;
+            return go;
         }
     }
 }
