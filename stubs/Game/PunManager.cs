@@ -123,16 +123,7 @@ public class PunManager : MonoBehaviourPun
             if (item == null || item.itemVolume != itemVolume.itemVolume)
                 continue;
             itemList.RemoveAt(i);
-            var spawn = new ItemSpawn
-            {
-                prefab = item.prefab,
-                position = itemVolume.transform.position,
-                rotation = itemVolume.transform.rotation * item.spawnRotationOffset
-            };
-            if (spawns != null)
-                spawns.Add(spawn);
-            else
-                ItemSpawnApply(spawn);
+            Place(item, itemVolume.transform, spawns);
             spawnCount++;
             return true;
         }
@@ -161,17 +152,23 @@ public class PunManager : MonoBehaviourPun
             if (volume == null)
                 continue;
             volumes.Remove(volume);
-            var spawn = new ItemSpawn
-            {
-                prefab = item.prefab,
-                position = volume.transform.position,
-                rotation = volume.transform.rotation * item.spawnRotationOffset
-            };
-            if (_spawns != null)
-                _spawns.Add(spawn);
-            else
-                ItemSpawnApply(spawn);
+            Place(item, volume.transform, _spawns);
         }
+    }
+
+    // An item set on a volume: collected into spawns when given, else spawned at once.
+    private void Place(Item item, Transform at, List<ItemSpawn> spawns)
+    {
+        var spawn = new ItemSpawn
+        {
+            prefab = item.prefab,
+            position = at.position,
+            rotation = at.rotation * item.spawnRotationOffset
+        };
+        if (spawns != null)
+            spawns.Add(spawn);
+        else
+            ItemSpawnApply(spawn);
     }
 
     public void SetItemNameLOGIC(string _name, int photonViewID, ItemAttributes _itemAttributes = null)
