@@ -93,13 +93,23 @@ namespace IncreaseHardMod.Example
             camera.AddComponent<CameraZoom>();
             camera.transform.position = new Vector3(0f, 1.6f, -2f);
 
+            // Made inactive and filled first, so the widgets wake with their children.
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
+            hud.SetActive(false);
             hud.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             hud.AddComponent<HUDCanvas>();
             Widget<HealthUI>(hud, "Health", new Vector2(0f, 1f), new Vector2(40f, -40f));
-            Widget<EnergyUI>(hud, "Energy", new Vector2(0f, 1f), new Vector2(40f, -80f));
-            Widget<StatsUI>(hud, "Stats", new Vector2(0f, 0.5f), new Vector2(40f, 0f));
-            Widget<LevelUI>(hud, "Level", new Vector2(0.5f, 1f), new Vector2(0f, -40f));
+            Label(Widget<EnergyUI>(hud, "Energy", new Vector2(0f, 1f), new Vector2(40f, -80f)).transform, "EnergyMax", new Vector2(60f, 0f));
+            var stats = Widget<StatsUI>(hud, "Stats", new Vector2(0f, 0.5f), new Vector2(40f, 0f));
+            stats.Text = Label(stats.transform, "Upgrades", new Vector2(0f, -32f));
+            stats.textNumbers = Label(stats.transform, "Upgrade Levels", new Vector2(200f, -32f));
+            var level = Widget<LevelUI>(hud, "Level", new Vector2(0.5f, 1f), new Vector2(0f, -40f));
+            level.textNumber = Label(level.transform, "Level Number", new Vector2(200f, 0f));
+            level.objectMoon = new GameObject("Moon", typeof(RectTransform));
+            level.objectMoon.transform.SetParent(level.transform, false);
+            level.textMoon = Label(level.objectMoon.transform, "Moon Name", new Vector2(0f, -32f));
+            Widget<MissionUI>(hud, "Mission", new Vector2(0.5f, 0.5f), new Vector2(0f, 200f));
+            hud.SetActive(true);
 
             var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
             floor.name = "Floor";
@@ -156,7 +166,7 @@ namespace IncreaseHardMod.Example
             return _animal;
         }
 
-        private static void Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component
+        private static T Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(hud.transform, false);
@@ -165,7 +175,19 @@ namespace IncreaseHardMod.Example
             rect.sizeDelta = new Vector2(200f, 32f);
             rect.anchoredPosition = at;
             go.AddComponent<TMPro.TextMeshProUGUI>();
-            go.AddComponent<T>();
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A widget's text child, placed from the widget's top-left corner.</summary>
+        private static TMPro.TextMeshProUGUI Label(Transform widget, string name, Vector2 at)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(widget, false);
+            var rect = (RectTransform)go.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+            rect.sizeDelta = new Vector2(200f, 32f);
+            rect.anchoredPosition = at;
+            return go.AddComponent<TMPro.TextMeshProUGUI>();
         }
 
         private static GameObject _player;

@@ -15,6 +15,10 @@ public class SemiUI : MonoBehaviour
     {
         if (uiText == null) uiText = GetComponent<TextMeshProUGUI>();
         originalScale = transform.localScale;
+    }
+
+    public void Start()
+    {
         SetupInstance();
     }
 

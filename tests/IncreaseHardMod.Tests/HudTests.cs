@@ -1,6 +1,8 @@
 using System.Linq;
 using ExitGames.Client.Photon;
+using IncreaseHardMod.Example;
 using IncreaseHardMod.Hud;
+using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Monsters;
 using IncreaseHardMod.Patches.Effects;
 using Photon.Pun;
@@ -66,6 +68,88 @@ namespace IncreaseHardMod.Tests
             Assert.True(panel == null);
             Assert.Same(replacement.transform, ToastPanel("TEST TOAST").transform.parent);
             HudNotify.Clear("test.toast");
+        }
+
+        [Fact]
+        public void ArmorShowsAVitalsRowWithItsCapUnderTheGamesEnergyWidget()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_Armor", out var armor);
+            armor.SetLevel(steamId, 5);
+            try
+            {
+                StubHost.RunFrames(2);
+                Assert.True(EnergyUI.instance != null);
+                Assert.Equal("Energy", EnergyUI.instance.name);
+                Transform row = EnergyUI.instance.transform.Find("IHM Vitals armor");
+                Assert.True(row.gameObject.activeSelf);
+                Assert.Equal("20", row.GetComponent<TextMeshProUGUI>().text);
+                Assert.EndsWith(">20%", row.Find("EnergyMax").GetComponent<TextMeshProUGUI>().text);
+            }
+            finally
+            {
+                armor.SetLevel(steamId, 0);
+            }
+        }
+
+        [Fact]
+        public void APingIsSpokenOnTheMissionLine()
+        {
+            Game.FreshLevel();
+            StubHost.PressKey(ModConfig.PingKey.Value);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(ModConfig.PingKey.Value);
+            lock (Game.Log) Assert.Contains(Game.Log, l => l.EndsWith("[FocusText] Requires Ping Anywhere"));
+        }
+
+        [Fact]
+        public void TheLevelsModifiersAreListedOnTheHud()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
+            try
+            {
+                StubHost.RunFrames(2);
+                TextMeshProUGUI mods = GameObject.Find("IHM_LevelMods").GetComponent<TextMeshProUGUI>();
+                Assert.True(mods.enabled);
+                Assert.Contains(LevelInfoHud.NameOf(ModifierType.MonstersPitTanky), mods.text);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void ALongUpgradesListShrinksToStayOnScreen()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            var raised = StatsManager.instance.dictionaryOfDictionaries.Where(e => e.Key.StartsWith("playerUpgrade")).Take(30).ToList();
+            foreach (var entry in raised) entry.Value[steamId] = 1;
+            try
+            {
+                StatsUI stats = StatsUI.instance;
+                float native = stats.Text.fontSize;
+                stats.Fetch();
+                Assert.True(stats.Text.fontSize < native);
+                Assert.Equal(stats.Text.fontSize / native, stats.textNumbers.fontSize / native, 3);
+            }
+            finally
+            {
+                foreach (var entry in raised) entry.Value.Remove(steamId);
+            }
+        }
+
+        [Fact]
+        public void TheLevelHeadingShrinksWithItsNumberBesideIt()
+        {
+            Game.FreshLevel();
+            LevelUI level = LevelUI.instance;
+            Assert.Equal(36f * .62f, level.uiText.fontSize, 3);
+            Assert.Equal(36f * .62f * 1.1f, level.textNumber.fontSize, 3);
+            Assert.False(level.objectMoon.activeSelf);
         }
 
         // The host's affliction event for the local player, as MonsterAfflictions sends it.
