@@ -111,6 +111,12 @@ namespace IncreaseHardMod.Example
             Widget<MissionUI>(hud, "Mission", new Vector2(0.5f, 0.5f), new Vector2(0f, 200f));
             hud.SetActive(true);
 
+            var menu = new GameObject("Menu Canvas", typeof(RectTransform));
+            menu.SetActive(false);
+            menu.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            menu.AddComponent<MenuManager>().menuPages = MenuPages();
+            menu.SetActive(true);
+
             var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
             floor.name = "Floor";
             floor.transform.localScale = new Vector3(60f, 1f, 60f);
@@ -188,6 +194,51 @@ namespace IncreaseHardMod.Example
             rect.sizeDelta = new Vector2(200f, 32f);
             rect.anchoredPosition = at;
             return go.AddComponent<TMPro.TextMeshProUGUI>();
+        }
+
+        private static List<MenuManager.MenuPages> _menuPages;
+
+        /// <summary>The game's menu pages, kept inactive for the menu manager to open a copy of.</summary>
+        private static List<MenuManager.MenuPages> MenuPages()
+        {
+            if (_menuPages != null)
+                return _menuPages;
+            var prefabs = new GameObject("Menu Pages");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+            GameObject esc = Page(prefabs, "Menu Page Esc");
+            PageButton(esc.transform, "RESUME", 80f);
+            PageButton(esc.transform, "SETTINGS", 40f);
+            esc.AddComponent<MenuPageEsc>().quitButton = PageButton(esc.transform, "QUIT", 0f);
+            _menuPages = new List<MenuManager.MenuPages>
+            {
+                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Escape, menuPage = esc }
+            };
+            return _menuPages;
+        }
+
+        private static GameObject Page(GameObject prefabs, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(prefabs.transform, false);
+            go.AddComponent<MenuPage>();
+            return go;
+        }
+
+        /// <summary>A menu button with its label, one row of the page at the given height.</summary>
+        private static MenuButton PageButton(Transform page, string label, float y)
+        {
+            var go = new GameObject("Menu Button - " + label, typeof(RectTransform));
+            go.transform.SetParent(page, false);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(200f, 32f);
+            go.transform.localPosition = new Vector3(0f, y, 0f);
+            go.AddComponent<UnityEngine.UI.Button>();
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(go.transform, false);
+            text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
+            var button = go.AddComponent<MenuButton>();
+            button.buttonTextString = label;
+            return button;
         }
 
         private static GameObject _player;

@@ -7,5 +7,6 @@ public enum InputKey
     Inventory1,
     Inventory2,
     Inventory3,
-    Map
+    Map,
+    Menu
 }

@@ -14,7 +14,8 @@ public class InputManager : MonoBehaviour
         { InputKey.Inventory1, KeyCode.Alpha1 },
         { InputKey.Inventory2, KeyCode.Alpha2 },
         { InputKey.Inventory3, KeyCode.Alpha3 },
-        { InputKey.Map, KeyCode.Tab }
+        { InputKey.Map, KeyCode.Tab },
+        { InputKey.Menu, KeyCode.Escape }
     };
 
     public float disableMovementTimer;

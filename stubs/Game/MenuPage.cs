@@ -6,8 +6,12 @@ public class MenuPage : MonoBehaviour
     public MenuPageIndex menuPageIndex;
     public MenuPage pageUnderThisPage;
 
+    // An opened page shows; a closed page goes.
     public void PageStateSet(bool _open)
     {
-        gameObject.SetActive(_open);
+        if (_open)
+            gameObject.SetActive(true);
+        else
+            Destroy(gameObject);
     }
 }

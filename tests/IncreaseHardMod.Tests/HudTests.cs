@@ -152,6 +152,30 @@ namespace IncreaseHardMod.Tests
             Assert.False(level.objectMoon.activeSelf);
         }
 
+        [Fact]
+        public void EscapeOpensTheEscMenuWithTheHostsButtonsAndSkillTreeOpensTheTree()
+        {
+            Game.FreshLevel();
+            StubHost.PressKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            MenuButton[] rows = MenuPageEsc.instance.GetComponentsInChildren<MenuButton>()
+                .OrderByDescending(b => b.transform.localPosition.y).ToArray();
+            Assert.Equal(new[] { "RESUME", "SETTINGS", "SKILL TREE", "RESTART LEVEL", "RETURN TO LOBBY", "QUIT" },
+                rows.Select(b => b.buttonText.text));
+
+            rows[2].GetComponent<Button>().onClick.Invoke();
+            StubHost.RunFrame();
+            bool open = Skills.SkillTreeScreen.IsOpen;
+            bool menuClosed = MenuManager.instance.currentMenuPage == null;
+            StubHost.PressKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Escape);
+            Assert.True(open);
+            Assert.True(menuClosed);
+        }
+
         // The host's affliction event for the local player, as MonsterAfflictions sends it.
         private static void Afflict(Affliction kind, float seconds)
         {
