@@ -48,6 +48,8 @@ namespace IncreaseHardMod.Example
             go.AddComponent<DataDirector>();
             GameContent.MakeItems(go.AddComponent<StatsManager>());
             go.AddComponent<MetaManager>();
+            go.AddComponent<Inventory>();
+            go.AddComponent<AssetManager>();
             go.AddComponent<InputManager>();
             go.AddComponent<AudioManager>();
             go.AddComponent<SteamLobbyManager>();
@@ -109,6 +111,11 @@ namespace IncreaseHardMod.Example
             level.objectMoon.transform.SetParent(level.transform, false);
             level.textMoon = Label(level.objectMoon.transform, "Moon Name", new Vector2(0f, -32f));
             Widget<MissionUI>(hud, "Mission", new Vector2(0.5f, 0.5f), new Vector2(0f, 200f));
+            var inventory = new GameObject("Inventory", typeof(RectTransform));
+            inventory.transform.SetParent(hud.transform, false);
+            inventory.AddComponent<InventoryUI>();
+            for (int i = 0; i < 3; i++)
+                InventorySlot(inventory.transform, i);
             hud.SetActive(true);
 
             var menu = new GameObject("Menu Canvas", typeof(RectTransform));
@@ -194,6 +201,24 @@ namespace IncreaseHardMod.Example
             rect.sizeDelta = new Vector2(200f, 32f);
             rect.anchoredPosition = at;
             return go.AddComponent<TMPro.TextMeshProUGUI>();
+        }
+
+        /// <summary>One inventory slot: its icon, its number and the held item's battery.</summary>
+        private static void InventorySlot(Transform inventory, int index)
+        {
+            var go = new GameObject("Inventory Slot " + (index + 1), typeof(RectTransform));
+            go.transform.SetParent(inventory, false);
+            go.transform.localPosition = new Vector3((index - 1) * 60f, 0f, 0f);
+            var spot = go.AddComponent<InventorySpot>();
+            spot.inventorySpotIndex = index;
+            var icon = new GameObject("Icon", typeof(RectTransform));
+            icon.transform.SetParent(go.transform, false);
+            spot.inventoryIcon = icon.AddComponent<UnityEngine.UI.Image>();
+            spot.noItem = Label(go.transform, "Number", Vector2.zero);
+            spot.noItem.text = (index + 1).ToString();
+            var battery = new GameObject("Battery", typeof(RectTransform));
+            battery.transform.SetParent(go.transform, false);
+            spot.batteryVisualLogic = battery.AddComponent<BatteryVisualLogic>();
         }
 
         private static List<MenuManager.MenuPages> _menuPages;

@@ -33,6 +33,7 @@ public class InventorySpot : MonoBehaviour
         originalScale = transform.localScale;
         if (Inventory.instance == null || Inventory.instance.inventorySpots.Contains(this)) return;
         List<InventorySpot> spots = Inventory.instance.inventorySpots;
+        spots.RemoveAll(spot => spot == null);
         int at = spots.FindIndex(spot => spot != null && spot.inventorySpotIndex > inventorySpotIndex);
         if (at < 0) spots.Add(this);
         else spots.Insert(at, this);

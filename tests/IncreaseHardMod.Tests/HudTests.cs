@@ -176,6 +176,38 @@ namespace IncreaseHardMod.Tests
             Assert.True(menuClosed);
         }
 
+        [Fact]
+        public void AFourthInventorySlotTakesAnItemAndItsKeyDropsIt()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_InventorySlot", out var slots);
+            slots.SetLevel(steamId, 1);
+            try
+            {
+                StubHost.RunFrames(15);
+                var spots = Inventory.instance.inventorySpots;
+                Assert.Equal(4, spots.Count);
+                Assert.Same(InventoryUI.instance.transform, spots[3].transform.parent);
+                Assert.Equal("4", spots[3].noItem.text);
+
+                var gun = PhotonNetwork.InstantiateRoomObject("Items/Item Gun Handgun", Vector3.up, Quaternion.identity)
+                    .GetComponent<ItemEquippable>();
+                gun.RequestEquip(3, -1);
+                Assert.Same(gun, spots[3].CurrentItem);
+
+                StubHost.PressKey(KeyCode.Alpha4);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(KeyCode.Alpha4);
+                Assert.Equal(ItemEquippable.ItemState.Ground, gun.currentState);
+                Assert.True(spots[3].CurrentItem == null);
+            }
+            finally
+            {
+                slots.SetLevel(steamId, 0);
+            }
+        }
+
         // The host's affliction event for the local player, as MonsterAfflictions sends it.
         private static void Afflict(Affliction kind, float seconds)
         {
