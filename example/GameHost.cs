@@ -47,7 +47,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<GameManager>();
             go.AddComponent<DataDirector>();
             GameContent.MakeItems(go.AddComponent<StatsManager>());
-            go.AddComponent<MetaManager>();
+            go.AddComponent<MetaManager>().colors = Palette();
             go.AddComponent<Inventory>();
             go.AddComponent<AssetManager>();
             go.AddComponent<InputManager>();
@@ -65,6 +65,15 @@ namespace IncreaseHardMod.Example
             GameContent.MakeValuables(run.levels);
             go.SetActive(true);
             return go;
+        }
+
+        /// <summary>The game's colour palette, for the player and the costumes.</summary>
+        private static List<MetaManager.ColorEntry> Palette()
+        {
+            var palette = new List<MetaManager.ColorEntry>();
+            foreach (Color color in new[] { Color.white, Color.gray, Color.black, Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta })
+                palette.Add(new MetaManager.ColorEntry { color = color });
+            return palette;
         }
 
         private static Level NewLevel(string name)
@@ -235,9 +244,25 @@ namespace IncreaseHardMod.Example
             PageButton(esc.transform, "RESUME", 80f);
             PageButton(esc.transform, "SETTINGS", 40f);
             esc.AddComponent<MenuPageEsc>().quitButton = PageButton(esc.transform, "QUIT", 0f);
+            GameObject color = Page(prefabs, "Menu Page Color");
+            var colors = color.AddComponent<MenuPageColor>();
+            colors.colorButtonHolder = new GameObject("Color Buttons", typeof(RectTransform)).transform;
+            colors.colorButtonHolder.SetParent(color.transform, false);
+            for (int i = 0; i < MetaManager.instance.colors.Count; i++)
+            {
+                var swatch = new GameObject("Color Button " + i, typeof(RectTransform));
+                swatch.transform.SetParent(colors.colorButtonHolder, false);
+                swatch.transform.localPosition = new Vector3(i * 40f, 0f, 0f);
+                swatch.AddComponent<UnityEngine.UI.Button>();
+                swatch.AddComponent<MenuButtonColor>().colorID = i;
+            }
+            colors.menuColorSelected = new GameObject("Color Selected", typeof(RectTransform)).AddComponent<MenuColorSelected>();
+            colors.menuColorSelected.transform.SetParent(color.transform, false);
+            PageButton(color.transform, "CONFIRM", -80f);
             _menuPages = new List<MenuManager.MenuPages>
             {
-                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Escape, menuPage = esc }
+                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Escape, menuPage = esc },
+                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Color, menuPage = color }
             };
             return _menuPages;
         }
