@@ -240,11 +240,11 @@ namespace IncreaseHardMod.Example
             var prefabs = new GameObject("Menu Pages");
             prefabs.SetActive(false);
             Object.DontDestroyOnLoad(prefabs);
-            GameObject esc = Page(prefabs, "Menu Page Esc");
+            GameObject esc = Page(prefabs, "Menu Page Esc", MenuPageIndex.Escape);
             PageButton(esc.transform, "RESUME", 80f);
             PageButton(esc.transform, "SETTINGS", 40f);
             esc.AddComponent<MenuPageEsc>().quitButton = PageButton(esc.transform, "QUIT", 0f);
-            GameObject color = Page(prefabs, "Menu Page Color");
+            GameObject color = Page(prefabs, "Menu Page Color", MenuPageIndex.Color);
             var colors = color.AddComponent<MenuPageColor>();
             colors.colorButtonHolder = new GameObject("Color Buttons", typeof(RectTransform)).transform;
             colors.colorButtonHolder.SetParent(color.transform, false);
@@ -267,11 +267,11 @@ namespace IncreaseHardMod.Example
             return _menuPages;
         }
 
-        private static GameObject Page(GameObject prefabs, string name)
+        private static GameObject Page(GameObject prefabs, string name, MenuPageIndex index)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(prefabs.transform, false);
-            go.AddComponent<MenuPage>();
+            go.AddComponent<MenuPage>().menuPageIndex = index;
             return go;
         }
 

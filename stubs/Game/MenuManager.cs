@@ -37,7 +37,6 @@ public class MenuManager : MonoBehaviour
         if (entry == null)
             return null;
         MenuPage page = Instantiate(entry.menuPage, transform).GetComponent<MenuPage>();
-        page.menuPageIndex = menuPageIndex;
         PageOpen(page);
         return page;
     }

@@ -149,6 +149,9 @@ namespace IncreaseHardMod.Tests
             LevelUI level = LevelUI.instance;
             Assert.Equal(36f * .62f, level.uiText.fontSize, 3);
             Assert.Equal(36f * .62f * 1.1f, level.textNumber.fontSize, 3);
+            var corners = new Vector3[4];
+            level.uiText.rectTransform.GetWorldCorners(corners);
+            Assert.True(Vector3.Distance((corners[2] + corners[3]) * .5f, level.textNumber.rectTransform.position) < .01f);
             Assert.False(level.objectMoon.activeSelf);
         }
 
