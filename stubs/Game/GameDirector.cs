@@ -31,15 +31,13 @@ public class GameDirector : MonoBehaviour
             MainCamera = Camera.main;
     }
 
-    // The level starts once it is generated and runs from the next frame.
+    // The generated level puts the director in Start; it runs from the next frame.
     public void Update()
     {
         if (disableEscMenuTimer > 0f)
             disableEscMenuTimer -= Time.deltaTime;
 
-        if (currentState == gameState.Load && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated)
-            currentState = gameState.Start;
-        else if (currentState == gameState.Start)
+        if (currentState == gameState.Start)
             currentState = gameState.Main;
     }
 }

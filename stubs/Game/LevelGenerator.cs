@@ -119,8 +119,11 @@ public class LevelGenerator : MonoBehaviour
         GenerateDoneApply();
     }
 
+    // The generated level starts: the director leaves Load.
     public void GenerateDoneApply()
     {
         Generated = true;
+        if (GameDirector.instance != null)
+            GameDirector.instance.currentState = GameDirector.gameState.Start;
     }
 }

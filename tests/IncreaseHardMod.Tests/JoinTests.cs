@@ -129,6 +129,22 @@ namespace IncreaseHardMod.Tests
             }
         }
 
+        [Fact]
+        public void TheRoomOpensAgainToLateJoinersOnTheNextLevel()
+        {
+            Game.FreshLevel();
+            PhotonNetwork.SetRoomOpen(false);
+            try
+            {
+                Game.FreshLevel();
+                Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
+            }
+            finally
+            {
+                PhotonNetwork.SetRoomOpen(true);
+            }
+        }
+
         // The example's animal, spawned in the level.
         private static EnemyParent Animal() =>
             REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
