@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public class RunManager : MonoBehaviour
 {
@@ -89,7 +90,7 @@ public class RunManager : MonoBehaviour
                     levelCurrent = levelArena.Count > 0 ? levelArena[0] : levelLobbyMenu;
                 else if (_completedLevel && levels.Contains(levelCurrent) && levelShop.Count > 0)
                     levelCurrent = levelShop[0];
-                else
+                else if (_completedLevel)
                     SetRunLevel();
                 break;
         }
@@ -98,6 +99,8 @@ public class RunManager : MonoBehaviour
         moonLevel = CalculateMoonLevel(levelsCompleted);
         if (SemiFunc.IsMasterClient() && runManagerPUN != null && levelCurrent != null)
             runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, levelCurrent.name, levelsCompleted, allPlayersDead);
+        // The level scene loads again and its generator builds the current level.
+        SceneManager.LoadScene(SceneManager.GetActiveScene().name);
     }
 
     public void SetRunLevel()
