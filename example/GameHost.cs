@@ -112,9 +112,64 @@ namespace IncreaseHardMod.Example
                 point.inStartRoom = i == 0;
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
+            Rooms();
+            Truck();
 
             LocalPlayer = MakePlayer();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        }
+
+        /// <summary>The level's rooms: the hall around the spawn and a far room with its level point.</summary>
+        private static void Rooms()
+        {
+            Room("Room Volume - Hall", new Vector3(0f, 2f, 2f), new Vector3(60f, 4f, 28f));
+            RoomVolume far = Room("Room Volume - Far", new Vector3(0f, 2f, 23f), new Vector3(60f, 4f, 14f));
+            var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
+            point.transform.position = new Vector3(20f, 0f, 25f);
+            point.Room = far;
+        }
+
+        /// <summary>
+        /// The truck beside the hall: its room (flagged), level point, safety spawn point,
+        /// charging station and, in a run level, the item slots the bought items are put on.
+        /// </summary>
+        private static void Truck()
+        {
+            RoomVolume room = Room("Room Volume - Truck", new Vector3(0f, 2f, -21f), new Vector3(10f, 4f, 18f));
+            room.Truck = true;
+            var point = new GameObject("Level Point Truck").AddComponent<LevelPoint>();
+            point.transform.position = new Vector3(0f, 0f, -19f);
+            point.Truck = true;
+            point.Room = room;
+            new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0f, -21f);
+
+            var station = new GameObject("Charging Station");
+            station.transform.position = new Vector3(3f, 0f, -27f);
+            var area = new GameObject("Charge Area");
+            area.transform.SetParent(station.transform, false);
+            area.transform.localPosition = new Vector3(0f, 0.5f, 1f);
+            station.AddComponent<ChargingStation>();
+
+            if (!SemiFunc.RunIsLevel())
+                return;
+            var sizes = new[] { SemiFunc.itemVolume.small, SemiFunc.itemVolume.small, SemiFunc.itemVolume.medium,
+                SemiFunc.itemVolume.medium, SemiFunc.itemVolume.large };
+            for (int i = 0; i < sizes.Length; i++)
+            {
+                var volume = new GameObject("Item Volume " + sizes[i]).AddComponent<ItemVolume>();
+                volume.itemVolume = sizes[i];
+                volume.transform.position = new Vector3(-3f, 0.5f, -16f - i * 2f);
+            }
+        }
+
+        private static RoomVolume Room(string name, Vector3 center, Vector3 size)
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("RoomVolume") };
+            go.transform.position = center;
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = size;
+            return go.AddComponent<RoomVolume>();
         }
 
         private static EnemySetup _animal;

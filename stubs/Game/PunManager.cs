@@ -16,7 +16,9 @@ public class PunManager : MonoBehaviourPun
     public static PunManager instance;
 
     public StatsManager statsManager;
-    public ItemManager itemManager;
+
+    // The current level's item manager.
+    public ItemManager itemManager => ItemManager.instance;
 
     public void Awake()
     {
@@ -27,8 +29,6 @@ public class PunManager : MonoBehaviourPun
     {
         if (statsManager == null)
             statsManager = StatsManager.instance;
-        if (itemManager == null)
-            itemManager = ItemManager.instance;
     }
 
     public void UpdateStat(string dictionaryName, string key, int value)
