@@ -252,7 +252,9 @@ namespace IncreaseHardMod.Example
             go.AddComponent<PlayerHealth>();
             go.AddComponent<PlayerController>();
             go.AddComponent<PhysGrabber>();
+            go.AddComponent<PhysGrabObject>().isPlayer = true;
             go.AddComponent<PlayerTumble>();
+            go.AddComponent<RoomVolumeCheck>();
             go.AddComponent<PlayerVoiceChat>();
             return go;
         }

@@ -10,6 +10,12 @@ public class RoomVolumeCheck : MonoBehaviour
     public Vector3 CheckPosition;
     public Vector3 currentSize = Vector3.one;
 
+    // Refreshes the rooms the object stands in as it moves.
+    public void Update()
+    {
+        CheckSet();
+    }
+
     // Finds the room volumes overlapping the object's box and sets the truck and extraction flags.
     public void CheckSet()
     {

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using IncreaseHardMod.Courier;
 using IncreaseHardMod.Example;
+using IncreaseHardMod.Patches;
 using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Upgrades;
 using UnityEngine;
@@ -8,7 +10,8 @@ using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level and its truck: restarts, bought items, the charger and the courier's coin.
+    // The level and its truck: restarts, bought items, rooms, the ground, the charger and the
+    // courier's coin.
     public class LevelTests
     {
         [Fact]
@@ -44,6 +47,37 @@ namespace IncreaseHardMod.Tests
             {
                 stats.itemsPurchased.Remove(handgun);
             }
+        }
+
+        [Fact]
+        public void AFifthEnemyInThePlayersRoomIsHeldOff()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            var enemies = new List<Enemy>();
+            for (int i = 0; i <= RoomAttackRules.MaxThreats; i++)
+                enemies.Add(REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
+                    new Vector3(-4f + 2f * i, 0f, 4f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>());
+
+            foreach (Enemy enemy in enemies)
+                enemy.SetChaseTarget(player);
+
+            Assert.Same(player, enemies[0].TargetPlayerAvatar);
+            Assert.Null(enemies[RoomAttackRules.MaxThreats].TargetPlayerAvatar);
+        }
+
+        [Fact]
+        public void APlayerWhoFallsOutOfTheLevelIsPutBackOnItsGround()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.transform.position = new Vector3(0f, -20f, 0f);
+            StubHost.RunFrames(60 * 5);
+
+            Vector3 at = player.transform.position;
+            Assert.InRange(at.y, 0f, 1f);
+            Assert.InRange(Mathf.Abs(at.x), 0f, 30f);
+            Assert.InRange(Mathf.Abs(at.z), 0f, 30f);
         }
 
         [Fact]

@@ -1,13 +1,22 @@
-// Stand-in for Unity's NavMesh (UnityEngine.AI): the whole world is one flat walkable plain.
+// Stand-in for Unity's NavMesh (UnityEngine.AI): the level's ground is walkable, one open plain with no walls or edges between its points.
 namespace UnityEngine.AI
 {
     public static class NavMesh
     {
         public const int AllAreas = -1;
 
+        // The nearest ground point (the top of a solid collider that no body carries) straight
+        // above or below the source, within maxDistance of it.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = maxDistance >= 0f };
+            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.zero, distance = float.PositiveInfinity, hit = false };
+            foreach (RaycastHit ground in Physics.RaycastAll(sourcePosition + Vector3.up * maxDistance, Vector3.down,
+                maxDistance * 2f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                float distance = Vector3.Distance(sourcePosition, ground.point);
+                if (ground.collider.attachedRigidbody == null && distance <= maxDistance && distance < hit.distance)
+                    hit = new NavMeshHit { position = ground.point, normal = Vector3.up, distance = distance, mask = 1, hit = true };
+            }
             return hit.hit;
         }
 
