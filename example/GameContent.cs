@@ -47,6 +47,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<PhotonView>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<PhysGrabObject>();
+            go.AddComponent<RoomVolumeCheck>();
 
             var value = ScriptableObject.CreateInstance<Value>();
             value.name = "Value " + display;

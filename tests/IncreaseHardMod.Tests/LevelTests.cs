@@ -5,6 +5,7 @@ using IncreaseHardMod.Example;
 using IncreaseHardMod.Patches;
 using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Upgrades;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
@@ -31,21 +32,28 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void BoughtItemsAreSetInTheTruckOnEveryLevel()
+        public void BoughtItemsAreSetInTheTruckWhereTheCourierFetchesThem()
         {
             Game.Start();
             StatsManager stats = StatsManager.instance;
             const string handgun = "Item Gun Handgun";
             stats.itemsPurchased[handgun] = 1;
+            int owned = ModConfig.CourierOwned.Value;
+            ModConfig.CourierOwned.Value = 1;
             try
             {
                 Game.FreshLevel();
                 ItemGun gun = Object.FindObjectsByType<ItemGun>(FindObjectsSortMode.None).Single();
                 Assert.True(TruckBounds().Contains(gun.transform.position));
+
+                CourierManager.Instance.Request(CourierManager.Op.Fetch, gun.GetComponent<PhotonView>().ViewID, 0);
+                StubHost.RunFrame();
+                Assert.Contains(HUDCanvas.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.EndsWith(": ON IT!"));
             }
             finally
             {
                 stats.itemsPurchased.Remove(handgun);
+                ModConfig.CourierOwned.Value = owned;
             }
         }
 
