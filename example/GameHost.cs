@@ -142,6 +142,7 @@ namespace IncreaseHardMod.Example
             core.AddComponent<Enemy>();
             core.AddComponent<EnemyVision>();
             core.AddComponent<EnemyStateStunned>();
+            core.AddComponent<EnemyStateInvestigate>();
             core.AddComponent<EnemyHealth>().health = 100;
             var body = new GameObject("Rigidbody");
             body.transform.SetParent(core.transform, false);

@@ -16,6 +16,8 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     {
         if (!PhotonNetwork.InRoom)
             PhotonNetwork.StartOfflineRoom(PhotonNetwork.NickName);
+        GameManager.instance.SetMaxPlayers(GameManager.instance.maxPlayers);
+        PhotonNetwork.CurrentRoom.MaxPlayers = GameManager.instance.maxPlayers;
         yield break;
     }
 

@@ -150,12 +150,14 @@ public class PlayerAvatar : MonoBehaviour
 
     public void Footstep()
     {
+        SemiFunc.EnemyInvestigate(transform.position, 5f);
     }
 
     [PunRPC]
     public void LandRPC()
     {
         isGrounded = true;
+        SemiFunc.EnemyInvestigate(transform.position, 10f);
     }
 
     public void ChatMessageSend(string _message)

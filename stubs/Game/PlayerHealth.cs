@@ -34,7 +34,8 @@ public class PlayerHealth : MonoBehaviour
         if (stats != null && !string.IsNullOrEmpty(steamID))
         {
             maxHealth = 100 + (stats.playerUpgradeHealth.TryGetValue(steamID, out int upgrades) ? upgrades * 20 : 0);
-            health = stats.playerHealth.TryGetValue(steamID, out int saved) && saved > 0 ? Mathf.Min(saved, maxHealth) : maxHealth;
+            int saved = stats.GetPlayerHealth(steamID);
+            health = saved > 0 ? Mathf.Min(saved, maxHealth) : maxHealth;
         }
         healthSet = true;
     }
