@@ -52,6 +52,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<AudioManager>();
             go.AddComponent<SteamLobbyManager>();
             go.AddComponent<PunManager>();
+            go.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
             var run = go.AddComponent<RunManager>();
             run.levels = new List<Level> { NewLevel("Level - Manor"), NewLevel("Level - Arctic"), NewLevel("Level - Wizard") };
             run.levelShop = new List<Level> { NewLevel("Level - Shop") };
@@ -200,7 +201,34 @@ namespace IncreaseHardMod.Example
             go.AddComponent<PhysGrabber>();
             go.AddComponent<PlayerTumble>();
             go.AddComponent<PlayerVoiceChat>();
+            var recorder = go.AddComponent<Photon.Voice.Unity.Recorder>();
+            recorder.RecordingEnabled = true;
+            recorder.TransmitEnabled = true;
+
+            var visuals = Part(go, "Visuals", Vector3.zero);
+            visuals.AddComponent<PlayerAvatarVisuals>().attachPointTopHeadMiddle = Part(visuals, "Head Top", new Vector3(0f, 1.8f, 0f)).transform;
+            visuals.AddComponent<PlayerCosmetics>();
+            var flashlight = Part(go, "Flashlight", new Vector3(0.2f, 1.4f, 0.3f));
+            var spot = flashlight.AddComponent<Light>();
+            spot.type = LightType.Spot;
+            spot.range = 12f;
+            spot.spotAngle = 50f;
+            flashlight.AddComponent<FlashlightController>();
+            Part(go, "Map Tool", new Vector3(0f, 1.2f, 0.4f)).AddComponent<MapToolController>();
+            var head = Part(go, "Death Head", new Vector3(0f, 1.6f, 0f));
+            head.AddComponent<PhotonView>();
+            head.AddComponent<Rigidbody>();
+            head.AddComponent<PhysGrabObject>();
+            head.AddComponent<PlayerDeathHead>().playerAvatar = avatar;
             return go;
+        }
+
+        private static GameObject Part(GameObject parent, string name, Vector3 at)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent.transform, false);
+            part.transform.localPosition = at;
+            return part;
         }
     }
 }

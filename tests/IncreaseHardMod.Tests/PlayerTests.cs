@@ -1,12 +1,19 @@
+using System;
+using ExitGames.Client.Photon;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Networking;
+using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Skills;
 using Photon.Pun;
+using Photon.Voice.Unity;
 using UnityEngine;
 using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The local player: the level's modifiers on its health and noise, and the lobby it opens.
+    // The local player: the level's modifiers on its health and noise, the lobby it opens, and the
+    // parts of its prefab (death head, flashlight, map tool, visuals, voice recorder).
     public class PlayerTests
     {
         [Fact]
@@ -82,6 +89,127 @@ namespace IncreaseHardMod.Tests
             {
                 ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
+        }
+
+        [Fact]
+        public void AutoReviveBringsADeadPlayerBack()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.AutoRevive });
+            try
+            {
+                player.PlayerDeath(-1);
+                Assert.True(player.deadSet);
+                StubHost.RunFrames(30);
+                Assert.False(player.deadSet);
+                Assert.True(player.playerHealth.health > 0);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void FlashlightTuningLengthensWidensAndBrightensTheBeam()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Light beam = player.flashlightController.spotlight;
+            Action undo = Skills(player, (SkillCatalog.FlashTuning, 1), (SkillCatalog.BeamWidth, 2), (SkillCatalog.Brightness, 1));
+            try
+            {
+                StubHost.RunFrames(3);
+                float bright = ModConfig.SkillFlashBrightnessPerLevel.Value;
+                Assert.Equal(12f * (1f + ModConfig.SkillFlashRange.Value + 0.5f * bright), beam.range, 3);
+                Assert.Equal(50f * (1f + 2 * ModConfig.SkillFlashWidthPerLevel.Value), beam.spotAngle, 3);
+                Assert.Equal(1f + bright, beam.intensity, 3);
+            }
+            finally
+            {
+                undo();
+            }
+        }
+
+        [Fact]
+        public void HoldingTabRaisesTheMapWithItsInfoAndBetterMapOpensTheBigMap()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Action undo = Skills(player, (SkillCatalog.MapUplink, 1), (SkillCatalog.ActiveMonsters, 1),
+                (SkillCatalog.RespawnTimers, 1), (SkillCatalog.BetterMap, 1));
+            StubHost.PressKey(KeyCode.Tab);
+            try
+            {
+                StubHost.RunFrames(3);
+                Assert.True(Map.Instance.Active);
+                Assert.Contains("Players alive: 1", Upgrades.MapUpgrade.HudInfo);
+                Assert.Contains("Monsters active: ", Upgrades.MapUpgrade.HudInfo);
+                Assert.Contains("Respawning: ", Upgrades.MapUpgrade.HudInfo);
+                Assert.False(SpectatorMapHud.Showing);
+
+                StubHost.PressKey(ModConfig.BetterMapKey.Value);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(ModConfig.BetterMapKey.Value);
+                StubHost.RunFrame();
+                Assert.True(SpectatorMapHud.Showing);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Tab);
+                StubHost.RunFrame();
+                undo();
+            }
+        }
+
+        [Fact]
+        public void ATeammatesPingRaisesTheWingedCircletOverThePlayersHead()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            StubHost.RunFrames(70);
+            Transform circlet = player.playerAvatarVisuals.attachPointTopHeadMiddle.Find("IHM Winged Circlet");
+            Assert.False(circlet.gameObject.activeSelf);
+
+            Vector3 at = player.transform.position;
+            ModNetwork.Instance.OnEvent(new EventData
+            {
+                Code = ModNetwork.PingEventCode, Sender = 2,
+                CustomData = new object[] { (byte)PingType.Player, at.x, at.y, at.z, "Player", "Mate", player.photonView.ViewID },
+            });
+            StubHost.RunFrame();
+            Assert.True(circlet.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheVoiceWatchdogRestartsACaptureThatHearsNothing()
+        {
+            Game.FreshLevel();
+            var recorder = PlayerVoiceChat.instance.GetComponent<Recorder>();
+            var meter = recorder.LevelMeter;
+            for (int i = 0; i < 200 && recorder.LevelMeter == meter; i++)
+                StubHost.RunFrame(0.25f);
+            Assert.NotSame(meter, recorder.LevelMeter);
+            Assert.True(recorder.TransmitEnabled);
+        }
+
+        // Gives the player these skill levels; returns the undo.
+        private static Action Skills(PlayerAvatar player, params (string Node, int Level)[] levels)
+        {
+            foreach (var (node, level) in levels)
+            {
+                REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
+                upgrade.SetLevel(player.steamID, level);
+            }
+            return () =>
+            {
+                foreach (var (node, _) in levels)
+                {
+                    REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
+                    upgrade.SetLevel(player.steamID, 0);
+                }
+            };
         }
     }
 }
