@@ -180,9 +180,9 @@ namespace IncreaseHardMod.Networking
         internal static bool QuestState(object raw, out object[] data)
         {
             if (!(
-                Envelope(raw, 1, 1 + 5 * 15, out data)
+                Envelope(raw, 1, 1 + 6 * 15, out data)
                 && data[0] is int count
-                && count >= 0 && count <= 5
+                && count >= 0 && count <= 6
                 && data.Length == 1 + count * 15))
                 return false;
             // i steps to the start of each record; the exact-length check above keeps i + 14 in

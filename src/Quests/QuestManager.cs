@@ -463,7 +463,7 @@ namespace IncreaseHardMod.Quests
                 if (!q.Completed && !q.Failed
                     && (q.Objective == ObjectiveType.FastOpener
                         || (q.Objective >= ObjectiveType.RagdollOlympics
-                            && q.Objective <= ObjectiveType.MonsterHugger)))
+                            && q.Objective <= ObjectiveType.LightsOut)))
                 { watching = true; break; }
             if (!watching) return;
 

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Networking;
+using IncreaseHardMod.Quests;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace IncreaseHardMod.Tests
+{
+    // The team board as the host sends it to the other players, and a quest that runs on it.
+    public class QuestTests
+    {
+        [Fact]
+        public void AFullBoardWithAContractReachesTheOtherPlayers()
+        {
+            Game.FreshLevel();
+            var board = new List<object> { 6 };
+            for (int i = 1; i <= 5; i++)
+                board.AddRange(Record(i, ObjectiveType.KillAny, 3, "Kill 3 enemies", false));
+            board.AddRange(Record(6, ObjectiveType.HatTrick, 4, "CONTRACT: Hat trick", true));
+
+            GameManager.instance.gameMode = 1;
+            try
+            {
+                HostSends(board.ToArray());
+            }
+            finally
+            {
+                GameManager.instance.gameMode = 0;
+            }
+
+            Assert.Equal(6, QuestManager.TeamQuests.Count);
+            Assert.True(QuestManager.TeamQuests[5].Special);
+        }
+
+        [Fact]
+        public void LightsOutCountsDarkMovingTimeWithNoOtherTimedQuest()
+        {
+            Game.FreshLevel();
+            var board = new List<object> { 1 };
+            board.AddRange(Record(1, ObjectiveType.LightsOut, 120, "Lights out", false));
+            // The host that sent this board leaves, and this player carries on as the host.
+            GameManager.instance.gameMode = 1;
+            try
+            {
+                HostSends(board.ToArray());
+                PlayerAvatar player = GameHost.LocalPlayer;
+                player.tumble.TumbleSet(true, false);
+                player.rb.linearVelocity = new Vector3(2f, 0f, 0f);
+                StubHost.RunFrames(150, 0.2f);
+                Assert.False(player.flashlightController.LightActive);
+                Assert.InRange(QuestManager.TeamQuests[0].Progress, 29, 30);
+            }
+            finally
+            {
+                GameManager.instance.gameMode = 0;
+            }
+        }
+
+        // The host, actor 2, sends its board to this player, a guest of the multiplayer game.
+        private static void HostSends(object[] board)
+        {
+            PhotonNetwork.SetOfflineMaster(2);
+            try
+            {
+                ModNetwork.Instance.OnEvent(new EventData { Code = ModNetwork.QuestStateEventCode, Sender = 2, CustomData = board });
+            }
+            finally
+            {
+                PhotonNetwork.SetOfflineMaster(1);
+                PhotonNetwork.CurrentRoom.Players.Remove(2);
+            }
+        }
+
+        // One quest's fields in the order the host writes them.
+        private static object[] Record(int id, ObjectiveType objective, int target, string title, bool contract) => new object[]
+        {
+            id, (byte)objective, (byte)QuestCategory.Combat, (byte)QuestRank.F, target, 0, "",
+            (byte)(contract ? RewardType.QuestPerk : RewardType.Money), 3000, (byte)0, (byte)0, title,
+            (byte)(contract ? 4 : 0), (byte)0, (byte)(contract ? 0 : 255),
+        };
+    }
+}
