@@ -42,6 +42,8 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             GameManager manager = GameManager.instance;
             int max = manager.maxPlayers, photon = manager.maxPlayersPhoton, room = PhotonNetwork.CurrentRoom.MaxPlayers;
+            bool enabled = ModConfig.MorePlayersEnabled.Value;
+            int configured = ModConfig.MorePlayersMax.Value;
             ModConfig.MorePlayersEnabled.Value = true;
             ModConfig.MorePlayersMax.Value = 10;
             try
@@ -52,8 +54,8 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ModConfig.MorePlayersEnabled.Value = false;
-                ModConfig.MorePlayersMax.Value = 6;
+                ModConfig.MorePlayersEnabled.Value = enabled;
+                ModConfig.MorePlayersMax.Value = configured;
                 manager.maxPlayers = max;
                 manager.maxPlayersPhoton = photon;
                 PhotonNetwork.CurrentRoom.MaxPlayers = room;
