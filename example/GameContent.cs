@@ -23,13 +23,16 @@ namespace IncreaseHardMod.Example
             Object.DontDestroyOnLoad(_holder);
 
             GameObject bullet = Bullet();
-            Gun("Item Gun Handgun", "Handgun", 6000f, bullet);
-            Gun("Item Gun Tranq", "Tranq Gun", 5000f, bullet).AddComponent<ItemGunTranq>();
+            Gun("Item Gun Handgun", "Handgun", 6000f, bullet).GetComponent<ItemGun>().gunRandomSpread = 5f;
+            Gun("Item Gun Tranq", "Tranq Gun", 5000f, TranqBullet()).AddComponent<ItemGunTranq>();
             Gun("Item Gun Revolver", "Revolver", 4500f, bullet).AddComponent<ItemGunRevolver>();
             Gun("Item Gun Shockwave", "Shockwave Gun", 9000f, bullet);
             Orb();
             Drone();
-            Grenade();
+            Grenade("Item Grenade Stun", "Stun Grenade", 1000f).AddComponent<ItemGrenadeStun>();
+            GameObject explosive = Grenade("Item Grenade Explosive", "Grenade", 1500f);
+            explosive.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
+            explosive.AddComponent<ItemGrenadeExplosive>();
             Sword();
             Cart("Item Cart Medium", "C.A.R.T.", 3000f, new Vector3(1f, 0.51f, 1.2f));
             Cart("Item Cart Small", "Small C.A.R.T.", 2000f, new Vector3(0.6f, 0.51f, 0.7f));
@@ -104,6 +107,18 @@ namespace IncreaseHardMod.Example
             return go;
         }
 
+        /// <summary>The tranquilizer's dart: a bullet whose hit stuns players and enemies.</summary>
+        private static GameObject TranqBullet()
+        {
+            GameObject go = Bullet();
+            go.name = "Gun Bullet Tranq";
+            HurtCollider hurt = go.GetComponent<ItemGunBullet>().hurtCollider;
+            hurt.playerStunTime = hurt.playerTumbleTime = 5f;
+            hurt.enemyStun = true;
+            hurt.enemyStunTime = 5f;
+            return go;
+        }
+
         private static GameObject Gun(string assetName, string display, float price, GameObject bullet)
         {
             var go = NewItem(assetName, display, SemiFunc.itemType.gun, SemiFunc.itemVolume.medium, price);
@@ -144,14 +159,14 @@ namespace IncreaseHardMod.Example
             go.AddComponent<ItemDrone>();
         }
 
-        private static void Grenade()
+        private static GameObject Grenade(string assetName, string display, float price)
         {
-            var go = NewItem("Item Grenade Stun", "Stun Grenade", SemiFunc.itemType.grenade, SemiFunc.itemVolume.small, 1000f);
+            var go = NewItem(assetName, display, SemiFunc.itemType.grenade, SemiFunc.itemVolume.small, price);
             go.AddComponent<ItemToggle>();
             go.AddComponent<ItemEquippable>();
             Part(go.transform, "Mesh", Vector3.zero, Vector3.one * 0.12f, true);
             go.AddComponent<ItemGrenade>();
-            go.AddComponent<ItemGrenadeStun>();
+            return go;
         }
 
         /// <summary>The sword: healthy and broken meshes, a grip, its swing hit box and swing point.</summary>
@@ -268,6 +283,10 @@ namespace IncreaseHardMod.Example
             var effect = explosion.AddComponent<ParticlePrefabExplosion>();
             effect.particleFire = Particles(explosion, "Particle Fire");
             effect.particleSmoke = Particles(explosion, "Particle Smoke");
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(explosion.transform, false);
+            hurt.AddComponent<SphereCollider>().isTrigger = true;
+            effect.HurtCollider = hurt.AddComponent<HurtCollider>();
             StubHost.RegisterResource("Effects/Part Prefab Explosion", explosion);
         }
 

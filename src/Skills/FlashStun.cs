@@ -234,8 +234,9 @@ namespace IncreaseHardMod.Skills
     }
 
     /// <summary>
-    /// Grenade perks: blast ranks for explosive and cluster grenades, and larger,
-    /// stronger stun and shockwave blasts for throwers with the matching skills.
+    /// Grenade perks: blast ranks for explosive and cluster grenades, larger,
+    /// stronger stun and shockwave blasts for throwers with the matching skills,
+    /// and Sapper's cut of the damage a thrower takes from their own blast.
     /// </summary>
     internal static class GrenadePerks
     {
@@ -302,6 +303,33 @@ namespace IncreaseHardMod.Skills
             BoostStun(hurt, rank);
             hurt.enemyDamage = DamageWithGeneralPerks(
                 PerkRules.GrenadeDamage(hurt.enemyDamage, rank), thrower);
+        }
+
+        // Sapper: a grenade blast hurts its own thrower less, for this one hit; the collider's
+        // damage is restored afterwards, as Soul Ward does.
+        [HarmonyPatch(typeof(HurtCollider), "PlayerHurt")]
+        private static class OwnBlast
+        {
+            [HarmonyPrefix]
+            private static void Prefix(HurtCollider __instance, PlayerAvatar _player, out int __state)
+            {
+                __state = -1;
+                var blast = __instance.GetComponentInParent<Gear.GrenadeBlast>();
+                if (_player == null || __instance.playerDamage <= 0 || blast == null || blast.Thrower != _player)
+                    return;
+                float factor = PerkRules.SapperFactor(SkillEffects.Level(_player, SkillCatalog.Sapper));
+                if (factor >= 1f)
+                    return;
+                __state = __instance.playerDamage;
+                __instance.playerDamage = Mathf.Max(1, Mathf.RoundToInt(__instance.playerDamage * factor));
+            }
+
+            [HarmonyPostfix]
+            private static void Postfix(HurtCollider __instance, int __state)
+            {
+                if (__state >= 0)
+                    __instance.playerDamage = __state;
+            }
         }
 
         [HarmonyPatch]

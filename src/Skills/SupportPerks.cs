@@ -338,6 +338,9 @@ namespace IncreaseHardMod.Skills
             if (grabber != null)
             {
                 var gripWant = TradeOffs.Factor(local, Fx.GrabStrength);
+                // Light Basket: more grip while the grabbed object is a cart.
+                if (grabber.grabbed && grabber.grabbedPhysGrabObject != null && grabber.grabbedPhysGrabObject.GetComponent<PhysGrabCart>() != null)
+                    gripWant *= PerkRules.BasketLift(SkillEffects.Level(local, SkillCatalog.LightBasket));
                 if (!Mathf.Approximately(gripWant, _grip))
                 {
                     // Same ratio rule as the speeds, so the grab strength factor never compounds.

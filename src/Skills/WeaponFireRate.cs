@@ -8,7 +8,7 @@ namespace IncreaseHardMod.Skills
 {
     // Rapid Fire: a gun's shoot cooldown (and a revolver's recover and index
     // times) is shortened for the duration of each patched call and restored
-    // afterwards.
+    // afterwards. Gun Accuracy narrows a shot the same way.
     [HarmonyPatch]
     internal static class WeaponFireRate
     {
@@ -52,16 +52,7 @@ namespace IncreaseHardMod.Skills
             // A nested patched call (e.g. TriggerPull inside Update) must not divide again or
             // overwrite the saved values.
             if (scope.Active) return;
-            // The holder: whoever has it equipped, else whoever is grabbing it,
-            // else whoever grabbed it last.
-            var equippable = gun.GetComponent<ItemEquippable>();
-            var physGrabbing = gun.GetComponent<PhysGrabObject>();
-            var player = equippable != null && equippable.isEquipped
-                ? equippable.GetOwnerPlayerAvatar()
-                : physGrabbing != null && physGrabbing.playerGrabbing.Count > 0
-                    ? physGrabbing.playerGrabbing[0]?.playerAvatar
-                    : physGrabbing != null ? physGrabbing.lastPlayerGrabbing : null;
-            var level = SkillEffects.Level(player, "IHM_ST_RapidFire");
+            var level = SkillEffects.Level(Holder(gun), "IHM_ST_RapidFire");
             var factor = PerkRules.FireRate(level);
             // A factor of 1 or less leaves times untouched and state null.
             if (factor <= 1f) return;
@@ -84,6 +75,21 @@ namespace IncreaseHardMod.Skills
         }
 
         /// <summary>
+        /// The holder: whoever has it equipped, else whoever is grabbing it, else whoever grabbed
+        /// it last.
+        /// </summary>
+        private static PlayerAvatar Holder(ItemGun gun)
+        {
+            var equippable = gun.GetComponent<ItemEquippable>();
+            var physGrabbing = gun.GetComponent<PhysGrabObject>();
+            return equippable != null && equippable.isEquipped
+                ? equippable.GetOwnerPlayerAvatar()
+                : physGrabbing != null && physGrabbing.playerGrabbing.Count > 0
+                    ? physGrabbing.playerGrabbing[0]?.playerAvatar
+                    : physGrabbing != null ? physGrabbing.lastPlayerGrabbing : null;
+        }
+
+        /// <summary>
         /// A finalizer restores even when the call throws, so the shortened times never persist.
         /// </summary>
         [HarmonyFinalizer]
@@ -98,6 +104,31 @@ namespace IncreaseHardMod.Skills
             }
             // Cleared last so the next call can scale again.
             __state.Active = false;
+        }
+
+        // Gun Accuracy: the holder's spread and recoil are narrowed for the one shot and restored
+        // afterwards.
+        [HarmonyPatch(typeof(ItemGun), "ShootRPC")]
+        private static class Accuracy
+        {
+            [HarmonyPrefix]
+            private static void Prefix(ItemGun __instance, out (float Spread, float Recoil)? __state)
+            {
+                __state = null;
+                var factor = PerkRules.GunInaccuracy(SkillEffects.Level(Holder(__instance), SkillCatalog.GunAccuracy));
+                if (factor >= 1f) return;
+                __state = (__instance.gunRandomSpread, __instance.gunRecoilForce);
+                __instance.gunRandomSpread *= factor;
+                __instance.gunRecoilForce *= factor;
+            }
+
+            [HarmonyFinalizer]
+            private static void Restore(ItemGun __instance, (float Spread, float Recoil)? __state)
+            {
+                if (__state == null) return;
+                __instance.gunRandomSpread = __state.Value.Spread;
+                __instance.gunRecoilForce = __state.Value.Recoil;
+            }
         }
     }
 }

@@ -602,7 +602,7 @@ namespace IncreaseHardMod.Upgrades
             {
                 // Whole-bar guns are handled by the RemoveFullBar patch; handling them here too
                 // would charge twice.
-                if (__instance.itemBattery != null && !__instance.batteryDrainFullBar)
+                if (__instance.itemBattery != null && !SpendsWholeBars(__instance))
                     SetDrainResult(__instance.itemBattery, __state, __instance.batteryDrain);
             }
         }

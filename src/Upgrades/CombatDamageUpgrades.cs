@@ -180,14 +180,15 @@ namespace IncreaseHardMod.Upgrades
                     }
 
                     bool laser = weapon == SkillEffects.Weapon.CartLaser || weapon == SkillEffects.Weapon.HandheldLaser;
+                    bool gun = TradeOffs.KindOf(weapon) == TradeOffs.Damage.Gun;
                     if (__instance.enemyDamage > 0)
                     {
                         __instance.enemyDamage = Scale(__instance.enemyDamage,
                             SkillEffects.WeaponMultiplier(trader, weapon)
                             * TradeOffs.TargetFactor(trader, _enemy)
-                            * BuffPerks.DamageFactorFor(trader, melee: false, laser, transient));
+                            * BuffPerks.DamageFactorFor(trader, melee: false, laser, gun));
                     }
-                    BuffPerks.NoteHit(trader, _enemy, melee: false, laser, transient);
+                    BuffPerks.NoteHit(trader, _enemy, melee: false, laser, gun);
                     return;
                 }
 

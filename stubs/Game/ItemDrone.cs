@@ -43,6 +43,6 @@ public class ItemDrone : MonoBehaviour
             targetIsEnemy = false;
         }
         if (itemActivated && itemBattery != null)
-            itemBattery.batteryLife = Mathf.Max(0f, itemBattery.batteryLife - batteryDrainRate * Time.deltaTime);
+            itemBattery.DrainContinuous(batteryDrainRate, Time.deltaTime);
     }
 }

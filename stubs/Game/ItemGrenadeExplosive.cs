@@ -1,6 +1,20 @@
-// Stand-in for the game's ItemGrenadeExplosive: marks an explosive grenade.
+// Stand-in for the game's ItemGrenadeExplosive: an explosive grenade: its blast hurts what it hits.
 using UnityEngine;
 
 public class ItemGrenadeExplosive : MonoBehaviour
 {
+    public ParticleScriptExplosion particleScriptExplosion;
+
+    public void Start()
+    {
+        particleScriptExplosion = GetComponent<ParticleScriptExplosion>();
+        ItemGrenade grenade = GetComponent<ItemGrenade>();
+        if (grenade != null) grenade.onDetonate.AddListener(Explosion);
+    }
+
+    public void Explosion()
+    {
+        if (particleScriptExplosion != null)
+            particleScriptExplosion.Spawn(transform.position, 1.2f, 75, 160, 4f);
+    }
 }

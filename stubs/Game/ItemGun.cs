@@ -71,7 +71,7 @@ public class ItemGun : MonoBehaviour
     {
         if (itemBattery != null)
         {
-            if (batteryDrainFullBar) itemBattery.RemoveFullBar(batteryDrainFullBars);
+            if (batteryDrainFullBar || !hasOneShot) itemBattery.RemoveFullBar(hasOneShot ? batteryDrainFullBars : 1);
             else itemBattery.batteryLife = Mathf.Max(0f, itemBattery.batteryLife - batteryDrain);
         }
         MuzzleFlash();
@@ -101,6 +101,7 @@ public class ItemGun : MonoBehaviour
         if (gunBullet == null) return;
         gunBullet.hitPosition = _endPosition;
         gunBullet.bulletHit = _hit;
+        if (gunBullet.hurtCollider != null) gunBullet.hurtCollider.playerCausingHurt = SemiFunc.PlayerAvatarGetFromPhotonID(_shooterID);
         gunBullet.ActivateAll();
         if (_hit) soundHit?.Play(_endPosition);
     }

@@ -34,6 +34,6 @@ public class ItemOrb : MonoBehaviour
         currentState = itemActive ? State.Active : State.Orb;
         orbRadius = orbRadiusOriginal;
         if (itemActive && itemBattery != null)
-            itemBattery.batteryLife = Mathf.Max(0f, itemBattery.batteryLife - batteryDrainRate * Time.deltaTime);
+            itemBattery.DrainContinuous(batteryDrainRate, Time.deltaTime);
     }
 }

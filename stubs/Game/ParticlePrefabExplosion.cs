@@ -1,4 +1,4 @@
-// Stand-in for the game's ParticlePrefabExplosion: a spawned explosion that hands its size and damage to its hurt collider.
+// Stand-in for the game's ParticlePrefabExplosion: a spawned explosion that hands its size and damage to its hurt collider, gone a moment later.
 using UnityEngine;
 
 public class ParticlePrefabExplosion : MonoBehaviour
@@ -15,6 +15,7 @@ public class ParticlePrefabExplosion : MonoBehaviour
 
     public void Start()
     {
+        Destroy(gameObject, 0.2f);
         if (SkipHurtColliderSetup || HurtCollider == null)
             return;
         HurtCollider.playerDamage = explosionDamage;

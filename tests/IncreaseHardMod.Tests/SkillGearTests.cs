@@ -2,12 +2,14 @@ using IncreaseHardMod.Example;
 using IncreaseHardMod.Gear;
 using IncreaseHardMod.Skills;
 using Photon.Pun;
+using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // Skills and gear: a trade-off's factor on the stat it scales, and the orbs that guard loot.
+    // Skills and gear: a trade-off's factor on the stat it scales, the orbs that guard loot, the
+    // guns and their perks, and the perks on grenades and carts.
     public class SkillGearTests
     {
         [Fact]
@@ -46,6 +48,237 @@ namespace IncreaseHardMod.Tests
             Assert.Equal(1000f, guarded.dollarValueCurrent);
             Assert.True(defence.batteryLife < charge);
             Assert.Equal(900f, exposed.dollarValueCurrent);
+        }
+
+        [Fact]
+        public void AHandgunShotCarriesItsShooterSoHandgunDamageCounts()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy animal = Animal();
+            ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
+            Assert.Equal(10, Hit(gun, animal));
+            Skill(SkillCatalog.HandgunDamage).SetLevel(player.steamID, 5);
+            try
+            {
+                Assert.Equal(18, Hit(gun, animal));
+            }
+            finally
+            {
+                Skill(SkillCatalog.HandgunDamage).SetLevel(player.steamID, 0);
+            }
+        }
+
+        [Fact]
+        public void AHandgunKillHeatsTheBarrel()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy animal = Animal();
+            ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
+            Skill(SkillCatalog.HotBarrel).SetLevel(player.steamID, 1);
+            try
+            {
+                animal.Health.healthCurrent = 5;
+                Hit(gun, animal);
+                Assert.True(animal.Health.dead);
+                Assert.True(BuffPerks.Active(player, Buff.HotBarrel));
+            }
+            finally
+            {
+                Skill(SkillCatalog.HotBarrel).SetLevel(player.steamID, 0);
+                // The barrel cools before the next test.
+                StubHost.RunFrames(10, 0.5f);
+            }
+        }
+
+        [Fact]
+        public void ATranquilizerDartPutsTheAnimalToSleep()
+        {
+            Game.FreshLevel();
+            Enemy animal = Animal();
+            Hit(Gun("Item Gun Tranq", GameHost.LocalPlayer, Quaternion.identity), animal);
+            Assert.True(animal.IsStunned());
+        }
+
+        [Fact]
+        public void GunAccuracyNarrowsTheSpreadOfAShot()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.Euler(0f, 180f, 0f));
+            float plain = Spread(gun);
+            Skill(SkillCatalog.GunAccuracy).SetLevel(player.steamID, 3);
+            try
+            {
+                Assert.Equal(plain * PerkRules.GunInaccuracy(3), Spread(gun), 2);
+            }
+            finally
+            {
+                Skill(SkillCatalog.GunAccuracy).SetLevel(player.steamID, 0);
+            }
+        }
+
+        [Fact]
+        public void BulletGunShotsAddShotsOneBatteryBarEach()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.Euler(0f, 180f, 0f));
+            Assert.Equal(4, ShotsPerCharge(gun));
+            Skill(SkillCatalog.BulletShots).SetLevel(player.steamID, 5);
+            try
+            {
+                // The first charge with the perk takes the gun's new bars.
+                ShotsPerCharge(gun);
+                int bars = gun.itemBattery.batteryBars;
+                Assert.True(bars > 4);
+                Assert.Equal(bars, ShotsPerCharge(gun));
+            }
+            finally
+            {
+                Skill(SkillCatalog.BulletShots).SetLevel(player.steamID, 0);
+            }
+        }
+
+        [Fact]
+        public void SapperCutsTheDamageOfYourOwnGrenade()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            int plain = OwnBlast(player);
+            Skill(SkillCatalog.Sapper).SetLevel(player.steamID, 3);
+            try
+            {
+                Assert.Equal(Mathf.RoundToInt(plain * PerkRules.SapperFactor(3)), OwnBlast(player));
+            }
+            finally
+            {
+                Skill(SkillCatalog.Sapper).SetLevel(player.steamID, 0);
+                player.playerHealth.health = player.playerHealth.maxHealth;
+            }
+        }
+
+        [Fact]
+        public void LightBasketStrengthensTheGripOnACart()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            PhysGrabber grabber = player.physGrabber;
+            var cart = Spawn("Item Cart Medium", new Vector3(2f, 0.5f, 2f), Quaternion.identity).GetComponent<PhysGrabObject>();
+            StubHost.RunFrame();
+            // What a grab of the cart leaves on the player's grab beam.
+            grabber.grabbed = true;
+            grabber.grabbedPhysGrabObject = cart;
+            StubHost.RunFrame();
+            float plain = grabber.grabStrength;
+            Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
+            try
+            {
+                StubHost.RunFrame();
+                Assert.Equal(plain * PerkRules.BasketLift(5), grabber.grabStrength, 4);
+            }
+            finally
+            {
+                Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 0);
+                grabber.ReleaseObject(-1);
+                StubHost.RunFrame();
+            }
+        }
+
+        [Fact]
+        public void ADefenceOrbAndAGhostDroneDrainAtTheirStatedRates()
+        {
+            Game.FreshLevel();
+            ItemBattery orb = SwitchedOn("Item Orb Defence", new Vector3(10f, 0.5f, 0f));
+            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, new Vector3(-10f, 0.5f, 0f));
+            StubHost.RunFrames(3);
+            float orbCharge = orb.batteryLife, ghostCharge = ghost.batteryLife;
+            StubHost.RunFrames(600, 0.1f);
+            // Per minute: the orb's idle drain as set, and a third of the ghost's three minutes.
+            Assert.Equal(Mathf.Min(10f, ModConfig.DefenceIdleDrainPerMinute.Value), orbCharge - orb.batteryLife, 1);
+            Assert.Equal(100f / 3f, ghostCharge - ghost.batteryLife, 1);
+        }
+
+        private static PlayerUpgrade Skill(string id)
+        {
+            REPOLib.Modules.Upgrades.TryGetUpgrade(id, out var upgrade);
+            return upgrade;
+        }
+
+        // The host's item of that name, spawned as the game spawns items.
+        private static GameObject Spawn(string name, Vector3 at, Quaternion rotation) =>
+            PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[name].prefab.ResourcePath, at, rotation);
+
+        // The example's animal, three metres ahead of the guns.
+        private static Enemy Animal() =>
+            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
+                new Vector3(3f, 0f, 3f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>();
+
+        // A gun last grabbed by the holder, lying at the animal's side of the spawn.
+        private static ItemGun Gun(string name, PlayerAvatar holder, Quaternion facing)
+        {
+            var gun = Spawn(name, new Vector3(3f, 0.3f, 0f), facing).GetComponent<ItemGun>();
+            StubHost.RunFrame();
+            gun.physGrabObject.lastPlayerGrabbing = holder;
+            return gun;
+        }
+
+        private static ItemBattery SwitchedOn(string name, Vector3 at)
+        {
+            var item = Spawn(name, at, Quaternion.identity);
+            StubHost.RunFrame();
+            item.GetComponent<ItemToggle>().ToggleItem(true, GameHost.LocalPlayer.photonView.ViewID);
+            return item.GetComponent<ItemBattery>();
+        }
+
+        // Fires one shot and answers the damage its bullet dealt.
+        private static int Hit(ItemGun gun, Enemy enemy)
+        {
+            int health = enemy.Health.healthCurrent;
+            gun.itemBattery.batteryLife = 100f;
+            gun.shootCooldownTimer = 0f;
+            Assert.True(gun.Shoot());
+            StubHost.RunFrames(15);
+            return health - enemy.Health.healthCurrent;
+        }
+
+        // The angle off the muzzle's aim of one shot, from the same roll each time.
+        private static float Spread(ItemGun gun)
+        {
+            gun.shootCooldownTimer = 0f;
+            gun.itemBattery.batteryLife = 100f;
+            Random.InitState(7);
+            Assert.True(gun.Shoot());
+            var bullet = Object.FindObjectsByType<ItemGunBullet>(FindObjectsSortMode.None)[0];
+            float angle = Vector3.Angle(bullet.hitPosition - gun.gunMuzzle.position, gun.gunMuzzle.forward);
+            StubHost.RunFrames(15);
+            return angle;
+        }
+
+        // The shots a full battery fires.
+        private static int ShotsPerCharge(ItemGun gun)
+        {
+            gun.itemBattery.batteryLife = 100f;
+            StubHost.RunFrame();
+            int shots = 0;
+            for (gun.shootCooldownTimer = 0f; shots < 40 && gun.Shoot(); gun.shootCooldownTimer = 0f)
+            {
+                shots++;
+                StubHost.RunFrame();
+            }
+            return shots;
+        }
+
+        // The damage the player takes from a grenade they armed at their feet.
+        private static int OwnBlast(PlayerAvatar player)
+        {
+            player.playerHealth.health = player.playerHealth.maxHealth;
+            var grenade = Spawn("Item Grenade Explosive", player.transform.position + new Vector3(0.4f, 0.2f, 0f), Quaternion.identity);
+            StubHost.RunFrame();
+            grenade.GetComponent<ItemToggle>().ToggleItem(true, player.photonView.ViewID);
+            StubHost.RunFrames(240);
+            return player.playerHealth.maxHealth - player.playerHealth.health;
         }
 
         // A switched-on orb of the given mode, as the shop's orbs are built.
