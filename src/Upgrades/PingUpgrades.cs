@@ -311,7 +311,7 @@ namespace IncreaseHardMod.Upgrades
 
             foreach (var entry in statsManager.itemDictionary.Values)
             {
-                if (entry == null || entry.itemType != SemiFunc.itemType.upgrade)
+                if (entry == null || entry.itemType != SemiFunc.itemType.player_upgrade)
                     continue;
                 if (!TryResolvePrefab(entry, out prefab))
                     continue;
@@ -373,7 +373,7 @@ namespace IncreaseHardMod.Upgrades
             item.name = ItemPrefix + def.Id;
             item.itemName = def.DisplayName;
             item.description = def.Description;
-            item.itemType = SemiFunc.itemType.upgrade;
+            item.itemType = SemiFunc.itemType.player_upgrade;
             item.itemVolume = templateItem.itemVolume;
             item.emojiIcon = templateItem.emojiIcon;
             item.colorPreset = templateItem.colorPreset;

@@ -45,7 +45,25 @@ public class ItemAttributes : MonoBehaviour
     public void GetValue()
     {
         if (item == null || item.value == null) return;
-        value = Mathf.Max(1, Mathf.RoundToInt(Random.Range(item.value.valueMin, item.value.valueMax) / 1000f));
+        float raw = Random.Range(item.value.valueMin, item.value.valueMax);
+        ShopManager shop = ShopManager.instance;
+        if (shop != null)
+        {
+            switch (item.itemType)
+            {
+                case SemiFunc.itemType.item_upgrade:
+                case SemiFunc.itemType.player_upgrade:
+                    raw = shop.UpgradeValueGet(raw, item);
+                    break;
+                case SemiFunc.itemType.healthPack:
+                    raw = shop.HealthPackValueGet(raw);
+                    break;
+                case SemiFunc.itemType.power_crystal:
+                    raw = shop.CrystalValueGet(raw);
+                    break;
+            }
+        }
+        value = Mathf.Max(1, Mathf.RoundToInt(raw / 1000f));
         if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(GetValueRPC), RpcTarget.Others, value);
     }
 

@@ -21,7 +21,6 @@ public static class SemiFunc
         mine,
         pocket_cart,
         tool,
-        upgrade,
         cart_cannon,
         cart_laser,
         launcher
