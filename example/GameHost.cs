@@ -112,9 +112,52 @@ namespace IncreaseHardMod.Example
                 point.inStartRoom = i == 0;
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
+            if (SemiFunc.RunIsShop())
+                BuildShop();
 
             LocalPlayer = MakePlayer();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        }
+
+        /// <summary>
+        /// The shop's furniture: its walls, the upgrade shelf with its upgrade slots, the item
+        /// slots of every size and the shopkeeper.
+        /// </summary>
+        private static void BuildShop()
+        {
+            Transform Box(string name, Vector3 at, Vector3 size)
+            {
+                var box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                box.name = name;
+                box.transform.position = at;
+                box.transform.localScale = size;
+                return box.transform;
+            }
+            void Slot(SemiFunc.itemVolume size, Vector3 at, Transform parent)
+            {
+                var slot = new GameObject("Item Volume " + size);
+                slot.transform.position = at;
+                slot.transform.SetParent(parent, true);
+                slot.AddComponent<ItemVolume>().itemVolume = size;
+            }
+
+            Box("Shop Wall North", new Vector3(0f, 1.5f, 8f), new Vector3(16f, 3f, 0.2f));
+            Box("Shop Wall South", new Vector3(0f, 1.5f, -6f), new Vector3(16f, 3f, 0.2f));
+            Box("Shop Wall East", new Vector3(8f, 1.5f, 1f), new Vector3(0.2f, 3f, 14f));
+            Box("Shop Wall West", new Vector3(-8f, 1.5f, 1f), new Vector3(0.2f, 3f, 14f));
+            Transform shelf = Box("Upgrade Shelf", new Vector3(0f, 0.6f, 7.6f), new Vector3(2f, 1.2f, 0.5f));
+            for (int i = -1; i <= 1; i++)
+                Slot(SemiFunc.itemVolume.upgrade, new Vector3(i * 0.6f, 1.3f, 7.6f), shelf);
+            var sizes = new[]
+            {
+                SemiFunc.itemVolume.small, SemiFunc.itemVolume.small, SemiFunc.itemVolume.small, SemiFunc.itemVolume.small,
+                SemiFunc.itemVolume.medium, SemiFunc.itemVolume.medium, SemiFunc.itemVolume.medium, SemiFunc.itemVolume.medium,
+                SemiFunc.itemVolume.large, SemiFunc.itemVolume.large, SemiFunc.itemVolume.large_plus, SemiFunc.itemVolume.large_plus,
+                SemiFunc.itemVolume.healthPack, SemiFunc.itemVolume.healthPack,
+            };
+            for (int i = 0; i < sizes.Length; i++)
+                Slot(sizes[i], new Vector3(-6f + i % 7 * 2f, 0.3f, i < 7 ? 3f : -3f), null);
+            new GameObject("Shop Keeper").AddComponent<ShopKeeper>().transform.position = new Vector3(6f, 0f, 6f);
         }
 
         private static EnemySetup _animal;

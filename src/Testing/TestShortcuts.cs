@@ -122,7 +122,8 @@ internal static class TestShortcuts
     [HarmonyPatch(typeof(PunManager), "ShopPopulateItemVolumes", new[] { typeof(System.Collections.Generic.List<PunManager.ItemSpawn>) })]
     private static class ForceFlame
     {
-        [HarmonyPrefix]
+        // Runs before the shop stocking that replaces the game's method.
+        [HarmonyPrefix, HarmonyPriority(Priority.High)]
         static void Prefix(PunManager __instance, System.Collections.Generic.List<PunManager.ItemSpawn>? __0)
         {
             if (!(TestShortcuts.ForceFlameCart?.Value ?? false) || !SemiFunc.IsMasterClientOrSingleplayer() ||

@@ -114,10 +114,10 @@ public class PunManager : MonoBehaviourPun
         }
     }
 
-    // Takes the first item of the list that fits the volume and places it there.
+    // Takes the last item of the list that fits the volume and places it there.
     public bool SpawnShopItem(ItemVolume itemVolume, List<Item> itemList, ref int spawnCount, bool isSecret, List<ItemSpawn> spawns)
     {
-        for (int i = 0; i < itemList.Count; i++)
+        for (int i = itemList.Count - 1; i >= 0; i--)
         {
             Item item = itemList[i];
             if (item == null || item.itemVolume != itemVolume.itemVolume)

@@ -43,5 +43,13 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrame();
             StubHost.RunFrames(2);
         }
+
+        /// <summary>Sets the run's level to the shop and loads the level scene as FreshLevel does.</summary>
+        internal static void Shop()
+        {
+            Start();
+            RunManager.instance.levelCurrent = RunManager.instance.levelShop[0];
+            FreshLevel();
+        }
     }
 }
