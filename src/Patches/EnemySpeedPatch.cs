@@ -100,7 +100,7 @@ namespace IncreaseHardMod.Patches
         static class Override
         {
             [HarmonyPostfix]
-            static void Postfix(EnemyNavMeshAgent __instance) => Apply(__instance, true);
+            static void Postfix(EnemyNavMeshAgent __instance) => Apply(__instance);
         }
 
         [HarmonyPatch(typeof(EnemyNavMeshAgent), nameof(EnemyNavMeshAgent.UpdateAgent))]
@@ -127,7 +127,7 @@ namespace IncreaseHardMod.Patches
             }
 
             [HarmonyPostfix]
-            static void Postfix(EnemyNavMeshAgent __instance) => Apply(__instance, true);
+            static void Postfix(EnemyNavMeshAgent __instance) => Apply(__instance);
         }
 
         [HarmonyPatch]
