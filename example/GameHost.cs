@@ -141,12 +141,17 @@ namespace IncreaseHardMod.Example
             core.AddComponent<PhotonView>();
             core.AddComponent<Enemy>();
             core.AddComponent<EnemyVision>();
+            core.AddComponent<EnemyStateSpawn>();
+            core.AddComponent<EnemyStateChase>();
             core.AddComponent<EnemyStateStunned>();
             core.AddComponent<EnemyHealth>().health = 100;
             var body = new GameObject("Rigidbody");
             body.transform.SetParent(core.transform, false);
             body.AddComponent<Rigidbody>();
             body.AddComponent<BoxCollider>();
+            body.AddComponent<PhysGrabObject>();
+            body.AddComponent<PhysGrabObjectImpactDetector>();
+            body.AddComponent<NotValuableObject>().hasHealth = false;
             body.AddComponent<EnemyRigidbody>();
             const string path = "Enemies/Enemy - Animal";
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = enemy;

@@ -76,8 +76,6 @@ public class EnemyParent : MonoBehaviour
         Enemy.FirstSpawnPending = true;
         if (Enemy.HasHealth)
             Enemy.Health.OnSpawn();
-        if (Enemy.HasStateSpawn)
-            Enemy.StateSpawn.OnSpawn.Invoke();
     }
 
     // Hides the enemy until its despawn timer runs out; a dead enemy drops its soul first.

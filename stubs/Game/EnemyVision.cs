@@ -57,7 +57,7 @@ public class EnemyVision : MonoBehaviour
                 Vector3 target = player.transform.position + Vector3.up;
                 bool seen = DisableTimer <= 0f && !player.isDisabled
                     && Vector3.Distance(eye, target) <= range
-                    && !Physics.Linecast(eye, target, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                    && !Obstructed(eye, target, player);
                 if (seen)
                     VisionTrigger(id, player, false, false);
                 else
@@ -65,6 +65,18 @@ public class EnemyVision : MonoBehaviour
             }
             yield return new WaitForSeconds(0.5f);
         }
+    }
+
+    // Whether anything but the player's own colliders stands between the eye and the player.
+    private bool Obstructed(Vector3 eye, Vector3 target, PlayerAvatar player)
+    {
+        Vector3 line = target - eye;
+        foreach (RaycastHit hit in Physics.RaycastAll(eye, line, line.magnitude, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.GetComponentInParent<PlayerAvatar>() != player)
+                return true;
+        }
+        return false;
     }
 
     public void VisionTrigger(int playerID, PlayerAvatar player, bool culled, bool playerNear)

@@ -1,10 +1,13 @@
 using System.Linq;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Monsters;
 using UnityEngine;
 using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's enemies: their speed, spawn, sight, body and souls.
+    // The level's enemies: their speed, spawn, sight, chase and body.
     public class EnemyTests
     {
         [Fact]
@@ -16,7 +19,7 @@ namespace IncreaseHardMod.Tests
             run.levelsCompleted = 10;
             try
             {
-                EnemyNavMeshAgent nav = Animal().NavMeshAgent;
+                EnemyNavMeshAgent nav = Animal(new Vector3(3f, 0f, 3f)).NavMeshAgent;
                 float factor = EnemyBalance.Speed;
                 Assert.NotEqual(1f, factor);
                 nav.OverrideAgent(5f, 8f, 0.2f);
@@ -31,7 +34,61 @@ namespace IncreaseHardMod.Tests
             }
         }
 
-        // The game's animal that the level spawned.
-        private static Enemy Animal() => EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName == "Animal").Enemy;
+        [Fact]
+        public void ASpawnedMonsterLeavesItsSpawnStateAndHuntsAPlayer()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy witch = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Witch),
+                player.transform.position + Vector3.forward * 6f, Quaternion.identity, false)[0].Enemy;
+            StubHost.RunFrames(300);
+            Assert.Same(player, witch.TargetPlayerAvatar);
+            Assert.Contains(witch.CurrentState, new[] { EnemyState.ChaseBegin, EnemyState.Chase, EnemyState.ChaseSlow });
+        }
+
+        [Fact]
+        public void AnEnemyKeepsChasingAPlayerInSightAndShortMemoryForgetsOneOutOfSight()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy near = Animal(player.transform.position + Vector3.forward * 6f);
+            Enemy far = Animal(player.transform.position + Vector3.forward * 40f);
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ShortMemory });
+            try
+            {
+                StubHost.RunFrames(90);
+                near.SetChaseTarget(player);
+                far.SetChaseTarget(player);
+                StubHost.RunFrames(150);
+                Assert.Equal(EnemyState.Chase, near.CurrentState);
+                Assert.Equal(EnemyState.ChaseEnd, far.CurrentState);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void HeavyMonstersWeighAnEnemyDown()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.HeavyMonsters });
+            try
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                StubHost.RunFrame();
+                Assert.Equal(EnemyBalance.HeavyMass, animal.Rigidbody.rb.mass);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        // The game's animal, spawned in the level.
+        private static Enemy Animal(Vector3 at) =>
+            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1.First(s => s.name == "Enemy - Animal"),
+                at, Quaternion.identity, false)[0].Enemy;
     }
 }
