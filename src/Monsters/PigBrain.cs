@@ -205,7 +205,7 @@ namespace IncreaseHardMod.Monsters
 			if (E.HasHealth)
 			{
 				int before = E.Health.health;
-				E.Health.health = MonsterRules.PigHealth(_feeds);
+				Patches.EnemyHealthPatch.Rebase(E.Health, MonsterRules.PigHealth(_feeds));
 				// Health grows by the same amount the maximum rose, capped at the new maximum, so
 				// a hurt pig keeps its damage.
 				E.Health.healthCurrent = Mathf.Min(E.Health.health, E.Health.healthCurrent + (E.Health.health - before));

@@ -48,6 +48,13 @@ internal static class EnemyHealthPatch
         private static void Postfix(EnemyHealth __instance) => Refresh(__instance, true);
     }
 
+    // A growing enemy hands over its new unscaled health; the scaling applies on top of it.
+    internal static void Rebase(EnemyHealth health, int baseHealth)
+    {
+        States.GetValue(health, h => new State()).Base = baseHealth;
+        Refresh(health, false);
+    }
+
     internal static void Refresh(EnemyHealth health, bool preserveCurrent)
     {
         // The first health value seen on an instance is stored as its unscaled base, and all later

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's enemies: their speed, spawn, sight, chase and body.
+    // The level's enemies: their speed, spawn, sight, chase, body and the pig's growth.
     public class EnemyTests
     {
         [Fact]
@@ -84,6 +84,28 @@ namespace IncreaseHardMod.Tests
             {
                 ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
+        }
+
+        [Fact]
+        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Vector3 at = player.transform.position + Vector3.forward * 8f;
+            Enemy pig = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Pig), at, Quaternion.identity, false)[0].Enemy;
+            StubHost.RunFrames(90);
+            GameObject vase = RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab;
+            for (int meal = 0; meal < 3; meal++)
+            {
+                // A vase the player has handled, set down under the pig.
+                var offered = Object.Instantiate(vase, pig.Rigidbody.rb.position + Vector3.down, Quaternion.identity).GetComponent<PhysGrabObject>();
+                offered.lastPlayerGrabbing = player;
+                for (int i = 0; i < 600 && offered != null; i++)
+                    StubHost.RunFrame();
+                Assert.True(offered == null);
+            }
+            StubHost.RunFrames(10);
+            Assert.Equal(Mathf.CeilToInt(MonsterRules.PigHealth(3) * EnemyBalance.Health("Golden Pig")), pig.Health.health);
         }
 
         // The game's animal, spawned in the level.
