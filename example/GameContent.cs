@@ -271,6 +271,25 @@ namespace IncreaseHardMod.Example
             StubHost.RegisterResource("Effects/Part Prefab Explosion", explosion);
         }
 
+        /// <summary>
+        /// The souls that killed enemies drop, by the enemy's difficulty, as the game's asset
+        /// manager holds them: valuables marked with EnemyValuable.
+        /// </summary>
+        public static void MakeSouls(AssetManager assets)
+        {
+            assets.enemyValuableSmall = Soul("Enemy Valuable - Small", ValuableVolume.Type.Tiny, 1000f);
+            assets.enemyValuableMedium = Soul("Enemy Valuable - Medium", ValuableVolume.Type.Small, 2500f);
+            assets.enemyValuableBig = Soul("Enemy Valuable - Big", ValuableVolume.Type.Medium, 5000f);
+        }
+
+        private static GameObject Soul(string name, ValuableVolume.Type volume, float price)
+        {
+            var go = NewValuable(name, volume, price);
+            go.AddComponent<SphereCollider>().radius = 0.2f;
+            go.AddComponent<EnemyValuable>();
+            return go;
+        }
+
         private static GameObject NewValuable(string name, ValuableVolume.Type volume, float price)
         {
             var go = new GameObject(name);

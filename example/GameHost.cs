@@ -47,6 +47,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<GameManager>();
             go.AddComponent<DataDirector>();
             GameContent.MakeItems(go.AddComponent<StatsManager>());
+            GameContent.MakeSouls(go.AddComponent<AssetManager>());
             go.AddComponent<MetaManager>();
             go.AddComponent<InputManager>();
             go.AddComponent<AudioManager>();

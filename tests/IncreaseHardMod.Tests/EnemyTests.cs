@@ -2,12 +2,13 @@ using System.Linq;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Monsters;
+using IncreaseHardMod.Visuals;
 using UnityEngine;
 using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's enemies: their speed, spawn, sight, chase, body and the pig's growth.
+    // The level's enemies: their speed, spawn, sight, chase, body, souls and the pig's growth.
     public class EnemyTests
     {
         [Fact]
@@ -79,6 +80,29 @@ namespace IncreaseHardMod.Tests
                 Enemy animal = Animal(new Vector3(3f, 0f, 3f));
                 StubHost.RunFrame();
                 Assert.Equal(EnemyBalance.HeavyMass, animal.Rigidbody.rb.mass);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void AKilledEnemyDropsASoulThatBiggerSoulDropsRaises()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.BiggerSoulDrops });
+            try
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                StubHost.RunFrame();
+                animal.Health.Hurt(animal.Health.healthCurrent, Vector3.zero);
+                StubHost.RunFrame();
+                EnemyValuable soul = Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).Single();
+                Value preset = AssetManager.instance.enemyValuableSmall.GetComponent<ValuableObject>().valuePreset;
+                Assert.InRange(soul.GetComponent<ValuableObject>().dollarValueOriginal,
+                    preset.valueMin * ModConfig.BiggerSoulDropsFactor.Value, preset.valueMax * ModConfig.BiggerSoulDropsFactor.Value);
+                Assert.NotNull(soul.GetComponent<HeroAura>());
             }
             finally
             {
