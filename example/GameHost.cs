@@ -61,6 +61,8 @@ namespace IncreaseHardMod.Example
             run.levelLobbyMenu = NewLevel("Level - Lobby Menu");
             run.levelMainMenu = NewLevel("Level - Main Menu");
             run.levelCurrent = run.levels[0];
+            for (int phase = 1; phase <= 4; phase++)
+                run.moons.Add(NewMoon(phase));
             GameContent.MakeValuables(run.levels);
             go.SetActive(true);
             return go;
@@ -72,6 +74,15 @@ namespace IncreaseHardMod.Example
             level.name = name;
             level.NarrativeName = name.Replace("Level - ", "");
             return level;
+        }
+
+        private static Moon NewMoon(int phase)
+        {
+            var moon = ScriptableObject.CreateInstance<Moon>();
+            moon.name = "Moon " + phase;
+            moon.moonName = "MOON " + phase;
+            moon.moonIcon = new Texture2D(4, 4) { name = "Moon Icon " + phase };
+            return moon;
         }
 
         /// <summary>The level scene's objects, as the scene file holds them.</summary>

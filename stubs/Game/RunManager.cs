@@ -118,7 +118,7 @@ public class RunManager : MonoBehaviour
 
     public int CalculateMoonLevel(int _levelsCompleted)
     {
-        return Mathf.Clamp(_levelsCompleted / 5, 0, Mathf.Max(0, moons.Count - 1));
+        return Mathf.Clamp(_levelsCompleted / 5, 0, moons.Count);
     }
 
     public string MoonGetName(int _moonIndex)
@@ -139,10 +139,11 @@ public class RunManager : MonoBehaviour
         return moon != null ? moon.moonAttributes : new List<Moon.MoonAttribute>();
     }
 
+    // Moon 0 is none; moon 1 is the first of the list.
     private Moon MoonGet(int _moonIndex)
     {
-        if (_moonIndex < 0 || _moonIndex >= moons.Count)
+        if (_moonIndex < 1 || _moonIndex > moons.Count)
             return null;
-        return moons[_moonIndex];
+        return moons[_moonIndex - 1];
     }
 }

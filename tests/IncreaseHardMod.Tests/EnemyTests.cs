@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's enemies: their speed, spawn, sight, chase, body, souls and the pig's growth.
+    // The level's enemies: their speed, spawn, sight, chase, body, souls and the moons.
     public class EnemyTests
     {
         [Fact]
@@ -130,6 +130,33 @@ namespace IncreaseHardMod.Tests
             }
             StubHost.RunFrames(10);
             Assert.Equal(Mathf.CeilToInt(MonsterRules.PigHealth(3) * EnemyBalance.Health("Golden Pig")), pig.Health.health);
+        }
+
+        [Fact]
+        public void MoonSevenComesAfterThirtyFiveLevelsAndShieldsEnemies()
+        {
+            Game.FreshLevel();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            Level level = run.levelCurrent;
+            run.levelsCompleted = 34;
+            try
+            {
+                run.ChangeLevel(true, false, RunManager.ChangeLevelType.RunLevel);
+                Assert.Equal(7, run.moonLevel);
+                Assert.Equal("MOON 7", run.MoonGetName(run.moonLevel));
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                int health = animal.Health.healthCurrent;
+                animal.Health.Hurt(20, Vector3.zero);
+                // A tenth off, or a third off that as well when the moon's guard comes up.
+                Assert.Contains(health - animal.Health.healthCurrent, new[] { 18, 12 });
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+                run.moonLevel = run.CalculateMoonLevel(completed);
+                run.levelCurrent = level;
+            }
         }
 
         // The game's animal, spawned in the level.
