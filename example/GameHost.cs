@@ -47,9 +47,9 @@ namespace IncreaseHardMod.Example
             go.AddComponent<GameManager>();
             go.AddComponent<DataDirector>();
             GameContent.MakeItems(go.AddComponent<StatsManager>());
+            GameContent.MakeSouls(go.AddComponent<AssetManager>());
             go.AddComponent<MetaManager>().colors = Palette();
             go.AddComponent<Inventory>();
-            go.AddComponent<AssetManager>();
             go.AddComponent<InputManager>();
             go.AddComponent<AudioManager>();
             go.AddComponent<SteamLobbyManager>();
@@ -63,6 +63,8 @@ namespace IncreaseHardMod.Example
             run.levelLobbyMenu = NewLevel("Level - Lobby Menu");
             run.levelMainMenu = NewLevel("Level - Main Menu");
             run.levelCurrent = run.levels[0];
+            for (int phase = 1; phase <= 4; phase++)
+                run.moons.Add(NewMoon(phase));
             GameContent.MakeValuables(run.levels);
             go.SetActive(true);
             return go;
@@ -83,6 +85,15 @@ namespace IncreaseHardMod.Example
             level.name = name;
             level.NarrativeName = name.Replace("Level - ", "");
             return level;
+        }
+
+        private static Moon NewMoon(int phase)
+        {
+            var moon = ScriptableObject.CreateInstance<Moon>();
+            moon.name = "Moon " + phase;
+            moon.moonName = "MOON " + phase;
+            moon.moonIcon = new Texture2D(4, 4) { name = "Moon Icon " + phase };
+            return moon;
         }
 
         /// <summary>The level scene's objects, as the scene file holds them.</summary>
@@ -272,6 +283,8 @@ namespace IncreaseHardMod.Example
             core.AddComponent<PhotonView>();
             core.AddComponent<Enemy>();
             core.AddComponent<EnemyVision>();
+            core.AddComponent<EnemyStateSpawn>();
+            core.AddComponent<EnemyStateChase>();
             core.AddComponent<EnemyStateStunned>();
             core.AddComponent<EnemyStateInvestigate>();
             core.AddComponent<EnemyHealth>().health = 100;
@@ -279,6 +292,9 @@ namespace IncreaseHardMod.Example
             body.transform.SetParent(core.transform, false);
             body.AddComponent<Rigidbody>();
             body.AddComponent<BoxCollider>();
+            body.AddComponent<PhysGrabObject>();
+            body.AddComponent<PhysGrabObjectImpactDetector>();
+            body.AddComponent<NotValuableObject>().hasHealth = false;
             body.AddComponent<EnemyRigidbody>();
             const string path = "Enemies/Enemy - Animal";
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = enemy;

@@ -1,0 +1,167 @@
+using System.Linq;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Monsters;
+using IncreaseHardMod.Visuals;
+using UnityEngine;
+using Xunit;
+
+namespace IncreaseHardMod.Tests
+{
+    // The level's enemies: their speed, spawn, sight, chase, body, souls and the moons.
+    public class EnemyTests
+    {
+        [Fact]
+        public void AnOverriddenSpeedIsScaledOnceAndReturnsToTheScaledDefault()
+        {
+            Game.FreshLevel();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            run.levelsCompleted = 10;
+            try
+            {
+                EnemyNavMeshAgent nav = Animal(new Vector3(3f, 0f, 3f)).NavMeshAgent;
+                float factor = EnemyBalance.Speed;
+                Assert.NotEqual(1f, factor);
+                nav.OverrideAgent(5f, 8f, 0.2f);
+                Assert.Equal(5f * factor, nav.Agent.speed, 3);
+                Assert.Equal(8f * factor, nav.Agent.acceleration, 3);
+                StubHost.RunFrames(20);
+                Assert.Equal(nav.DefaultSpeed * factor, nav.Agent.speed, 3);
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+            }
+        }
+
+        [Fact]
+        public void ASpawnedMonsterLeavesItsSpawnStateAndHuntsAPlayer()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy witch = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Witch),
+                player.transform.position + Vector3.forward * 6f, Quaternion.identity, false)[0].Enemy;
+            StubHost.RunFrames(300);
+            Assert.Same(player, witch.TargetPlayerAvatar);
+            Assert.Contains(witch.CurrentState, new[] { EnemyState.ChaseBegin, EnemyState.Chase, EnemyState.ChaseSlow });
+        }
+
+        [Fact]
+        public void AnEnemyKeepsChasingAPlayerInSightAndShortMemoryForgetsOneOutOfSight()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Enemy near = Animal(player.transform.position + Vector3.forward * 6f);
+            Enemy far = Animal(player.transform.position + Vector3.forward * 40f);
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ShortMemory });
+            try
+            {
+                StubHost.RunFrames(90);
+                near.SetChaseTarget(player);
+                far.SetChaseTarget(player);
+                StubHost.RunFrames(150);
+                Assert.Equal(EnemyState.Chase, near.CurrentState);
+                Assert.Equal(EnemyState.ChaseEnd, far.CurrentState);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void HeavyMonstersWeighAnEnemyDown()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.HeavyMonsters });
+            try
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                StubHost.RunFrame();
+                Assert.Equal(EnemyBalance.HeavyMass, animal.Rigidbody.rb.mass);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void AKilledEnemyDropsASoulThatBiggerSoulDropsRaises()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.BiggerSoulDrops });
+            try
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                StubHost.RunFrame();
+                animal.Health.Hurt(animal.Health.healthCurrent, Vector3.zero);
+                StubHost.RunFrame();
+                EnemyValuable soul = Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).Single();
+                Value preset = AssetManager.instance.enemyValuableSmall.GetComponent<ValuableObject>().valuePreset;
+                Assert.InRange(soul.GetComponent<ValuableObject>().dollarValueOriginal,
+                    preset.valueMin * ModConfig.BiggerSoulDropsFactor.Value, preset.valueMax * ModConfig.BiggerSoulDropsFactor.Value);
+                Assert.NotNull(soul.GetComponent<HeroAura>());
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Vector3 at = player.transform.position + Vector3.forward * 8f;
+            Enemy pig = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Pig), at, Quaternion.identity, false)[0].Enemy;
+            StubHost.RunFrames(90);
+            GameObject vase = RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab;
+            for (int meal = 0; meal < 3; meal++)
+            {
+                // A vase the player has handled, set down under the pig.
+                var offered = Object.Instantiate(vase, pig.Rigidbody.rb.position + Vector3.down, Quaternion.identity).GetComponent<PhysGrabObject>();
+                offered.lastPlayerGrabbing = player;
+                for (int i = 0; i < 600 && offered != null; i++)
+                    StubHost.RunFrame();
+                Assert.True(offered == null);
+            }
+            StubHost.RunFrames(10);
+            Assert.Equal(Mathf.CeilToInt(MonsterRules.PigHealth(3) * EnemyBalance.Health("Golden Pig")), pig.Health.health);
+        }
+
+        [Fact]
+        public void MoonSevenComesAfterThirtyFiveLevelsAndShieldsEnemies()
+        {
+            Game.FreshLevel();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            Level level = run.levelCurrent;
+            run.levelsCompleted = 34;
+            try
+            {
+                run.ChangeLevel(true, false, RunManager.ChangeLevelType.RunLevel);
+                Assert.Equal(7, run.moonLevel);
+                Assert.Equal("MOON 7", run.MoonGetName(run.moonLevel));
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                int health = animal.Health.healthCurrent;
+                animal.Health.Hurt(20, Vector3.zero);
+                // A tenth off, or a third off that as well when the moon's guard comes up.
+                Assert.Contains(health - animal.Health.healthCurrent, new[] { 18, 12 });
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+                run.moonLevel = run.CalculateMoonLevel(completed);
+                run.levelCurrent = level;
+            }
+        }
+
+        // The game's animal, spawned in the level.
+        private static Enemy Animal(Vector3 at) =>
+            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1.First(s => s.name == "Enemy - Animal"),
+                at, Quaternion.identity, false)[0].Enemy;
+    }
+}
