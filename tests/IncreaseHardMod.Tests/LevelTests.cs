@@ -135,6 +135,30 @@ namespace IncreaseHardMod.Tests
             }
         }
 
+        [Fact]
+        public void DeeperLevelsAreBiggerAndHoldMoreEnemies()
+        {
+            Game.Start();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            try
+            {
+                // The director picks 7 enemies after 10 levels and 10 after 20; the scaling adds
+                // 6% (none) and 36% (4) and makes the map that much bigger.
+                foreach (var (depth, size, enemies) in new[] { (10, 1.06f, 7), (20, 1.36f, 14) })
+                {
+                    run.levelsCompleted = depth;
+                    Game.FreshLevel();
+                    Assert.Equal(size, LevelGenerator.Instance.DebugLevelSize, 3);
+                    Assert.Equal(enemies, EnemyDirector.instance.enemyList.Count);
+                }
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+            }
+        }
+
         // The truck's room, as the level's room volumes flag it.
         private static Bounds TruckBounds() => Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None)
             .Single(r => r.Truck).GetComponent<BoxCollider>().bounds;
