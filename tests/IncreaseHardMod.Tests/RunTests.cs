@@ -1,0 +1,62 @@
+using System.Linq;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Skills;
+using UnityEngine;
+using Xunit;
+
+namespace IncreaseHardMod.Tests
+{
+    // The run around the levels: skill boxes, the save's backup and the testing shortcuts.
+    public class RunTests
+    {
+        [Fact]
+        public void WalkingIntoASkillBoxGivesItsPointsOnce()
+        {
+            Game.Start();
+            var empty = new[] { ModConfig.SkillBoxWeight0, ModConfig.SkillBoxWeight1, ModConfig.SkillBoxWeight2 };
+            int[] weights = System.Array.ConvertAll(empty, w => w.Value);
+            foreach (var weight in empty)
+                weight.Value = 0;
+            string steam = null;
+            int earned = 0;
+            try
+            {
+                Game.FreshLevel();
+                StubHost.RunFrame();
+                PlayerAvatar player = GameHost.LocalPlayer;
+                steam = player.steamID;
+                earned = SkillStore.EarnedPoints(steam);
+                Vector3 start = player.transform.position, box = GameObject.Find("IHM Skill Box").transform.position;
+
+                int logged = Game.Log.Count;
+                player.transform.position = box;
+                StubHost.RunFrames(15);
+                Assert.Equal(earned + 3, SkillStore.EarnedPoints(steam));
+                Assert.True(Logged(logged, "[FocusText] SKILL BOX: +3 SKILL POINTS"));
+
+                // Back to the start and into the opened box again.
+                player.transform.position = start;
+                StubHost.RunFrames(15);
+                player.transform.position = box;
+                StubHost.RunFrames(15);
+                Assert.Equal(earned + 3, SkillStore.EarnedPoints(steam));
+            }
+            finally
+            {
+                for (int i = 0; i < empty.Length; i++)
+                    empty[i].Value = weights[i];
+                if (steam != null)
+                {
+                    REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var points);
+                    points.SetLevel(steam, earned);
+                }
+            }
+        }
+
+        // Whether a log line written since the given count ends with the text.
+        private static bool Logged(int from, string text)
+        {
+            lock (Game.Log) return Game.Log.Skip(from).Any(l => l.EndsWith(text));
+        }
+    }
+}
