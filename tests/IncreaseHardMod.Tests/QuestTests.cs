@@ -3,6 +3,7 @@ using ExitGames.Client.Photon;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Networking;
 using IncreaseHardMod.Quests;
+using IncreaseHardMod.Skills;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -58,6 +59,59 @@ namespace IncreaseHardMod.Tests
                 GameManager.instance.gameMode = 0;
             }
         }
+
+        [Fact]
+        public void QuestRanksCountPerSaveAndADeletedSaveStartsOver()
+        {
+            Game.Start();
+            RunManager run = RunManager.instance;
+            StatsManager stats = StatsManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            string save = stats.saveFileCurrent, steam = Steamworks.SteamClient.SteamId.Value.ToString();
+            int points = SkillStore.EarnedPoints(steam);
+            try
+            {
+                stats.saveFileCurrent = "Quest Save A";
+                string a = FinishLevel(level);
+                Assert.NotEqual("F 0/10", a);
+                stats.saveFileCurrent = "Quest Save B";
+                Assert.Equal("F 0/10", Rank());
+                string b = FinishLevel(level);
+
+                stats.saveFileCurrent = "Quest Save A";
+                Assert.Equal(a, Rank());
+                SemiFunc.SaveFileDelete("Quest Save A");
+                // A new save under the deleted one's name starts over; the other save keeps its rank.
+                stats.saveFileCurrent = "Quest Save A";
+                Assert.Equal("F 0/10", Rank());
+                stats.saveFileCurrent = "Quest Save B";
+                Assert.Equal(b, Rank());
+            }
+            finally
+            {
+                stats.saveFileCurrent = save;
+                run.levelCurrent = level;
+                run.levelsCompleted = completed;
+                run.moonLevel = run.CalculateMoonLevel(completed);
+                SemiFunc.StatSetRunCurrency(currency);
+                REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var earned);
+                earned.SetLevel(steam, points);
+            }
+        }
+
+        // Plays the level and leaves it for the shop; the quests that finished well count for the rank.
+        private static string FinishLevel(Level level)
+        {
+            RunManager.instance.levelCurrent = level;
+            Game.FreshLevel();
+            RunManager.instance.ChangeLevel(true, false);
+            return Rank();
+        }
+
+        // The rank line of the quest panel.
+        private static string Rank() => QuestRankInfo.Label(QuestManager.LocalRank()) + " "
+            + QuestManager.LocalRankProgress() + "/" + QuestManager.LocalRankRequirement();
 
         // The host, actor 2, sends its board to this player, a guest of the multiplayer game.
         private static void HostSends(object[] board)
