@@ -240,9 +240,9 @@ namespace IncreaseHardMod.Example
             go.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
         }
         /// <summary>
-        /// The game's valuables and effect prefabs that the plug-in builds on: a plain vase in every
-        /// run level's valuable preset, the arctic flamethrower valuable and the explosion effect
-        /// that the game loads from its resources.
+        /// The game's valuables and effect prefabs that the plug-in builds on: a plain vase and the
+        /// gumball in every run level's valuable preset, the cosmetic boxes, the arctic flamethrower
+        /// valuable and the explosion effect that the game loads from its resources.
         /// </summary>
         public static void MakeValuables(IEnumerable<Level> levels)
         {
@@ -253,8 +253,10 @@ namespace IncreaseHardMod.Example
             var preset = ScriptableObject.CreateInstance<LevelValuables>();
             preset.name = "Valuables - Generic";
             preset.small.Add(new PrefabRef { PrefabName = vase.name, ResourcePath = path, Prefab = vase });
+            preset.small.Add(Gumball());
             foreach (Level level in levels)
                 level.ValuablePresets.Add(preset);
+            CosmeticWorldObjects();
 
             var flamethrower = NewValuable("Valuable Arctic Flamethrower", ValuableVolume.Type.Big, 5000f);
             var jet = new GameObject("Flames");
@@ -271,14 +273,62 @@ namespace IncreaseHardMod.Example
             StubHost.RegisterResource("Effects/Part Prefab Explosion", explosion);
         }
 
+        /// <summary>
+        /// The gumball, a trap valuable: a hypnosis line prefab it makes one of per player, under
+        /// its own holder.
+        /// </summary>
+        private static PrefabRef Gumball()
+        {
+            var gumball = NewValuable("Valuable Gumball", ValuableVolume.Type.Small, 1000f);
+            gumball.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.4f, 0.3f);
+            var line = new GameObject("Hypnosis Line");
+            line.transform.SetParent(_holder.transform, false);
+            line.AddComponent<EyeLines>();
+            var lines = new GameObject("Hypnosis Lines");
+            lines.transform.SetParent(gumball.transform, false);
+            var trap = gumball.AddComponent<GumballValuable>();
+            trap.hypnosisLine = line;
+            trap.HypnosisLinesParenTransform = lines.transform;
+            const string path = "Valuables/02 Small/Valuable Gumball";
+            ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = gumball;
+            return new PrefabRef { PrefabName = gumball.name, ResourcePath = path, Prefab = gumball };
+        }
+
+        /// <summary>The cosmetic boxes (gacha cubes) a level's valuable director spawns, one per rarity.</summary>
+        public static List<ValuableDirector.CosmeticWorldObjectSetup> CosmeticSetups { get; } = new List<ValuableDirector.CosmeticWorldObjectSetup>();
+
+        private static void CosmeticWorldObjects()
+        {
+            foreach (SemiFunc.Rarity rarity in System.Enum.GetValues(typeof(SemiFunc.Rarity)))
+            {
+                var go = new GameObject("Cosmetic World Object " + rarity);
+                go.transform.SetParent(_holder.transform, false);
+                go.layer = LayerMask.NameToLayer("PhysGrabObject");
+                go.AddComponent<PhotonView>();
+                go.AddComponent<Rigidbody>();
+                go.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+                go.AddComponent<PhysGrabObject>();
+                go.AddComponent<CosmeticWorldObject>().rarity = rarity;
+                string path = "Cosmetics/" + go.name;
+                ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = go;
+                CosmeticSetups.Add(new ValuableDirector.CosmeticWorldObjectSetup
+                {
+                    prefab = new PrefabRef { PrefabName = go.name, ResourcePath = path, Prefab = go },
+                    rarity = rarity
+                });
+            }
+        }
+
         private static GameObject NewValuable(string name, ValuableVolume.Type volume, float price)
         {
             var go = new GameObject(name);
             go.transform.SetParent(_holder.transform, false);
+            go.layer = LayerMask.NameToLayer("PhysGrabObject");
             go.AddComponent<PhotonView>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<PhysGrabObject>();
             go.AddComponent<PhysGrabObjectImpactDetector>();
+            go.AddComponent<RoomVolumeCheck>();
             var valuable = go.AddComponent<ValuableObject>();
             valuable.volumeType = volume;
             valuable.valuePreset = ScriptableObject.CreateInstance<Value>();

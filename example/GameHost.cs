@@ -81,7 +81,7 @@ namespace IncreaseHardMod.Example
             director.SetActive(false);
             director.AddComponent<GameDirector>();
             director.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(Animal());
-            director.AddComponent<ValuableDirector>();
+            director.AddComponent<ValuableDirector>().cosmeticWorldObjectSetups.AddRange(GameContent.CosmeticSetups);
             director.AddComponent<RoundDirector>();
             director.AddComponent<ShopManager>();
             director.AddComponent<ItemManager>();
@@ -112,9 +112,27 @@ namespace IncreaseHardMod.Example
                 point.inStartRoom = i == 0;
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
+            LootFurniture(hud);
 
             LocalPlayer = MakePlayer();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        }
+
+        /// <summary>
+        /// Where the level's loot lies: tiny to big valuable volumes in two rows, and the HUD's
+        /// discovery marker holder.
+        /// </summary>
+        private static void LootFurniture(GameObject hud)
+        {
+            for (int i = 0; i < 32; i++)
+            {
+                var volume = new GameObject("Valuable Volume " + i).AddComponent<ValuableVolume>();
+                volume.VolumeType = (ValuableVolume.Type)(i % 4);
+                volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 16f : -16f);
+            }
+            var discover = new GameObject("Valuable Discover", typeof(RectTransform));
+            discover.transform.SetParent(hud.transform, false);
+            discover.AddComponent<ValuableDiscover>();
         }
 
         private static EnemySetup _animal;

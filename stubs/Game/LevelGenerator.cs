@@ -35,6 +35,8 @@ public class LevelGenerator : MonoBehaviour
             EnemyDirector.instance.AmountSetup();
             EnemySpawn();
         }
+        if (SemiFunc.RunIsLevel() && ValuableDirector.instance != null && SemiFunc.IsMasterClientOrSingleplayer())
+            yield return StartCoroutine(ValuableDirector.instance.SpawnLevelValuables());
         if (SemiFunc.IsMasterClientOrSingleplayer())
         {
             if (SemiFunc.RunIsShop() && ShopManager.instance != null)

@@ -1,4 +1,5 @@
 // Stand-in for the game's ValuableDirector: spawns the level's valuables into their volumes and keeps them listed.
+using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -34,6 +35,40 @@ public class ValuableDirector : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    // Takes the level's valuables from its presets into the per-size lists and spawns each at the next
+    // volume of its size, then a cosmetic world object in the volumes left; their Start runs on the next frame.
+    public IEnumerator SpawnLevelValuables()
+    {
+        List<PrefabRef>[] valuables = { tinyValuables, smallValuables, mediumValuables, bigValuables, wideValuables, tallValuables, veryTallValuables };
+        var volumes = new List<ValuableVolume>[valuables.Length];
+        for (int type = 0; type < valuables.Length; type++)
+        {
+            valuables[type].Clear();
+            volumes[type] = new List<ValuableVolume>();
+        }
+        foreach (LevelValuables preset in LevelGenerator.Instance.Level.ValuablePresets)
+        {
+            tinyValuables.AddRange(preset.tiny);
+            smallValuables.AddRange(preset.small);
+            mediumValuables.AddRange(preset.medium);
+            bigValuables.AddRange(preset.big);
+            wideValuables.AddRange(preset.wide);
+            tallValuables.AddRange(preset.tall);
+            veryTallValuables.AddRange(preset.veryTall);
+        }
+        foreach (ValuableVolume volume in FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None))
+            volumes[(int)volume.VolumeType].Add(volume);
+
+        var volumeIndex = new int[volumes.Length];
+        for (int type = 0; type < valuables.Length; type++)
+            foreach (PrefabRef valuable in valuables[type])
+                if (volumeIndex[type] < volumes[type].Count)
+                    SpawnValuable(valuable, volumes[type][volumeIndex[type]++]);
+        if (cosmeticWorldObjectSetups.Count > 0)
+            SpawnCosmeticWorldObject(cosmeticWorldObjectSetups[Random.Range(0, cosmeticWorldObjectSetups.Count)].rarity, volumeIndex, volumes);
+        yield return null;
     }
 
     public ValuableObject SpawnValuable(PrefabRef _valuable, ValuableVolume _volume)
