@@ -119,8 +119,8 @@ namespace IncreaseHardMod.Example
         }
 
         /// <summary>
-        /// Where the level's loot lies: tiny to big valuable volumes in two rows, and the HUD's
-        /// discovery marker holder.
+        /// Where the level's loot lies and goes: tiny to big valuable volumes in two rows, two
+        /// extraction points with their extraction room, and the HUD's discovery marker holder.
         /// </summary>
         private static void LootFurniture(GameObject hud)
         {
@@ -129,6 +129,18 @@ namespace IncreaseHardMod.Example
                 var volume = new GameObject("Valuable Volume " + i).AddComponent<ValuableVolume>();
                 volume.VolumeType = (ValuableVolume.Type)(i % 4);
                 volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 16f : -16f);
+            }
+            foreach (float x in new[] { -20f, 20f })
+            {
+                var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                point.transform.position = new Vector3(x, 0f, 25f);
+                var room = new GameObject("Extraction Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
+                room.transform.SetParent(point.transform, false);
+                var box = room.AddComponent<BoxCollider>();
+                box.isTrigger = true;
+                box.center = new Vector3(0f, 1.5f, 0f);
+                box.size = new Vector3(4f, 3f, 4f);
+                room.AddComponent<RoomVolume>().Extraction = true;
             }
             var discover = new GameObject("Valuable Discover", typeof(RectTransform));
             discover.transform.SetParent(hud.transform, false);

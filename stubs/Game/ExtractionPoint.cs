@@ -56,6 +56,7 @@ public class ExtractionPoint : MonoBehaviour
                 {
                     round.extractionPointActive = true;
                     round.extractionPointCurrent = this;
+                    round.ExtractionPointsUpdate();
                 }
                 break;
             case State.TaxReturn:

@@ -47,10 +47,9 @@ public class RoundDirector : MonoBehaviour
         haulGoal = Mathf.RoundToInt(value * 0.7f);
         extractionPointsCompleted = 0;
         allExtractionPointsCompleted = false;
-        ExtractionPointsUpdate();
     }
 
-    // Splits the remaining goal over the extraction points not yet completed.
+    // Splits the remaining goal over the extraction points not yet completed, when a point takes its goal.
     public void ExtractionPointsUpdate()
     {
         int left = Mathf.Max(1, extractionPointList.Count - extractionPointsCompleted);

@@ -1,16 +1,106 @@
+using System;
 using System.Linq;
+using IncreaseHardMod.Economy;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Skills;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's loot: Autoscan, gacha cubes and the gumball.
+    // The level's loot: extraction pay and the quota, the safety net, Autoscan, gacha cubes and the gumball.
     public class LootTests
     {
+        [Fact]
+        public void ExtractedLootPaysAtTheEconomysRateAndCountsAsItsCarriersDelivery()
+        {
+            Game.Start();
+            ModConfig.QuestsEnabled.Value = false;
+            EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
+            var run = RunManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            try
+            {
+                Game.FreshLevel();
+                PlayerAvatar player = GameHost.LocalPlayer;
+                var point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
+                var loot = ValuableDirector.instance.valuableList.ToList();
+                int value = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
+
+                // The player carries the level's loot into the extraction point and lets go.
+                foreach (var v in loot)
+                {
+                    v.physGrabObject.playerGrabbing.Add(player.physGrabber);
+                    v.physGrabObject.Teleport(point.transform.position + Vector3.up, Quaternion.identity);
+                }
+                StubHost.RunFrames(30);
+                foreach (var v in loot)
+                {
+                    v.physGrabObject.playerGrabbing.Clear();
+                    v.roomVolumeCheck.CheckSet();
+                }
+                point.StateSet(ExtractionPoint.State.Active);
+                int goal = RoundDirector.instance.extractionHaulGoal;
+                StubHost.RunFrame();
+
+                Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
+                int Pay(int units) => (int)Math.Round(units * EconomyEvents.PayMult);
+                Assert.Equal(currency + Pay((value - goal) / 1000) + Pay(goal / 1000), SemiFunc.StatGetRunCurrency());
+                run.ChangeLevel(true, false);
+                Assert.Equal(value, Assert.Single(RoundStats.Results).Delivered);
+            }
+            finally
+            {
+                ModConfig.QuestsEnabled.Value = true;
+                EconomyEvents.Set(0);
+                run.levelCurrent = level;
+                run.levelsCompleted = completed;
+                SemiFunc.StatSetRunCurrency(currency);
+            }
+        }
+
+        [Fact]
+        public void AnExtractionPointTakesItsShareOfTheScaledQuota()
+        {
+            Game.Start();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            run.levelsCompleted = 8;
+            try
+            {
+                Game.FreshLevel();
+                var round = RoundDirector.instance;
+                Assert.True(round.haulGoal > Mathf.RoundToInt(round.haulGoalMax * 0.7f));
+
+                Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
+                Assert.Equal(Mathf.CeilToInt(round.haulGoal / 2f), round.extractionHaulGoal);
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+            }
+        }
+
+        [Fact]
+        public void TheSafetyNetSpawnsLootAtFreeVolumesWhenTheLevelsLootIsGone()
+        {
+            Game.FreshLevel();
+            var loot = ValuableDirector.instance.valuableList.ToList();
+            foreach (var v in loot)
+                v.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
+            StubHost.RunFrames(420);
+
+            var volumes = Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None);
+            Assert.Contains(ValuableDirector.instance.valuableList.Except(loot),
+                v => volumes.Any(s => s.transform.position == v.transform.position));
+        }
+
         [Fact]
         public void AutoscanDiscoversTheLootWithinItsRange()
         {
