@@ -19,6 +19,7 @@ namespace IncreaseHardMod.Tests
         public void ExtractedLootPaysAtTheEconomysRateAndCountsAsItsCarriersDelivery()
         {
             Game.Start();
+            bool quests = ModConfig.QuestsEnabled.Value;
             ModConfig.QuestsEnabled.Value = false;
             EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
             var run = RunManager.instance;
@@ -56,7 +57,7 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ModConfig.QuestsEnabled.Value = true;
+                ModConfig.QuestsEnabled.Value = quests;
                 EconomyEvents.Set(0);
                 run.levelCurrent = level;
                 run.levelsCompleted = completed;
@@ -78,7 +79,7 @@ namespace IncreaseHardMod.Tests
                 Assert.True(round.haulGoal > Mathf.RoundToInt(round.haulGoalMax * 0.7f));
 
                 Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
-                Assert.Equal(Mathf.CeilToInt(round.haulGoal / 2f), round.extractionHaulGoal);
+                Assert.Equal(Mathf.CeilToInt(round.haulGoal / (float)round.extractionPointList.Count), round.extractionHaulGoal);
             }
             finally
             {
