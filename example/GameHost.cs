@@ -47,11 +47,14 @@ namespace IncreaseHardMod.Example
             go.AddComponent<GameManager>();
             go.AddComponent<DataDirector>();
             GameContent.MakeItems(go.AddComponent<StatsManager>());
-            go.AddComponent<MetaManager>();
+            go.AddComponent<MetaManager>().colors = Palette();
+            go.AddComponent<Inventory>();
+            go.AddComponent<AssetManager>();
             go.AddComponent<InputManager>();
             go.AddComponent<AudioManager>();
             go.AddComponent<SteamLobbyManager>();
             go.AddComponent<PunManager>();
+            go.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
             var run = go.AddComponent<RunManager>();
             run.levels = new List<Level> { NewLevel("Level - Manor"), NewLevel("Level - Arctic"), NewLevel("Level - Wizard") };
             run.levelShop = new List<Level> { NewLevel("Level - Shop") };
@@ -63,6 +66,15 @@ namespace IncreaseHardMod.Example
             GameContent.MakeValuables(run.levels);
             go.SetActive(true);
             return go;
+        }
+
+        /// <summary>The game's colour palette, for the player and the costumes.</summary>
+        private static List<MetaManager.ColorEntry> Palette()
+        {
+            var palette = new List<MetaManager.ColorEntry>();
+            foreach (Color color in new[] { Color.white, Color.gray, Color.black, Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta })
+                palette.Add(new MetaManager.ColorEntry { color = color });
+            return palette;
         }
 
         private static Level NewLevel(string name)
@@ -93,13 +105,34 @@ namespace IncreaseHardMod.Example
             camera.AddComponent<CameraZoom>();
             camera.transform.position = new Vector3(0f, 1.6f, -2f);
 
+            // Made inactive and filled first, so the widgets wake with their children.
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
+            hud.SetActive(false);
             hud.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             hud.AddComponent<HUDCanvas>();
             Widget<HealthUI>(hud, "Health", new Vector2(0f, 1f), new Vector2(40f, -40f));
-            Widget<EnergyUI>(hud, "Energy", new Vector2(0f, 1f), new Vector2(40f, -80f));
-            Widget<StatsUI>(hud, "Stats", new Vector2(0f, 0.5f), new Vector2(40f, 0f));
-            Widget<LevelUI>(hud, "Level", new Vector2(0.5f, 1f), new Vector2(0f, -40f));
+            Label(Widget<EnergyUI>(hud, "Energy", new Vector2(0f, 1f), new Vector2(40f, -80f)).transform, "EnergyMax", new Vector2(60f, 0f));
+            var stats = Widget<StatsUI>(hud, "Stats", new Vector2(0f, 0.5f), new Vector2(40f, 0f));
+            stats.Text = Label(stats.transform, "Upgrades", new Vector2(0f, -32f));
+            stats.textNumbers = Label(stats.transform, "Upgrade Levels", new Vector2(200f, -32f));
+            var level = Widget<LevelUI>(hud, "Level", new Vector2(0.5f, 1f), new Vector2(0f, -40f));
+            level.textNumber = Label(level.transform, "Level Number", new Vector2(200f, 0f));
+            level.objectMoon = new GameObject("Moon", typeof(RectTransform));
+            level.objectMoon.transform.SetParent(level.transform, false);
+            level.textMoon = Label(level.objectMoon.transform, "Moon Name", new Vector2(0f, -32f));
+            Widget<MissionUI>(hud, "Mission", new Vector2(0.5f, 0.5f), new Vector2(0f, 200f));
+            var inventory = new GameObject("Inventory", typeof(RectTransform));
+            inventory.transform.SetParent(hud.transform, false);
+            inventory.AddComponent<InventoryUI>();
+            for (int i = 0; i < 3; i++)
+                InventorySlot(inventory.transform, i);
+            hud.SetActive(true);
+
+            var menu = new GameObject("Menu Canvas", typeof(RectTransform));
+            menu.SetActive(false);
+            menu.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            menu.AddComponent<MenuManager>().menuPages = MenuPages();
+            menu.SetActive(true);
 
             var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
             floor.name = "Floor";
@@ -112,10 +145,65 @@ namespace IncreaseHardMod.Example
                 point.inStartRoom = i == 0;
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
+            Rooms();
+            Truck();
             LootFurniture(hud);
 
             LocalPlayer = MakePlayer();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        }
+
+        /// <summary>The level's rooms: the hall around the spawn and a far room with its level point.</summary>
+        private static void Rooms()
+        {
+            Room("Room Volume - Hall", new Vector3(0f, 2f, 2f), new Vector3(60f, 4f, 28f));
+            RoomVolume far = Room("Room Volume - Far", new Vector3(0f, 2f, 23f), new Vector3(60f, 4f, 14f));
+            var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
+            point.transform.position = new Vector3(20f, 0f, 25f);
+            point.Room = far;
+        }
+
+        /// <summary>
+        /// The truck beside the hall: its room (flagged), level point, safety spawn point,
+        /// charging station and, in a run level, the item slots the bought items are put on.
+        /// </summary>
+        private static void Truck()
+        {
+            RoomVolume room = Room("Room Volume - Truck", new Vector3(0f, 2f, -21f), new Vector3(10f, 4f, 18f));
+            room.Truck = true;
+            var point = new GameObject("Level Point Truck").AddComponent<LevelPoint>();
+            point.transform.position = new Vector3(0f, 0f, -19f);
+            point.Truck = true;
+            point.Room = room;
+            new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0f, -21f);
+
+            var station = new GameObject("Charging Station");
+            station.transform.position = new Vector3(3f, 0f, -27f);
+            var area = new GameObject("Charge Area");
+            area.transform.SetParent(station.transform, false);
+            area.transform.localPosition = new Vector3(0f, 0.5f, 1f);
+            station.AddComponent<ChargingStation>();
+
+            if (!SemiFunc.RunIsLevel())
+                return;
+            var sizes = new[] { SemiFunc.itemVolume.small, SemiFunc.itemVolume.small, SemiFunc.itemVolume.medium,
+                SemiFunc.itemVolume.medium, SemiFunc.itemVolume.large };
+            for (int i = 0; i < sizes.Length; i++)
+            {
+                var volume = new GameObject("Item Volume " + sizes[i]).AddComponent<ItemVolume>();
+                volume.itemVolume = sizes[i];
+                volume.transform.position = new Vector3(-3f, 0.5f, -16f - i * 2f);
+            }
+        }
+
+        private static RoomVolume Room(string name, Vector3 center, Vector3 size)
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("RoomVolume") };
+            go.transform.position = center;
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = size;
+            return go.AddComponent<RoomVolume>();
         }
 
         /// <summary>
@@ -172,6 +260,7 @@ namespace IncreaseHardMod.Example
             core.AddComponent<Enemy>();
             core.AddComponent<EnemyVision>();
             core.AddComponent<EnemyStateStunned>();
+            core.AddComponent<EnemyStateInvestigate>();
             core.AddComponent<EnemyHealth>().health = 100;
             var body = new GameObject("Rigidbody");
             body.transform.SetParent(core.transform, false);
@@ -186,7 +275,7 @@ namespace IncreaseHardMod.Example
             return _animal;
         }
 
-        private static void Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component
+        private static T Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(hud.transform, false);
@@ -195,7 +284,98 @@ namespace IncreaseHardMod.Example
             rect.sizeDelta = new Vector2(200f, 32f);
             rect.anchoredPosition = at;
             go.AddComponent<TMPro.TextMeshProUGUI>();
-            go.AddComponent<T>();
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A widget's text child, placed from the widget's top-left corner.</summary>
+        private static TMPro.TextMeshProUGUI Label(Transform widget, string name, Vector2 at)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(widget, false);
+            var rect = (RectTransform)go.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+            rect.sizeDelta = new Vector2(200f, 32f);
+            rect.anchoredPosition = at;
+            return go.AddComponent<TMPro.TextMeshProUGUI>();
+        }
+
+        /// <summary>One inventory slot: its icon, its number and the held item's battery.</summary>
+        private static void InventorySlot(Transform inventory, int index)
+        {
+            var go = new GameObject("Inventory Slot " + (index + 1), typeof(RectTransform));
+            go.transform.SetParent(inventory, false);
+            go.transform.localPosition = new Vector3((index - 1) * 60f, 0f, 0f);
+            var spot = go.AddComponent<InventorySpot>();
+            spot.inventorySpotIndex = index;
+            var icon = new GameObject("Icon", typeof(RectTransform));
+            icon.transform.SetParent(go.transform, false);
+            spot.inventoryIcon = icon.AddComponent<UnityEngine.UI.Image>();
+            spot.noItem = Label(go.transform, "Number", Vector2.zero);
+            spot.noItem.text = (index + 1).ToString();
+            var battery = new GameObject("Battery", typeof(RectTransform));
+            battery.transform.SetParent(go.transform, false);
+            spot.batteryVisualLogic = battery.AddComponent<BatteryVisualLogic>();
+        }
+
+        private static List<MenuManager.MenuPages> _menuPages;
+
+        /// <summary>The game's menu pages, kept inactive for the menu manager to open a copy of.</summary>
+        private static List<MenuManager.MenuPages> MenuPages()
+        {
+            if (_menuPages != null)
+                return _menuPages;
+            var prefabs = new GameObject("Menu Pages");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+            GameObject esc = Page(prefabs, "Menu Page Esc", MenuPageIndex.Escape);
+            PageButton(esc.transform, "RESUME", 80f);
+            PageButton(esc.transform, "SETTINGS", 40f);
+            esc.AddComponent<MenuPageEsc>().quitButton = PageButton(esc.transform, "QUIT", 0f);
+            GameObject color = Page(prefabs, "Menu Page Color", MenuPageIndex.Color);
+            var colors = color.AddComponent<MenuPageColor>();
+            colors.colorButtonHolder = new GameObject("Color Buttons", typeof(RectTransform)).transform;
+            colors.colorButtonHolder.SetParent(color.transform, false);
+            for (int i = 0; i < MetaManager.instance.colors.Count; i++)
+            {
+                var swatch = new GameObject("Color Button " + i, typeof(RectTransform));
+                swatch.transform.SetParent(colors.colorButtonHolder, false);
+                swatch.transform.localPosition = new Vector3(i * 40f, 0f, 0f);
+                swatch.AddComponent<UnityEngine.UI.Button>();
+                swatch.AddComponent<MenuButtonColor>().colorID = i;
+            }
+            colors.menuColorSelected = new GameObject("Color Selected", typeof(RectTransform)).AddComponent<MenuColorSelected>();
+            colors.menuColorSelected.transform.SetParent(color.transform, false);
+            PageButton(color.transform, "CONFIRM", -80f);
+            _menuPages = new List<MenuManager.MenuPages>
+            {
+                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Escape, menuPage = esc },
+                new MenuManager.MenuPages { menuPageIndex = MenuPageIndex.Color, menuPage = color }
+            };
+            return _menuPages;
+        }
+
+        private static GameObject Page(GameObject prefabs, string name, MenuPageIndex index)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(prefabs.transform, false);
+            go.AddComponent<MenuPage>().menuPageIndex = index;
+            return go;
+        }
+
+        /// <summary>A menu button with its label, one row of the page at the given height.</summary>
+        private static MenuButton PageButton(Transform page, string label, float y)
+        {
+            var go = new GameObject("Menu Button - " + label, typeof(RectTransform));
+            go.transform.SetParent(page, false);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(200f, 32f);
+            go.transform.localPosition = new Vector3(0f, y, 0f);
+            go.AddComponent<UnityEngine.UI.Button>();
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(go.transform, false);
+            text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
+            var button = go.AddComponent<MenuButton>();
+            button.buttonTextString = label;
+            return button;
         }
 
         private static GameObject _player;
@@ -227,9 +407,38 @@ namespace IncreaseHardMod.Example
             go.AddComponent<PlayerHealth>();
             go.AddComponent<PlayerController>();
             go.AddComponent<PhysGrabber>();
+            go.AddComponent<PhysGrabObject>().isPlayer = true;
             go.AddComponent<PlayerTumble>();
+            go.AddComponent<RoomVolumeCheck>();
             go.AddComponent<PlayerVoiceChat>();
+            var recorder = go.AddComponent<Photon.Voice.Unity.Recorder>();
+            recorder.RecordingEnabled = true;
+            recorder.TransmitEnabled = true;
+
+            var visuals = Part(go, "Visuals", Vector3.zero);
+            visuals.AddComponent<PlayerAvatarVisuals>().attachPointTopHeadMiddle = Part(visuals, "Head Top", new Vector3(0f, 1.8f, 0f)).transform;
+            visuals.AddComponent<PlayerCosmetics>();
+            var flashlight = Part(go, "Flashlight", new Vector3(0.2f, 1.4f, 0.3f));
+            var spot = flashlight.AddComponent<Light>();
+            spot.type = LightType.Spot;
+            spot.range = 12f;
+            spot.spotAngle = 50f;
+            flashlight.AddComponent<FlashlightController>();
+            Part(go, "Map Tool", new Vector3(0f, 1.2f, 0.4f)).AddComponent<MapToolController>();
+            var head = Part(go, "Death Head", new Vector3(0f, 1.6f, 0f));
+            head.AddComponent<PhotonView>();
+            head.AddComponent<Rigidbody>();
+            head.AddComponent<PhysGrabObject>();
+            head.AddComponent<PlayerDeathHead>().playerAvatar = avatar;
             return go;
+        }
+
+        private static GameObject Part(GameObject parent, string name, Vector3 at)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent.transform, false);
+            part.transform.localPosition = at;
+            return part;
         }
     }
 }

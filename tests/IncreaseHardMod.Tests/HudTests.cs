@@ -1,6 +1,8 @@
 using System.Linq;
 using ExitGames.Client.Photon;
+using IncreaseHardMod.Example;
 using IncreaseHardMod.Hud;
+using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Monsters;
 using IncreaseHardMod.Patches.Effects;
 using Photon.Pun;
@@ -66,6 +68,147 @@ namespace IncreaseHardMod.Tests
             Assert.True(panel == null);
             Assert.Same(replacement.transform, ToastPanel("TEST TOAST").transform.parent);
             HudNotify.Clear("test.toast");
+        }
+
+        [Fact]
+        public void ArmorShowsAVitalsRowWithItsCapUnderTheGamesEnergyWidget()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_Armor", out var armor);
+            armor.SetLevel(steamId, 5);
+            try
+            {
+                StubHost.RunFrames(2);
+                Assert.True(EnergyUI.instance != null);
+                Assert.Equal("Energy", EnergyUI.instance.name);
+                Transform row = EnergyUI.instance.transform.Find("IHM Vitals armor");
+                Assert.True(row.gameObject.activeSelf);
+                Assert.Equal("20", row.GetComponent<TextMeshProUGUI>().text);
+                Assert.EndsWith(">20%", row.Find("EnergyMax").GetComponent<TextMeshProUGUI>().text);
+            }
+            finally
+            {
+                armor.SetLevel(steamId, 0);
+            }
+        }
+
+        [Fact]
+        public void APingIsSpokenOnTheMissionLine()
+        {
+            Game.FreshLevel();
+            StubHost.PressKey(ModConfig.PingKey.Value);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(ModConfig.PingKey.Value);
+            lock (Game.Log) Assert.Contains(Game.Log, l => l.EndsWith("[FocusText] Requires Ping Anywhere"));
+        }
+
+        [Fact]
+        public void TheLevelsModifiersAreListedOnTheHud()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
+            try
+            {
+                StubHost.RunFrames(2);
+                TextMeshProUGUI mods = GameObject.Find("IHM_LevelMods").GetComponent<TextMeshProUGUI>();
+                Assert.True(mods.enabled);
+                Assert.Contains(LevelInfoHud.NameOf(ModifierType.MonstersPitTanky), mods.text);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void ALongUpgradesListShrinksToStayOnScreen()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            var raised = StatsManager.instance.dictionaryOfDictionaries.Where(e => e.Key.StartsWith("playerUpgrade")).Take(30).ToList();
+            foreach (var entry in raised) entry.Value[steamId] = 1;
+            try
+            {
+                StatsUI stats = StatsUI.instance;
+                float native = stats.Text.fontSize;
+                stats.Fetch();
+                Assert.True(stats.Text.fontSize < native);
+                Assert.Equal(stats.Text.fontSize / native, stats.textNumbers.fontSize / native, 3);
+            }
+            finally
+            {
+                foreach (var entry in raised) entry.Value.Remove(steamId);
+            }
+        }
+
+        [Fact]
+        public void TheLevelHeadingShrinksWithItsNumberBesideIt()
+        {
+            Game.FreshLevel();
+            LevelUI level = LevelUI.instance;
+            Assert.Equal(36f * .62f, level.uiText.fontSize, 3);
+            Assert.Equal(36f * .62f * 1.1f, level.textNumber.fontSize, 3);
+            var corners = new Vector3[4];
+            level.uiText.rectTransform.GetWorldCorners(corners);
+            Assert.True(Vector3.Distance((corners[2] + corners[3]) * .5f, level.textNumber.rectTransform.position) < .01f);
+            Assert.False(level.objectMoon.activeSelf);
+        }
+
+        [Fact]
+        public void EscapeOpensTheEscMenuWithTheHostsButtonsAndSkillTreeOpensTheTree()
+        {
+            Game.FreshLevel();
+            StubHost.PressKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            MenuButton[] rows = MenuPageEsc.instance.GetComponentsInChildren<MenuButton>()
+                .OrderByDescending(b => b.transform.localPosition.y).ToArray();
+            Assert.Equal(new[] { "RESUME", "SETTINGS", "SKILL TREE", "RESTART LEVEL", "RETURN TO LOBBY", "QUIT" },
+                rows.Select(b => b.buttonText.text));
+
+            rows[2].GetComponent<Button>().onClick.Invoke();
+            StubHost.RunFrame();
+            bool open = Skills.SkillTreeScreen.IsOpen;
+            bool menuClosed = MenuManager.instance.currentMenuPage == null;
+            StubHost.PressKey(KeyCode.Escape);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Escape);
+            Assert.True(open);
+            Assert.True(menuClosed);
+        }
+
+        [Fact]
+        public void AFourthInventorySlotTakesAnItemAndItsKeyDropsIt()
+        {
+            Game.FreshLevel();
+            string steamId = GameHost.LocalPlayer.steamID;
+            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_InventorySlot", out var slots);
+            slots.SetLevel(steamId, 1);
+            try
+            {
+                StubHost.RunFrames(15);
+                var spots = Inventory.instance.inventorySpots;
+                Assert.Equal(4, spots.Count);
+                Assert.Same(InventoryUI.instance.transform, spots[3].transform.parent);
+                Assert.Equal("4", spots[3].noItem.text);
+
+                var gun = PhotonNetwork.InstantiateRoomObject("Items/Item Gun Handgun", Vector3.up, Quaternion.identity)
+                    .GetComponent<ItemEquippable>();
+                gun.RequestEquip(3, -1);
+                Assert.Same(gun, spots[3].CurrentItem);
+
+                StubHost.PressKey(KeyCode.Alpha4);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(KeyCode.Alpha4);
+                Assert.Equal(ItemEquippable.ItemState.Ground, gun.currentState);
+                Assert.True(spots[3].CurrentItem == null);
+            }
+            finally
+            {
+                slots.SetLevel(steamId, 0);
+            }
         }
 
         // The host's affliction event for the local player, as MonsterAfflictions sends it.

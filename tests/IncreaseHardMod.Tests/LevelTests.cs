@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.Linq;
+using IncreaseHardMod.Courier;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Patches;
+using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Upgrades;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace IncreaseHardMod.Tests
+{
+    // The level and its truck: restarts, bought items, rooms, the ground, the charger and the
+    // courier's coin.
+    public class LevelTests
+    {
+        [Fact]
+        public void RestartingTheLevelBringsTheSameMapUpAgain()
+        {
+            Game.FreshLevel();
+            Level level = RunManager.instance.levelCurrent;
+            LevelGenerator before = LevelGenerator.Instance;
+
+            HostRunControls.RestartLevel();
+            for (int i = 0; i < 120 && !LevelGenerator.Instance.Generated; i++)
+                StubHost.RunFrame();
+
+            Assert.NotSame(before, LevelGenerator.Instance);
+            Assert.True(LevelGenerator.Instance.Generated);
+            Assert.Same(level, LevelGenerator.Instance.Level);
+        }
+
+        [Fact]
+        public void BoughtItemsAreSetInTheTruckWhereTheCourierFetchesThem()
+        {
+            Game.Start();
+            StatsManager stats = StatsManager.instance;
+            const string handgun = "Item Gun Handgun";
+            stats.itemsPurchased[handgun] = 1;
+            int owned = ModConfig.CourierOwned.Value;
+            ModConfig.CourierOwned.Value = 1;
+            try
+            {
+                Game.FreshLevel();
+                ItemGun gun = Object.FindObjectsByType<ItemGun>(FindObjectsSortMode.None).Single();
+                Assert.True(TruckBounds().Contains(gun.transform.position));
+
+                CourierManager.Instance.Request(CourierManager.Op.Fetch, gun.GetComponent<PhotonView>().ViewID, 0);
+                StubHost.RunFrame();
+                Assert.Contains(HUDCanvas.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.EndsWith(": ON IT!"));
+            }
+            finally
+            {
+                stats.itemsPurchased.Remove(handgun);
+                ModConfig.CourierOwned.Value = owned;
+            }
+        }
+
+        [Fact]
+        public void AFifthEnemyInThePlayersRoomIsHeldOff()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            var enemies = new List<Enemy>();
+            for (int i = 0; i <= RoomAttackRules.MaxThreats; i++)
+                enemies.Add(REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
+                    new Vector3(-4f + 2f * i, 0f, 4f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>());
+
+            foreach (Enemy enemy in enemies)
+                enemy.SetChaseTarget(player);
+
+            Assert.Same(player, enemies[0].TargetPlayerAvatar);
+            Assert.Null(enemies[RoomAttackRules.MaxThreats].TargetPlayerAvatar);
+        }
+
+        [Fact]
+        public void APlayerWhoFallsOutOfTheLevelIsPutBackOnItsGround()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.transform.position = new Vector3(0f, -20f, 0f);
+            StubHost.RunFrames(60 * 5);
+
+            Vector3 at = player.transform.position;
+            Assert.InRange(at.y, 0f, 1f);
+            Assert.InRange(Mathf.Abs(at.x), 0f, 30f);
+            Assert.InRange(Mathf.Abs(at.z), 0f, 30f);
+        }
+
+        [Fact]
+        public void ChargeEfficiencyMakesTheTruckChargerLastLonger()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            REPOLib.Modules.Upgrades.TryGetUpgrade(TruckUpgrades.ChargeId, out var upgrade);
+            upgrade.SetLevel(player.steamID, 2);
+            try
+            {
+                ChargingStation station = ChargingStation.instance;
+                ItemBattery battery = Object.Instantiate(StatsManager.instance.itemDictionary["Item Gun Handgun"].prefab.Prefab,
+                    station.chargeArea.position, Quaternion.identity).GetComponent<ItemBattery>();
+                battery.batteryLife = 50f;
+                float charge = station.chargeFloat;
+                StubHost.RunFrames(10);
+
+                float gained = battery.batteryLife - 50f;
+                Assert.True(gained > 0f);
+                Assert.True(TruckUpgrades.ChargeDrainMultiplier < 1f);
+                Assert.Equal(gained * 0.01f * TruckUpgrades.ChargeDrainMultiplier, charge - station.chargeFloat, 4);
+            }
+            finally
+            {
+                upgrade.SetLevel(player.steamID, 0);
+            }
+        }
+
+        [Fact]
+        public void TheCourierHidesItsCoinFarFromTheTruck()
+        {
+            float chance = ModConfig.CourierCoinChance.Value;
+            Game.Start();
+            ModConfig.CourierCoinChance.Value = 1f;
+            try
+            {
+                Game.FreshLevel();
+                StubHost.RunFrames(5);
+                CourierCoin coin = Object.FindObjectsByType<CourierCoin>(FindObjectsSortMode.None).Single();
+                Vector3 truck = LevelGenerator.Instance.LevelPathTruck.transform.position;
+                Assert.True(Vector3.Distance(coin.transform.position, truck) >= 25f);
+            }
+            finally
+            {
+                ModConfig.CourierCoinChance.Value = chance;
+            }
+        }
+
+        // The truck's room, as the level's room volumes flag it.
+        private static Bounds TruckBounds() => Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None)
+            .Single(r => r.Truck).GetComponent<BoxCollider>().bounds;
+    }
+}

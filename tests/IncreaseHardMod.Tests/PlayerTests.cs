@@ -1,0 +1,217 @@
+using System;
+using ExitGames.Client.Photon;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Networking;
+using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Skills;
+using Photon.Pun;
+using Photon.Voice.Unity;
+using UnityEngine;
+using Xunit;
+
+namespace IncreaseHardMod.Tests
+{
+    // The local player: the level's modifiers on its health and noise, the lobby it opens, and the
+    // parts of its prefab (death head, flashlight, map tool, visuals, voice recorder).
+    public class PlayerTests
+    {
+        [Fact]
+        public void ReducedPlayerHpCutsTheHealthAPlayerBringsIntoTheLevel()
+        {
+            string steam = Steamworks.SteamClient.SteamId.Value.ToString();
+            Game.Start();
+            StatsManager.instance.SetPlayerHealth(steam, 100);
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ReducedPlayerHp, PlayerHpPercent = 40 });
+            try
+            {
+                Game.FreshLevel();
+                Assert.Equal(40, GameHost.LocalPlayer.playerHealth.health);
+                Assert.Equal(100, GameHost.LocalPlayer.playerHealth.maxHealth);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                StatsManager.instance.playerHealth.Remove(steam);
+            }
+        }
+
+        [Fact]
+        public void MorePlayersRaisesTheLimitOfTheRoomALobbyOpens()
+        {
+            Game.FreshLevel();
+            GameManager manager = GameManager.instance;
+            int max = manager.maxPlayers, photon = manager.maxPlayersPhoton, room = PhotonNetwork.CurrentRoom.MaxPlayers;
+            bool enabled = ModConfig.MorePlayersEnabled.Value;
+            int configured = ModConfig.MorePlayersMax.Value;
+            ModConfig.MorePlayersEnabled.Value = true;
+            ModConfig.MorePlayersMax.Value = 10;
+            try
+            {
+                new GameObject("Network Connect").AddComponent<NetworkConnect>();
+                StubHost.RunFrame();
+                Assert.Equal(10, PhotonNetwork.CurrentRoom.MaxPlayers);
+            }
+            finally
+            {
+                ModConfig.MorePlayersEnabled.Value = enabled;
+                ModConfig.MorePlayersMax.Value = configured;
+                manager.maxPlayers = max;
+                manager.maxPlayersPhoton = photon;
+                PhotonNetwork.CurrentRoom.MaxPlayers = room;
+            }
+        }
+
+        [Fact]
+        public void SilentNightAndLoudFacilityScaleHowFarStepsAndLandingsCarry()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            EnemyParent animal = REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
+                player.transform.position + new Vector3(7f, 0f, 0f), Quaternion.identity, false)[0];
+            StubHost.RunFrame();
+            int heard = 0;
+            animal.Enemy.StateInvestigate.onInvestigateTriggered.AddListener(() => heard++);
+            try
+            {
+                player.Footstep();
+                Assert.Equal(0, heard);
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.LoudFacility });
+                player.Footstep();
+                Assert.Equal(1, heard);
+
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                player.photonView.RPC(nameof(PlayerAvatar.LandRPC), RpcTarget.All);
+                Assert.Equal(2, heard);
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.SilentNight });
+                player.photonView.RPC(nameof(PlayerAvatar.LandRPC), RpcTarget.All);
+                Assert.Equal(2, heard);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void AutoReviveBringsADeadPlayerBack()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.AutoRevive });
+            try
+            {
+                player.PlayerDeath(-1);
+                Assert.True(player.deadSet);
+                StubHost.RunFrames(30);
+                Assert.False(player.deadSet);
+                Assert.True(player.playerHealth.health > 0);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void FlashlightTuningLengthensWidensAndBrightensTheBeam()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Light beam = player.flashlightController.spotlight;
+            Action undo = Skills(player, (SkillCatalog.FlashTuning, 1), (SkillCatalog.BeamWidth, 2), (SkillCatalog.Brightness, 1));
+            try
+            {
+                StubHost.RunFrames(3);
+                float bright = ModConfig.SkillFlashBrightnessPerLevel.Value;
+                Assert.Equal(12f * (1f + ModConfig.SkillFlashRange.Value + 0.5f * bright), beam.range, 3);
+                Assert.Equal(50f * (1f + 2 * ModConfig.SkillFlashWidthPerLevel.Value), beam.spotAngle, 3);
+                Assert.Equal(1f + bright, beam.intensity, 3);
+            }
+            finally
+            {
+                undo();
+            }
+        }
+
+        [Fact]
+        public void HoldingTabRaisesTheMapWithItsInfoAndBetterMapOpensTheBigMap()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Action undo = Skills(player, (SkillCatalog.MapUplink, 1), (SkillCatalog.ActiveMonsters, 1),
+                (SkillCatalog.RespawnTimers, 1), (SkillCatalog.BetterMap, 1));
+            StubHost.PressKey(KeyCode.Tab);
+            try
+            {
+                StubHost.RunFrames(3);
+                Assert.True(Map.Instance.Active);
+                Assert.Contains("Players alive: 1", Upgrades.MapUpgrade.HudInfo);
+                Assert.Contains("Monsters active: ", Upgrades.MapUpgrade.HudInfo);
+                Assert.Contains("Respawning: ", Upgrades.MapUpgrade.HudInfo);
+                Assert.False(SpectatorMapHud.Showing);
+
+                StubHost.PressKey(ModConfig.BetterMapKey.Value);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(ModConfig.BetterMapKey.Value);
+                StubHost.RunFrame();
+                Assert.True(SpectatorMapHud.Showing);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Tab);
+                StubHost.RunFrame();
+                undo();
+            }
+        }
+
+        [Fact]
+        public void ATeammatesPingRaisesTheWingedCircletOverThePlayersHead()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            StubHost.RunFrames(70);
+            Transform circlet = player.playerAvatarVisuals.attachPointTopHeadMiddle.Find("IHM Winged Circlet");
+            Assert.False(circlet.gameObject.activeSelf);
+
+            Vector3 at = player.transform.position;
+            ModNetwork.Instance.OnEvent(new EventData
+            {
+                Code = ModNetwork.PingEventCode, Sender = 2,
+                CustomData = new object[] { (byte)PingType.Player, at.x, at.y, at.z, "Player", "Mate", player.photonView.ViewID },
+            });
+            StubHost.RunFrame();
+            Assert.True(circlet.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheVoiceWatchdogRestartsACaptureThatHearsNothing()
+        {
+            Game.FreshLevel();
+            var recorder = PlayerVoiceChat.instance.GetComponent<Recorder>();
+            var meter = recorder.LevelMeter;
+            for (int i = 0; i < 200 && recorder.LevelMeter == meter; i++)
+                StubHost.RunFrame(0.25f);
+            Assert.NotSame(meter, recorder.LevelMeter);
+            Assert.True(recorder.TransmitEnabled);
+        }
+
+        // Gives the player these skill levels; returns the undo.
+        private static Action Skills(PlayerAvatar player, params (string Node, int Level)[] levels)
+        {
+            foreach (var (node, level) in levels)
+            {
+                REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
+                upgrade.SetLevel(player.steamID, level);
+            }
+            return () =>
+            {
+                foreach (var (node, _) in levels)
+                {
+                    REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
+                    upgrade.SetLevel(player.steamID, 0);
+                }
+            };
+        }
+    }
+}
