@@ -207,8 +207,9 @@ namespace IncreaseHardMod.Example
         }
 
         /// <summary>
-        /// Where the level's loot lies and goes: tiny to big valuable volumes in two rows, two
-        /// extraction points with their extraction room, and the HUD's discovery marker holder.
+        /// Where the level's loot lies and goes: tiny to big valuable volumes in a row in the hall and
+        /// one in the far room, two extraction points with their extraction room at the far wall, and
+        /// the HUD's discovery marker holder.
         /// </summary>
         private static void LootFurniture(GameObject hud)
         {
@@ -216,12 +217,12 @@ namespace IncreaseHardMod.Example
             {
                 var volume = new GameObject("Valuable Volume " + i).AddComponent<ValuableVolume>();
                 volume.VolumeType = (ValuableVolume.Type)(i % 4);
-                volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 16f : -16f);
+                volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 14f : 20f);
             }
-            foreach (float x in new[] { -20f, 20f })
+            foreach (float x in new[] { -12f, 12f })
             {
                 var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
-                point.transform.position = new Vector3(x, 0f, 25f);
+                point.transform.position = new Vector3(x, 0f, 26f);
                 var room = new GameObject("Extraction Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
                 room.transform.SetParent(point.transform, false);
                 var box = room.AddComponent<BoxCollider>();

@@ -41,10 +41,7 @@ namespace IncreaseHardMod.Tests
                 }
                 StubHost.RunFrames(30);
                 foreach (var v in loot)
-                {
                     v.physGrabObject.playerGrabbing.Clear();
-                    v.roomVolumeCheck.CheckSet();
-                }
                 point.StateSet(ExtractionPoint.State.Active);
                 int goal = RoundDirector.instance.extractionHaulGoal;
                 StubHost.RunFrame();
