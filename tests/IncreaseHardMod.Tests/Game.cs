@@ -44,6 +44,13 @@ namespace IncreaseHardMod.Tests
             StubHost.RunFrames(2);
         }
 
+        /// <summary>Sends the level's monsters away for the rest of the test, as a despawn does.</summary>
+        internal static void MonstersLeave()
+        {
+            foreach (EnemyParent enemy in EnemyDirector.instance.enemiesSpawned.ToArray())
+                enemy.Despawn();
+        }
+
         /// <summary>Sets the run's level to the shop and loads the level scene as FreshLevel does.</summary>
         internal static void Shop()
         {

@@ -54,6 +54,7 @@ namespace IncreaseHardMod.Tests
         public void AHandgunShotCarriesItsShooterSoHandgunDamageCounts()
         {
             Game.FreshLevel();
+            Game.MonstersLeave();
             PlayerAvatar player = GameHost.LocalPlayer;
             Enemy animal = Animal();
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
@@ -145,6 +146,7 @@ namespace IncreaseHardMod.Tests
         public void SapperCutsTheDamageOfYourOwnGrenade()
         {
             Game.FreshLevel();
+            Game.MonstersLeave();
             PlayerAvatar player = GameHost.LocalPlayer;
             int plain = OwnBlast(player);
             Skill(SkillCatalog.Sapper).SetLevel(player.steamID, 3);
@@ -232,12 +234,13 @@ namespace IncreaseHardMod.Tests
             return item.GetComponent<ItemBattery>();
         }
 
-        // Fires one shot and answers the damage its bullet dealt.
+        // Fires one shot, from the same roll each time, and answers the damage its bullet dealt.
         private static int Hit(ItemGun gun, Enemy enemy)
         {
             int health = enemy.Health.healthCurrent;
             gun.itemBattery.batteryLife = 100f;
             gun.shootCooldownTimer = 0f;
+            Random.InitState(7);
             Assert.True(gun.Shoot());
             StubHost.RunFrames(15);
             return health - enemy.Health.healthCurrent;

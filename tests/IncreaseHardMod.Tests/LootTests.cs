@@ -1,0 +1,166 @@
+using System;
+using System.Linq;
+using IncreaseHardMod.Economy;
+using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Skills;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace IncreaseHardMod.Tests
+{
+    // The level's loot: extraction pay and the quota, the safety net, Autoscan, gacha cubes and the gumball.
+    public class LootTests
+    {
+        [Fact]
+        public void ExtractedLootPaysAtTheEconomysRateAndCountsAsItsCarriersDelivery()
+        {
+            Game.Start();
+            bool quests = ModConfig.QuestsEnabled.Value;
+            ModConfig.QuestsEnabled.Value = false;
+            EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
+            var run = RunManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            try
+            {
+                Game.FreshLevel();
+                PlayerAvatar player = GameHost.LocalPlayer;
+                var point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
+                var loot = ValuableDirector.instance.valuableList.ToList();
+                int value = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
+
+                // The player carries the level's loot into the extraction point and lets go.
+                foreach (var v in loot)
+                {
+                    v.physGrabObject.playerGrabbing.Add(player.physGrabber);
+                    v.physGrabObject.Teleport(point.transform.position + Vector3.up, Quaternion.identity);
+                }
+                StubHost.RunFrames(30);
+                foreach (var v in loot)
+                    v.physGrabObject.playerGrabbing.Clear();
+                point.StateSet(ExtractionPoint.State.Active);
+                int goal = RoundDirector.instance.extractionHaulGoal;
+                StubHost.RunFrame();
+
+                Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
+                int Pay(int units) => (int)Math.Round(units * EconomyEvents.PayMult);
+                Assert.Equal(currency + Pay((value - goal) / 1000) + Pay(goal / 1000), SemiFunc.StatGetRunCurrency());
+                run.ChangeLevel(true, false);
+                Assert.Equal(value, Assert.Single(RoundStats.Results).Delivered);
+            }
+            finally
+            {
+                ModConfig.QuestsEnabled.Value = quests;
+                EconomyEvents.Set(0);
+                run.levelCurrent = level;
+                run.levelsCompleted = completed;
+                SemiFunc.StatSetRunCurrency(currency);
+            }
+        }
+
+        [Fact]
+        public void AnExtractionPointTakesItsShareOfTheScaledQuota()
+        {
+            Game.Start();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted;
+            run.levelsCompleted = 8;
+            try
+            {
+                Game.FreshLevel();
+                var round = RoundDirector.instance;
+                Assert.True(round.haulGoal > Mathf.RoundToInt(round.haulGoalMax * 0.7f));
+
+                Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
+                Assert.Equal(Mathf.CeilToInt(round.haulGoal / (float)round.extractionPointList.Count), round.extractionHaulGoal);
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+            }
+        }
+
+        [Fact]
+        public void TheSafetyNetSpawnsLootAtFreeVolumesWhenTheLevelsLootIsGone()
+        {
+            Game.FreshLevel();
+            var loot = ValuableDirector.instance.valuableList.ToList();
+            foreach (var v in loot)
+                v.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
+            StubHost.RunFrames(420);
+
+            var volumes = Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None);
+            Assert.Contains(ValuableDirector.instance.valuableList.Except(loot),
+                v => volumes.Any(s => s.transform.position == v.transform.position));
+        }
+
+        [Fact]
+        public void AutoscanDiscoversTheLootWithinItsRange()
+        {
+            Game.Start();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            REPOLib.Modules.Upgrades.TryGetUpgrade(SkillCatalog.Autoscan, out var autoscan);
+            autoscan.SetLevel(player.steamID, SkillCatalog.Find(SkillCatalog.Autoscan).MaxLevel);
+            try
+            {
+                Game.FreshLevel();
+                player = GameHost.LocalPlayer;
+                StubHost.RunFrames(70);
+
+                float range = ModConfig.AutoscanMaxLevel.Value * ModConfig.AutoscanRangePerLevel.Value;
+                var loot = ValuableDirector.instance.valuableList;
+                Assert.Contains(loot, v => !v.discovered);
+                Assert.All(loot, v => Assert.Equal(Vector3.Distance(v.transform.position, player.transform.position) <= range, v.discovered));
+                Assert.Equal(loot.Where(v => v.discovered).Select(v => v.physGrabObject),
+                    ValuableDiscover.instance.graphics.Select(g => g.target));
+            }
+            finally
+            {
+                autoscan.SetLevel(player.steamID, 0);
+            }
+        }
+
+        [Fact]
+        public void ALevelHoldsAGachaCubeAndMoreGachaCubesAddsItsExtra()
+        {
+            Game.FreshLevel();
+            Assert.Single(Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None));
+
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MoreGachaCubes });
+            try
+            {
+                Game.FreshLevel();
+                Assert.Equal(1 + ModConfig.ExtraGachaCubesPerSpawn.Value,
+                    Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void TheGumballGivesAPlayerWhoJoinsLaterAHypnosisLine()
+        {
+            Game.FreshLevel();
+            var gumball = Object.FindObjectsByType<GumballValuable>(FindObjectsSortMode.None).Single();
+            var joiner = PhotonNetwork.Instantiate("Player", Vector3.zero, Quaternion.identity);
+            try
+            {
+                StubHost.RunFrames(2);
+                Assert.Equal(new[] { GameHost.LocalPlayer, joiner.GetComponent<PlayerAvatar>() },
+                    gumball.GetComponentsInChildren<EyeLines>(true).Select(l => l.targetPlayer));
+            }
+            finally
+            {
+                Object.Destroy(joiner);
+                StubHost.RunFrame();
+            }
+        }
+    }
+}
