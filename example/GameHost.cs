@@ -104,7 +104,7 @@ namespace IncreaseHardMod.Example
             director.SetActive(false);
             director.AddComponent<GameDirector>();
             director.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(Animal());
-            director.AddComponent<ValuableDirector>();
+            director.AddComponent<ValuableDirector>().cosmeticWorldObjectSetups.AddRange(GameContent.CosmeticSetups);
             director.AddComponent<RoundDirector>();
             director.AddComponent<ShopManager>();
             director.AddComponent<ItemManager>();
@@ -160,6 +160,7 @@ namespace IncreaseHardMod.Example
             Truck();
             if (SemiFunc.RunIsShop())
                 BuildShop();
+            LootFurniture(hud);
 
             LocalPlayer = MakePlayer();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
@@ -257,6 +258,36 @@ namespace IncreaseHardMod.Example
             for (int i = 0; i < sizes.Length; i++)
                 Slot(sizes[i], new Vector3(-6f + i % 7 * 2f, 0.3f, i < 7 ? 3f : -3f), null);
             new GameObject("Shop Keeper").AddComponent<ShopKeeper>().transform.position = new Vector3(6f, 0f, 6f);
+        }
+
+        /// <summary>
+        /// Where the level's loot lies and goes: tiny to big valuable volumes in a row in the hall and
+        /// one in the far room, two extraction points with their extraction room at the far wall, and
+        /// the HUD's discovery marker holder.
+        /// </summary>
+        private static void LootFurniture(GameObject hud)
+        {
+            for (int i = 0; i < 32; i++)
+            {
+                var volume = new GameObject("Valuable Volume " + i).AddComponent<ValuableVolume>();
+                volume.VolumeType = (ValuableVolume.Type)(i % 4);
+                volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 14f : 20f);
+            }
+            foreach (float x in new[] { -12f, 12f })
+            {
+                var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                point.transform.position = new Vector3(x, 0f, 26f);
+                var room = new GameObject("Extraction Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
+                room.transform.SetParent(point.transform, false);
+                var box = room.AddComponent<BoxCollider>();
+                box.isTrigger = true;
+                box.center = new Vector3(0f, 1.5f, 0f);
+                box.size = new Vector3(4f, 3f, 4f);
+                room.AddComponent<RoomVolume>().Extraction = true;
+            }
+            var discover = new GameObject("Valuable Discover", typeof(RectTransform));
+            discover.transform.SetParent(hud.transform, false);
+            discover.AddComponent<ValuableDiscover>();
         }
 
         private static EnemySetup _animal;

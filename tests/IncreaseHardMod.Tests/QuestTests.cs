@@ -40,6 +40,7 @@ namespace IncreaseHardMod.Tests
         public void LightsOutCountsDarkMovingTimeWithNoOtherTimedQuest()
         {
             Game.FreshLevel();
+            Game.MonstersLeave();
             var board = new List<object> { 1 };
             board.AddRange(Record(1, ObjectiveType.LightsOut, 120, "Lights out", false));
             // The host that sent this board leaves, and this player carries on as the host.
