@@ -1,7 +1,9 @@
 using System.Linq;
 using IncreaseHardMod.Challenges;
+using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Patches.Effects;
+using IncreaseHardMod.Skills;
 using IncreaseHardMod.Valuables;
 using TMPro;
 using UnityEngine;
@@ -84,6 +86,60 @@ namespace IncreaseHardMod.Tests
             Assert.Equal(new Vector3(5f, 0.2f, -5f), buried.transform.position);
             Assert.Equal(new Vector3(-5f, 0.17f, -5f), resting.transform.position);
             Assert.Contains(Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None), t => t.text == "Relocated stuck loot: Vase");
+        }
+
+        [Fact]
+        public void AShrineStartedWithEIsWonByKillsOrLostOnTime()
+        {
+            Game.Start();
+            string steam = Steamworks.SteamClient.SteamId.Value.ToString();
+            int points = SkillStore.EarnedPoints(steam);
+            try
+            {
+                int from = StartShrine("CULL");
+                for (int i = 0; i < 40 && !RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "); i++)
+                {
+                    foreach (EnemyParent enemy in EnemyDirector.instance.enemiesSpawned.ToList())
+                        if (enemy.Spawned && enemy.Enemy.Health.healthCurrent > 0)
+                            enemy.Enemy.Health.Hurt(enemy.Enemy.Health.healthCurrent, Vector3.zero);
+                    StubHost.RunFrames(10, 0.1f);
+                }
+                Assert.True(RunTests.Logged(from, "[Challenge] Cull won (kills)"));
+                Assert.True(RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "));
+
+                from = StartShrine("TARGET PRACTICE");
+                StubHost.RunFrames(92, 0.5f);
+                Assert.True(RunTests.Logged(from, "[Challenge] Targets lost (time)"));
+                Assert.True(RunTests.Logged(from, "[FocusText] CHALLENGE FAILED"));
+            }
+            finally
+            {
+                REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var earned);
+                earned.SetLevel(steam, points);
+            }
+        }
+
+        // Loads the first seeded level whose shrine holds this challenge and starts it with E from
+        // beside the shrine; returns the log's count before the start.
+        private static int StartShrine(string challenge)
+        {
+            TextMeshPro label = null;
+            for (int seed = 0; seed < 50 && label?.text != challenge; seed++)
+            {
+                Random.InitState(seed);
+                Game.FreshLevel();
+                label = GameObject.Find("IHM Challenge Shrine")?.GetComponentInChildren<TextMeshPro>();
+            }
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.transform.position = label.transform.root.position + Vector3.back;
+            StubHost.RunFrame();
+            Assert.Equal("[E] START · " + challenge, label.text);
+            int from = Game.Log.Count;
+            StubHost.PressKey(KeyCode.E);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.E);
+            StubHost.RunFrame();
+            return from;
         }
 
         private static GameObject Soul(Vector3 at)

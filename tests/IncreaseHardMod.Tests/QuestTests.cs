@@ -106,6 +106,7 @@ namespace IncreaseHardMod.Tests
         {
             RunManager.instance.levelCurrent = level;
             Game.FreshLevel();
+            Game.MonstersLeave();
             RunManager.instance.ChangeLevel(true, false);
             return Rank();
         }

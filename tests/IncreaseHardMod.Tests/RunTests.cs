@@ -22,7 +22,7 @@ namespace IncreaseHardMod.Tests
             try
             {
                 Game.FreshLevel();
-                StubHost.RunFrame();
+                Game.MonstersLeave();
                 PlayerAvatar player = GameHost.LocalPlayer;
                 steam = player.steamID;
                 earned = SkillStore.EarnedPoints(steam);
@@ -53,10 +53,10 @@ namespace IncreaseHardMod.Tests
             }
         }
 
-        // Whether a log line written since the given count ends with the text.
-        private static bool Logged(int from, string text)
+        // Whether a log line written since the given count holds the text.
+        internal static bool Logged(int from, string text)
         {
-            lock (Game.Log) return Game.Log.Skip(from).Any(l => l.EndsWith(text));
+            lock (Game.Log) return Game.Log.Skip(from).Any(l => l.Contains(text));
         }
     }
 }
