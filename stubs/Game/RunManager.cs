@@ -97,6 +97,9 @@ public class RunManager : MonoBehaviour
 
         levelIsShop = SemiFunc.IsLevelShop(levelCurrent);
         moonLevel = CalculateMoonLevel(levelsCompleted);
+        // With the new level known, the save of a lost run is deleted.
+        if (DataDirector.instance != null)
+            DataDirector.instance.SaveDeleteCheck(false);
         if (SemiFunc.IsMasterClient() && runManagerPUN != null && levelCurrent != null)
             runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, levelCurrent.name, levelsCompleted, allPlayersDead);
         // The level scene loads again and its generator builds the current level.

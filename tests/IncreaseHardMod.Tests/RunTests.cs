@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Skills;
@@ -50,6 +51,39 @@ namespace IncreaseHardMod.Tests
                     REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var points);
                     points.SetLevel(steam, earned);
                 }
+            }
+        }
+
+        [Fact]
+        public void ALostRunBacksTheSaveUpAndKeepsIt()
+        {
+            Game.FreshLevel();
+            RunManager run = RunManager.instance;
+            StatsManager stats = StatsManager.instance;
+            Level level = run.levelCurrent;
+            string save = stats.saveFileCurrent, data = Application.persistentDataPath;
+            string kept = Path.Combine(data, "saves", "Lost Run"), backups = Path.Combine(data, "saves_IncreaseHardMod_backups");
+            bool vote = ModConfig.FailVoteEnabled.Value;
+            ModConfig.FailVoteEnabled.Value = false;
+            try
+            {
+                stats.saveFileCurrent = "Lost Run";
+                SemiFunc.SaveFileSave();
+                // Every player died: the level fails and the run is over.
+                run.ChangeLevel(false, true);
+                Assert.True(File.Exists(Path.Combine(kept, "Lost Run.json")));
+                Assert.True(File.Exists(Path.Combine(Directory.GetDirectories(backups, "Lost Run_*").Single(), "Lost Run.json")));
+            }
+            finally
+            {
+                ModConfig.FailVoteEnabled.Value = vote;
+                stats.saveFileCurrent = save;
+                run.levelCurrent = level;
+                run.allPlayersDead = false;
+                if (Directory.Exists(kept))
+                    Directory.Delete(kept, true);
+                if (Directory.Exists(backups))
+                    Directory.Delete(backups, true);
             }
         }
 
