@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Skills;
+using IncreaseHardMod.Testing;
 using UnityEngine;
 using Xunit;
 
@@ -84,6 +85,38 @@ namespace IncreaseHardMod.Tests
                     Directory.Delete(kept, true);
                 if (Directory.Exists(backups))
                     Directory.Delete(backups, true);
+            }
+        }
+
+        [Fact]
+        public void TheTestingSectionBlocksDamageAndSetsTheShopsMoney()
+        {
+            Game.Start();
+            var (invulnerable, money) = (TestShortcuts.FullInvulnerability, TestShortcuts.ShopCurrency);
+            bool blocked = invulnerable.Value;
+            int wanted = money.Value, currency = SemiFunc.StatGetRunCurrency();
+            Level level = RunManager.instance.levelCurrent;
+            try
+            {
+                foreach (bool on in new[] { true, false })
+                {
+                    invulnerable.Value = on;
+                    money.Value = on ? 50 : 0;
+                    SemiFunc.StatSetRunCurrency(3);
+                    Game.Shop();
+                    PlayerHealth health = GameHost.LocalPlayer.playerHealth;
+                    int before = health.health;
+                    health.Hurt(10, false);
+                    Assert.Equal(on ? before : before - 10, health.health);
+                    Assert.Equal(on ? 50 : 3, SemiFunc.StatGetRunCurrency());
+                }
+            }
+            finally
+            {
+                invulnerable.Value = blocked;
+                money.Value = wanted;
+                SemiFunc.StatSetRunCurrency(currency);
+                RunManager.instance.levelCurrent = level;
             }
         }
 
