@@ -122,6 +122,27 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void HoldingTabShowsTheModifiersDescriptionsOnTheMap()
+        {
+            Game.FreshLevel();
+            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
+            StubHost.PressKey(KeyCode.Tab);
+            try
+            {
+                StubHost.RunFrames(3);
+                TextMeshProUGUI details = GameObject.Find("IHM_LevelModDescriptions").GetComponent<TextMeshProUGUI>();
+                Assert.True(details.enabled);
+                Assert.Contains(ModConfig.ModifierDescription(ModifierType.MonstersPitTanky), details.text);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Tab);
+                StubHost.RunFrame();
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
         public void ALongUpgradesListShrinksToStayOnScreen()
         {
             Game.FreshLevel();

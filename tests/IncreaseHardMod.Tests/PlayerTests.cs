@@ -196,6 +196,34 @@ namespace IncreaseHardMod.Tests
             Assert.True(recorder.TransmitEnabled);
         }
 
+        [Fact]
+        public void DodgeRollThrowsThePlayerSidewaysWithThePerkAndWaitsForItsCooldown()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Assert.Equal(Vector3.zero, Dodge(player));
+            Action undo = Skills(player, (SkillCatalog.DodgeRoll, 1));
+            try
+            {
+                Assert.Equal(new Vector3(7.5f, 1.5f, 0f), Dodge(player));
+                Assert.Equal(Vector3.zero, Dodge(player));
+            }
+            finally
+            {
+                undo();
+            }
+        }
+
+        // Presses the dodge key once; returns the velocity it gave the player.
+        private static Vector3 Dodge(PlayerAvatar player)
+        {
+            player.rb.linearVelocity = Vector3.zero;
+            StubHost.PressKey(ModConfig.DodgeKey.Value);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(ModConfig.DodgeKey.Value);
+            return player.rb.linearVelocity;
+        }
+
         // Gives the player these skill levels; returns the undo.
         private static Action Skills(PlayerAvatar player, params (string Node, int Level)[] levels)
         {
