@@ -297,16 +297,34 @@ namespace IncreaseHardMod.Example
         /// </summary>
         public static void MakeSouls(AssetManager assets)
         {
-            assets.enemyValuableSmall = Soul("Enemy Valuable - Small", ValuableVolume.Type.Tiny, 1000f);
-            assets.enemyValuableMedium = Soul("Enemy Valuable - Medium", ValuableVolume.Type.Small, 2500f);
-            assets.enemyValuableBig = Soul("Enemy Valuable - Big", ValuableVolume.Type.Medium, 5000f);
+            GameObject explosion = SoulExplosion();
+            assets.enemyValuableSmall = Soul("Enemy Valuable - Small", ValuableVolume.Type.Tiny, 1000f, explosion);
+            assets.enemyValuableMedium = Soul("Enemy Valuable - Medium", ValuableVolume.Type.Small, 2500f, explosion);
+            assets.enemyValuableBig = Soul("Enemy Valuable - Big", ValuableVolume.Type.Medium, 5000f, explosion);
         }
 
-        private static GameObject Soul(string name, ValuableVolume.Type volume, float price)
+        private static GameObject Soul(string name, ValuableVolume.Type volume, float price, GameObject explosion)
         {
             var go = NewValuable(name, volume, price);
             go.AddComponent<SphereCollider>().radius = 0.2f;
-            go.AddComponent<EnemyValuable>();
+            go.AddComponent<EnemyValuable>().explosionPrefab = explosion;
+            return go;
+        }
+
+        /// <summary>The blast a broken soul leaves: its explosion and the explosion's hurt collider.</summary>
+        private static GameObject SoulExplosion()
+        {
+            var go = new GameObject("Enemy Valuable Explosion");
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<EnemyValuableExplosion>();
+            var effect = go.AddComponent<ParticlePrefabExplosion>();
+            effect.explosionSize = 2f;
+            effect.explosionDamage = 10;
+            effect.explosionDamageEnemy = 20;
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(go.transform, false);
+            hurt.AddComponent<SphereCollider>().isTrigger = true;
+            effect.HurtCollider = hurt.AddComponent<HurtCollider>();
             return go;
         }
 

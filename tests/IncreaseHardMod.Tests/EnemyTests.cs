@@ -111,6 +111,29 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void ABrokenSoulExplodesHarderUnderTheModifierAndHarderStillOnTheMoons()
+        {
+            Game.FreshLevel();
+            var run = RunManager.instance;
+            int moon = run.moonLevel;
+            try
+            {
+                int plain = SoulBlast();
+                Assert.True(plain > 0);
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.SoulsExplodeHarder });
+                float factor = ModConfig.SoulsExplodeHarderFactor.Value;
+                Assert.Equal(Mathf.RoundToInt(plain * factor), SoulBlast());
+                run.moonLevel = 5;
+                Assert.Equal(Mathf.RoundToInt(plain * factor * 2f), SoulBlast());
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                run.moonLevel = moon;
+            }
+        }
+
+        [Fact]
         public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
         {
             Game.FreshLevel();
@@ -157,6 +180,19 @@ namespace IncreaseHardMod.Tests
                 run.moonLevel = run.CalculateMoonLevel(completed);
                 run.levelCurrent = level;
             }
+        }
+
+        // A soul breaks beside the local player at full health; returns the health its blast took.
+        private static int SoulBlast()
+        {
+            PlayerHealth health = GameHost.LocalPlayer.playerHealth;
+            health.health = health.maxHealth;
+            var soul = Object.Instantiate(AssetManager.instance.enemyValuableSmall,
+                GameHost.LocalPlayer.transform.position + Vector3.up, Quaternion.identity).GetComponent<ValuableObject>();
+            StubHost.RunFrame();
+            soul.GetComponent<PhysGrabObjectImpactDetector>().Break(soul.dollarValueCurrent, soul.transform.position, 2, true);
+            StubHost.RunFrames(20);
+            return health.maxHealth - health.health;
         }
 
         // The game's animal, spawned in the level.
