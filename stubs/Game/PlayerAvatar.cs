@@ -121,6 +121,15 @@ public class PlayerAvatar : MonoBehaviour
         isDisabled = true;
         if (playerHealth != null) playerHealth.health = 0;
         if (playerDeathHead != null) playerDeathHead.triggered = true;
+        if (isLocal) SetSpectate();
+    }
+
+    // The dead local player watches through the spectate camera.
+    public void SetSpectate()
+    {
+        spectating = true;
+        if (SpectateCamera.instance == null)
+            new GameObject("Spectate Camera").AddComponent<SpectateCamera>().player = this;
     }
 
     public void Revive(bool _revivedByTruck)
@@ -137,6 +146,9 @@ public class PlayerAvatar : MonoBehaviour
         if (playerHealth != null)
             playerHealth.health = _revivedByTruck ? playerHealth.maxHealth : Mathf.Max(1, playerHealth.health);
         if (playerDeathHead != null) playerDeathHead.triggered = false;
+        if (!isLocal) return;
+        spectating = false;
+        if (SpectateCamera.instance != null) Destroy(SpectateCamera.instance.gameObject);
     }
 
     [PunRPC]

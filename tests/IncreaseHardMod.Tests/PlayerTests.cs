@@ -114,6 +114,33 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void HeadLeapRaisesTheJumpOfADeadPlayersHeadAndHeadRechargeRefillsItsEnergy()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.PlayerDeath(-1);
+            StubHost.RunFrame();
+            SpectateCamera spectate = SpectateCamera.instance;
+            float plain = HeadJump(player);
+            Assert.True(plain > 0f);
+            StubHost.RunFrames(60);
+            Assert.Equal(0.75f, spectate.headEnergy);
+
+            Action undo = Skills(player, (SkillCatalog.HeadLeap, 2), (SkillCatalog.HeadRecharge, 1));
+            try
+            {
+                Assert.Equal(plain * Mathf.Sqrt(DeathHeadPerks.LeapDistance(2)), HeadJump(player), 3);
+                float spent = spectate.headEnergy;
+                StubHost.RunFrames(60);
+                Assert.True(spectate.headEnergy > spent);
+            }
+            finally
+            {
+                undo();
+            }
+        }
+
+        [Fact]
         public void FlashlightTuningLengthensWidensAndBrightensTheBeam()
         {
             Game.FreshLevel();
@@ -212,6 +239,18 @@ namespace IncreaseHardMod.Tests
             {
                 undo();
             }
+        }
+
+        // The dead player presses jump once; returns the upward speed it gave the head.
+        private static float HeadJump(PlayerAvatar player)
+        {
+            Rigidbody head = player.playerDeathHead.physGrabObject.rb;
+            head.linearVelocity = Vector3.zero;
+            StubHost.PressKey(KeyCode.Space);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Space);
+            StubHost.RunFrames(3);
+            return head.linearVelocity.y;
         }
 
         // Presses the dodge key once; returns the velocity it gave the player.
