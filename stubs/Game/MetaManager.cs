@@ -47,11 +47,13 @@ public class MetaManager : MonoBehaviour
         cosmeticTokens[_rarity] = cosmeticTokens.TryGetValue(_rarity, out int count) ? count + 1 : 1;
     }
 
-    // Applies the equipped colours to the local player.
+    // Puts the equipped cosmetics and colours on the local player.
     public void CosmeticPlayerUpdateLocal(bool _sync, bool _colors)
     {
         PlayerAvatar local = PlayerAvatar.instance;
-        if (local != null && local.playerCosmetics != null)
-            local.playerCosmetics.SetupColorsLogic((int[])colorsEquipped.Clone());
+        if (local == null || local.playerCosmetics == null)
+            return;
+        local.playerCosmetics.SetupCosmeticsLogic(cosmeticEquipped.ToArray());
+        local.playerCosmetics.SetupColorsLogic((int[])colorsEquipped.Clone());
     }
 }

@@ -212,6 +212,29 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AnEquippedCostumeIsWornInTheColourChosenForItsSlot()
+        {
+            Game.FreshLevel();
+            MetaManager meta = MetaManager.instance;
+            int hat = (int)SemiFunc.CosmeticType.Hat, colour = meta.colorsEquipped[hat];
+            int hood = meta.cosmeticAssets.FindIndex(a => a.assetName == "Plush Shark Hood");
+            meta.cosmeticEquipped.Add(hood);
+            try
+            {
+                meta.CosmeticColorSet(hat, 3);
+                Cosmetic worn = GameHost.LocalPlayer.playerAvatarVisuals.GetComponentInChildren<Cosmetic>();
+                PlayerMaterial part = worn.GetComponentInChildren<PlayerMaterial>();
+                Assert.Same(GameHost.LocalPlayer.playerCosmetics, part.cosmetic.playerCosmetics);
+                Assert.Equal(3, part.colorIndex);
+            }
+            finally
+            {
+                meta.cosmeticEquipped.Remove(hood);
+                meta.CosmeticColorSet(hat, colour);
+            }
+        }
+
+        [Fact]
         public void TheVoiceWatchdogRestartsACaptureThatHearsNothing()
         {
             Game.FreshLevel();
