@@ -8,6 +8,5 @@ public enum InputKey
     Inventory2,
     Inventory3,
     Map,
-    Menu,
-    Jump
+    Menu
 }

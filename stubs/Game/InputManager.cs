@@ -15,8 +15,7 @@ public class InputManager : MonoBehaviour
         { InputKey.Inventory2, KeyCode.Alpha2 },
         { InputKey.Inventory3, KeyCode.Alpha3 },
         { InputKey.Map, KeyCode.Tab },
-        { InputKey.Menu, KeyCode.Escape },
-        { InputKey.Jump, KeyCode.Space }
+        { InputKey.Menu, KeyCode.Escape }
     };
 
     public float disableMovementTimer;

@@ -270,15 +270,21 @@ namespace IncreaseHardMod.Tests
             return shots;
         }
 
-        // The damage the player takes from a grenade they armed at their feet.
+        // The damage the player takes from a grenade they armed at their feet, in the frame it
+        // goes off (a monster may hit them while it ticks).
         private static int OwnBlast(PlayerAvatar player)
         {
             player.playerHealth.health = player.playerHealth.maxHealth;
             var grenade = Spawn("Item Grenade Explosive", player.transform.position + new Vector3(0.4f, 0.2f, 0f), Quaternion.identity);
             StubHost.RunFrame();
             grenade.GetComponent<ItemToggle>().ToggleItem(true, player.photonView.ViewID);
-            StubHost.RunFrames(240);
-            return player.playerHealth.maxHealth - player.playerHealth.health;
+            int health = player.playerHealth.health;
+            for (int i = 0; i < 240 && grenade != null; i++)
+            {
+                health = player.playerHealth.health;
+                StubHost.RunFrame();
+            }
+            return health - player.playerHealth.health;
         }
 
         // A switched-on orb of the given mode, as the shop's orbs are built.
