@@ -4,6 +4,7 @@ public enum InputKey
     Interact,
     MouseRight,
     Sprint,
+    Jump,
     Inventory1,
     Inventory2,
     Inventory3,

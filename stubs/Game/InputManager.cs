@@ -11,6 +11,7 @@ public class InputManager : MonoBehaviour
         { InputKey.Interact, KeyCode.E },
         { InputKey.MouseRight, KeyCode.Mouse1 },
         { InputKey.Sprint, KeyCode.LeftShift },
+        { InputKey.Jump, KeyCode.Space },
         { InputKey.Inventory1, KeyCode.Alpha1 },
         { InputKey.Inventory2, KeyCode.Alpha2 },
         { InputKey.Inventory3, KeyCode.Alpha3 },
