@@ -25,7 +25,6 @@ namespace IncreaseHardMod.Example
             Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             StubHost.PersistentDataPath = Path.Combine(root, "PersistentData");
-            PhotonNetwork.StartOfflineRoom("Host");
             // The loader starts before the game's first scene, so the plug-in wakes first; then the
             // game's managers wake (a new run starts) and the first level loads.
             var loader = new GameObject("BepInEx_Manager");
@@ -162,6 +161,7 @@ namespace IncreaseHardMod.Example
                 BuildShop();
 
             LocalPlayer = MakePlayer();
+            new GameObject("Network Connect").AddComponent<NetworkConnect>();
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
         }
 

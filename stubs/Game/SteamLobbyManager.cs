@@ -1,5 +1,6 @@
 // Stand-in for the game's SteamLobbyManager: the Steam lobby of this game, its data and who may join.
 using Photon.Pun;
+using Steamworks;
 using Steamworks.Data;
 using UnityEngine;
 
@@ -13,6 +14,14 @@ public class SteamLobbyManager : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    // Makes this host's Steam lobby, owned by the local user.
+    public void HostLobby()
+    {
+        Lobby? lobby = SteamMatchmaking.CreateLobbyAsync(GameManager.instance.maxPlayers).Result;
+        if (lobby.HasValue)
+            currentLobby = lobby.Value;
     }
 
     // Writes what joiners need to reach the Photon room: the build, the room name and the region.

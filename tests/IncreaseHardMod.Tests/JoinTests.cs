@@ -130,18 +130,23 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheRoomOpensAgainToLateJoinersOnTheNextLevel()
+        public void TheRoomAndTheSteamLobbyOpenAgainToLateJoinersOnTheNextLevel()
         {
             Game.FreshLevel();
+            Steamworks.Data.Lobby lobby = SteamLobbyManager.instance.currentLobby;
             PhotonNetwork.SetRoomOpen(false);
+            lobby.SetJoinable(false);
             try
             {
                 Game.FreshLevel();
                 Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
+                Assert.True(lobby.Joinable);
+                Assert.Equal(PhotonNetwork.CurrentRoom.Name, lobby.GetData("RoomName"));
             }
             finally
             {
                 PhotonNetwork.SetRoomOpen(true);
+                lobby.SetJoinable(true);
             }
         }
 

@@ -39,7 +39,7 @@ namespace IncreaseHardMod.Tests
         [Fact]
         public void MorePlayersRaisesTheLimitOfTheRoomALobbyOpens()
         {
-            Game.FreshLevel();
+            Game.Start();
             GameManager manager = GameManager.instance;
             int max = manager.maxPlayers, photon = manager.maxPlayersPhoton, room = PhotonNetwork.CurrentRoom.MaxPlayers;
             bool enabled = ModConfig.MorePlayersEnabled.Value;
@@ -48,8 +48,7 @@ namespace IncreaseHardMod.Tests
             ModConfig.MorePlayersMax.Value = 10;
             try
             {
-                new GameObject("Network Connect").AddComponent<NetworkConnect>();
-                StubHost.RunFrame();
+                Game.FreshLevel();
                 Assert.Equal(10, PhotonNetwork.CurrentRoom.MaxPlayers);
             }
             finally
