@@ -39,7 +39,7 @@ namespace IncreaseHardMod.Tests
         [Fact]
         public void MorePlayersRaisesTheLimitOfTheRoomALobbyOpens()
         {
-            Game.FreshLevel();
+            Game.Start();
             GameManager manager = GameManager.instance;
             int max = manager.maxPlayers, photon = manager.maxPlayersPhoton, room = PhotonNetwork.CurrentRoom.MaxPlayers;
             bool enabled = ModConfig.MorePlayersEnabled.Value;
@@ -48,8 +48,7 @@ namespace IncreaseHardMod.Tests
             ModConfig.MorePlayersMax.Value = 10;
             try
             {
-                new GameObject("Network Connect").AddComponent<NetworkConnect>();
-                StubHost.RunFrame();
+                Game.FreshLevel();
                 Assert.Equal(10, PhotonNetwork.CurrentRoom.MaxPlayers);
             }
             finally
@@ -110,6 +109,33 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 ModifierManager.ApplyReceived(LevelModifiers.Empty);
+            }
+        }
+
+        [Fact]
+        public void HeadLeapRaisesTheJumpOfADeadPlayersHeadAndHeadRechargeRefillsItsEnergy()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.PlayerDeath(-1);
+            StubHost.RunFrame();
+            SpectateCamera spectate = SpectateCamera.instance;
+            float plain = HeadJump(player);
+            Assert.True(plain > 0f);
+            StubHost.RunFrames(60);
+            Assert.Equal(0.75f, spectate.headEnergy);
+
+            Action undo = Skills(player, (SkillCatalog.HeadLeap, 2), (SkillCatalog.HeadRecharge, 1));
+            try
+            {
+                Assert.Equal(plain * Mathf.Sqrt(DeathHeadPerks.LeapDistance(2)), HeadJump(player), 3);
+                float spent = spectate.headEnergy;
+                StubHost.RunFrames(60);
+                Assert.True(spectate.headEnergy > spent);
+            }
+            finally
+            {
+                undo();
             }
         }
 
@@ -185,6 +211,29 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AnEquippedCostumeIsWornInTheColourChosenForItsSlot()
+        {
+            Game.FreshLevel();
+            MetaManager meta = MetaManager.instance;
+            int hat = (int)SemiFunc.CosmeticType.Hat, colour = meta.colorsEquipped[hat];
+            int hood = meta.cosmeticAssets.FindIndex(a => a.assetName == "Plush Shark Hood");
+            meta.cosmeticEquipped.Add(hood);
+            try
+            {
+                meta.CosmeticColorSet(hat, 3);
+                Cosmetic worn = GameHost.LocalPlayer.playerAvatarVisuals.GetComponentInChildren<Cosmetic>();
+                PlayerMaterial part = worn.GetComponentInChildren<PlayerMaterial>();
+                Assert.Same(GameHost.LocalPlayer.playerCosmetics, part.cosmetic.playerCosmetics);
+                Assert.Equal(3, part.colorIndex);
+            }
+            finally
+            {
+                meta.cosmeticEquipped.Remove(hood);
+                meta.CosmeticColorSet(hat, colour);
+            }
+        }
+
+        [Fact]
         public void TheVoiceWatchdogRestartsACaptureThatHearsNothing()
         {
             Game.FreshLevel();
@@ -194,6 +243,46 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrame(0.25f);
             Assert.NotSame(meter, recorder.LevelMeter);
             Assert.True(recorder.TransmitEnabled);
+        }
+
+        [Fact]
+        public void DodgeRollThrowsThePlayerSidewaysWithThePerkAndWaitsForItsCooldown()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Assert.Equal(Vector3.zero, Dodge(player));
+            Action undo = Skills(player, (SkillCatalog.DodgeRoll, 1));
+            try
+            {
+                Assert.Equal(new Vector3(7.5f, 1.5f, 0f), Dodge(player));
+                Assert.Equal(Vector3.zero, Dodge(player));
+            }
+            finally
+            {
+                undo();
+            }
+        }
+
+        // The dead player presses jump once; returns the upward speed it gave the head.
+        private static float HeadJump(PlayerAvatar player)
+        {
+            Rigidbody head = player.playerDeathHead.physGrabObject.rb;
+            head.linearVelocity = Vector3.zero;
+            StubHost.PressKey(KeyCode.Space);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Space);
+            StubHost.RunFrames(3);
+            return head.linearVelocity.y;
+        }
+
+        // Presses the dodge key once; returns the velocity it gave the player.
+        private static Vector3 Dodge(PlayerAvatar player)
+        {
+            player.rb.linearVelocity = Vector3.zero;
+            StubHost.PressKey(ModConfig.DodgeKey.Value);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(ModConfig.DodgeKey.Value);
+            return player.rb.linearVelocity;
         }
 
         // Gives the player these skill levels; returns the undo.
