@@ -435,7 +435,7 @@ namespace IncreaseHardMod.Example
             avatar.steamID = Steamworks.SteamClient.SteamId.Value.ToString();
             go.AddComponent<PlayerHealth>();
             go.AddComponent<PlayerController>();
-            go.AddComponent<PhysGrabber>();
+            var grabber = go.AddComponent<PhysGrabber>();
             go.AddComponent<PhysGrabObject>().isPlayer = true;
             go.AddComponent<PlayerTumble>();
             go.AddComponent<RoomVolumeCheck>();
@@ -454,6 +454,7 @@ namespace IncreaseHardMod.Example
             spot.spotAngle = 50f;
             flashlight.AddComponent<FlashlightController>();
             Part(go, "Map Tool", new Vector3(0f, 1.2f, 0.4f)).AddComponent<MapToolController>();
+            grabber.physGrabPoint = Part(go, "Grab Point", Vector3.zero).transform;
             var head = Part(go, "Death Head", new Vector3(0f, 1.6f, 0f));
             head.AddComponent<PhotonView>();
             head.AddComponent<Rigidbody>();

@@ -15,7 +15,8 @@ public class InputManager : MonoBehaviour
         { InputKey.Inventory2, KeyCode.Alpha2 },
         { InputKey.Inventory3, KeyCode.Alpha3 },
         { InputKey.Map, KeyCode.Tab },
-        { InputKey.Menu, KeyCode.Escape }
+        { InputKey.Menu, KeyCode.Escape },
+        { InputKey.Grab, KeyCode.Mouse0 }
     };
 
     public float disableMovementTimer;

@@ -1,4 +1,4 @@
-// Stand-in for the game's PhysGrabber: a player's grab beam, what it holds and its overcharge.
+// Stand-in for the game's PhysGrabber: a player's grab beam, what it looks at and holds, and its overcharge.
 using System.Collections;
 using Photon.Pun;
 using UnityEngine;
@@ -35,6 +35,8 @@ public class PhysGrabber : MonoBehaviour
     public float grabDisableTimer;
     public float overridePhysGrabForcesDisableTimer;
 
+    private Vector3 _grabLocalPoint;
+
     public void Awake()
     {
         photonView = GetComponent<PhotonView>();
@@ -69,11 +71,39 @@ public class PhysGrabber : MonoBehaviour
         if (grabbed) initialPressTimer += dt;
         else initialPressTimer = 0f;
         if (grabbed && grabDisableTimer > 0f) ReleaseObject(-1, grabDisableTimer);
+        if (isLocal) RayCheck(SemiFunc.InputHold(InputKey.Grab));
+        if (grabbed && grabbedPhysGrabObject != null && physGrabPoint != null)
+            physGrabPoint.position = grabbedPhysGrabObject.transform.TransformPoint(_grabLocalPoint);
         if (grabbed && grabbedPhysGrabObject != null)
             physGrabPointPullerPosition = overrideGrabPointTimer > 0f && overrideGrabPointTransform != null
                 ? overrideGrabPointTransform.position
                 : transform.position + transform.forward * Mathf.Min(grabRange, 2f);
         PhysGrabOverChargeLogic();
+    }
+
+    // What the player looks at within reach; holding the grab input grabs it, letting go releases it.
+    public void RayCheck(bool _grab)
+    {
+        if (grabbed && (!_grab || grabbedPhysGrabObject == null || grabbedPhysGrabObject.grabDisableTimer > 0f)) ReleaseObject(-1);
+        currentlyLookingAtItemAttributes = null;
+        if (playerCamera == null) return;
+        Transform eye = playerCamera.transform;
+        foreach (RaycastHit hit in Physics.RaycastAll(eye.position, eye.forward, grabRange, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.transform.IsChildOf(transform)) continue;
+            PhysGrabObject target = hit.collider.GetComponentInParent<PhysGrabObject>();
+            if (target == null) return;
+            currentlyLookingAtItemAttributes = target.GetComponent<ItemAttributes>();
+            if (_grab && !grabbed && grabDisableTimer <= 0f && target.grabDisableTimer <= 0f)
+            {
+                grabbed = true;
+                grabbedPhysGrabObject = target;
+                grabbedPhysGrabObjectCollider = hit.collider;
+                _grabLocalPoint = target.transform.InverseTransformPoint(hit.point);
+                target.playerGrabbing.Add(this);
+            }
+            return;
+        }
     }
 
     public void PhysGrabOverCharge(float _amount, float _multiplier = 1f)

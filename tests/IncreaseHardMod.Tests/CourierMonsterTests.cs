@@ -1,6 +1,7 @@
 using System.Linq;
 using ExitGames.Client.Photon;
 using IncreaseHardMod.Courier;
+using IncreaseHardMod.Example;
 using IncreaseHardMod.Monsters;
 using Photon.Pun;
 using Photon.Realtime;
@@ -50,6 +51,40 @@ namespace IncreaseHardMod.Tests
                 .Select(t => t.position).ToList();
             Assert.Contains(at, bursts);
             Assert.DoesNotContain(stale, bursts);
+        }
+
+        [Fact]
+        public void GrabbingAGoldenPigThatAteThreeMealsFinishesIt()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            MonsterBrain pig = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Pig),
+                player.transform.position + Vector3.forward * 8f, Quaternion.identity, false)[0].GetComponentInChildren<MonsterBrain>();
+            StubHost.RunFrames(90);
+            GameObject vase = RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab;
+            for (int meal = 0; meal < 3; meal++)
+            {
+                // A vase the player has handled, set down under the pig.
+                var offered = Object.Instantiate(vase, pig.BodyPosition + Vector3.down, Quaternion.identity).GetComponent<PhysGrabObject>();
+                offered.lastPlayerGrabbing = player;
+                for (int i = 0; i < 600 && offered != null; i++)
+                    StubHost.RunFrame();
+            }
+            StubHost.RunFrames(10);
+            Assert.True(pig.Extra < 100f);
+            SkillGearTests.LookAt(pig.BodyPosition);
+            StubHost.PressKey(KeyCode.Mouse0);
+            try
+            {
+                StubHost.RunFrames(5);
+                // Landed: the pig's synced state counts a hundred once it is finished.
+                Assert.True(pig.Extra >= 100f);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
+            }
         }
 
         private static void Fx(MonsterBrain brain, byte fx, Vector3 at, string level) =>

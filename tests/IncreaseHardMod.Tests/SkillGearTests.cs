@@ -165,23 +165,23 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             PhysGrabber grabber = player.physGrabber;
-            var cart = Spawn("Item Cart Medium", new Vector3(2f, 0.5f, 2f), Quaternion.identity).GetComponent<PhysGrabObject>();
+            var cart = Spawn("Item Cart Medium", new Vector3(0f, 0.3f, 1.5f), Quaternion.identity).GetComponent<PhysGrabObject>();
             StubHost.RunFrame();
-            // What a grab of the cart leaves on the player's grab beam.
-            grabber.grabbed = true;
-            grabber.grabbedPhysGrabObject = cart;
-            StubHost.RunFrame();
-            float plain = grabber.grabStrength;
-            Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
+            LookAt(cart.transform.position);
+            StubHost.PressKey(KeyCode.Mouse0);
             try
             {
+                StubHost.RunFrames(2);
+                Assert.Same(cart, grabber.grabbedPhysGrabObject);
+                float plain = grabber.grabStrength;
+                Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
                 StubHost.RunFrame();
                 Assert.Equal(plain * PerkRules.BasketLift(5), grabber.grabStrength, 4);
             }
             finally
             {
                 Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 0);
-                grabber.ReleaseObject(-1);
+                StubHost.ReleaseKey(KeyCode.Mouse0);
                 StubHost.RunFrame();
             }
         }
@@ -198,6 +198,14 @@ namespace IncreaseHardMod.Tests
             // Per minute: the orb's idle drain as set, and a third of the ghost's three minutes.
             Assert.Equal(Mathf.Min(10f, ModConfig.DefenceIdleDrainPerMinute.Value), orbCharge - orb.batteryLife, 1);
             Assert.Equal(100f / 3f, ghostCharge - ghost.batteryLife, 1);
+        }
+
+        // The player's eyes turned on a point from a step away, as the game's camera looks.
+        internal static void LookAt(Vector3 point)
+        {
+            Transform eye = Camera.main.transform;
+            eye.position = point + new Vector3(0f, 1f, -1.5f);
+            eye.LookAt(point);
         }
 
         private static PlayerUpgrade Skill(string id)
