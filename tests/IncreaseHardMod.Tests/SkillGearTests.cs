@@ -35,19 +35,18 @@ namespace IncreaseHardMod.Tests
         public void ADefenceOrbAbsorbsBrokenValueAndAProtectionOrbDoesNot()
         {
             Game.FreshLevel();
-            var defence = Orb(ShieldMode.DefenceOrb, new Vector3(10f, 1f, 0f));
-            Orb(ShieldMode.ProtectionOrb, new Vector3(-10f, 1f, 0f));
-            var guarded = Valuable(new Vector3(10f, 1f, 0f));
-            var exposed = Valuable(new Vector3(-10f, 1f, 0f));
+            ItemBattery defence = SwitchedOn("Item Orb Defence", new Vector3(10f, 0.5f, 0f));
+            SwitchedOn("Item Orb Protection", new Vector3(-10f, 0.5f, 0f));
+            ValuableObject guarded = Vase(new Vector3(10f, 0.5f, 0f)), exposed = Vase(new Vector3(-10f, 0.5f, 0f));
             StubHost.RunFrames(3);
-            float charge = defence.batteryLife;
+            float charge = defence.batteryLife, guardedValue = guarded.dollarValueCurrent, exposedValue = exposed.dollarValueCurrent;
 
             guarded.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, guarded.transform.position, 1, true);
             exposed.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, exposed.transform.position, 1, true);
 
-            Assert.Equal(1000f, guarded.dollarValueCurrent);
+            Assert.Equal(guardedValue, guarded.dollarValueCurrent);
             Assert.True(defence.batteryLife < charge);
-            Assert.Equal(900f, exposed.dollarValueCurrent);
+            Assert.Equal(exposedValue - 100f, exposed.dollarValueCurrent);
         }
 
         [Fact]
@@ -278,41 +277,26 @@ namespace IncreaseHardMod.Tests
             return shots;
         }
 
-        // The damage the player takes from a grenade they armed at their feet.
+        // The damage the player takes from a grenade they armed at their feet, in the frame it
+        // goes off (a monster may hit them while it ticks).
         private static int OwnBlast(PlayerAvatar player)
         {
             player.playerHealth.health = player.playerHealth.maxHealth;
             var grenade = Spawn("Item Grenade Explosive", player.transform.position + new Vector3(0.4f, 0.2f, 0f), Quaternion.identity);
             StubHost.RunFrame();
             grenade.GetComponent<ItemToggle>().ToggleItem(true, player.photonView.ViewID);
-            StubHost.RunFrames(240);
-            return player.playerHealth.maxHealth - player.playerHealth.health;
+            int health = player.playerHealth.health;
+            for (int i = 0; i < 240 && grenade != null; i++)
+            {
+                health = player.playerHealth.health;
+                StubHost.RunFrame();
+            }
+            return health - player.playerHealth.health;
         }
 
-        // A switched-on orb of the given mode, as the shop's orbs are built.
-        private static ItemBattery Orb(ShieldMode mode, Vector3 at)
-        {
-            var go = new GameObject("Orb " + mode);
-            go.transform.position = at;
-            go.AddComponent<PhotonView>();
-            go.AddComponent<ItemToggle>().toggleState = true;
-            var battery = go.AddComponent<ItemBattery>();
-            go.AddComponent<ItemOrb>();
-            go.AddComponent<ShieldItem>().mode = mode;
-            return battery;
-        }
-
-        private static ValuableObject Valuable(Vector3 at)
-        {
-            var go = new GameObject("Valuable");
-            go.transform.position = at;
-            go.AddComponent<PhotonView>();
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<PhysGrabObject>();
-            var valuable = go.AddComponent<ValuableObject>();
-            valuable.dollarValueOverride = 1000;
-            go.AddComponent<PhysGrabObjectImpactDetector>();
-            return valuable;
-        }
+        // The level's vase, as the game spawns valuables.
+        private static ValuableObject Vase(Vector3 at) =>
+            PhotonNetwork.InstantiateRoomObject(RunManager.instance.levelCurrent.ValuablePresets[0].small[0].ResourcePath, at, Quaternion.identity)
+                .GetComponent<ValuableObject>();
     }
 }
