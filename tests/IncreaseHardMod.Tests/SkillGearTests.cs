@@ -186,6 +186,53 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void ABoughtIcePistolSpendsABarAShotAndFreezesAMonsterForAWhile()
+        {
+            Game.Start();
+            const string ice = "Item Gun Ice Pulse";
+            StatsManager.instance.ItemPurchase(ice);
+            try
+            {
+                // The bought pistol waits in the truck; an animal stands three metres ahead of its muzzle.
+                Game.FreshLevel();
+                ItemGun gun = Object.FindFirstObjectByType<GearGun>().GetComponent<ItemGun>();
+                gun.physGrabObject.lastPlayerGrabbing = GameHost.LocalPlayer;
+                Enemy animal = Animal(gun.gunMuzzle.position + gun.gunMuzzle.forward * 3f + Vector3.down * 0.3f);
+                StubHost.RunFrame();
+                Assert.True(gun.Shoot());
+                StubHost.RunFrame();
+                // Four shots a charge, as its donor gun has: one shot leaves three bars.
+                Assert.Equal(75f, gun.itemBattery.batteryLife, 2);
+                Assert.True(animal.FreezeTimer > 0f);
+                StubHost.RunFrames(Mathf.CeilToInt(ModConfig.IceFreezeSeconds.Value * 60f) + 30);
+                Assert.False(animal.FreezeTimer > 0f);
+            }
+            finally
+            {
+                StatsManager.instance.ItemRemove(ice + "/1");
+                StatsManager.instance.itemsPurchasedTotal.Remove(ice);
+            }
+        }
+
+        [Fact]
+        public void AStaffBoltSplitsItsDamageBetweenTwoMonstersAndShocksThem()
+        {
+            Game.FreshLevel();
+            // Far from the spawn, where the level's monsters hunt the player.
+            var at = new Vector3(-25f, 0.3f, -25f);
+            ItemGun staff = Spawn("Item Gun Wizard Staff", at, Quaternion.identity).GetComponent<ItemGun>();
+            StubHost.RunFrame();
+            staff.physGrabObject.lastPlayerGrabbing = GameHost.LocalPlayer;
+            Enemy first = Animal(at + new Vector3(0f, -0.3f, 3f)), second = Animal(at + new Vector3(1.5f, -0.3f, 3f));
+            StubHost.RunFrame();
+            Assert.True(staff.Shoot());
+            StubHost.RunFrames(2);
+            Assert.Equal(new[] { 38, 37 }, new[] { first.Health.health - first.Health.healthCurrent, second.Health.health - second.Health.healthCurrent });
+            foreach (Enemy shocked in new[] { first, second })
+                Assert.Equal(shocked.NavMeshAgent.DefaultSpeed * Shock.SlowFactor * EnemyBalance.Speed, shocked.NavMeshAgent.Agent.speed, 3);
+        }
+
+        [Fact]
         public void ADefenceOrbAndAGhostDroneDrainAtTheirStatedRates()
         {
             Game.FreshLevel();
@@ -217,10 +264,10 @@ namespace IncreaseHardMod.Tests
         private static GameObject Spawn(string name, Vector3 at, Quaternion rotation) =>
             PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[name].prefab.ResourcePath, at, rotation);
 
-        // The example's animal, three metres ahead of the guns.
-        private static Enemy Animal() =>
+        // The example's animal, by default three metres ahead of the guns.
+        private static Enemy Animal(Vector3? at = null) =>
             REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
-                new Vector3(3f, 0f, 3f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>();
+                at ?? new Vector3(3f, 0f, 3f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>();
 
         // A gun last grabbed by the holder, lying at the animal's side of the spawn.
         private static ItemGun Gun(string name, PlayerAvatar holder, Quaternion facing)
