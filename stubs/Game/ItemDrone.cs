@@ -32,6 +32,7 @@ public class ItemDrone : MonoBehaviour
     {
         itemActivated = itemToggle != null && itemToggle.toggleState && (itemBattery == null || itemBattery.batteryLife > 0f);
         if (itemActivated && itemToggle != null) droneOwner = SemiFunc.PlayerAvatarGetFromPhotonID(itemToggle.playerTogglePhotonID);
+        if (itemActivated && magnetTarget == null) MagnetTargetFind();
         magnetActive = itemActivated && magnetTarget != null;
         if (!itemActivated)
         {
@@ -44,5 +45,29 @@ public class ItemDrone : MonoBehaviour
         }
         if (itemActivated && itemBattery != null)
             itemBattery.DrainContinuous(batteryDrainRate, Time.deltaTime);
+    }
+
+    // Locks the magnet onto the nearest thing within reach that the drone may target.
+    public void MagnetTargetFind()
+    {
+        float nearest = 3f;
+        foreach (Collider hit in Physics.OverlapSphere(transform.position, nearest, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            PhysGrabObject target = hit.GetComponentInParent<PhysGrabObject>();
+            if (target == null || target.transform.IsChildOf(transform)) continue;
+            PlayerAvatar player = target.GetComponent<PlayerAvatar>();
+            bool enemy = target.GetComponent<EnemyRigidbody>() != null;
+            bool allowed = player != null ? targetPlayers : enemy ? targetEnemies
+                : target.GetComponent<ValuableObject>() != null ? targetValuables : targetNonValuables;
+            float distance = Vector3.Distance(transform.position, target.transform.position);
+            if (!allowed || distance >= nearest) continue;
+            nearest = distance;
+            magnetTarget = target.transform;
+            magnetTargetPhysGrabObject = player == null ? target : null;
+            magnetTargetRigidbody = target.rb;
+            playerAvatarTarget = player;
+            targetIsEnemy = enemy;
+            rayHitPosition = Vector3.zero;
+        }
     }
 }

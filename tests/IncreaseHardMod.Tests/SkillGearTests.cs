@@ -39,14 +39,10 @@ namespace IncreaseHardMod.Tests
             SwitchedOn("Item Orb Protection", new Vector3(-10f, 0.5f, 0f));
             ValuableObject guarded = Vase(new Vector3(10f, 0.5f, 0f)), exposed = Vase(new Vector3(-10f, 0.5f, 0f));
             StubHost.RunFrames(3);
-            float charge = defence.batteryLife, guardedValue = guarded.dollarValueCurrent, exposedValue = exposed.dollarValueCurrent;
-
-            guarded.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, guarded.transform.position, 1, true);
-            exposed.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, exposed.transform.position, 1, true);
-
-            Assert.Equal(guardedValue, guarded.dollarValueCurrent);
+            float charge = defence.batteryLife;
+            Assert.Equal(0f, Loss(guarded, 100f));
             Assert.True(defence.batteryLife < charge);
-            Assert.Equal(exposedValue - 100f, exposed.dollarValueCurrent);
+            Assert.Equal(100f, Loss(exposed, 100f));
         }
 
         [Fact]
@@ -233,6 +229,52 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AFlameCartBurnsAMonsterOnlyWhileHeld()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            var at = new Vector3(-25f, 0.3f, -25f);
+            GameObject cart = Spawn(FlameCartItem.AssetName, at, Quaternion.identity);
+            Enemy animal = Animal(at + new Vector3(0f, -0.3f, 2.5f));
+            StubHost.RunFrame();
+            var toggle = cart.GetComponent<ItemToggle>();
+
+            toggle.ToggleItem(true, player.photonView.ViewID);
+            StubHost.RunFrames(60);
+            Assert.False(toggle.toggleState);
+            Assert.Equal(animal.Health.health, animal.Health.healthCurrent);
+
+            LookAt(cart.transform.position);
+            StubHost.PressKey(KeyCode.Mouse0);
+            try
+            {
+                StubHost.RunFrames(2);
+                toggle.ToggleItem(true, player.photonView.ViewID);
+                StubHost.RunFrames(120);
+                // Two seconds of flame at its damage per second.
+                Assert.InRange(animal.Health.health - animal.Health.healthCurrent, 2 * ModConfig.FlameDamagePerSecond.Value - 3, 2 * ModConfig.FlameDamagePerSecond.Value);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
+            }
+        }
+
+        [Fact]
+        public void AGhostDroneOnHalvesABrokenValuablesLossAndOffItDoesNot()
+        {
+            Game.FreshLevel();
+            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, new Vector3(10f, 0.5f, 0f));
+            ValuableObject vase = Vase(new Vector3(10.5f, 0.5f, 0f));
+            StubHost.RunFrames(3);
+            Assert.Equal(100f, Loss(vase, 200f));
+            ghost.GetComponent<ItemToggle>().ToggleItem(false, GameHost.LocalPlayer.photonView.ViewID);
+            StubHost.RunFrames(2);
+            Assert.Equal(200f, Loss(vase, 200f));
+        }
+
+        [Fact]
         public void ADefenceOrbAndAGhostDroneDrainAtTheirStatedRates()
         {
             Game.FreshLevel();
@@ -339,6 +381,14 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrame();
             }
             return health - player.playerHealth.health;
+        }
+
+        // The value a valuable loses when it breaks losing the given amount.
+        private static float Loss(ValuableObject valuable, float lost)
+        {
+            float value = valuable.dollarValueCurrent;
+            valuable.GetComponent<PhysGrabObjectImpactDetector>().Break(lost, valuable.transform.position, 1, true);
+            return value - valuable.dollarValueCurrent;
         }
 
         // The level's vase, as the game spawns valuables.
