@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using IncreaseHardMod.Economy;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Gear;
+using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Testing;
 using IncreaseHardMod.Upgrades;
 using Photon.Pun;
@@ -86,6 +88,80 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void IOnAShopItemOpensItsRowsAndIOnNothingOpensNothing()
+        {
+            Game.Start();
+            Level level = RunManager.instance.levelCurrent;
+            try
+            {
+                Game.Shop();
+                ItemAttributes item = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(i => i.shopItem);
+                SkillGearTests.LookAt(item.transform.position);
+                StubHost.RunFrame();
+                Press(KeyCode.I);
+                var rows = GameObject.Find("IHM_List_item-info").GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToList();
+                Assert.Contains("PRICE", rows);
+                Assert.Contains("$" + item.value.ToString("N0") + "K", rows);
+
+                // I while looking up from it at nothing shows no rows.
+                Camera.main.transform.rotation = Quaternion.LookRotation(Vector3.up);
+                StubHost.RunFrame();
+                Press(KeyCode.I);
+                Assert.Null(GameObject.Find("IHM_List_item-info"));
+            }
+            finally
+            {
+                RunManager.instance.levelCurrent = level;
+            }
+        }
+
+        [Fact]
+        public void TheBlackMarketRefusesOddsWithoutTheMoneyAndBoughtOddsChangeTheNextRoll()
+        {
+            Game.Start();
+            RunManager run = RunManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, money = SemiFunc.StatGetRunCurrency(), special = ModConfig.SpecialLevelChancePercent.Value;
+            ModConfig.SpecialLevelChancePercent.Value = 100;
+            run.levelsCompleted = 4;
+            string odds = null;
+            try
+            {
+                Game.Shop();
+                LevelModifiers plain = NextRoll();
+                // The first surprise the next level would roll, chosen on the market's surprise tab.
+                List<string> ids = BlackMarket.Ids(BlackMarket.Kind.Modifier);
+                odds = ids.First(id => id.StartsWith("stat:") ? plain.Stats.Contains(int.Parse(id.Substring(5))) : plain.Has(System.Enum.Parse<ModifierType>(id)));
+                SemiFunc.StatSetRunCurrency(0);
+                Press(ModConfig.BlackMarketKey.Value);
+                for (int i = 0; i < ids.IndexOf(odds); i++)
+                    Press(KeyCode.DownArrow);
+                Press(KeyCode.Minus);
+                Assert.EndsWith("Not enough money.", GameObject.Find("IHM_BlackMarket").GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+                Assert.Equal(0, BlackMarket.OddsLevel(odds));
+
+                // With the money, three steps rarer: it never rolls.
+                SemiFunc.StatSetRunCurrency(1000);
+                for (int i = 0; i < 3; i++)
+                    Press(KeyCode.Minus);
+                Assert.True(SemiFunc.StatGetRunCurrency() < 1000);
+                Assert.NotEqual(plain.ToString(), NextRoll().ToString());
+            }
+            finally
+            {
+                StatsManager.instance.runStats.Remove("ihm_odds:" + odds);
+                StatsManager.instance.runStats.Remove("ihm_oddsoff:" + odds);
+                BlackMarket.LoadFromStats();
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                EconomyEvents.Clear();
+                ModConfig.SpecialLevelChancePercent.Value = special;
+                SemiFunc.StatSetRunCurrency(money);
+                run.levelsCompleted = completed;
+                run.levelCurrent = level;
+            }
+        }
+
+        [Fact]
         public void ThePlugInsUpgradesAreOfferedAmongTheShopsUpgrades()
         {
             Game.FreshLevel();
@@ -113,6 +189,26 @@ namespace IncreaseHardMod.Tests
             {
                 ShopEconomy.Set(0);
             }
+        }
+
+        private static void Press(KeyCode key)
+        {
+            StubHost.PressKey(key);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(key);
+            StubHost.RunFrame();
+        }
+
+        // The surprises the next level rolls from a fixed draw, leaving the shop and coming back.
+        private static LevelModifiers NextRoll()
+        {
+            RunManager run = RunManager.instance;
+            Random.InitState(23);
+            run.ChangeLevel(true, false);
+            LevelModifiers rolled = ModifierManager.Current;
+            run.levelsCompleted--;
+            Game.Shop();
+            return rolled;
         }
     }
 }
