@@ -9,5 +9,6 @@ public enum InputKey
     Inventory2,
     Inventory3,
     Map,
-    Menu
+    Menu,
+    Grab
 }

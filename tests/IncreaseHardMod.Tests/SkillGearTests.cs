@@ -35,19 +35,14 @@ namespace IncreaseHardMod.Tests
         public void ADefenceOrbAbsorbsBrokenValueAndAProtectionOrbDoesNot()
         {
             Game.FreshLevel();
-            var defence = Orb(ShieldMode.DefenceOrb, new Vector3(10f, 1f, 0f));
-            Orb(ShieldMode.ProtectionOrb, new Vector3(-10f, 1f, 0f));
-            var guarded = Valuable(new Vector3(10f, 1f, 0f));
-            var exposed = Valuable(new Vector3(-10f, 1f, 0f));
+            ItemBattery defence = SwitchedOn("Item Orb Defence", new Vector3(10f, 0.5f, 0f));
+            SwitchedOn("Item Orb Protection", new Vector3(-10f, 0.5f, 0f));
+            ValuableObject guarded = Vase(new Vector3(10f, 0.5f, 0f)), exposed = Vase(new Vector3(-10f, 0.5f, 0f));
             StubHost.RunFrames(3);
             float charge = defence.batteryLife;
-
-            guarded.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, guarded.transform.position, 1, true);
-            exposed.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, exposed.transform.position, 1, true);
-
-            Assert.Equal(1000f, guarded.dollarValueCurrent);
+            Assert.Equal(0f, Loss(guarded, 100f));
             Assert.True(defence.batteryLife < charge);
-            Assert.Equal(900f, exposed.dollarValueCurrent);
+            Assert.Equal(100f, Loss(exposed, 100f));
         }
 
         [Fact]
@@ -167,25 +162,118 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             PhysGrabber grabber = player.physGrabber;
-            var cart = Spawn("Item Cart Medium", new Vector3(2f, 0.5f, 2f), Quaternion.identity).GetComponent<PhysGrabObject>();
+            var cart = Spawn("Item Cart Medium", new Vector3(0f, 0.3f, 1.5f), Quaternion.identity).GetComponent<PhysGrabObject>();
             StubHost.RunFrame();
-            // What a grab of the cart leaves on the player's grab beam.
-            grabber.grabbed = true;
-            grabber.grabbedPhysGrabObject = cart;
-            StubHost.RunFrame();
-            float plain = grabber.grabStrength;
-            Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
+            LookAt(cart.transform.position);
+            StubHost.PressKey(KeyCode.Mouse0);
             try
             {
+                StubHost.RunFrames(2);
+                Assert.Same(cart, grabber.grabbedPhysGrabObject);
+                float plain = grabber.grabStrength;
+                Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
                 StubHost.RunFrame();
                 Assert.Equal(plain * PerkRules.BasketLift(5), grabber.grabStrength, 4);
             }
             finally
             {
                 Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 0);
-                grabber.ReleaseObject(-1);
+                StubHost.ReleaseKey(KeyCode.Mouse0);
                 StubHost.RunFrame();
             }
+        }
+
+        [Fact]
+        public void ABoughtIcePistolSpendsABarAShotAndFreezesAMonsterForAWhile()
+        {
+            Game.Start();
+            const string ice = "Item Gun Ice Pulse";
+            StatsManager.instance.ItemPurchase(ice);
+            try
+            {
+                // The bought pistol waits in the truck; an animal stands three metres ahead of its muzzle.
+                Game.FreshLevel();
+                ItemGun gun = Object.FindFirstObjectByType<GearGun>().GetComponent<ItemGun>();
+                gun.physGrabObject.lastPlayerGrabbing = GameHost.LocalPlayer;
+                Enemy animal = Animal(gun.gunMuzzle.position + gun.gunMuzzle.forward * 3f + Vector3.down * 0.3f);
+                StubHost.RunFrame();
+                Assert.True(gun.Shoot());
+                StubHost.RunFrame();
+                // Four shots a charge, as its donor gun has: one shot leaves three bars.
+                Assert.Equal(75f, gun.itemBattery.batteryLife, 2);
+                Assert.True(animal.FreezeTimer > 0f);
+                StubHost.RunFrames(Mathf.CeilToInt(ModConfig.IceFreezeSeconds.Value * 60f) + 30);
+                Assert.False(animal.FreezeTimer > 0f);
+            }
+            finally
+            {
+                StatsManager.instance.ItemRemove(ice + "/1");
+                StatsManager.instance.itemsPurchasedTotal.Remove(ice);
+            }
+        }
+
+        [Fact]
+        public void AStaffBoltSplitsItsDamageBetweenTwoMonstersAndShocksThem()
+        {
+            Game.FreshLevel();
+            // Far from the spawn, where the level's monsters hunt the player.
+            var at = new Vector3(-25f, 0.3f, -25f);
+            ItemGun staff = Spawn("Item Gun Wizard Staff", at, Quaternion.identity).GetComponent<ItemGun>();
+            StubHost.RunFrame();
+            staff.physGrabObject.lastPlayerGrabbing = GameHost.LocalPlayer;
+            Enemy first = Animal(at + new Vector3(0f, -0.3f, 3f)), second = Animal(at + new Vector3(1.5f, -0.3f, 3f));
+            StubHost.RunFrame();
+            Assert.True(staff.Shoot());
+            StubHost.RunFrames(2);
+            Assert.Equal(new[] { 38, 37 }, new[] { first.Health.health - first.Health.healthCurrent, second.Health.health - second.Health.healthCurrent });
+            foreach (Enemy shocked in new[] { first, second })
+                Assert.Equal(shocked.NavMeshAgent.DefaultSpeed * Shock.SlowFactor * EnemyBalance.Speed, shocked.NavMeshAgent.Agent.speed, 3);
+        }
+
+        [Fact]
+        public void AFlameCartBurnsAMonsterOnlyWhileHeld()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            var at = new Vector3(-25f, 0.3f, -25f);
+            GameObject cart = Spawn(FlameCartItem.AssetName, at, Quaternion.identity);
+            Enemy animal = Animal(at + new Vector3(0f, -0.3f, 2.5f));
+            StubHost.RunFrame();
+            var toggle = cart.GetComponent<ItemToggle>();
+
+            toggle.ToggleItem(true, player.photonView.ViewID);
+            StubHost.RunFrames(60);
+            Assert.False(toggle.toggleState);
+            Assert.Equal(animal.Health.health, animal.Health.healthCurrent);
+
+            LookAt(cart.transform.position);
+            StubHost.PressKey(KeyCode.Mouse0);
+            try
+            {
+                StubHost.RunFrames(2);
+                toggle.ToggleItem(true, player.photonView.ViewID);
+                StubHost.RunFrames(120);
+                // Two seconds of flame at its damage per second.
+                Assert.InRange(animal.Health.health - animal.Health.healthCurrent, 2 * ModConfig.FlameDamagePerSecond.Value - 3, 2 * ModConfig.FlameDamagePerSecond.Value);
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
+            }
+        }
+
+        [Fact]
+        public void AGhostDroneOnHalvesABrokenValuablesLossAndOffItDoesNot()
+        {
+            Game.FreshLevel();
+            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, new Vector3(10f, 0.5f, 0f));
+            ValuableObject vase = Vase(new Vector3(10.5f, 0.5f, 0f));
+            StubHost.RunFrames(3);
+            Assert.Equal(100f, Loss(vase, 200f));
+            ghost.GetComponent<ItemToggle>().ToggleItem(false, GameHost.LocalPlayer.photonView.ViewID);
+            StubHost.RunFrames(2);
+            Assert.Equal(200f, Loss(vase, 200f));
         }
 
         [Fact]
@@ -202,6 +290,14 @@ namespace IncreaseHardMod.Tests
             Assert.Equal(100f / 3f, ghostCharge - ghost.batteryLife, 1);
         }
 
+        // The player's eyes turned on a point from a step away, as the game's camera looks.
+        internal static void LookAt(Vector3 point)
+        {
+            Transform eye = Camera.main.transform;
+            eye.position = point + new Vector3(0f, 1f, -1.5f);
+            eye.LookAt(point);
+        }
+
         private static PlayerUpgrade Skill(string id)
         {
             REPOLib.Modules.Upgrades.TryGetUpgrade(id, out var upgrade);
@@ -212,10 +308,10 @@ namespace IncreaseHardMod.Tests
         private static GameObject Spawn(string name, Vector3 at, Quaternion rotation) =>
             PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[name].prefab.ResourcePath, at, rotation);
 
-        // The example's animal, three metres ahead of the guns.
-        private static Enemy Animal() =>
+        // The example's animal, by default three metres ahead of the guns.
+        private static Enemy Animal(Vector3? at = null) =>
             REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0],
-                new Vector3(3f, 0f, 3f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>();
+                at ?? new Vector3(3f, 0f, 3f), Quaternion.identity, false)[0].GetComponentInChildren<Enemy>();
 
         // A gun last grabbed by the holder, lying at the animal's side of the spawn.
         private static ItemGun Gun(string name, PlayerAvatar holder, Quaternion facing)
@@ -290,30 +386,17 @@ namespace IncreaseHardMod.Tests
             return health - player.playerHealth.health;
         }
 
-        // A switched-on orb of the given mode, as the shop's orbs are built.
-        private static ItemBattery Orb(ShieldMode mode, Vector3 at)
+        // The value a valuable loses when it breaks losing the given amount.
+        private static float Loss(ValuableObject valuable, float lost)
         {
-            var go = new GameObject("Orb " + mode);
-            go.transform.position = at;
-            go.AddComponent<PhotonView>();
-            go.AddComponent<ItemToggle>().toggleState = true;
-            var battery = go.AddComponent<ItemBattery>();
-            go.AddComponent<ItemOrb>();
-            go.AddComponent<ShieldItem>().mode = mode;
-            return battery;
+            float value = valuable.dollarValueCurrent;
+            valuable.GetComponent<PhysGrabObjectImpactDetector>().Break(lost, valuable.transform.position, 1, true);
+            return value - valuable.dollarValueCurrent;
         }
 
-        private static ValuableObject Valuable(Vector3 at)
-        {
-            var go = new GameObject("Valuable");
-            go.transform.position = at;
-            go.AddComponent<PhotonView>();
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<PhysGrabObject>();
-            var valuable = go.AddComponent<ValuableObject>();
-            valuable.dollarValueOverride = 1000;
-            go.AddComponent<PhysGrabObjectImpactDetector>();
-            return valuable;
-        }
+        // The level's vase, as the game spawns valuables.
+        private static ValuableObject Vase(Vector3 at) =>
+            PhotonNetwork.InstantiateRoomObject(RunManager.instance.levelCurrent.ValuablePresets[0].small[0].ResourcePath, at, Quaternion.identity)
+                .GetComponent<ValuableObject>();
     }
 }
