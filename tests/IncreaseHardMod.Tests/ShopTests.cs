@@ -157,6 +157,7 @@ namespace IncreaseHardMod.Tests
                 ModConfig.SpecialLevelChancePercent.Value = special;
                 SemiFunc.StatSetRunCurrency(money);
                 run.levelsCompleted = completed;
+                run.moonLevel = run.CalculateMoonLevel(completed);
                 run.levelCurrent = level;
             }
         }
