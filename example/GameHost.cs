@@ -262,8 +262,8 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// Where the level's loot lies and goes: tiny to big valuable volumes in a row in the hall and
-        /// one in the far room, two extraction points with their extraction room at the far wall, and
-        /// the HUD's discovery marker holder.
+        /// one in the far room, the level's seven extraction spots with their extraction room at the
+        /// far wall (the generator keeps as many as the level gets), and the HUD's discovery marker holder.
         /// </summary>
         private static void LootFurniture(GameObject hud)
         {
@@ -273,7 +273,7 @@ namespace IncreaseHardMod.Example
                 volume.VolumeType = (ValuableVolume.Type)(i % 4);
                 volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 14f : 20f);
             }
-            foreach (float x in new[] { -12f, 12f })
+            for (float x = -24f; x <= 24f; x += 8f)
             {
                 var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
                 point.transform.position = new Vector3(x, 0f, 26f);

@@ -48,13 +48,18 @@ public class LevelGenerator : MonoBehaviour
         GenerateDone();
     }
 
-    // Sets how many extraction points the level gets, then takes the level points placed in the scene.
+    // Sets how many extraction points the level gets and keeps that many of the scene's, then takes
+    // the level points placed in the scene.
     public IEnumerator TileGeneration()
     {
         ExtractionAmount = SemiFunc.RunIsLevel() && RunManager.instance != null
             ? Mathf.Clamp(1 + RunManager.instance.levelsCompleted / 3, 1, 4)
             : 0;
         yield return null;
+
+        ExtractionPoint[] extractionPoints = FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.InstanceID);
+        for (int i = ExtractionAmount; i < extractionPoints.Length; i++)
+            Destroy(extractionPoints[i].gameObject);
 
         LevelPathPoints = new List<LevelPoint>(FindObjectsByType<LevelPoint>(FindObjectsSortMode.None));
         LevelPathTruck = null;

@@ -12,7 +12,8 @@ using Object = UnityEngine.Object;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level's loot: extraction pay and the quota, the safety net, Autoscan, gacha cubes and the gumball.
+    // The level's loot: extraction pay, the quota and a deep level's extra points, the safety net, Autoscan,
+    // gacha cubes and the gumball.
     public class LootTests
     {
         [Fact]
@@ -81,6 +82,28 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 run.levelsCompleted = completed;
+            }
+        }
+
+        [Fact]
+        public void ADeepLevelGetsAnExtractionPointMorePerBonusInterval()
+        {
+            Game.Start();
+            var run = RunManager.instance;
+            int completed = run.levelsCompleted, max = ModConfig.ExtractionMax.Value;
+            run.levelsCompleted = 20;
+            ModConfig.ExtractionMax.Value = 8;
+            try
+            {
+                Game.FreshLevel();
+                // The game's own four at this depth, and one more every ten levels.
+                Assert.Equal(4 + 20 / ModConfig.ExtractionBonusInterval.Value,
+                    Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Length);
+            }
+            finally
+            {
+                run.levelsCompleted = completed;
+                ModConfig.ExtractionMax.Value = max;
             }
         }
 
