@@ -177,8 +177,8 @@ namespace IncreaseHardMod.Example
         }
 
         /// <summary>
-        /// The truck beside the hall: its room (flagged), level point, safety spawn point,
-        /// charging station and, in a run level, the item slots the bought items are put on.
+        /// The truck beside the hall: its room (flagged), level point, safety spawn point, healer,
+        /// screen, charging station and, in a run level, the item slots the bought items are put on.
         /// </summary>
         private static void Truck()
         {
@@ -189,6 +189,8 @@ namespace IncreaseHardMod.Example
             point.Truck = true;
             point.Room = room;
             new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0f, -21f);
+            new GameObject("Truck Healer").AddComponent<TruckHealer>().transform.position = new Vector3(0f, 0f, -25f);
+            new GameObject("Truck Screen").AddComponent<TruckScreenText>().transform.position = new Vector3(0f, 2f, -29f);
 
             var station = new GameObject("Charging Station");
             station.transform.position = new Vector3(3f, 0f, -27f);
