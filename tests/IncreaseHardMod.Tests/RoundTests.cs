@@ -1,14 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
 using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
+using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Upgrades;
+using IncreaseHardMod.Valuables;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
 namespace IncreaseHardMod.Tests
 {
-    // The round and its end: the truck upgrades.
+    // The round and its end: the truck upgrades, the results, the lobby's map vote, the collectible
+    // valuables and the retried level's crystals.
     public class RoundTests
     {
         [Fact]
@@ -73,6 +77,117 @@ namespace IncreaseHardMod.Tests
                 upgrade.SetLevel(player.steamID, 0);
                 SemiFunc.StatSetRunCurrency(currency);
             }
+        }
+
+        [Fact]
+        public void TheResultsShowWhatThePlayerBrokeAndDelivered()
+        {
+            Game.Start();
+            var run = RunManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            try
+            {
+                Game.FreshLevel();
+                Game.MonstersLeave();
+                PlayerAvatar player = GameHost.LocalPlayer;
+                var loot = ValuableDirector.instance.valuableList.ToList();
+                ValuableObject vase = loot.First(v => v.name.StartsWith("Valuable Vase"));
+                float before = vase.dollarValueCurrent;
+                vase.physGrabObject.playerGrabbing.Add(player.physGrabber);
+                StubHost.RunFrames(2);
+                vase.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, vase.transform.position, 1, true);
+                vase.physGrabObject.playerGrabbing.Clear();
+                int broken = Mathf.RoundToInt(before - vase.dollarValueCurrent);
+                loot.Remove(vase);
+                int delivered = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
+                Extract(loot);
+
+                // The truck leaves for the shop, where the results open on their key.
+                run.ChangeLevel(true, false);
+                StubHost.PressKey(ModConfig.RoundResultsKey.Value);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(ModConfig.RoundResultsKey.Value);
+
+                string results = Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Results").text;
+                Assert.Contains($"\n{player.playerName}<pos=38%>${delivered:N0}<pos=58%>${broken:N0}<pos=76%>0", results);
+            }
+            finally
+            {
+                run.levelCurrent = level;
+                run.levelsCompleted = completed;
+                SemiFunc.StatSetRunCurrency(currency);
+            }
+        }
+
+        [Fact]
+        public void AKeyPressInTheLobbyVotesAndTheTruckLeavingAppliesTheWinner()
+        {
+            Game.FreshLevel();
+            var run = RunManager.instance;
+            Level level = run.levelCurrent;
+            try
+            {
+                run.ChangeLevel(false, false, RunManager.ChangeLevelType.Lobby);
+                StubHost.RunFrames(2);
+                // The vote goes to the candidate last in the run's map list; the roll below makes
+                // the game's own pick the first map it may take.
+                Level voted = MapVoteState.Levels.OrderBy(run.levels.IndexOf).Last();
+                KeyCode key = KeyCode.Keypad1 + System.Array.IndexOf(MapVoteState.Levels, voted);
+                StubHost.PressKey(key);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(key);
+                StubHost.RunFrame();
+
+                Random.InitState(1);
+                run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+                Assert.Same(voted, run.levelCurrent);
+            }
+            finally
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                run.levelCurrent = level;
+            }
+        }
+
+        [Fact]
+        public void ACustomValuableSpawnsWithItsPartsButNotOnAnOccupiedSpot()
+        {
+            Game.FreshLevel();
+            var director = ValuableDirector.instance;
+            PrefabRef custom = director.tinyValuables.Concat(director.smallValuables)
+                .First(p => p.Prefab.GetComponent<ValuableArtInstance>() != null);
+            var loot = director.valuableList.ToList();
+            ValuableVolume spot = Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None)
+                .First(s => loot.All(v => Vector3.Distance(v.transform.position, s.transform.position) > 1f));
+
+            ValuableObject spawned = director.SpawnValuable(custom, spot);
+            ValuableObject again = director.SpawnValuable(custom, spot);
+
+            ValuableArtInstance art = spawned.GetComponent<ValuableArtInstance>();
+            Assert.NotEmpty(art.bindings);
+            Assert.All(art.bindings, part => Assert.True(part.node.IsChildOf(spawned.transform)));
+            Assert.True(again == null || again.GetComponent<ValuableArtInstance>() == null);
+        }
+
+        [Fact]
+        public void ARetriedLevelPlacesCrystalsThatChargeAHeldBattery()
+        {
+            Game.FreshLevel();
+            Random.InitState(3); // the crystals' count and spots
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            RetryCrystalVisual crystal = Object.FindObjectsByType<RetryCrystalVisual>(FindObjectsSortMode.None).First();
+            ItemBattery battery = Object.Instantiate(StatsManager.instance.itemDictionary["Item Gun Handgun"].prefab.Prefab,
+                player.transform.position, Quaternion.identity).GetComponent<ItemBattery>();
+            StubHost.RunFrame();
+            battery.batteryLife = 50f;
+            battery.GetComponent<PhysGrabObject>().playerGrabbing.Add(player.physGrabber);
+
+            player.transform.position = crystal.transform.position;
+            StubHost.RunFrames(30);
+            Assert.Equal(50f + ModConfig.RetryCrystalCharge.Value, battery.batteryLife);
         }
 
         // The player carries the loot into the level's one extraction point, lets go and the point takes it.
