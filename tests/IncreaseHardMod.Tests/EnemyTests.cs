@@ -153,6 +153,8 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                IncreaseHardMod.Economy.EconomyEvents.Set(0);
                 run.levelsCompleted = completed;
                 run.moonLevel = run.CalculateMoonLevel(completed);
                 run.levelCurrent = level;

@@ -55,6 +55,7 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
+                ShopEconomy.Set(0);
                 ModConfig.QuestsEnabled.Value = quests;
                 EconomyEvents.Set(0);
                 run.levelCurrent = level;

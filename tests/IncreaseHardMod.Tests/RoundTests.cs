@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using IncreaseHardMod.Economy;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Patches.Effects;
@@ -114,6 +115,7 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
+                ShopEconomy.Set(0);
                 run.levelCurrent = level;
                 run.levelsCompleted = completed;
                 SemiFunc.StatSetRunCurrency(currency);
