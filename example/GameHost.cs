@@ -177,8 +177,8 @@ namespace IncreaseHardMod.Example
         }
 
         /// <summary>
-        /// The truck beside the hall: its room (flagged), level point, safety spawn point,
-        /// charging station and, in a run level, the item slots the bought items are put on.
+        /// The truck beside the hall: its room (flagged), level point, safety spawn point, healer,
+        /// screen, charging station and, in a run level, the item slots the bought items are put on.
         /// </summary>
         private static void Truck()
         {
@@ -189,6 +189,8 @@ namespace IncreaseHardMod.Example
             point.Truck = true;
             point.Room = room;
             new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0f, -21f);
+            new GameObject("Truck Healer").AddComponent<TruckHealer>().transform.position = new Vector3(0f, 0f, -25f);
+            new GameObject("Truck Screen").AddComponent<TruckScreenText>().transform.position = new Vector3(0f, 2f, -29f);
 
             var station = new GameObject("Charging Station");
             station.transform.position = new Vector3(3f, 0f, -27f);
@@ -262,8 +264,8 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// Where the level's loot lies and goes: tiny to big valuable volumes in a row in the hall and
-        /// one in the far room, two extraction points with their extraction room at the far wall, and
-        /// the HUD's discovery marker holder.
+        /// one in the far room, the level's seven extraction spots with their extraction room at the
+        /// far wall (the generator keeps as many as the level gets), and the HUD's discovery marker holder.
         /// </summary>
         private static void LootFurniture(GameObject hud)
         {
@@ -273,7 +275,7 @@ namespace IncreaseHardMod.Example
                 volume.VolumeType = (ValuableVolume.Type)(i % 4);
                 volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 14f : 20f);
             }
-            foreach (float x in new[] { -12f, 12f })
+            for (float x = -24f; x <= 24f; x += 8f)
             {
                 var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
                 point.transform.position = new Vector3(x, 0f, 26f);
