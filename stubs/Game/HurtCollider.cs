@@ -155,6 +155,8 @@ public class HurtCollider : MonoBehaviour
             Vector3 direction = (physGrabObject.transform.position - transform.position).normalized;
             physGrabObject.rb.AddForce(direction * hitForce, ForceMode.Impulse);
         }
+        if (apply && impact != BreakImpact.None && physGrabObject.impactDetector != null)
+            physGrabObject.impactDetector.ImpactSet((PhysGrabObjectImpactDetector.ImpactState)impact);
         return true;
     }
 }

@@ -40,6 +40,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float impactMediumThreshold = 5f;
     public float impactHeavyThreshold = 10f;
     public float impactCooldown;
+    private ImpactState _impactPending;
 
     public UnityEvent onImpactLight = new UnityEvent();
     public UnityEvent onImpactMedium = new UnityEvent();
@@ -81,6 +82,19 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
             }
         }
         if (impactCooldown > 0f) impactCooldown -= Time.fixedDeltaTime;
+        if (_impactPending != ImpactState.None && impactCooldown <= 0f && SemiFunc.IsMasterClientOrSingleplayer())
+        {
+            ImpactState state = _impactPending;
+            _impactPending = ImpactState.None;
+            impactCooldown = 0.2f;
+            Impact(state, transform.position);
+        }
+    }
+
+    // A hit from a hurt collider, taken on the next physics step as a collision's impact would be.
+    public void ImpactSet(ImpactState state)
+    {
+        if (state > _impactPending) _impactPending = state;
     }
 
     public void OnCollisionStay(Collision collision)

@@ -134,6 +134,26 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void ASoulBlastOnTheMoonsCostsNearbyLootTwiceAsMuch()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            var run = RunManager.instance;
+            int moon = run.moonLevel;
+            try
+            {
+                float plain = BlastLoss();
+                Assert.True(plain > 0f);
+                run.moonLevel = 5;
+                Assert.Equal(plain * 2f, BlastLoss(), 4);
+            }
+            finally
+            {
+                run.moonLevel = moon;
+            }
+        }
+
+        [Fact]
         public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
         {
             Game.FreshLevel();
@@ -195,6 +215,20 @@ namespace IncreaseHardMod.Tests
             soul.GetComponent<PhysGrabObjectImpactDetector>().Break(soul.dollarValueCurrent, soul.transform.position, 2, true);
             StubHost.RunFrames(20);
             return health.maxHealth - health.health;
+        }
+
+        // The share of its value the level's vase loses to the blast of a soul that breaks beside it.
+        private static float BlastLoss()
+        {
+            Vector3 at = GameHost.LocalPlayer.transform.position + new Vector3(5f, 0.5f, 0f);
+            var vase = Object.Instantiate(RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab,
+                at + Vector3.right * 0.5f, Quaternion.identity).GetComponent<ValuableObject>();
+            var soul = Object.Instantiate(AssetManager.instance.enemyValuableSmall, at, Quaternion.identity).GetComponent<ValuableObject>();
+            StubHost.RunFrame();
+            float before = vase.dollarValueCurrent;
+            soul.GetComponent<PhysGrabObjectImpactDetector>().Break(soul.dollarValueCurrent, at, 2, true);
+            StubHost.RunFrames(20);
+            return (before - vase.dollarValueCurrent) / vase.dollarValueOriginal;
         }
 
         // The game's animal, spawned in the level.
