@@ -18,6 +18,7 @@ namespace IncreaseHardMod.Tests
         public void SoulDroppedInAMysteryBoxRollsThenOpensWithAPrize()
         {
             Game.Start();
+            using var keep = Game.KeepRun();
             ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MysteryBoxes });
             Game.FreshLevel();
             var box = GameObject.Find("IHM Mystery Box 0");
@@ -44,6 +45,7 @@ namespace IncreaseHardMod.Tests
         public void AcceptedRitualOfferingLightsItsGem()
         {
             Game.Start();
+            using var keep = Game.KeepRun();
             var run = RunManager.instance;
             run.levelCurrent = run.levels.Find(l => l.name == "Level - Manor");
             Game.FreshLevel();

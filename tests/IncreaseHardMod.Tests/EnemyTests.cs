@@ -15,11 +15,9 @@ namespace IncreaseHardMod.Tests
         public void AnOverriddenSpeedIsScaledOnceAndReturnsToTheScaledDefault()
         {
             Game.FreshLevel();
-            var run = RunManager.instance;
-            int completed = run.levelsCompleted;
-            run.levelsCompleted = 10;
-            try
+            using (Game.KeepRun())
             {
+                RunManager.instance.levelsCompleted = 10;
                 EnemyNavMeshAgent nav = Animal(new Vector3(3f, 0f, 3f)).NavMeshAgent;
                 float factor = EnemyBalance.Speed;
                 Assert.NotEqual(1f, factor);
@@ -28,10 +26,6 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(8f * factor, nav.Agent.acceleration, 3);
                 StubHost.RunFrames(20);
                 Assert.Equal(nav.DefaultSpeed * factor, nav.Agent.speed, 3);
-            }
-            finally
-            {
-                run.levelsCompleted = completed;
             }
         }
 
@@ -54,9 +48,9 @@ namespace IncreaseHardMod.Tests
             PlayerAvatar player = GameHost.LocalPlayer;
             Enemy near = Animal(player.transform.position + Vector3.forward * 6f);
             Enemy far = Animal(player.transform.position + Vector3.forward * 40f);
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ShortMemory });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ShortMemory });
                 StubHost.RunFrames(90);
                 near.SetChaseTarget(player);
                 far.SetChaseTarget(player);
@@ -64,26 +58,18 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(EnemyState.Chase, near.CurrentState);
                 Assert.Equal(EnemyState.ChaseEnd, far.CurrentState);
             }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-            }
         }
 
         [Fact]
         public void HeavyMonstersWeighAnEnemyDown()
         {
             Game.FreshLevel();
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.HeavyMonsters });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.HeavyMonsters });
                 Enemy animal = Animal(new Vector3(3f, 0f, 3f));
                 StubHost.RunFrame();
                 Assert.Equal(EnemyBalance.HeavyMass, animal.Rigidbody.rb.mass);
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
         }
 
@@ -91,9 +77,9 @@ namespace IncreaseHardMod.Tests
         public void AKilledEnemyDropsASoulThatBiggerSoulDropsRaises()
         {
             Game.FreshLevel();
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.BiggerSoulDrops });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.BiggerSoulDrops });
                 Enemy animal = Animal(new Vector3(3f, 0f, 3f));
                 StubHost.RunFrame();
                 animal.Health.Hurt(animal.Health.healthCurrent, Vector3.zero);
@@ -104,32 +90,21 @@ namespace IncreaseHardMod.Tests
                     preset.valueMin * ModConfig.BiggerSoulDropsFactor.Value, preset.valueMax * ModConfig.BiggerSoulDropsFactor.Value);
                 Assert.NotNull(soul.GetComponent<HeroAura>());
             }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-            }
         }
 
         [Fact]
         public void ABrokenSoulExplodesHarderUnderTheModifierAndHarderStillOnTheMoons()
         {
             Game.FreshLevel();
-            var run = RunManager.instance;
-            int moon = run.moonLevel;
-            try
+            using (Game.KeepRun())
             {
                 int plain = SoulBlast();
                 Assert.True(plain > 0);
                 ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.SoulsExplodeHarder });
                 float factor = ModConfig.SoulsExplodeHarderFactor.Value;
                 Assert.Equal(Mathf.RoundToInt(plain * factor), SoulBlast());
-                run.moonLevel = 5;
+                RunManager.instance.moonLevel = 5;
                 Assert.Equal(Mathf.RoundToInt(plain * factor * 2f), SoulBlast());
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-                run.moonLevel = moon;
             }
         }
 
@@ -138,18 +113,12 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             Game.MonstersLeave();
-            var run = RunManager.instance;
-            int moon = run.moonLevel;
-            try
+            using (Game.KeepRun())
             {
                 float plain = BlastLoss();
                 Assert.True(plain > 0f);
-                run.moonLevel = 5;
+                RunManager.instance.moonLevel = 5;
                 Assert.Equal(plain * 2f, BlastLoss(), 4);
-            }
-            finally
-            {
-                run.moonLevel = moon;
             }
         }
 
@@ -180,11 +149,9 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             var run = RunManager.instance;
-            int completed = run.levelsCompleted;
-            Level level = run.levelCurrent;
-            run.levelsCompleted = 34;
-            try
+            using (Game.KeepRun())
             {
+                run.levelsCompleted = 34;
                 run.ChangeLevel(true, false, RunManager.ChangeLevelType.RunLevel);
                 Assert.Equal(7, run.moonLevel);
                 Assert.Equal("MOON 7", run.MoonGetName(run.moonLevel));
@@ -193,14 +160,6 @@ namespace IncreaseHardMod.Tests
                 animal.Health.Hurt(20, Vector3.zero);
                 // A tenth off, or a third off that as well when the moon's guard comes up.
                 Assert.Contains(health - animal.Health.healthCurrent, new[] { 18, 12 });
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-                IncreaseHardMod.Economy.EconomyEvents.Set(0);
-                run.levelsCompleted = completed;
-                run.moonLevel = run.CalculateMoonLevel(completed);
-                run.levelCurrent = level;
             }
         }
 

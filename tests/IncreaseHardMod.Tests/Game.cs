@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using IncreaseHardMod.Economy;
 using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -57,6 +59,36 @@ namespace IncreaseHardMod.Tests
             Start();
             RunManager.instance.levelCurrent = RunManager.instance.levelShop[0];
             FreshLevel();
+        }
+
+        /// <summary>
+        /// Keeps the run's level, depth and money as they are now; disposed, it puts them back with
+        /// that depth's moon and clears the rolled modifiers, economy event and shop economy.
+        /// </summary>
+        internal static IDisposable KeepRun()
+        {
+            RunManager run = RunManager.instance;
+            Level level = run.levelCurrent;
+            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            return new Undo(() =>
+            {
+                ModifierManager.ApplyReceived(LevelModifiers.Empty);
+                EconomyEvents.Set(0);
+                ShopEconomy.Set(0);
+                run.levelCurrent = level;
+                run.levelsCompleted = completed;
+                run.moonLevel = run.CalculateMoonLevel(completed);
+                SemiFunc.StatSetRunCurrency(currency);
+            });
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly Action _undo;
+
+            internal Undo(Action undo) => _undo = undo;
+
+            public void Dispose() => _undo();
         }
     }
 }

@@ -107,17 +107,13 @@ namespace IncreaseHardMod.Tests
         public void TheLevelsModifiersAreListedOnTheHud()
         {
             Game.FreshLevel();
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
                 StubHost.RunFrames(2);
                 TextMeshProUGUI mods = GameObject.Find("IHM_LevelMods").GetComponent<TextMeshProUGUI>();
                 Assert.True(mods.enabled);
                 Assert.Contains(LevelInfoHud.NameOf(ModifierType.MonstersPitTanky), mods.text);
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
         }
 
@@ -125,6 +121,7 @@ namespace IncreaseHardMod.Tests
         public void HoldingTabShowsTheModifiersDescriptionsOnTheMap()
         {
             Game.FreshLevel();
+            using var keep = Game.KeepRun();
             ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
             StubHost.PressKey(KeyCode.Tab);
             try
@@ -138,7 +135,6 @@ namespace IncreaseHardMod.Tests
             {
                 StubHost.ReleaseKey(KeyCode.Tab);
                 StubHost.RunFrame();
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
         }
 

@@ -61,7 +61,7 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             var run = RunManager.instance;
-            Level level = run.levelCurrent;
+            using var keep = Game.KeepRun();
             Action undo = OnlyModifier(ModifierType.LevelTimer);
             try
             {
@@ -79,8 +79,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 undo();
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-                run.levelCurrent = level;
             }
         }
 
@@ -93,9 +91,9 @@ namespace IncreaseHardMod.Tests
             var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
             pit.deathPit = true;
             pit.enemyDamage = 40;
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
                 int health = enemy.Health.healthCurrent;
                 pit.EnemyHurt(enemy);
                 Assert.Equal(health - Mathf.RoundToInt(40 * EnemyBalance.PitDamage), enemy.Health.healthCurrent);
@@ -104,10 +102,6 @@ namespace IncreaseHardMod.Tests
                 pit.EnemyHurt(enemy);
                 Assert.True(enemy.Health.dead);
             }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-            }
         }
 
         [Fact]
@@ -115,17 +109,11 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             Assert.NotEmpty(QuestManager.TeamQuests);
-            var run = RunManager.instance;
-            Level level = run.levelCurrent;
-            try
+            using (Game.KeepRun())
             {
-                run.ChangeLevel(false, false, RunManager.ChangeLevelType.Lobby);
+                RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.Lobby);
                 Assert.Empty(QuestManager.TeamQuests);
                 Assert.Null(QuestManager.PersonalQuest);
-            }
-            finally
-            {
-                run.levelCurrent = level;
             }
         }
 

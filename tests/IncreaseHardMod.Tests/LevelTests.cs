@@ -140,8 +140,7 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             var run = RunManager.instance;
-            int completed = run.levelsCompleted;
-            try
+            using (Game.KeepRun())
             {
                 // The director picks 7 enemies after 10 levels and 10 after 20; the scaling adds
                 // 6% (none) and 36% (4) and makes the map that much bigger.
@@ -152,10 +151,6 @@ namespace IncreaseHardMod.Tests
                     Assert.Equal(size, LevelGenerator.Instance.DebugLevelSize, 3);
                     Assert.Equal(enemies, EnemyDirector.instance.enemyList.Count);
                 }
-            }
-            finally
-            {
-                run.levelsCompleted = completed;
             }
         }
 

@@ -22,10 +22,10 @@ namespace IncreaseHardMod.Tests
             Game.Start();
             bool quests = ModConfig.QuestsEnabled.Value;
             ModConfig.QuestsEnabled.Value = false;
-            EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
             var run = RunManager.instance;
-            Level level = run.levelCurrent;
-            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            int currency = SemiFunc.StatGetRunCurrency();
+            using var keep = Game.KeepRun();
+            EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
             try
             {
                 Game.FreshLevel();
@@ -55,12 +55,7 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ShopEconomy.Set(0);
                 ModConfig.QuestsEnabled.Value = quests;
-                EconomyEvents.Set(0);
-                run.levelCurrent = level;
-                run.levelsCompleted = completed;
-                SemiFunc.StatSetRunCurrency(currency);
             }
         }
 
@@ -68,11 +63,9 @@ namespace IncreaseHardMod.Tests
         public void AnExtractionPointTakesItsShareOfTheScaledQuota()
         {
             Game.Start();
-            var run = RunManager.instance;
-            int completed = run.levelsCompleted;
-            run.levelsCompleted = 8;
-            try
+            using (Game.KeepRun())
             {
+                RunManager.instance.levelsCompleted = 8;
                 Game.FreshLevel();
                 var round = RoundDirector.instance;
                 Assert.True(round.haulGoal > Mathf.RoundToInt(round.haulGoalMax * 0.7f));
@@ -80,19 +73,15 @@ namespace IncreaseHardMod.Tests
                 Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
                 Assert.Equal(Mathf.CeilToInt(round.haulGoal / (float)round.extractionPointList.Count), round.extractionHaulGoal);
             }
-            finally
-            {
-                run.levelsCompleted = completed;
-            }
         }
 
         [Fact]
         public void ADeepLevelGetsAnExtractionPointMorePerBonusInterval()
         {
             Game.Start();
-            var run = RunManager.instance;
-            int completed = run.levelsCompleted, max = ModConfig.ExtractionMax.Value;
-            run.levelsCompleted = 20;
+            int max = ModConfig.ExtractionMax.Value;
+            using var keep = Game.KeepRun();
+            RunManager.instance.levelsCompleted = 20;
             ModConfig.ExtractionMax.Value = 8;
             try
             {
@@ -103,7 +92,6 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                run.levelsCompleted = completed;
                 ModConfig.ExtractionMax.Value = max;
             }
         }
@@ -155,16 +143,12 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             Assert.Single(Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None));
 
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MoreGachaCubes });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MoreGachaCubes });
                 Game.FreshLevel();
                 Assert.Equal(1 + ModConfig.ExtraGachaCubesPerSpawn.Value,
                     Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length);
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
         }
 

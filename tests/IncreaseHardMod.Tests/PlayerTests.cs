@@ -22,6 +22,7 @@ namespace IncreaseHardMod.Tests
             string steam = Steamworks.SteamClient.SteamId.Value.ToString();
             Game.Start();
             StatsManager.instance.SetPlayerHealth(steam, 100);
+            using var keep = Game.KeepRun();
             ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ReducedPlayerHp, PlayerHpPercent = 40 });
             try
             {
@@ -31,7 +32,6 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
                 StatsManager.instance.playerHealth.Remove(steam);
             }
         }
@@ -71,7 +71,7 @@ namespace IncreaseHardMod.Tests
             StubHost.RunFrame();
             int heard = 0;
             animal.Enemy.StateInvestigate.onInvestigateTriggered.AddListener(() => heard++);
-            try
+            using (Game.KeepRun())
             {
                 player.Footstep();
                 Assert.Equal(0, heard);
@@ -86,10 +86,6 @@ namespace IncreaseHardMod.Tests
                 player.photonView.RPC(nameof(PlayerAvatar.LandRPC), RpcTarget.All);
                 Assert.Equal(2, heard);
             }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-            }
         }
 
         [Fact]
@@ -97,18 +93,14 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
-            ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.AutoRevive });
-            try
+            using (Game.KeepRun())
             {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.AutoRevive });
                 player.PlayerDeath(-1);
                 Assert.True(player.deadSet);
                 StubHost.RunFrames(30);
                 Assert.False(player.deadSet);
                 Assert.True(player.playerHealth.health > 0);
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
             }
         }
 

@@ -68,7 +68,7 @@ namespace IncreaseHardMod.Tests
             RunManager run = RunManager.instance;
             StatsManager stats = StatsManager.instance;
             Level level = run.levelCurrent;
-            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            using var keep = Game.KeepRun();
             string save = stats.saveFileCurrent, steam = Steamworks.SteamClient.SteamId.Value.ToString();
             int points = SkillStore.EarnedPoints(steam);
             try
@@ -92,10 +92,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 stats.saveFileCurrent = save;
-                run.levelCurrent = level;
-                run.levelsCompleted = completed;
-                run.moonLevel = run.CalculateMoonLevel(completed);
-                SemiFunc.StatSetRunCurrency(currency);
                 REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var earned);
                 earned.SetLevel(steam, points);
             }

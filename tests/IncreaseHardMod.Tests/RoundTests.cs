@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using IncreaseHardMod.Economy;
 using IncreaseHardMod.Example;
-using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Upgrades;
 using IncreaseHardMod.Valuables;
@@ -56,7 +54,7 @@ namespace IncreaseHardMod.Tests
             PlayerAvatar player = GameHost.LocalPlayer;
             REPOLib.Modules.Upgrades.TryGetUpgrade(TruckUpgrades.SellId, out var upgrade);
             upgrade.SetLevel(player.steamID, 1);
-            int currency = SemiFunc.StatGetRunCurrency();
+            using var keep = Game.KeepRun();
             try
             {
                 Game.FreshLevel();
@@ -76,7 +74,6 @@ namespace IncreaseHardMod.Tests
             {
                 ModConfig.QuestsEnabled.Value = quests;
                 upgrade.SetLevel(player.steamID, 0);
-                SemiFunc.StatSetRunCurrency(currency);
             }
         }
 
@@ -85,9 +82,7 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             var run = RunManager.instance;
-            Level level = run.levelCurrent;
-            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
-            try
+            using (Game.KeepRun())
             {
                 Game.FreshLevel();
                 Game.MonstersLeave();
@@ -113,13 +108,6 @@ namespace IncreaseHardMod.Tests
                 string results = Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Results").text;
                 Assert.Contains($"\n{player.playerName}<pos=38%>${delivered:N0}<pos=58%>${broken:N0}<pos=76%>0", results);
             }
-            finally
-            {
-                ShopEconomy.Set(0);
-                run.levelCurrent = level;
-                run.levelsCompleted = completed;
-                SemiFunc.StatSetRunCurrency(currency);
-            }
         }
 
         [Fact]
@@ -127,8 +115,7 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             var run = RunManager.instance;
-            Level level = run.levelCurrent;
-            try
+            using (Game.KeepRun())
             {
                 run.ChangeLevel(false, false, RunManager.ChangeLevelType.Lobby);
                 StubHost.RunFrames(2);
@@ -144,11 +131,6 @@ namespace IncreaseHardMod.Tests
                 Random.InitState(1);
                 run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
                 Assert.Same(voted, run.levelCurrent);
-            }
-            finally
-            {
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-                run.levelCurrent = level;
             }
         }
 

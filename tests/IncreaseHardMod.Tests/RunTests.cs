@@ -61,7 +61,7 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             RunManager run = RunManager.instance;
             StatsManager stats = StatsManager.instance;
-            Level level = run.levelCurrent;
+            using var keep = Game.KeepRun();
             string save = stats.saveFileCurrent, data = Application.persistentDataPath;
             string kept = Path.Combine(data, "saves", "Lost Run"), backups = Path.Combine(data, "saves_IncreaseHardMod_backups");
             bool vote = ModConfig.FailVoteEnabled.Value;
@@ -79,7 +79,6 @@ namespace IncreaseHardMod.Tests
             {
                 ModConfig.FailVoteEnabled.Value = vote;
                 stats.saveFileCurrent = save;
-                run.levelCurrent = level;
                 run.allPlayersDead = false;
                 if (Directory.Exists(kept))
                     Directory.Delete(kept, true);
@@ -94,8 +93,8 @@ namespace IncreaseHardMod.Tests
             Game.Start();
             var (invulnerable, money) = (TestShortcuts.FullInvulnerability, TestShortcuts.ShopCurrency);
             bool blocked = invulnerable.Value;
-            int wanted = money.Value, currency = SemiFunc.StatGetRunCurrency();
-            Level level = RunManager.instance.levelCurrent;
+            int wanted = money.Value;
+            using var keep = Game.KeepRun();
             try
             {
                 foreach (bool on in new[] { true, false })
@@ -115,8 +114,6 @@ namespace IncreaseHardMod.Tests
             {
                 invulnerable.Value = blocked;
                 money.Value = wanted;
-                SemiFunc.StatSetRunCurrency(currency);
-                RunManager.instance.levelCurrent = level;
             }
         }
 

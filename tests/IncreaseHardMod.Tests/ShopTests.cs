@@ -20,7 +20,7 @@ namespace IncreaseHardMod.Tests
         public void TheShopStocksItsSlotsAndAnUpgradeShelfAddsAShelf()
         {
             Game.Start();
-            Level level = RunManager.instance.levelCurrent;
+            using var keep = Game.KeepRun();
             PlayerUpgrade shelf = REPOLib.Modules.Upgrades.GetUpgrade(ShopUpgrades.ShelfId);
             shelf.SetLevel(GameHost.LocalPlayer.steamID, 1);
             try
@@ -34,7 +34,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 shelf.SetLevel(GameHost.LocalPlayer.steamID, 0);
-                RunManager.instance.levelCurrent = level;
             }
         }
 
@@ -42,7 +41,7 @@ namespace IncreaseHardMod.Tests
         public void HagglingGivesTheShopkeeperAFourthDiscount()
         {
             Game.Start();
-            Level level = RunManager.instance.levelCurrent;
+            using var keep = Game.KeepRun();
             PlayerUpgrade haggle = REPOLib.Modules.Upgrades.GetUpgrade(ShopUpgrades.HaggleId);
             haggle.SetLevel(GameHost.LocalPlayer.steamID, 1);
             try
@@ -61,7 +60,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 haggle.SetLevel(GameHost.LocalPlayer.steamID, 0);
-                RunManager.instance.levelCurrent = level;
             }
         }
 
@@ -69,7 +67,7 @@ namespace IncreaseHardMod.Tests
         public void TheFlameCartShortcutFindsAPadForTheCart()
         {
             Game.Start();
-            Level level = RunManager.instance.levelCurrent;
+            using var keep = Game.KeepRun();
             TestShortcuts.ForceFlameCart.Value = true;
             int seen = Game.Log.Count;
             try
@@ -83,7 +81,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 TestShortcuts.ForceFlameCart.Value = false;
-                RunManager.instance.levelCurrent = level;
             }
         }
 
@@ -91,8 +88,7 @@ namespace IncreaseHardMod.Tests
         public void IOnAShopItemOpensItsRowsAndIOnNothingOpensNothing()
         {
             Game.Start();
-            Level level = RunManager.instance.levelCurrent;
-            try
+            using (Game.KeepRun())
             {
                 Game.Shop();
                 ItemAttributes item = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(i => i.shopItem);
@@ -109,21 +105,16 @@ namespace IncreaseHardMod.Tests
                 Press(KeyCode.I);
                 Assert.Null(GameObject.Find("IHM_List_item-info"));
             }
-            finally
-            {
-                RunManager.instance.levelCurrent = level;
-            }
         }
 
         [Fact]
         public void TheBlackMarketRefusesOddsWithoutTheMoneyAndBoughtOddsChangeTheNextRoll()
         {
             Game.Start();
-            RunManager run = RunManager.instance;
-            Level level = run.levelCurrent;
-            int completed = run.levelsCompleted, money = SemiFunc.StatGetRunCurrency(), special = ModConfig.SpecialLevelChancePercent.Value;
+            int special = ModConfig.SpecialLevelChancePercent.Value;
+            using var keep = Game.KeepRun();
             ModConfig.SpecialLevelChancePercent.Value = 100;
-            run.levelsCompleted = 4;
+            RunManager.instance.levelsCompleted = 4;
             string odds = null;
             try
             {
@@ -152,13 +143,7 @@ namespace IncreaseHardMod.Tests
                 StatsManager.instance.runStats.Remove("ihm_odds:" + odds);
                 StatsManager.instance.runStats.Remove("ihm_oddsoff:" + odds);
                 BlackMarket.LoadFromStats();
-                ModifierManager.ApplyReceived(LevelModifiers.Empty);
-                EconomyEvents.Clear();
                 ModConfig.SpecialLevelChancePercent.Value = special;
-                SemiFunc.StatSetRunCurrency(money);
-                run.levelsCompleted = completed;
-                run.moonLevel = run.CalculateMoonLevel(completed);
-                run.levelCurrent = level;
             }
         }
 
@@ -180,15 +165,11 @@ namespace IncreaseHardMod.Tests
                 .GetComponent<ItemAttributes>();
             upgrade.GetValue();
             Assert.Equal(2, upgrade.value);
-            ShopEconomy.Set(ShopEconomy.All.Find(e => e.Name == "Upgrade Surcharge").Id);
-            try
+            using (Game.KeepRun())
             {
+                ShopEconomy.Set(ShopEconomy.All.Find(e => e.Name == "Upgrade Surcharge").Id);
                 upgrade.GetValue();
                 Assert.InRange(upgrade.value, 3, 4);
-            }
-            finally
-            {
-                ShopEconomy.Set(0);
             }
         }
 
