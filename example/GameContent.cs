@@ -286,10 +286,7 @@ namespace IncreaseHardMod.Example
             var effect = explosion.AddComponent<ParticlePrefabExplosion>();
             effect.particleFire = Particles(explosion, "Particle Fire");
             effect.particleSmoke = Particles(explosion, "Particle Smoke");
-            var hurt = new GameObject("Hurt Collider");
-            hurt.transform.SetParent(explosion.transform, false);
-            hurt.AddComponent<SphereCollider>().isTrigger = true;
-            effect.HurtCollider = hurt.AddComponent<HurtCollider>();
+            effect.HurtCollider = ExplosionHurt(explosion);
             StubHost.RegisterResource("Effects/Part Prefab Explosion", explosion);
         }
 
@@ -323,11 +320,17 @@ namespace IncreaseHardMod.Example
             effect.explosionSize = 2f;
             effect.explosionDamage = 10;
             effect.explosionDamageEnemy = 20;
-            var hurt = new GameObject("Hurt Collider");
-            hurt.transform.SetParent(go.transform, false);
-            hurt.AddComponent<SphereCollider>().isTrigger = true;
-            effect.HurtCollider = hurt.AddComponent<HurtCollider>();
+            effect.HurtCollider = ExplosionHurt(go);
             return go;
+        }
+
+        /// <summary>An explosion's hurt collider: a trigger sphere on a child of the effect.</summary>
+        private static HurtCollider ExplosionHurt(GameObject explosion)
+        {
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(explosion.transform, false);
+            hurt.AddComponent<SphereCollider>().isTrigger = true;
+            return hurt.AddComponent<HurtCollider>();
         }
 
         /// <summary>

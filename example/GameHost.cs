@@ -279,13 +279,9 @@ namespace IncreaseHardMod.Example
             {
                 var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
                 point.transform.position = new Vector3(x, 0f, 26f);
-                var room = new GameObject("Extraction Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
-                room.transform.SetParent(point.transform, false);
-                var box = room.AddComponent<BoxCollider>();
-                box.isTrigger = true;
-                box.center = new Vector3(0f, 1.5f, 0f);
-                box.size = new Vector3(4f, 3f, 4f);
-                room.AddComponent<RoomVolume>().Extraction = true;
+                RoomVolume room = Room("Extraction Room Volume", point.transform.position + new Vector3(0f, 1.5f, 0f), new Vector3(4f, 3f, 4f));
+                room.transform.SetParent(point.transform, true);
+                room.Extraction = true;
             }
             var discover = new GameObject("Valuable Discover", typeof(RectTransform));
             discover.transform.SetParent(hud.transform, false);
@@ -337,25 +333,20 @@ namespace IncreaseHardMod.Example
             return _animal;
         }
 
-        private static T Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(hud.transform, false);
-            var rect = (RectTransform)go.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = anchor;
-            rect.sizeDelta = new Vector2(200f, 32f);
-            rect.anchoredPosition = at;
-            go.AddComponent<TMPro.TextMeshProUGUI>();
-            return go.AddComponent<T>();
-        }
+        private static T Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component =>
+            Text(hud.transform, name, anchor, at).gameObject.AddComponent<T>();
 
         /// <summary>A widget's text child, placed from the widget's top-left corner.</summary>
-        private static TMPro.TextMeshProUGUI Label(Transform widget, string name, Vector2 at)
+        private static TMPro.TextMeshProUGUI Label(Transform widget, string name, Vector2 at) =>
+            Text(widget, name, new Vector2(0f, 1f), at);
+
+        /// <summary>A text of one row under the parent, placed from the anchor.</summary>
+        private static TMPro.TextMeshProUGUI Text(Transform parent, string name, Vector2 anchor, Vector2 at)
         {
             var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(widget, false);
+            go.transform.SetParent(parent, false);
             var rect = (RectTransform)go.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+            rect.anchorMin = rect.anchorMax = rect.pivot = anchor;
             rect.sizeDelta = new Vector2(200f, 32f);
             rect.anchoredPosition = at;
             return go.AddComponent<TMPro.TextMeshProUGUI>();
