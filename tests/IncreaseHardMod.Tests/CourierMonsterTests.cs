@@ -17,9 +17,7 @@ namespace IncreaseHardMod.Tests
         public void RefusedCourierOrdersToastTheirReason()
         {
             Game.FreshLevel();
-            int owned = ModConfig.CourierOwned.Value;
-            ModConfig.CourierOwned.Value = 1;
-            try
+            using (Game.Setting(ModConfig.CourierOwned, 1))
             {
                 StubHost.RunFrames(2);
                 CourierManager.Instance.Request(CourierManager.Op.Dash, 0, 0);
@@ -29,10 +27,6 @@ namespace IncreaseHardMod.Tests
                 CourierManager.Instance.Request(CourierManager.Op.Stash, 0, 0);
                 StubHost.RunFrame();
                 Assert.Contains(Toasts(), t => t.EndsWith(": HOLD THE ITEM IN YOUR HANDS FIRST"));
-            }
-            finally
-            {
-                ModConfig.CourierOwned.Value = owned;
             }
         }
 

@@ -82,6 +82,29 @@ namespace IncreaseHardMod.Tests
             });
         }
 
+        /// <summary>
+        /// Gives the local player these upgrade or skill levels; disposed, it takes them back to 0.
+        /// </summary>
+        internal static IDisposable Owning(params (string Id, int Level)[] levels)
+        {
+            string steamId = GameHost.LocalPlayer.steamID;
+            foreach (var (id, level) in levels)
+                REPOLib.Modules.Upgrades.GetUpgrade(id).SetLevel(steamId, level);
+            return new Undo(() =>
+            {
+                foreach (var (id, _) in levels)
+                    REPOLib.Modules.Upgrades.GetUpgrade(id).SetLevel(steamId, 0);
+            });
+        }
+
+        /// <summary>Sets the setting to the value; disposed, it puts back the value it had.</summary>
+        internal static IDisposable Setting<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            entry.Value = value;
+            return new Undo(() => entry.Value = old);
+        }
+
         private sealed class Undo : IDisposable
         {
             private readonly Action _undo;

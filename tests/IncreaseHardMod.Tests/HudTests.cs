@@ -74,10 +74,7 @@ namespace IncreaseHardMod.Tests
         public void ArmorShowsAVitalsRowWithItsCapUnderTheGamesEnergyWidget()
         {
             Game.FreshLevel();
-            string steamId = GameHost.LocalPlayer.steamID;
-            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_Armor", out var armor);
-            armor.SetLevel(steamId, 5);
-            try
+            using (Game.Owning(("IHM_ST_Armor", 5)))
             {
                 StubHost.RunFrames(2);
                 Assert.True(EnergyUI.instance != null);
@@ -86,10 +83,6 @@ namespace IncreaseHardMod.Tests
                 Assert.True(row.gameObject.activeSelf);
                 Assert.Equal("20", row.GetComponent<TextMeshProUGUI>().text);
                 Assert.EndsWith(">20%", row.Find("EnergyMax").GetComponent<TextMeshProUGUI>().text);
-            }
-            finally
-            {
-                armor.SetLevel(steamId, 0);
             }
         }
 
@@ -200,10 +193,7 @@ namespace IncreaseHardMod.Tests
         public void AFourthInventorySlotTakesAnItemAndItsKeyDropsIt()
         {
             Game.FreshLevel();
-            string steamId = GameHost.LocalPlayer.steamID;
-            REPOLib.Modules.Upgrades.TryGetUpgrade("IHM_ST_InventorySlot", out var slots);
-            slots.SetLevel(steamId, 1);
-            try
+            using (Game.Owning(("IHM_ST_InventorySlot", 1)))
             {
                 StubHost.RunFrames(15);
                 var spots = Inventory.instance.inventorySpots;
@@ -221,10 +211,6 @@ namespace IncreaseHardMod.Tests
                 StubHost.ReleaseKey(KeyCode.Alpha4);
                 Assert.Equal(ItemEquippable.ItemState.Ground, gun.currentState);
                 Assert.True(spots[3].CurrentItem == null);
-            }
-            finally
-            {
-                slots.SetLevel(steamId, 0);
             }
         }
 

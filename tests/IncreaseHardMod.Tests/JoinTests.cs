@@ -146,13 +146,8 @@ namespace IncreaseHardMod.Tests
         // Host settings under which the next level rolls exactly this modifier; returns the undo.
         private static Action OnlyModifier(ModifierType type)
         {
-            var undo = new List<Action>();
-            void Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
-            {
-                T old = entry.Value;
-                undo.Add(() => entry.Value = old);
-                entry.Value = value;
-            }
+            var undo = new List<IDisposable>();
+            void Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value) => undo.Add(Game.Setting(entry, value));
             Set(ModConfig.SurprisesEnabled, true);
             Set(ModConfig.SurprisesStartLevel, 0);
             Set(ModConfig.SpecialLevelChancePercent, 100);
@@ -162,7 +157,7 @@ namespace IncreaseHardMod.Tests
                 Set(entry.Value, entry.Key == type);
             foreach (var entry in ModConfig.StatModifierEnabled.Values)
                 Set(entry, false);
-            return () => undo.ForEach(a => a());
+            return () => undo.ForEach(setting => setting.Dispose());
         }
 
         // Keeps the battery snapshots (event 161, kind 1) that reach this player.

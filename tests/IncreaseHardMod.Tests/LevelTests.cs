@@ -38,8 +38,7 @@ namespace IncreaseHardMod.Tests
             StatsManager stats = StatsManager.instance;
             const string handgun = "Item Gun Handgun";
             stats.itemsPurchased[handgun] = 1;
-            int owned = ModConfig.CourierOwned.Value;
-            ModConfig.CourierOwned.Value = 1;
+            using var courier = Game.Setting(ModConfig.CourierOwned, 1);
             try
             {
                 Game.FreshLevel();
@@ -53,7 +52,6 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 stats.itemsPurchased.Remove(handgun);
-                ModConfig.CourierOwned.Value = owned;
             }
         }
 
@@ -92,10 +90,7 @@ namespace IncreaseHardMod.Tests
         public void ChargeEfficiencyMakesTheTruckChargerLastLonger()
         {
             Game.FreshLevel();
-            PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Upgrades.TryGetUpgrade(TruckUpgrades.ChargeId, out var upgrade);
-            upgrade.SetLevel(player.steamID, 2);
-            try
+            using (Game.Owning((TruckUpgrades.ChargeId, 2)))
             {
                 ChargingStation station = ChargingStation.instance;
                 ItemBattery battery = Object.Instantiate(StatsManager.instance.itemDictionary["Item Gun Handgun"].prefab.Prefab,
@@ -109,29 +104,19 @@ namespace IncreaseHardMod.Tests
                 Assert.True(TruckUpgrades.ChargeDrainMultiplier < 1f);
                 Assert.Equal(gained * 0.01f * TruckUpgrades.ChargeDrainMultiplier, charge - station.chargeFloat, 4);
             }
-            finally
-            {
-                upgrade.SetLevel(player.steamID, 0);
-            }
         }
 
         [Fact]
         public void TheCourierHidesItsCoinFarFromTheTruck()
         {
-            float chance = ModConfig.CourierCoinChance.Value;
             Game.Start();
-            ModConfig.CourierCoinChance.Value = 1f;
-            try
+            using (Game.Setting(ModConfig.CourierCoinChance, 1f))
             {
                 Game.FreshLevel();
                 StubHost.RunFrames(5);
                 CourierCoin coin = Object.FindObjectsByType<CourierCoin>(FindObjectsSortMode.None).Single();
                 Vector3 truck = LevelGenerator.Instance.LevelPathTruck.transform.position;
                 Assert.True(Vector3.Distance(coin.transform.position, truck) >= 25f);
-            }
-            finally
-            {
-                ModConfig.CourierCoinChance.Value = chance;
             }
         }
 

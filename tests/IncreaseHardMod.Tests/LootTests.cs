@@ -20,43 +20,35 @@ namespace IncreaseHardMod.Tests
         public void ExtractedLootPaysAtTheEconomysRateAndCountsAsItsCarriersDelivery()
         {
             Game.Start();
-            bool quests = ModConfig.QuestsEnabled.Value;
-            ModConfig.QuestsEnabled.Value = false;
+            using var quests = Game.Setting(ModConfig.QuestsEnabled, false);
             var run = RunManager.instance;
             int currency = SemiFunc.StatGetRunCurrency();
             using var keep = Game.KeepRun();
             EconomyEvents.Set(EconomyEvents.All.FindIndex(e => e.Name == "Poor Facility") + 1);
-            try
-            {
-                Game.FreshLevel();
-                PlayerAvatar player = GameHost.LocalPlayer;
-                var point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
-                var loot = ValuableDirector.instance.valuableList.ToList();
-                int value = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            var point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
+            var loot = ValuableDirector.instance.valuableList.ToList();
+            int value = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
 
-                // The player carries the level's loot into the extraction point and lets go.
-                foreach (var v in loot)
-                {
-                    v.physGrabObject.playerGrabbing.Add(player.physGrabber);
-                    v.physGrabObject.Teleport(point.transform.position + Vector3.up, Quaternion.identity);
-                }
-                StubHost.RunFrames(30);
-                foreach (var v in loot)
-                    v.physGrabObject.playerGrabbing.Clear();
-                point.StateSet(ExtractionPoint.State.Active);
-                int goal = RoundDirector.instance.extractionHaulGoal;
-                StubHost.RunFrame();
-
-                Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
-                int Pay(int units) => (int)Math.Round(units * EconomyEvents.PayMult);
-                Assert.Equal(currency + Pay((value - goal) / 1000) + Pay(goal / 1000), SemiFunc.StatGetRunCurrency());
-                run.ChangeLevel(true, false);
-                Assert.Equal(value, Assert.Single(RoundStats.Results).Delivered);
-            }
-            finally
+            // The player carries the level's loot into the extraction point and lets go.
+            foreach (var v in loot)
             {
-                ModConfig.QuestsEnabled.Value = quests;
+                v.physGrabObject.playerGrabbing.Add(player.physGrabber);
+                v.physGrabObject.Teleport(point.transform.position + Vector3.up, Quaternion.identity);
             }
+            StubHost.RunFrames(30);
+            foreach (var v in loot)
+                v.physGrabObject.playerGrabbing.Clear();
+            point.StateSet(ExtractionPoint.State.Active);
+            int goal = RoundDirector.instance.extractionHaulGoal;
+            StubHost.RunFrame();
+
+            Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
+            int Pay(int units) => (int)Math.Round(units * EconomyEvents.PayMult);
+            Assert.Equal(currency + Pay((value - goal) / 1000) + Pay(goal / 1000), SemiFunc.StatGetRunCurrency());
+            run.ChangeLevel(true, false);
+            Assert.Equal(value, Assert.Single(RoundStats.Results).Delivered);
         }
 
         [Fact]
@@ -79,20 +71,14 @@ namespace IncreaseHardMod.Tests
         public void ADeepLevelGetsAnExtractionPointMorePerBonusInterval()
         {
             Game.Start();
-            int max = ModConfig.ExtractionMax.Value;
             using var keep = Game.KeepRun();
             RunManager.instance.levelsCompleted = 20;
-            ModConfig.ExtractionMax.Value = 8;
-            try
+            using (Game.Setting(ModConfig.ExtractionMax, 8))
             {
                 Game.FreshLevel();
                 // The game's own four at this depth, and one more every ten levels.
                 Assert.Equal(4 + 20 / ModConfig.ExtractionBonusInterval.Value,
                     Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Length);
-            }
-            finally
-            {
-                ModConfig.ExtractionMax.Value = max;
             }
         }
 
@@ -115,13 +101,10 @@ namespace IncreaseHardMod.Tests
         public void AutoscanDiscoversTheLootWithinItsRange()
         {
             Game.Start();
-            PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Upgrades.TryGetUpgrade(SkillCatalog.Autoscan, out var autoscan);
-            autoscan.SetLevel(player.steamID, SkillCatalog.Find(SkillCatalog.Autoscan).MaxLevel);
-            try
+            using (Game.Owning((SkillCatalog.Autoscan, SkillCatalog.Find(SkillCatalog.Autoscan).MaxLevel)))
             {
                 Game.FreshLevel();
-                player = GameHost.LocalPlayer;
+                PlayerAvatar player = GameHost.LocalPlayer;
                 StubHost.RunFrames(70);
 
                 float range = ModConfig.AutoscanMaxLevel.Value * ModConfig.AutoscanRangePerLevel.Value;
@@ -130,10 +113,6 @@ namespace IncreaseHardMod.Tests
                 Assert.All(loot, v => Assert.Equal(Vector3.Distance(v.transform.position, player.transform.position) <= range, v.discovered));
                 Assert.Equal(loot.Where(v => v.discovered).Select(v => v.physGrabObject),
                     ValuableDiscover.instance.graphics.Select(g => g.target));
-            }
-            finally
-            {
-                autoscan.SetLevel(player.steamID, 0);
             }
         }
 

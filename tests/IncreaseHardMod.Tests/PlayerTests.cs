@@ -1,4 +1,3 @@
-using System;
 using ExitGames.Client.Photon;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
@@ -42,10 +41,8 @@ namespace IncreaseHardMod.Tests
             Game.Start();
             GameManager manager = GameManager.instance;
             int max = manager.maxPlayers, photon = manager.maxPlayersPhoton, room = PhotonNetwork.CurrentRoom.MaxPlayers;
-            bool enabled = ModConfig.MorePlayersEnabled.Value;
-            int configured = ModConfig.MorePlayersMax.Value;
-            ModConfig.MorePlayersEnabled.Value = true;
-            ModConfig.MorePlayersMax.Value = 10;
+            using var enabled = Game.Setting(ModConfig.MorePlayersEnabled, true);
+            using var configured = Game.Setting(ModConfig.MorePlayersMax, 10);
             try
             {
                 Game.FreshLevel();
@@ -53,8 +50,6 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ModConfig.MorePlayersEnabled.Value = enabled;
-                ModConfig.MorePlayersMax.Value = configured;
                 manager.maxPlayers = max;
                 manager.maxPlayersPhoton = photon;
                 PhotonNetwork.CurrentRoom.MaxPlayers = room;
@@ -117,17 +112,12 @@ namespace IncreaseHardMod.Tests
             StubHost.RunFrames(60);
             Assert.Equal(0.75f, spectate.headEnergy);
 
-            Action undo = Skills(player, (SkillCatalog.HeadLeap, 2), (SkillCatalog.HeadRecharge, 1));
-            try
+            using (Game.Owning((SkillCatalog.HeadLeap, 2), (SkillCatalog.HeadRecharge, 1)))
             {
                 Assert.Equal(plain * Mathf.Sqrt(DeathHeadPerks.LeapDistance(2)), HeadJump(player), 3);
                 float spent = spectate.headEnergy;
                 StubHost.RunFrames(60);
                 Assert.True(spectate.headEnergy > spent);
-            }
-            finally
-            {
-                undo();
             }
         }
 
@@ -137,8 +127,7 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             Light beam = player.flashlightController.spotlight;
-            Action undo = Skills(player, (SkillCatalog.FlashTuning, 1), (SkillCatalog.BeamWidth, 2), (SkillCatalog.Brightness, 1));
-            try
+            using (Game.Owning((SkillCatalog.FlashTuning, 1), (SkillCatalog.BeamWidth, 2), (SkillCatalog.Brightness, 1)))
             {
                 StubHost.RunFrames(3);
                 float bright = ModConfig.SkillFlashBrightnessPerLevel.Value;
@@ -146,18 +135,13 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(50f * (1f + 2 * ModConfig.SkillFlashWidthPerLevel.Value), beam.spotAngle, 3);
                 Assert.Equal(1f + bright, beam.intensity, 3);
             }
-            finally
-            {
-                undo();
-            }
         }
 
         [Fact]
         public void HoldingTabRaisesTheMapWithItsInfoAndBetterMapOpensTheBigMap()
         {
             Game.FreshLevel();
-            PlayerAvatar player = GameHost.LocalPlayer;
-            Action undo = Skills(player, (SkillCatalog.MapUplink, 1), (SkillCatalog.ActiveMonsters, 1),
+            using var owned = Game.Owning((SkillCatalog.MapUplink, 1), (SkillCatalog.ActiveMonsters, 1),
                 (SkillCatalog.RespawnTimers, 1), (SkillCatalog.BetterMap, 1));
             StubHost.PressKey(KeyCode.Tab);
             try
@@ -179,7 +163,6 @@ namespace IncreaseHardMod.Tests
             {
                 StubHost.ReleaseKey(KeyCode.Tab);
                 StubHost.RunFrame();
-                undo();
             }
         }
 
@@ -243,15 +226,10 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             Assert.Equal(Vector3.zero, Dodge(player));
-            Action undo = Skills(player, (SkillCatalog.DodgeRoll, 1));
-            try
+            using (Game.Owning((SkillCatalog.DodgeRoll, 1)))
             {
                 Assert.Equal(new Vector3(7.5f, 1.5f, 0f), Dodge(player));
                 Assert.Equal(Vector3.zero, Dodge(player));
-            }
-            finally
-            {
-                undo();
             }
         }
 
@@ -275,24 +253,6 @@ namespace IncreaseHardMod.Tests
             StubHost.RunFrame();
             StubHost.ReleaseKey(ModConfig.DodgeKey.Value);
             return player.rb.linearVelocity;
-        }
-
-        // Gives the player these skill levels; returns the undo.
-        private static Action Skills(PlayerAvatar player, params (string Node, int Level)[] levels)
-        {
-            foreach (var (node, level) in levels)
-            {
-                REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
-                upgrade.SetLevel(player.steamID, level);
-            }
-            return () =>
-            {
-                foreach (var (node, _) in levels)
-                {
-                    REPOLib.Modules.Upgrades.TryGetUpgrade(node, out var upgrade);
-                    upgrade.SetLevel(player.steamID, 0);
-                }
-            };
         }
     }
 }

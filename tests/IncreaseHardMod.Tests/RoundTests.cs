@@ -18,14 +18,11 @@ namespace IncreaseHardMod.Tests
         public void HealPowerRaisesTheTruckHeal()
         {
             Game.Start();
-            PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Upgrades.TryGetUpgrade(TruckUpgrades.HealId, out var upgrade);
-            upgrade.SetLevel(player.steamID, 2);
-            try
+            using (Game.Owning((TruckUpgrades.HealId, 2)))
             {
                 Game.FreshLevel();
                 Game.MonstersLeave();
-                player = GameHost.LocalPlayer;
+                PlayerAvatar player = GameHost.LocalPlayer;
                 player.playerHealth.Hurt(60, false);
                 int health = player.playerHealth.health;
                 Extract(ValuableDirector.instance.valuableList.ToList());
@@ -39,42 +36,27 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(health + heal, player.playerHealth.health);
                 Assert.Contains(TruckScreenText.instance.messages, m => m.EndsWith("+" + heal + "</color>"));
             }
-            finally
-            {
-                upgrade.SetLevel(player.steamID, 0);
-            }
         }
 
         [Fact]
         public void LootCashInSellsTheLeftoversOnceTheExtractionsAreDone()
         {
             Game.Start();
-            bool quests = ModConfig.QuestsEnabled.Value;
-            ModConfig.QuestsEnabled.Value = false;
-            PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Upgrades.TryGetUpgrade(TruckUpgrades.SellId, out var upgrade);
-            upgrade.SetLevel(player.steamID, 1);
+            using var quests = Game.Setting(ModConfig.QuestsEnabled, false);
+            using var owned = Game.Owning((TruckUpgrades.SellId, 1));
             using var keep = Game.KeepRun();
-            try
-            {
-                Game.FreshLevel();
-                Game.MonstersLeave();
-                var loot = ValuableDirector.instance.valuableList.OrderBy(v => v.dollarValueCurrent).ToList();
-                ValuableObject left = loot[0];
-                Extract(loot.Skip(1));
-                float value = left.dollarValueCurrent;
-                int paid = SemiFunc.StatGetRunCurrency();
-                Assert.True(value > 0f);
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            var loot = ValuableDirector.instance.valuableList.OrderBy(v => v.dollarValueCurrent).ToList();
+            ValuableObject left = loot[0];
+            Extract(loot.Skip(1));
+            float value = left.dollarValueCurrent;
+            int paid = SemiFunc.StatGetRunCurrency();
+            Assert.True(value > 0f);
 
-                StubHost.RunFrames(70);
-                Assert.Equal(0f, left.dollarValueCurrent);
-                Assert.Equal(paid + Mathf.CeilToInt(value * ModConfig.TruckSellFraction.Value / 1000f), SemiFunc.StatGetRunCurrency());
-            }
-            finally
-            {
-                ModConfig.QuestsEnabled.Value = quests;
-                upgrade.SetLevel(player.steamID, 0);
-            }
+            StubHost.RunFrames(70);
+            Assert.Equal(0f, left.dollarValueCurrent);
+            Assert.Equal(paid + Mathf.CeilToInt(value * ModConfig.TruckSellFraction.Value / 1000f), SemiFunc.StatGetRunCurrency());
         }
 
         [Fact]

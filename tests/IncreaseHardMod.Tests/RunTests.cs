@@ -15,10 +15,10 @@ namespace IncreaseHardMod.Tests
         public void WalkingIntoASkillBoxGivesItsPointsOnce()
         {
             Game.Start();
-            var empty = new[] { ModConfig.SkillBoxWeight0, ModConfig.SkillBoxWeight1, ModConfig.SkillBoxWeight2 };
-            int[] weights = System.Array.ConvertAll(empty, w => w.Value);
-            foreach (var weight in empty)
-                weight.Value = 0;
+            // Every box holds three points.
+            using var empty0 = Game.Setting(ModConfig.SkillBoxWeight0, 0);
+            using var empty1 = Game.Setting(ModConfig.SkillBoxWeight1, 0);
+            using var empty2 = Game.Setting(ModConfig.SkillBoxWeight2, 0);
             string steam = null;
             int earned = 0;
             try
@@ -45,8 +45,6 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                for (int i = 0; i < empty.Length; i++)
-                    empty[i].Value = weights[i];
                 if (steam != null)
                 {
                     REPOLib.Modules.Upgrades.TryGetUpgrade(SkillStore.PointsId, out var points);
@@ -64,8 +62,7 @@ namespace IncreaseHardMod.Tests
             using var keep = Game.KeepRun();
             string save = stats.saveFileCurrent, data = Application.persistentDataPath;
             string kept = Path.Combine(data, "saves", "Lost Run"), backups = Path.Combine(data, "saves_IncreaseHardMod_backups");
-            bool vote = ModConfig.FailVoteEnabled.Value;
-            ModConfig.FailVoteEnabled.Value = false;
+            using var vote = Game.Setting(ModConfig.FailVoteEnabled, false);
             try
             {
                 stats.saveFileCurrent = "Lost Run";
@@ -77,7 +74,6 @@ namespace IncreaseHardMod.Tests
             }
             finally
             {
-                ModConfig.FailVoteEnabled.Value = vote;
                 stats.saveFileCurrent = save;
                 run.allPlayersDead = false;
                 if (Directory.Exists(kept))

@@ -21,19 +21,13 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             using var keep = Game.KeepRun();
-            PlayerUpgrade shelf = REPOLib.Modules.Upgrades.GetUpgrade(ShopUpgrades.ShelfId);
-            shelf.SetLevel(GameHost.LocalPlayer.steamID, 1);
-            try
+            using (Game.Owning((ShopUpgrades.ShelfId, 1)))
             {
                 Game.Shop();
                 var stock = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Where(item => item.shopItem).ToList();
                 Assert.Equal(ShopManager.instance.itemSpawnTargetAmount, stock.Count(item => item.item.itemType != SemiFunc.itemType.player_upgrade));
                 Assert.Equal(3 + ShopUpgrades.UpgradesPerShelfLevel, stock.Count(item => item.item.itemType == SemiFunc.itemType.player_upgrade));
                 Assert.NotNull(GameObject.Find("IHM Upgrade Shelf (Upgrade Shelf)"));
-            }
-            finally
-            {
-                shelf.SetLevel(GameHost.LocalPlayer.steamID, 0);
             }
         }
 
@@ -42,9 +36,7 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             using var keep = Game.KeepRun();
-            PlayerUpgrade haggle = REPOLib.Modules.Upgrades.GetUpgrade(ShopUpgrades.HaggleId);
-            haggle.SetLevel(GameHost.LocalPlayer.steamID, 1);
-            try
+            using (Game.Owning((ShopUpgrades.HaggleId, 1)))
             {
                 Game.Shop();
                 var keeper = Object.FindFirstObjectByType<ShopKeeper>();
@@ -57,10 +49,6 @@ namespace IncreaseHardMod.Tests
                 keeper.ItemNoticeStart(item);
                 Assert.False(keeper.TryStartItemDiscount());
             }
-            finally
-            {
-                haggle.SetLevel(GameHost.LocalPlayer.steamID, 0);
-            }
         }
 
         [Fact]
@@ -68,19 +56,14 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             using var keep = Game.KeepRun();
-            TestShortcuts.ForceFlameCart.Value = true;
             int seen = Game.Log.Count;
-            try
+            using (Game.Setting(TestShortcuts.ForceFlameCart, true))
             {
                 Game.Shop();
                 lock (Game.Log)
                     Assert.Contains(Game.Log.Skip(seen), line => line.Contains("ForceFlameCartInShop: Flamethrower C.A.R.T. placed on a shop pad"));
                 Assert.Contains(Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None),
                     item => item.shopItem && item.item.name == FlameCartItem.AssetName);
-            }
-            finally
-            {
-                TestShortcuts.ForceFlameCart.Value = false;
             }
         }
 
@@ -111,9 +94,8 @@ namespace IncreaseHardMod.Tests
         public void TheBlackMarketRefusesOddsWithoutTheMoneyAndBoughtOddsChangeTheNextRoll()
         {
             Game.Start();
-            int special = ModConfig.SpecialLevelChancePercent.Value;
             using var keep = Game.KeepRun();
-            ModConfig.SpecialLevelChancePercent.Value = 100;
+            using var special = Game.Setting(ModConfig.SpecialLevelChancePercent, 100);
             RunManager.instance.levelsCompleted = 4;
             string odds = null;
             try
@@ -143,7 +125,6 @@ namespace IncreaseHardMod.Tests
                 StatsManager.instance.runStats.Remove("ihm_odds:" + odds);
                 StatsManager.instance.runStats.Remove("ihm_oddsoff:" + odds);
                 BlackMarket.LoadFromStats();
-                ModConfig.SpecialLevelChancePercent.Value = special;
             }
         }
 

@@ -17,17 +17,11 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Upgrades.TryGetUpgrade(SkillCatalog.GlassCannon, out var glassCannon);
-            glassCannon.SetLevel(player.steamID, 1);
-            try
+            using (Game.Owning((SkillCatalog.GlassCannon, 1)))
             {
                 player.playerHealth.health = 100;
                 player.playerHealth.Hurt(10, false);
                 Assert.Equal(88, player.playerHealth.health);
-            }
-            finally
-            {
-                glassCannon.SetLevel(player.steamID, 0);
             }
         }
 
@@ -54,14 +48,9 @@ namespace IncreaseHardMod.Tests
             Enemy animal = Animal();
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
             Assert.Equal(10, Hit(gun, animal));
-            Skill(SkillCatalog.HandgunDamage).SetLevel(player.steamID, 5);
-            try
+            using (Game.Owning((SkillCatalog.HandgunDamage, 5)))
             {
                 Assert.Equal(18, Hit(gun, animal));
-            }
-            finally
-            {
-                Skill(SkillCatalog.HandgunDamage).SetLevel(player.steamID, 0);
             }
         }
 
@@ -72,17 +61,18 @@ namespace IncreaseHardMod.Tests
             PlayerAvatar player = GameHost.LocalPlayer;
             Enemy animal = Animal();
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
-            Skill(SkillCatalog.HotBarrel).SetLevel(player.steamID, 1);
             try
             {
-                animal.Health.healthCurrent = 5;
-                Hit(gun, animal);
-                Assert.True(animal.Health.dead);
-                Assert.True(BuffPerks.Active(player, Buff.HotBarrel));
+                using (Game.Owning((SkillCatalog.HotBarrel, 1)))
+                {
+                    animal.Health.healthCurrent = 5;
+                    Hit(gun, animal);
+                    Assert.True(animal.Health.dead);
+                    Assert.True(BuffPerks.Active(player, Buff.HotBarrel));
+                }
             }
             finally
             {
-                Skill(SkillCatalog.HotBarrel).SetLevel(player.steamID, 0);
                 // The barrel cools before the next test.
                 StubHost.RunFrames(10, 0.5f);
             }
@@ -104,14 +94,9 @@ namespace IncreaseHardMod.Tests
             PlayerAvatar player = GameHost.LocalPlayer;
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.Euler(0f, 180f, 0f));
             float plain = Spread(gun);
-            Skill(SkillCatalog.GunAccuracy).SetLevel(player.steamID, 3);
-            try
+            using (Game.Owning((SkillCatalog.GunAccuracy, 3)))
             {
                 Assert.Equal(plain * PerkRules.GunInaccuracy(3), Spread(gun), 2);
-            }
-            finally
-            {
-                Skill(SkillCatalog.GunAccuracy).SetLevel(player.steamID, 0);
             }
         }
 
@@ -122,18 +107,13 @@ namespace IncreaseHardMod.Tests
             PlayerAvatar player = GameHost.LocalPlayer;
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.Euler(0f, 180f, 0f));
             Assert.Equal(4, ShotsPerCharge(gun));
-            Skill(SkillCatalog.BulletShots).SetLevel(player.steamID, 5);
-            try
+            using (Game.Owning((SkillCatalog.BulletShots, 5)))
             {
                 // The first charge with the perk takes the gun's new bars.
                 ShotsPerCharge(gun);
                 int bars = gun.itemBattery.batteryBars;
                 Assert.True(bars > 4);
                 Assert.Equal(bars, ShotsPerCharge(gun));
-            }
-            finally
-            {
-                Skill(SkillCatalog.BulletShots).SetLevel(player.steamID, 0);
             }
         }
 
@@ -144,14 +124,13 @@ namespace IncreaseHardMod.Tests
             Game.MonstersLeave();
             PlayerAvatar player = GameHost.LocalPlayer;
             int plain = OwnBlast(player);
-            Skill(SkillCatalog.Sapper).SetLevel(player.steamID, 3);
+            using var owned = Game.Owning((SkillCatalog.Sapper, 3));
             try
             {
                 Assert.Equal(Mathf.RoundToInt(plain * PerkRules.SapperFactor(3)), OwnBlast(player));
             }
             finally
             {
-                Skill(SkillCatalog.Sapper).SetLevel(player.steamID, 0);
                 player.playerHealth.health = player.playerHealth.maxHealth;
             }
         }
@@ -171,13 +150,14 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrames(2);
                 Assert.Same(cart, grabber.grabbedPhysGrabObject);
                 float plain = grabber.grabStrength;
-                Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 5);
-                StubHost.RunFrame();
-                Assert.Equal(plain * PerkRules.BasketLift(5), grabber.grabStrength, 4);
+                using (Game.Owning((SkillCatalog.LightBasket, 5)))
+                {
+                    StubHost.RunFrame();
+                    Assert.Equal(plain * PerkRules.BasketLift(5), grabber.grabStrength, 4);
+                }
             }
             finally
             {
-                Skill(SkillCatalog.LightBasket).SetLevel(player.steamID, 0);
                 StubHost.ReleaseKey(KeyCode.Mouse0);
                 StubHost.RunFrame();
             }
@@ -296,12 +276,6 @@ namespace IncreaseHardMod.Tests
             Transform eye = Camera.main.transform;
             eye.position = point + new Vector3(0f, 1f, -1.5f);
             eye.LookAt(point);
-        }
-
-        private static PlayerUpgrade Skill(string id)
-        {
-            REPOLib.Modules.Upgrades.TryGetUpgrade(id, out var upgrade);
-            return upgrade;
         }
 
         // The host's item of that name, spawned as the game spawns items.
