@@ -65,7 +65,7 @@ internal static class EnemyHealthPatch
         if (ModConfig.LogEnemyNames.Value && Logged.Add(enemyName))
             Plugin.Log.LogInfo("[Enemy] Spawned enemy internal name: \"" + enemyName + "\"");
         // A base of 0 or less is left unscaled.
-        int baseHealth = state.Base > 0 ? Mathf.Max(1, Mathf.CeilToInt(state.Base * EnemyBalance.Health(enemyName))) : state.Base;
+        int baseHealth = state.Base > 0 ? Mathf.Max(1, Mathf.CeilToInt((float)System.Math.Round(state.Base * EnemyBalance.Health(enemyName), 3))) : state.Base;
         if (baseHealth != state.Base && Reported.Add(enemyName + "@" + Difficulty.LevelsCompleted))
             Plugin.Log.LogInfo($"[Scaling] {enemyName}: HP {state.Base} -> {baseHealth} (x{(float)baseHealth / state.Base:0.00}) at {Difficulty.LevelsCompleted} completed level(s).");
         if (baseHealth == health.health) return;

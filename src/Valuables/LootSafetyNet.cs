@@ -239,6 +239,8 @@ namespace IncreaseHardMod.Valuables
                         if (spawnedValuable == null) continue; // try the next spot
 
                         _fresh[spawnedValuable.GetInstanceID()] = Time.time;
+                        // The value is set now, as the valuable's Start would on the master, so it is counted.
+                        spawnedValuable.DollarValueSetLogic();
                         int v = Mathf.Max(0, Mathf.RoundToInt(spawnedValuable.dollarValueCurrent));
                         // Each spawn lowers remaining by at least 1, so valuables worth nothing
                         // still bring the loop to an end.

@@ -30,6 +30,18 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AMonstersHealthTakesItsFactorWithoutRoundingUpFloatNoise()
+        {
+            Game.FreshLevel();
+            using (Game.KeepRun())
+            {
+                // 100 HP at x1.9 is 190, not 191.
+                RunManager.instance.levelsCompleted = 10;
+                Assert.Equal(190, Animal(new Vector3(3f, 0f, 3f)).Health.health);
+            }
+        }
+
+        [Fact]
         public void ASpawnedMonsterLeavesItsSpawnStateAndHuntsAPlayer()
         {
             Game.FreshLevel();

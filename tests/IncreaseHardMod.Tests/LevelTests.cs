@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using IncreaseHardMod.Courier;
 using IncreaseHardMod.Example;
+using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Patches;
 using IncreaseHardMod.Patches.Effects;
 using IncreaseHardMod.Upgrades;
@@ -136,6 +137,18 @@ namespace IncreaseHardMod.Tests
                     Assert.Equal(size, LevelGenerator.Instance.DebugLevelSize, 3);
                     Assert.Equal(enemies, EnemyDirector.instance.enemyList.Count);
                 }
+            }
+        }
+
+        [Fact]
+        public void ExtraBigCartAddsTheGamesBigCart()
+        {
+            Game.Start();
+            using (Game.KeepRun())
+            {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ExtraBigCart });
+                Game.FreshLevel();
+                Assert.Contains(Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None), c => c.name.StartsWith("Item Cart Medium"));
             }
         }
 

@@ -89,12 +89,16 @@ namespace IncreaseHardMod.Tests
             var loot = ValuableDirector.instance.valuableList.ToList();
             foreach (var v in loot)
                 v.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            int logged = Game.Log.Count;
             Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0].StateSet(ExtractionPoint.State.Active);
             StubHost.RunFrames(420);
 
             var volumes = Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None);
-            Assert.Contains(ValuableDirector.instance.valuableList.Except(loot),
-                v => volumes.Any(s => s.transform.position == v.transform.position));
+            // The top-up's loot, set at free volumes, each counted at the value it was given.
+            var fresh = ValuableDirector.instance.valuableList.Except(loot)
+                .Where(v => volumes.Any(s => s.transform.position == v.transform.position)).ToList();
+            Assert.Contains(Game.Log.Skip(logged), l => l.Contains(
+                $"spawned {fresh.Count} valuable(s) worth {fresh.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent))}."));
         }
 
         [Fact]

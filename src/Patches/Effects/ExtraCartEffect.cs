@@ -85,9 +85,9 @@ internal static class ExtraCartEffect
 
         Plugin.Log.LogInfo("[ExtraCart] Available carts: " + string.Join(", ", carts.ConvertAll(c => c.name)));
 
-        // Names containing "large"/"big" are the big carts ("cart_large", "cart_big");
-        // anything else small. Falls back to first/last when nothing matches by name.
-        string[] keywords = wantBig ? new[] { "large", "big" } : new[] { "small" };
+        // Names containing "large"/"big"/"medium" are the big carts ("Item Cart Medium"), and
+        // "small" the small one ("Item Cart Small"). Falls back to first/last when nothing matches by name.
+        string[] keywords = wantBig ? new[] { "large", "big", "medium" } : new[] { "small" };
         foreach (string key in keywords)
         {
             Item match = carts.Find(c => c.name.ToLowerInvariant().Contains(key));
