@@ -102,6 +102,15 @@ public class RunManager : MonoBehaviour
             DataDirector.instance.SaveDeleteCheck(false);
         if (SemiFunc.IsMasterClient() && runManagerPUN != null && levelCurrent != null)
             runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, levelCurrent.name, levelsCompleted, allPlayersDead);
+        // Each player's health is kept for the next level.
+        if (StatsManager.instance != null)
+        {
+            foreach (PlayerAvatar player in SemiFunc.PlayerGetList())
+            {
+                if (player != null && player.playerHealth != null)
+                    StatsManager.instance.SetPlayerHealth(player.steamID, player.playerHealth.health);
+            }
+        }
         // The level scene loads again and its generator builds the current level.
         SceneManager.LoadScene(SceneManager.GetActiveScene().name);
     }

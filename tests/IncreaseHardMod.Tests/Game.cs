@@ -41,6 +41,11 @@ namespace IncreaseHardMod.Tests
         {
             Start();
             SceneManager.LoadScene(GameHost.LevelScene);
+            WaitGenerated();
+        }
+
+        private static void WaitGenerated()
+        {
             for (int i = 0; i < 120 && (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated); i++)
                 StubHost.RunFrame();
             StubHost.RunFrames(2);
@@ -62,14 +67,20 @@ namespace IncreaseHardMod.Tests
         }
 
         /// <summary>
-        /// Keeps the run's level, depth and money as they are now; disposed, it puts them back with
-        /// that depth's moon and clears the rolled modifiers, economy event and shop economy.
+        /// Keeps the run's level, depth and saved stats (money, items, health, slots) as they are
+        /// now; disposed, it puts them back with that depth's moon and clears the rolled modifiers,
+        /// economy event and shop economy.
         /// </summary>
         internal static IDisposable KeepRun()
         {
             RunManager run = RunManager.instance;
+            StatsManager stats = StatsManager.instance;
             Level level = run.levelCurrent;
-            int completed = run.levelsCompleted, currency = SemiFunc.StatGetRunCurrency();
+            int completed = run.levelsCompleted;
+            var saved = new Dictionary<Dictionary<string, int>, Dictionary<string, int>>();
+            foreach (Dictionary<string, int> dictionary in stats.dictionaryOfDictionaries.Values)
+                saved[dictionary] = new Dictionary<string, int>(dictionary);
+            var items = new Dictionary<string, string>(stats.item);
             return new Undo(() =>
             {
                 ModifierManager.ApplyReceived(LevelModifiers.Empty);
@@ -78,8 +89,23 @@ namespace IncreaseHardMod.Tests
                 run.levelCurrent = level;
                 run.levelsCompleted = completed;
                 run.moonLevel = run.CalculateMoonLevel(completed);
-                SemiFunc.StatSetRunCurrency(currency);
+                foreach (var (dictionary, values) in saved)
+                {
+                    dictionary.Clear();
+                    foreach (var (key, value) in values)
+                        dictionary[key] = value;
+                }
+                stats.item.Clear();
+                foreach (var (key, value) in items)
+                    stats.item[key] = value;
             });
+        }
+
+        /// <summary>The truck leaves for a run level: the level changes and runs until it is generated.</summary>
+        internal static void NextLevel()
+        {
+            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+            WaitGenerated();
         }
 
         /// <summary>

@@ -18,21 +18,14 @@ namespace IncreaseHardMod.Tests
         [Fact]
         public void ReducedPlayerHpCutsTheHealthAPlayerBringsIntoTheLevel()
         {
-            string steam = Steamworks.SteamClient.SteamId.Value.ToString();
-            Game.Start();
-            StatsManager.instance.SetPlayerHealth(steam, 100);
+            Game.FreshLevel();
             using var keep = Game.KeepRun();
+            GameHost.LocalPlayer.playerHealth.health = 70;
+            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
             ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.ReducedPlayerHp, PlayerHpPercent = 40 });
-            try
-            {
-                Game.FreshLevel();
-                Assert.Equal(40, GameHost.LocalPlayer.playerHealth.health);
-                Assert.Equal(100, GameHost.LocalPlayer.playerHealth.maxHealth);
-            }
-            finally
-            {
-                StatsManager.instance.playerHealth.Remove(steam);
-            }
+            StubHost.RunFrames(3);
+            Assert.Equal(28, GameHost.LocalPlayer.playerHealth.health);
+            Assert.Equal(100, GameHost.LocalPlayer.playerHealth.maxHealth);
         }
 
         [Fact]
