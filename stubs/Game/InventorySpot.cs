@@ -61,6 +61,15 @@ public class InventorySpot : MonoBehaviour
             ItemEquippable item = CurrentItem;
             item.RPC_UpdateItemState((int)ItemEquippable.ItemState.Ground, inventorySpotIndex, item.ownerPlayerId, default);
         }
+        else
+        {
+            // The item the local player holds goes into the empty spot.
+            PhysGrabber grabber = PhysGrabber.instance;
+            ItemEquippable held = grabber != null && grabber.grabbed && grabber.grabbedPhysGrabObject != null
+                ? grabber.grabbedPhysGrabObject.GetComponent<ItemEquippable>() : null;
+            if (held != null)
+                held.RequestEquip(inventorySpotIndex, grabber.photonView.ViewID);
+        }
     }
 
     public void LayoutOffsetSet(float _offset)

@@ -190,7 +190,7 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AFourthInventorySlotTakesAnItemAndItsKeyDropsIt()
+        public void AFourthInventorySlotsKeyPutsTheHeldItemInAndTakesItOut()
         {
             Game.FreshLevel();
             using (Game.Owning(("IHM_ST_InventorySlot", 1)))
@@ -203,7 +203,14 @@ namespace IncreaseHardMod.Tests
 
                 var gun = PhotonNetwork.InstantiateRoomObject("Items/Item Gun Handgun", Vector3.up, Quaternion.identity)
                     .GetComponent<ItemEquippable>();
-                gun.RequestEquip(3, -1);
+                SkillGearTests.LookAt(gun.transform.position);
+                StubHost.PressKey(KeyCode.Mouse0);
+                StubHost.RunFrames(2);
+                StubHost.PressKey(KeyCode.Alpha4);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(KeyCode.Alpha4);
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
                 Assert.Same(gun, spots[3].CurrentItem);
 
                 StubHost.PressKey(KeyCode.Alpha4);
