@@ -47,6 +47,10 @@ public class PhysGrabObject : MonoBehaviour
     public float overrideMass;
     public float freezeForcesTimer;
 
+    // What a deactivation switched off, to switch back on.
+    private readonly List<Collider> _deactivatedColliders = new List<Collider>();
+    private readonly List<Renderer> _deactivatedRenderers = new List<Renderer>();
+
     public void Awake()
     {
         photonView = GetComponent<PhotonView>();
@@ -75,6 +79,8 @@ public class PhysGrabObject : MonoBehaviour
         overrideGrabForceZeroTimer = Mathf.Max(0f, overrideGrabForceZeroTimer - dt);
         overrideBreakEffectsTimer = Mathf.Max(0f, overrideBreakEffectsTimer - dt);
         overrideDeactivateTimer = Mathf.Max(0f, overrideDeactivateTimer - dt);
+        if (overrideDeactivateTimer <= 0f)
+            Activate();
         overrideDragTimer = Mathf.Max(0f, overrideDragTimer - dt);
         overrideAngularDragTimer = Mathf.Max(0f, overrideAngularDragTimer - dt);
         overrideMassTimer = Mathf.Max(0f, overrideMassTimer - dt);
@@ -149,11 +155,42 @@ public class PhysGrabObject : MonoBehaviour
     public void OverrideDeactivate(float _time = 0.1f)
     {
         overrideDeactivateTimer = _time;
+        Deactivate();
     }
 
     public void OverrideDeactivateReset()
     {
         overrideDeactivateTimer = 0f;
+        Activate();
+    }
+
+    // Takes the object out of the world: its grabbers let go, its colliders and renderers go off.
+    private void Deactivate()
+    {
+        foreach (PhysGrabber grabber in playerGrabbing.ToArray())
+            grabber.ReleaseObject(photonView != null ? photonView.ViewID : -1);
+        foreach (Collider collider in GetComponentsInChildren<Collider>())
+        {
+            if (!collider.enabled) continue;
+            collider.enabled = false;
+            _deactivatedColliders.Add(collider);
+        }
+        foreach (Renderer renderer in GetComponentsInChildren<Renderer>())
+        {
+            if (!renderer.enabled) continue;
+            renderer.enabled = false;
+            _deactivatedRenderers.Add(renderer);
+        }
+    }
+
+    private void Activate()
+    {
+        foreach (Collider collider in _deactivatedColliders)
+            if (collider != null) collider.enabled = true;
+        foreach (Renderer renderer in _deactivatedRenderers)
+            if (renderer != null) renderer.enabled = true;
+        _deactivatedColliders.Clear();
+        _deactivatedRenderers.Clear();
     }
 
     public void OverrideDrag(float value, float time = 0.1f)

@@ -31,6 +31,38 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AHandgunStashedInTheBackpackLeavesTheWorldUntilItIsTakenOut()
+        {
+            Game.FreshLevel();
+            using (Game.Setting(ModConfig.CourierOwned, 1))
+            {
+                var gun = PhotonNetwork.InstantiateRoomObject("Items/Item Gun Handgun", Vector3.up, Quaternion.identity)
+                    .GetComponent<PhysGrabObject>();
+                SkillGearTests.LookAt(gun.transform.position);
+                StubHost.PressKey(KeyCode.Mouse0);
+                try
+                {
+                    StubHost.RunFrames(2);
+                    CourierManager.Instance.Request(CourierManager.Op.Stash, gun.photonView.ViewID, 0);
+                    StubHost.RunFrames(60);
+                    // Still holding the grab key: the stashed gun is out of hand and out of sight.
+                    Assert.Empty(gun.playerGrabbing);
+                    Assert.DoesNotContain(gun.GetComponentsInChildren<Collider>(), c => c.enabled);
+                    Assert.DoesNotContain(gun.GetComponentsInChildren<Renderer>(), r => r.enabled);
+
+                    CourierManager.Instance.Request(CourierManager.Op.Unstash, 0, 0);
+                    StubHost.RunFrame();
+                    Assert.All(gun.GetComponentsInChildren<Collider>(), c => Assert.True(c.enabled));
+                }
+                finally
+                {
+                    StubHost.ReleaseKey(KeyCode.Mouse0);
+                    StubHost.RunFrame();
+                }
+            }
+        }
+
+        [Fact]
         public void MasterMonsterEffectPlaysOnlyForThisLevel()
         {
             Game.FreshLevel();
