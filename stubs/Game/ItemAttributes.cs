@@ -31,6 +31,12 @@ public class ItemAttributes : MonoBehaviour
         shopItem = SemiFunc.RunIsShop();
         RefreshLocalizations();
         if (shopItem && SemiFunc.IsMasterClientOrSingleplayer()) GetValue();
+        // A bought item that spawns in a level takes one of the run's names for it.
+        if (item != null && SemiFunc.RunIsLevel() && SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance != null && ItemManager.instance != null)
+        {
+            StatsManager.instance.ItemFetchName(item.name, this, photonView != null ? photonView.ViewID : 0);
+            ItemManager.instance.spawnedItems.Add(this);
+        }
     }
 
     public void Update()

@@ -55,6 +55,9 @@ public class ItemEquippable : MonoBehaviour
         ownerPlayerId = ownerId;
         inventorySpotIndex = isEquipped ? spotIndex : -1;
         PlayerAvatar owner = GetOwnerPlayerAvatar();
+        // The host saves what the owner's slot holds.
+        if (owner != null && SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance != null)
+            StatsManager.instance.PlayerInventoryUpdate(owner.steamID, isEquipped ? GetComponent<ItemAttributes>().instanceName : "", spotIndex);
         if (owner == null || !owner.isLocal || Inventory.instance == null) return;
         if (spotIndex < 0 || spotIndex >= Inventory.instance.inventorySpots.Count) return;
         InventorySpot spot = Inventory.instance.inventorySpots[spotIndex];

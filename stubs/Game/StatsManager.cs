@@ -108,6 +108,19 @@ public class StatsManager : MonoBehaviour
         itemStatBattery.Remove(instanceName);
     }
 
+    // Gives a spawned item the first name of its kind that no item spawned in the level holds.
+    public void ItemFetchName(string itemName, ItemAttributes itemAttributes, int photonViewID)
+    {
+        foreach (KeyValuePair<string, string> owned in item)
+        {
+            if (owned.Value == itemName && !ItemManager.instance.spawnedItems.Exists(spawned => spawned != null && spawned.instanceName == owned.Key))
+            {
+                PunManager.instance.SetItemNameLOGIC(owned.Key, photonViewID, itemAttributes);
+                return;
+            }
+        }
+    }
+
     public int GetItemsUpgradesPurchasedTotal(string itemName)
     {
         return itemsUpgradesPurchased.TryGetValue(itemName, out int count) ? count : 0;

@@ -221,6 +221,23 @@ namespace IncreaseHardMod.Tests
             }
         }
 
+        [Fact]
+        public void ABoughtGunInTheFifthSlotIsBackInItOnTheNextLevel()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            StatsManager.instance.ItemPurchase("Item Gun Handgun");
+            using var slots = Game.Owning(("IHM_ST_InventorySlot", 2));
+            Game.FreshLevel();
+            StubHost.RunFrames(15);
+            Object.FindFirstObjectByType<ItemEquippable>().RequestEquip(4, -1);
+
+            Game.NextLevel();
+            StubHost.RunFrames(15);
+            ItemEquippable kept = Inventory.instance.inventorySpots[4].CurrentItem;
+            Assert.Equal("Item Gun Handgun/1", kept.GetComponent<ItemAttributes>().instanceName);
+        }
+
         // The host's affliction event for the local player, as MonsterAfflictions sends it.
         private static void Afflict(Affliction kind, float seconds)
         {

@@ -1,3 +1,5 @@
+using System.Linq;
+using IncreaseHardMod.Drones;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Gear;
 using IncreaseHardMod.Skills;
@@ -193,6 +195,23 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void AUsedSpritzIsGoneFromTheRunAndTheNextTruck()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            StatsManager.instance.ItemPurchase(SpritzItems.AssetName);
+            Game.FreshLevel();
+            ItemGun spritz = Object.FindFirstObjectByType<SpritzDose>().GetComponent<ItemGun>();
+            spritz.physGrabObject.lastPlayerGrabbing = GameHost.LocalPlayer;
+            Assert.True(spritz.Shoot());
+            StubHost.RunFrames(60);
+            Assert.DoesNotContain(SpritzItems.AssetName, StatsManager.instance.item.Values);
+
+            Game.NextLevel();
+            Assert.Null(Object.FindFirstObjectByType<SpritzDose>());
+        }
+
+        [Fact]
         public void AStaffBoltSplitsItsDamageBetweenTwoMonstersAndShocksThem()
         {
             Game.FreshLevel();
@@ -254,6 +273,24 @@ namespace IncreaseHardMod.Tests
             ghost.GetComponent<ItemToggle>().ToggleItem(false, GameHost.LocalPlayer.photonView.ViewID);
             StubHost.RunFrames(2);
             Assert.Equal(200f, Loss(vase, 200f));
+        }
+
+        [Fact]
+        public void ABoughtLinkPairSwitchedOnTiesItsTwoLoadsTogether()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            StatsManager.instance.ItemPurchase(DroneItems.LinkAName);
+            Game.FreshLevel();
+            foreach (UtilityDrone drone in UtilityDrone.All.Where(d => d.kind == DroneKind.Link).ToList())
+            {
+                var at = new Vector3(10f + 2f * drone.slot, 0.5f, 0f);
+                drone.GetComponent<PhysGrabObject>().Teleport(at, Quaternion.identity);
+                Vase(at + new Vector3(0.5f, 0f, 0f));
+                drone.GetComponent<ItemToggle>().ToggleItem(true, GameHost.LocalPlayer.photonView.ViewID);
+            }
+            StubHost.RunFrames(10);
+            Assert.Contains(Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None), line => line.name == "Cable" && line.enabled);
         }
 
         [Fact]
