@@ -190,7 +190,7 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AFourthInventorySlotTakesAnItemAndItsKeyDropsIt()
+        public void AFourthInventorySlotsKeyPutsTheHeldItemInAndTakesItOut()
         {
             Game.FreshLevel();
             using (Game.Owning(("IHM_ST_InventorySlot", 1)))
@@ -203,7 +203,14 @@ namespace IncreaseHardMod.Tests
 
                 var gun = PhotonNetwork.InstantiateRoomObject("Items/Item Gun Handgun", Vector3.up, Quaternion.identity)
                     .GetComponent<ItemEquippable>();
-                gun.RequestEquip(3, -1);
+                SkillGearTests.LookAt(gun.transform.position);
+                StubHost.PressKey(KeyCode.Mouse0);
+                StubHost.RunFrames(2);
+                StubHost.PressKey(KeyCode.Alpha4);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(KeyCode.Alpha4);
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
                 Assert.Same(gun, spots[3].CurrentItem);
 
                 StubHost.PressKey(KeyCode.Alpha4);
@@ -212,6 +219,23 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(ItemEquippable.ItemState.Ground, gun.currentState);
                 Assert.True(spots[3].CurrentItem == null);
             }
+        }
+
+        [Fact]
+        public void ABoughtGunInTheFifthSlotIsBackInItOnTheNextLevel()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            StatsManager.instance.ItemPurchase("Item Gun Handgun");
+            using var slots = Game.Owning(("IHM_ST_InventorySlot", 2));
+            Game.FreshLevel();
+            StubHost.RunFrames(15);
+            Object.FindFirstObjectByType<ItemEquippable>().RequestEquip(4, -1);
+
+            Game.NextLevel();
+            StubHost.RunFrames(15);
+            ItemEquippable kept = Inventory.instance.inventorySpots[4].CurrentItem;
+            Assert.Equal("Item Gun Handgun/1", kept.GetComponent<ItemAttributes>().instanceName);
         }
 
         // The host's affliction event for the local player, as MonsterAfflictions sends it.
