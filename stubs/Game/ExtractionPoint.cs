@@ -17,7 +17,7 @@ public class ExtractionPoint : MonoBehaviour
     public int haulCurrent;
     public int haulExtracted;
 
-    // Counts the valuables inside while active; at the goal it extracts them and pays out.
+    // Counts the valuables inside that join the haul list while active; at the goal it extracts them and pays out.
     public void Update()
     {
         RoundDirector round = RoundDirector.instance;
@@ -25,14 +25,14 @@ public class ExtractionPoint : MonoBehaviour
             return;
 
         round.dollarHaulList.Clear();
-        haulCurrent = 0;
         foreach (ValuableObject valuable in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
         {
-            if (valuable.roomVolumeCheck == null || !valuable.roomVolumeCheck.inExtractionPoint)
-                continue;
-            round.dollarHaulList.Add(valuable.gameObject);
-            haulCurrent += Mathf.RoundToInt(valuable.dollarValueCurrent);
+            if (valuable.roomVolumeCheck != null && valuable.roomVolumeCheck.inExtractionPoint)
+                valuable.AddToDollarHaulList();
         }
+        haulCurrent = 0;
+        foreach (GameObject listed in round.dollarHaulList)
+            haulCurrent += Mathf.RoundToInt(listed.GetComponent<ValuableObject>().dollarValueCurrent);
         round.currentHaul = haulCurrent;
 
         if (haulCurrent < round.extractionHaulGoal)

@@ -244,12 +244,17 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AGhostDroneOnHalvesABrokenValuablesLossAndOffItDoesNot()
+        public void AGhostDroneOnHalvesABrokenValuablesLossAndKeepsItOutOfTheHaulAndOffItDoesNot()
         {
             Game.FreshLevel();
-            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, new Vector3(10f, 0.5f, 0f));
-            ValuableObject vase = Vase(new Vector3(10.5f, 0.5f, 0f));
+            // In the level's extraction point, counting its haul.
+            ExtractionPoint point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
+            Vector3 at = point.transform.position + new Vector3(0f, 0.5f, 0f);
+            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, at);
+            ValuableObject vase = Vase(at + new Vector3(0.5f, 0f, 0f));
+            point.StateSet(ExtractionPoint.State.Active);
             StubHost.RunFrames(3);
+            Assert.Equal(0, point.haulCurrent);
             Assert.Equal(100f, Loss(vase, 200f));
             ghost.GetComponent<ItemToggle>().ToggleItem(false, GameHost.LocalPlayer.photonView.ViewID);
             StubHost.RunFrames(2);
