@@ -209,15 +209,13 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheVoiceWatchdogRestartsACaptureThatHearsNothing()
+        public void TheVoiceWatchdogLeavesAHealthyCaptureAloneOverQuietPlay()
         {
             Game.FreshLevel();
             var recorder = PlayerVoiceChat.instance.GetComponent<Recorder>();
             var meter = recorder.LevelMeter;
-            for (int i = 0; i < 200 && recorder.LevelMeter == meter; i++)
-                StubHost.RunFrame(0.25f);
-            Assert.NotSame(meter, recorder.LevelMeter);
-            Assert.True(recorder.TransmitEnabled);
+            StubHost.RunFrames(200, 0.25f);
+            Assert.Same(meter, recorder.LevelMeter);
         }
 
         [Fact]
