@@ -84,7 +84,7 @@ public class ItemGun : MonoBehaviour
         for (int i = 0; i < numberOfBullets; i++)
         {
             Vector3 direction = Quaternion.Euler(Random.Range(-gunRandomSpread, gunRandomSpread), Random.Range(-gunRandomSpread, gunRandomSpread), 0f) * forward;
-            bool hit = Physics.Raycast(origin, direction, out RaycastHit raycastHit, gunRange);
+            bool hit = Physics.Raycast(origin, direction, out RaycastHit raycastHit, gunRange, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             Vector3 end = hit ? raycastHit.point : origin + direction * gunRange;
             if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(ShootBulletRPC), RpcTarget.All, end, hit, shooterID, hit);
             else ShootBulletRPC(end, hit, shooterID, hit, default);

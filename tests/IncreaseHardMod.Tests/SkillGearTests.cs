@@ -45,8 +45,10 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             Game.MonstersLeave();
             PlayerAvatar player = GameHost.LocalPlayer;
-            Enemy animal = Animal();
+            // From the hall's end across into the far room.
+            Enemy animal = Animal(new Vector3(3f, 0f, 18f));
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
+            gun.physGrabObject.Teleport(new Vector3(3f, 0.3f, 15f), Quaternion.identity);
             Assert.Equal(10, Hit(gun, animal));
             using (Game.Owning((SkillCatalog.HandgunDamage, 5)))
             {
