@@ -17,6 +17,20 @@ public class ShopKeeper : MonoBehaviour
 
     private int itemDiscountAttempts;
 
+    // Notices an item the local player holds up near the keeper and tries a discount on it.
+    public void Update()
+    {
+        PhysGrabber grabber = PhysGrabber.instance;
+        if (grabber == null || !grabber.grabbed || grabber.grabbedPhysGrabObject == null)
+            return;
+        ItemAttributes held = grabber.grabbedPhysGrabObject.GetComponent<ItemAttributes>();
+        if (held == null || held == noticedItem || Vector3.Distance(held.transform.position, transform.position) > 2f
+            || !ItemPresentationTargetValid(held))
+            return;
+        ItemNoticeStart(held);
+        TryStartItemDiscount();
+    }
+
     public bool ItemPresentationTargetValid(ItemAttributes _item)
     {
         return _item != null && itemDiscountAttempts < 3;

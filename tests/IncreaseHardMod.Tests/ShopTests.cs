@@ -40,14 +40,13 @@ namespace IncreaseHardMod.Tests
             {
                 Game.Shop();
                 var keeper = Object.FindFirstObjectByType<ShopKeeper>();
-                ItemAttributes item = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(i => i.shopItem);
-                for (int i = 0; i < ShopUpgrades.VanillaDiscountAttempts + 1; i++)
-                {
-                    keeper.ItemNoticeStart(item);
-                    Assert.True(keeper.TryStartItemDiscount());
-                }
-                keeper.ItemNoticeStart(item);
-                Assert.False(keeper.TryStartItemDiscount());
+                // Items dear enough that a discount shows in the price; the fifth gets none.
+                List<ItemAttributes> items = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None)
+                    .Where(i => i.shopItem && i.value > 2).Take(ShopUpgrades.VanillaDiscountAttempts + 2).ToList();
+                int[] prices = items.Select(i => i.value).ToArray();
+                foreach (ItemAttributes item in items)
+                    HoldUpTo(keeper, item);
+                Assert.Equal(new[] { true, true, true, true, false }, items.Select((item, i) => item.value < prices[i]));
             }
         }
 
@@ -152,6 +151,18 @@ namespace IncreaseHardMod.Tests
                 upgrade.GetValue();
                 Assert.InRange(upgrade.value, 3, 4);
             }
+        }
+
+        // The player grabs the item, holds it up before the keeper and lets go.
+        private static void HoldUpTo(ShopKeeper keeper, ItemAttributes item)
+        {
+            SkillGearTests.LookAt(item.transform.position);
+            StubHost.PressKey(KeyCode.Mouse0);
+            StubHost.RunFrame();
+            item.physGrabObject.Teleport(keeper.transform.position + new Vector3(0f, 1f, -1f), Quaternion.identity);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(KeyCode.Mouse0);
+            StubHost.RunFrame();
         }
 
         private static void Press(KeyCode key)
