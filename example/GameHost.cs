@@ -223,7 +223,7 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// The shop's furniture: its walls, the upgrade shelf with its upgrade slots, the item
-        /// slots of every size and the shopkeeper.
+        /// slots of every size, the shopkeeper and the extraction point that items are bought at.
         /// </summary>
         private static void BuildShop()
         {
@@ -260,6 +260,7 @@ namespace IncreaseHardMod.Example
             for (int i = 0; i < sizes.Length; i++)
                 Slot(sizes[i], new Vector3(-6f + i % 7 * 2f, 0.3f, i < 7 ? 3f : -3f), null);
             new GameObject("Shop Keeper").AddComponent<ShopKeeper>().transform.position = new Vector3(6f, 0f, 6f);
+            Extraction(new Vector3(-5f, 0f, 6f)).isShop = true;
         }
 
         /// <summary>
@@ -276,16 +277,21 @@ namespace IncreaseHardMod.Example
                 volume.transform.position = new Vector3(-22.5f + i % 16 * 3f, 0.5f, i < 16 ? 14f : 20f);
             }
             for (float x = -24f; x <= 24f; x += 8f)
-            {
-                var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
-                point.transform.position = new Vector3(x, 0f, 26f);
-                RoomVolume room = Room("Extraction Room Volume", point.transform.position + new Vector3(0f, 1.5f, 0f), new Vector3(4f, 3f, 4f));
-                room.transform.SetParent(point.transform, true);
-                room.Extraction = true;
-            }
+                Extraction(new Vector3(x, 0f, 26f));
             var discover = new GameObject("Valuable Discover", typeof(RectTransform));
             discover.transform.SetParent(hud.transform, false);
             discover.AddComponent<ValuableDiscover>();
+        }
+
+        /// <summary>An extraction point with its extraction room around it.</summary>
+        private static ExtractionPoint Extraction(Vector3 at)
+        {
+            var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+            point.transform.position = at;
+            RoomVolume room = Room("Extraction Room Volume", at + new Vector3(0f, 1.5f, 0f), new Vector3(4f, 3f, 4f));
+            room.transform.SetParent(point.transform, true);
+            room.Extraction = true;
+            return point;
         }
 
         private static EnemySetup _animal;

@@ -16,6 +16,7 @@ public class ExtractionPoint : MonoBehaviour
     public State currentState = State.Idle;
     public int haulCurrent;
     public int haulExtracted;
+    public bool isShop;
 
     // Counts the valuables inside that join the haul list while active; at the goal it extracts them and pays out.
     public void Update()
@@ -23,6 +24,11 @@ public class ExtractionPoint : MonoBehaviour
         RoundDirector round = RoundDirector.instance;
         if (round == null || !SemiFunc.IsMasterClientOrSingleplayer() || currentState != State.Active)
             return;
+        if (isShop)
+        {
+            ShopBuy();
+            return;
+        }
 
         round.dollarHaulList.Clear();
         foreach (ValuableObject valuable in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
@@ -52,7 +58,7 @@ public class ExtractionPoint : MonoBehaviour
         {
             case State.Active:
                 haulExtracted = 0;
-                if (round != null)
+                if (round != null && !isShop)
                 {
                     round.extractionPointActive = true;
                     round.extractionPointCurrent = this;
@@ -66,6 +72,26 @@ public class ExtractionPoint : MonoBehaviour
                 StateComplete();
                 break;
         }
+    }
+
+    // The shop's point buys its shopping list when the run's money covers it, and waits again.
+    public void ShopBuy()
+    {
+        ShopManager shop = ShopManager.instance;
+        int cost = 0;
+        foreach (ItemAttributes item in shop.shoppingList)
+            cost += item.value;
+        if (cost <= SemiFunc.StatGetRunCurrency())
+        {
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() - cost);
+            foreach (ItemAttributes item in shop.shoppingList)
+            {
+                StatsManager.instance.ItemPurchase(item.item.name);
+                Destroy(item.gameObject);
+            }
+            shop.shoppingList.Clear();
+        }
+        StateSet(State.Idle);
     }
 
     // Pays the goal's share of the haul into the run currency (in thousands) and closes the point.

@@ -48,7 +48,7 @@ public class LevelGenerator : MonoBehaviour
         GenerateDone();
     }
 
-    // Sets how many extraction points the level gets and keeps that many of the scene's, then takes
+    // Sets how many extraction points the level gets and keeps that many of the scene's (and the shop's), then takes
     // the level points placed in the scene.
     public IEnumerator TileGeneration()
     {
@@ -59,7 +59,10 @@ public class LevelGenerator : MonoBehaviour
 
         ExtractionPoint[] extractionPoints = FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.InstanceID);
         for (int i = ExtractionAmount; i < extractionPoints.Length; i++)
-            Destroy(extractionPoints[i].gameObject);
+        {
+            if (!extractionPoints[i].isShop)
+                Destroy(extractionPoints[i].gameObject);
+        }
 
         LevelPathPoints = new List<LevelPoint>(FindObjectsByType<LevelPoint>(FindObjectsSortMode.None));
         LevelPathTruck = null;

@@ -34,6 +34,21 @@ public class ShopManager : MonoBehaviour
         }
     }
 
+    // In the shop the budget is the run's money and the list holds the shop items put in the extraction point.
+    public void Update()
+    {
+        if (!SemiFunc.RunIsShop())
+            return;
+        totalCurrency = SemiFunc.StatGetRunCurrency();
+        shoppingList.Clear();
+        foreach (ItemAttributes item in FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None))
+        {
+            RoomVolumeCheck check = item.GetComponent<RoomVolumeCheck>();
+            if (item.shopItem && check != null && check.inExtractionPoint)
+                shoppingList.Add(item);
+        }
+    }
+
     // Takes the shop's volumes from the scene, builds the item pools and has them stocked.
     public void ShopInitialize(List<PunManager.ItemSpawn> _spawns)
     {

@@ -45,8 +45,41 @@ namespace IncreaseHardMod.Tests
                     .Where(i => i.shopItem && i.value > 2).Take(ShopUpgrades.VanillaDiscountAttempts + 2).ToList();
                 int[] prices = items.Select(i => i.value).ToArray();
                 foreach (ItemAttributes item in items)
-                    HoldUpTo(keeper, item);
+                    Carry(item, keeper.transform.position + new Vector3(0f, 1f, -1f));
                 Assert.Equal(new[] { true, true, true, true, false }, items.Select((item, i) => item.value < prices[i]));
+            }
+        }
+
+        [Fact]
+        public void ItemsPutInTheShopsExtractionPointAreListedAndBoughtForTheNextLevelsTruck()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            using var list = Game.Setting(ModConfig.ShoppingListEnabled, true);
+            Game.Shop();
+            SemiFunc.StatSetRunCurrency(50);
+            ExtractionPoint point = Object.FindFirstObjectByType<ExtractionPoint>();
+            ItemAttributes gun = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(i => i.shopItem && i.GetComponent<ItemGun>() != null);
+            Item bought = gun.item;
+            try
+            {
+                Carry(gun, point.transform.position + Vector3.up);
+                StubHost.RunFrames(3);
+                Assert.Contains(GameObject.Find("IHM_List_shopping").GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text == $"TOTAL  ${gun.value}K / $50K");
+
+                point.StateSet(ExtractionPoint.State.Active);
+                StubHost.RunFrame();
+                Assert.Equal(50 - gun.value, SemiFunc.StatGetRunCurrency());
+                RunManager.instance.ChangeLevel(true, false);
+                for (int i = 0; i < 120 && !LevelGenerator.Instance.Generated; i++)
+                    StubHost.RunFrame();
+                StubHost.RunFrame();
+                Assert.Contains(Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None), i => i.item == bought && i.GetComponent<RoomVolumeCheck>().inTruck);
+            }
+            finally
+            {
+                StatsManager.instance.ItemRemove(bought.name + "/1");
+                StatsManager.instance.itemsPurchasedTotal.Remove(bought.name);
             }
         }
 
@@ -153,13 +186,13 @@ namespace IncreaseHardMod.Tests
             }
         }
 
-        // The player grabs the item, holds it up before the keeper and lets go.
-        private static void HoldUpTo(ShopKeeper keeper, ItemAttributes item)
+        // The player grabs the item, carries it to the spot and lets go.
+        private static void Carry(ItemAttributes item, Vector3 to)
         {
             SkillGearTests.LookAt(item.transform.position);
             StubHost.PressKey(KeyCode.Mouse0);
             StubHost.RunFrame();
-            item.physGrabObject.Teleport(keeper.transform.position + new Vector3(0f, 1f, -1f), Quaternion.identity);
+            item.physGrabObject.Teleport(to, Quaternion.identity);
             StubHost.RunFrame();
             StubHost.ReleaseKey(KeyCode.Mouse0);
             StubHost.RunFrame();
