@@ -47,8 +47,10 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             Game.MonstersLeave();
             PlayerAvatar player = GameHost.LocalPlayer;
-            Enemy animal = Animal();
+            // From the hall's end across into the far room.
+            Enemy animal = Animal(new Vector3(3f, 0f, 18f));
             ItemGun gun = Gun("Item Gun Handgun", player, Quaternion.identity);
+            gun.physGrabObject.Teleport(new Vector3(3f, 0.3f, 15f), Quaternion.identity);
             Assert.Equal(10, Hit(gun, animal));
             using (Game.Owning((SkillCatalog.HandgunDamage, 5)))
             {
@@ -263,12 +265,17 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AGhostDroneOnHalvesABrokenValuablesLossAndOffItDoesNot()
+        public void AGhostDroneOnHalvesABrokenValuablesLossAndKeepsItOutOfTheHaulAndOffItDoesNot()
         {
             Game.FreshLevel();
-            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, new Vector3(10f, 0.5f, 0f));
-            ValuableObject vase = Vase(new Vector3(10.5f, 0.5f, 0f));
+            // In the level's extraction point, counting its haul.
+            ExtractionPoint point = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)[0];
+            Vector3 at = point.transform.position + new Vector3(0f, 0.5f, 0f);
+            ItemBattery ghost = SwitchedOn(IncreaseHardMod.Drones.DroneItems.GhostName, at);
+            ValuableObject vase = Vase(at + new Vector3(0.5f, 0f, 0f));
+            point.StateSet(ExtractionPoint.State.Active);
             StubHost.RunFrames(3);
+            Assert.Equal(0, point.haulCurrent);
             Assert.Equal(100f, Loss(vase, 200f));
             ghost.GetComponent<ItemToggle>().ToggleItem(false, GameHost.LocalPlayer.photonView.ViewID);
             StubHost.RunFrames(2);
