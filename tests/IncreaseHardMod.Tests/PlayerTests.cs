@@ -202,13 +202,22 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheVoiceWatchdogLeavesAHealthyCaptureAloneOverQuietPlay()
+        public void TheVoiceWatchdogLeavesAHealthyCaptureAloneAndTheRecoveryKeyRestartsIt()
         {
             Game.FreshLevel();
             var recorder = PlayerVoiceChat.instance.GetComponent<Recorder>();
             var meter = recorder.LevelMeter;
             StubHost.RunFrames(200, 0.25f);
             Assert.Same(meter, recorder.LevelMeter);
+
+            // Left Ctrl and the recovery key reset the audio; the capture restarts once the device is back.
+            StubHost.PressKey(KeyCode.LeftControl);
+            StubHost.PressKey(ModConfig.AudioRecoveryKey.Value);
+            StubHost.RunFrame();
+            StubHost.ReleaseKey(ModConfig.AudioRecoveryKey.Value);
+            StubHost.ReleaseKey(KeyCode.LeftControl);
+            StubHost.RunFrames(12, 0.25f);
+            Assert.NotSame(meter, recorder.LevelMeter);
         }
 
         [Fact]
