@@ -156,6 +156,7 @@ namespace IncreaseHardMod.Example
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
             Rooms();
+            DeathPit();
             Truck();
             if (SemiFunc.RunIsShop())
                 BuildShop();
@@ -174,6 +175,19 @@ namespace IncreaseHardMod.Example
             var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
             point.transform.position = new Vector3(20f, 0f, 25f);
             point.Room = far;
+        }
+
+        /// <summary>A death pit at the hall's east side: a trigger box that kills the players who fall in and hurts enemies.</summary>
+        private static void DeathPit()
+        {
+            var pit = new GameObject("Death Pit");
+            pit.transform.position = new Vector3(24f, 0f, -4f);
+            var box = pit.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(3f, 1f, 3f);
+            var hurt = pit.AddComponent<HurtCollider>();
+            hurt.deathPit = true;
+            hurt.playerKill = true;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExitGames.Client.Photon;
 using IncreaseHardMod.Example;
 using IncreaseHardMod.Modifiers;
@@ -88,15 +89,13 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             EnemyParent animal = Animal();
             var enemy = animal.GetComponentInChildren<Enemy>();
-            var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
-            pit.deathPit = true;
-            pit.enemyDamage = 40;
+            HurtCollider pit = UnityEngine.Object.FindObjectsByType<HurtCollider>(FindObjectsSortMode.None).Single(h => h.deathPit);
             using (Game.KeepRun())
             {
                 ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.MonstersPitTanky });
                 int health = enemy.Health.healthCurrent;
                 pit.EnemyHurt(enemy);
-                Assert.Equal(health - Mathf.RoundToInt(40 * EnemyBalance.PitDamage), enemy.Health.healthCurrent);
+                Assert.Equal(health - Mathf.RoundToInt(pit.enemyDamage * EnemyBalance.PitDamage), enemy.Health.healthCurrent);
 
                 pit.enemyKill = true;
                 pit.EnemyHurt(enemy);

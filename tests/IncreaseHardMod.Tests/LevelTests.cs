@@ -11,8 +11,8 @@ using Xunit;
 
 namespace IncreaseHardMod.Tests
 {
-    // The level and its truck: restarts, bought items, rooms, the ground, the charger and the
-    // courier's coin.
+    // The level and its truck: restarts, bought items, rooms, the ground, the death pit, the
+    // charger and the courier's coin.
     public class LevelTests
     {
         [Fact]
@@ -84,6 +84,20 @@ namespace IncreaseHardMod.Tests
             Assert.InRange(at.y, 0f, 1f);
             Assert.InRange(Mathf.Abs(at.x), 0f, 30f);
             Assert.InRange(Mathf.Abs(at.z), 0f, 30f);
+        }
+
+        [Fact]
+        public void APlayerWhoFallsIntoADeathPitDiesAndTheHeadIsSetDownOutsideIt()
+        {
+            Game.FreshLevel();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            Bounds pit = Object.FindObjectsByType<HurtCollider>(FindObjectsSortMode.None).Single(h => h.deathPit).GetComponent<Collider>().bounds;
+            player.transform.position = pit.center;
+            StubHost.RunFrames(60);
+
+            Assert.True(player.deadSet);
+            Vector3 head = player.playerDeathHead.transform.position;
+            Assert.False(pit.Contains(new Vector3(head.x, pit.center.y, head.z)));
         }
 
         [Fact]
