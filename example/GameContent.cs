@@ -335,12 +335,19 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// The gumball, a trap valuable: a hypnosis line prefab it makes one of per player, under
-        /// its own holder.
+        /// its own holder, and a hurt collider that hurts the players who touch it.
         /// </summary>
         private static PrefabRef Gumball()
         {
             var gumball = NewValuable("Valuable Gumball", ValuableVolume.Type.Small, 1000f);
             gumball.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.4f, 0.3f);
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(gumball.transform, false);
+            var touch = hurt.AddComponent<BoxCollider>();
+            touch.isTrigger = true;
+            touch.size = new Vector3(0.5f, 0.6f, 0.5f);
+            var harm = hurt.AddComponent<HurtCollider>();
+            harm.enemyLogic = harm.physLogic = false;
             var line = new GameObject("Hypnosis Line");
             line.transform.SetParent(_holder.transform, false);
             line.AddComponent<EyeLines>();

@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 namespace IncreaseHardMod.Tests
 {
     // The level's loot: extraction pay, the quota and a deep level's extra points, the safety net, Autoscan,
-    // gacha cubes and the gumball.
+    // gacha cubes, the gumball and Dangerous Loot.
     public class LootTests
     {
         [Fact]
@@ -148,6 +148,32 @@ namespace IncreaseHardMod.Tests
                 Object.Destroy(joiner);
                 StubHost.RunFrame();
             }
+        }
+
+        [Fact]
+        public void DangerousLootRaisesWhatATrapValuableDealsAPlayer()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            int plain = GumballSting();
+            Assert.True(plain > 0);
+            using (Game.KeepRun())
+            {
+                ModifierManager.ApplyReceived(new LevelModifiers { Active = ModifierType.DangerousLoot });
+                Assert.Equal(Mathf.RoundToInt(plain * ModConfig.DangerousLootDamageFactor.Value), GumballSting());
+            }
+        }
+
+        // The health the local player at full health loses touching the level's gumball for a frame.
+        private static int GumballSting()
+        {
+            PlayerAvatar player = GameHost.LocalPlayer;
+            player.playerHealth.health = player.playerHealth.maxHealth;
+            player.transform.position = Object.FindObjectsByType<GumballValuable>(FindObjectsSortMode.None).Single().transform.position;
+            StubHost.RunFrame();
+            player.transform.position = Vector3.zero;
+            StubHost.RunFrames(30);
+            return player.playerHealth.maxHealth - player.playerHealth.health;
         }
     }
 }
