@@ -39,6 +39,8 @@ namespace IncreaseHardMod.Example
             Cannon(bullet);
             Hauler();
             HealthUpgrade();
+            HealthPack();
+            PowerCrystal();
         }
 
         /// <summary>The prefab root with its Item, under the holder so no Awake runs on it.</summary>
@@ -255,6 +257,23 @@ namespace IncreaseHardMod.Example
             card.GetComponent<MeshRenderer>().sharedMaterial.SetTexture("_MainTex", new Texture2D(4, 4) { name = "Upgrade_Health_Albedo" });
             go.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
         }
+
+        /// <summary>A small health pack: switched on, it heals its user once.</summary>
+        private static void HealthPack()
+        {
+            var go = NewItem("Item Health Pack Small", "Small Health Pack", SemiFunc.itemType.healthPack, SemiFunc.itemVolume.healthPack, 2000f);
+            go.AddComponent<ItemToggle>();
+            Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.25f, 0.15f, 0.15f), true);
+            go.AddComponent<ItemHealthPack>();
+        }
+
+        /// <summary>A power crystal, the charging station's charge.</summary>
+        private static void PowerCrystal()
+        {
+            var go = NewItem("Item Power Crystal", "Power Crystal", SemiFunc.itemType.power_crystal, SemiFunc.itemVolume.small, 1000f);
+            Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.1f, 0.25f, 0.1f), true);
+        }
+
         /// <summary>
         /// The game's valuables and effect prefabs that the plug-in builds on: a plain vase and the
         /// gumball in every run level's valuable preset, the cosmetic boxes, the arctic flamethrower

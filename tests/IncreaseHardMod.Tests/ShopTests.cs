@@ -25,8 +25,11 @@ namespace IncreaseHardMod.Tests
             {
                 Game.Shop();
                 var stock = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Where(item => item.shopItem).ToList();
-                Assert.Equal(ShopManager.instance.itemSpawnTargetAmount, stock.Count(item => item.item.itemType != SemiFunc.itemType.player_upgrade));
+                Assert.Equal(ShopManager.instance.itemSpawnTargetAmount, stock.Count(item => item.item.itemType is not
+                    (SemiFunc.itemType.player_upgrade or SemiFunc.itemType.healthPack or SemiFunc.itemType.power_crystal)));
                 Assert.Equal(3 + ShopUpgrades.UpgradesPerShelfLevel, stock.Count(item => item.item.itemType == SemiFunc.itemType.player_upgrade));
+                Assert.Single(stock, item => item.item.itemType == SemiFunc.itemType.healthPack);
+                Assert.Single(stock, item => item.item.itemType == SemiFunc.itemType.power_crystal);
                 Assert.NotNull(GameObject.Find("IHM Upgrade Shelf (Upgrade Shelf)"));
             }
         }
@@ -138,19 +141,27 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AnUpgradesPriceFollowsTheShopsEconomy()
+        public void UpgradeHealthPackAndCrystalPricesFollowTheShopsEconomy()
         {
             Game.FreshLevel();
-            Item health = StatsManager.instance.itemDictionary["Item Upgrade Player Health"];
-            var upgrade = PhotonNetwork.InstantiateRoomObject(health.prefab.ResourcePath, new Vector3(2f, 0.5f, 2f), Quaternion.identity)
-                .GetComponent<ItemAttributes>();
-            upgrade.GetValue();
-            Assert.Equal(2, upgrade.value);
+            Assert.Equal(2, Price("Item Upgrade Player Health", null));
+            Assert.InRange(Price("Item Upgrade Player Health", "Upgrade Surcharge"), 3, 4);
+            Assert.Equal(2, Price("Item Health Pack Small", null));
+            Assert.InRange(Price("Item Health Pack Small", "Medical Shortage"), 3, 4);
+            Assert.Equal(1, Price("Item Power Crystal", null));
+            Assert.Equal(2, Price("Item Power Crystal", "Crystal Shortage"));
+        }
+
+        // The price the item asks under the shop economy of that name (none when null).
+        private static int Price(string name, string economy)
+        {
+            var item = PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[name].prefab.ResourcePath,
+                new Vector3(2f, 0.5f, 2f), Quaternion.identity).GetComponent<ItemAttributes>();
             using (Game.KeepRun())
             {
-                ShopEconomy.Set(ShopEconomy.All.Find(e => e.Name == "Upgrade Surcharge").Id);
-                upgrade.GetValue();
-                Assert.InRange(upgrade.value, 3, 4);
+                ShopEconomy.Set(economy == null ? 0 : ShopEconomy.All.Find(e => e.Name == economy).Id);
+                item.GetValue();
+                return item.value;
             }
         }
 
