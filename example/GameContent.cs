@@ -29,10 +29,14 @@ namespace IncreaseHardMod.Example
             Gun("Item Gun Shockwave", "Shockwave Gun", 9000f, bullet);
             Orb();
             Drone();
-            Grenade("Item Grenade Stun", "Stun Grenade", 1000f).AddComponent<ItemGrenadeStun>();
+            Grenade("Item Grenade Stun", "Stun Grenade", 1000f).AddComponent<ItemGrenadeStun>().stunExplosion = Blast("Stun Explosion", 5f, 0f);
             GameObject explosive = Grenade("Item Grenade Explosive", "Grenade", 1500f);
             explosive.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
             explosive.AddComponent<ItemGrenadeExplosive>();
+            Grenade("Item Grenade Shockwave", "Shockwave Grenade", 1500f).AddComponent<ItemGrenadeShockwave>().shockwavePrefab = Blast("Shockwave", 1f, 10f);
+            GameObject taped = Grenade("Item Grenade Duct Taped", "Duct Taped Grenade", 2500f);
+            taped.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
+            taped.AddComponent<ItemGrenadeDuctTaped>();
             Sword();
             Cart("Item Cart Medium", "C.A.R.T.", 3000f, new Vector3(1f, 0.51f, 1.2f));
             Cart("Item Cart Small", "Small C.A.R.T.", 2000f, new Vector3(0.6f, 0.51f, 0.7f));
@@ -169,6 +173,25 @@ namespace IncreaseHardMod.Example
             go.AddComponent<ItemEquippable>();
             Part(go.transform, "Mesh", Vector3.zero, Vector3.one * 0.12f, true);
             go.AddComponent<ItemGrenade>();
+            return go;
+        }
+
+        /// <summary>
+        /// A utility grenade's blast: its effect, gone a moment later, and a hurt collider of its own
+        /// that stuns enemies and pushes what it hits, hurting nobody.
+        /// </summary>
+        private static GameObject Blast(string name, float stun, float push)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<ParticlePrefabExplosion>();
+            HurtCollider hurt = ExplosionHurt(go);
+            hurt.transform.localScale = Vector3.one * 6f;
+            hurt.playerDamage = hurt.enemyDamage = 0;
+            hurt.physImpact = HurtCollider.BreakImpact.None;
+            hurt.enemyStun = true;
+            hurt.enemyStunTime = stun;
+            hurt.enemyHitForce = hurt.physHitForce = push;
             return go;
         }
 

@@ -136,6 +136,19 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void TheStunGrenadePerkStunsAMonsterLonger()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            float plain = StunFromGrenade(new Vector3(6f, 0f, -6f));
+            Assert.True(plain > 0f);
+            using (Game.Owning((SkillCatalog.StunGrenade, 3)))
+            {
+                Assert.Equal(plain + 1.5f, StunFromGrenade(new Vector3(-6f, 0f, -6f)), 2);
+            }
+        }
+
+        [Fact]
         public void LightBasketStrengthensTheGripOnACart()
         {
             Game.FreshLevel();
@@ -358,6 +371,21 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrame();
             }
             return health - player.playerHealth.health;
+        }
+
+        // The stun a new animal at that spot takes from a stun grenade the local player armed there
+        // and set off.
+        private static float StunFromGrenade(Vector3 at)
+        {
+            Enemy animal = Animal(at);
+            var grenade = Spawn("Item Grenade Stun", at + Vector3.up * 0.2f, Quaternion.identity);
+            StubHost.RunFrame();
+            grenade.GetComponent<ItemToggle>().ToggleItem(true, GameHost.LocalPlayer.photonView.ViewID);
+            StubHost.RunFrame();
+            grenade.GetComponent<ItemGrenade>().Detonate();
+            for (int i = 0; i < 5 && animal.StateStunned.stunTimer <= 0f; i++)
+                StubHost.RunFrame();
+            return animal.StateStunned.stunTimer;
         }
 
         // The value a valuable loses when it breaks losing the given amount.
