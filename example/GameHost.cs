@@ -306,7 +306,8 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// The game's own animal enemy: its prefab kept inactive, registered in Photon's pool, and
-        /// its setup as the director's tables list it.
+        /// its setup as the director's tables list it. A despawn hides its enabled child; its body
+        /// needs a grab of its grab force to be held down.
         /// </summary>
         private static EnemySetup Animal()
         {
@@ -318,9 +319,11 @@ namespace IncreaseHardMod.Example
             var enemy = new GameObject("Enemy - Animal");
             enemy.transform.SetParent(prefabs.transform, false);
             enemy.AddComponent<PhotonView>();
-            enemy.AddComponent<EnemyParent>().enemyName = "Animal";
+            var parent = enemy.AddComponent<EnemyParent>();
+            parent.enemyName = "Animal";
             var core = new GameObject("Enable");
             core.transform.SetParent(enemy.transform, false);
+            parent.EnableObject = core;
             core.AddComponent<UnityEngine.AI.NavMeshAgent>();
             core.AddComponent<EnemyNavMeshAgent>();
             core.AddComponent<PhotonView>();
@@ -338,7 +341,7 @@ namespace IncreaseHardMod.Example
             body.AddComponent<PhysGrabObject>();
             body.AddComponent<PhysGrabObjectImpactDetector>();
             body.AddComponent<NotValuableObject>().hasHealth = false;
-            body.AddComponent<EnemyRigidbody>();
+            body.AddComponent<EnemyRigidbody>().grabForceNeeded = ScriptableObject.CreateInstance<GrabForce>();
             const string path = "Enemies/Enemy - Animal";
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = enemy;
             _animal = ScriptableObject.CreateInstance<EnemySetup>();

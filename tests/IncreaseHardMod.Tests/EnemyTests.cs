@@ -74,6 +74,21 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void FromMoonSixAGrabNoLongerHoldsTheAnimalDown()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            using (Game.KeepRun())
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                RunManager.instance.moonLevel = 5;
+                Assert.True(GrabbedDown(animal));
+                RunManager.instance.moonLevel = 6;
+                Assert.False(GrabbedDown(animal));
+            }
+        }
+
+        [Fact]
         public void AKilledEnemyDropsASoulThatBiggerSoulDropsRaises()
         {
             Game.FreshLevel();
@@ -188,6 +203,23 @@ namespace IncreaseHardMod.Tests
             soul.GetComponent<PhysGrabObjectImpactDetector>().Break(soul.dollarValueCurrent, at, 2, true);
             StubHost.RunFrames(20);
             return (before - vase.dollarValueCurrent) / vase.dollarValueOriginal;
+        }
+
+        // Whether the local player's grab on the animal's body stuns it.
+        private static bool GrabbedDown(Enemy animal)
+        {
+            SkillGearTests.LookAt(animal.Rigidbody.rb.position);
+            StubHost.PressKey(KeyCode.Mouse0);
+            try
+            {
+                StubHost.RunFrames(3);
+                return animal.IsStunned();
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrames(30);
+            }
         }
 
         // The game's animal, spawned in the level.
