@@ -216,7 +216,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<ItemMelee>().hurtCollider = hurt.AddComponent<HurtCollider>();
         }
 
-        /// <summary>A C.A.R.T.: body mesh, floor and walls from floor (y -0.255) to rim, the load box and the handle.</summary>
+        /// <summary>A C.A.R.T.: body mesh, floor and walls from floor (y -0.255) to rim, the load box (tagged Cart) and the handle.</summary>
         private static void Cart(string assetName, string display, float price, Vector3 size)
         {
             var go = NewItem(assetName, display, SemiFunc.itemType.cart, SemiFunc.itemVolume.large_plus, price);
@@ -228,7 +228,7 @@ namespace IncreaseHardMod.Example
             Part(go.transform, "Cart Wall Collider", new Vector3(x, 0f, 0f), new Vector3(0.04f, size.y, size.z), true);
             Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, -z), new Vector3(size.x, size.y, 0.04f), true);
             Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, z), new Vector3(size.x, size.y, 0.04f), true);
-            var load = new GameObject("In Cart");
+            var load = new GameObject("In Cart") { tag = "Cart" };
             load.transform.SetParent(go.transform, false);
             var inside = load.AddComponent<BoxCollider>();
             inside.isTrigger = true;

@@ -81,6 +81,21 @@ namespace IncreaseHardMod.Tests
             }
         }
 
+        [Fact]
+        public void TheMischiefFairyStealsAVaseFromACart()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            var at = new Vector3(-20f, 0.3f, 0f);
+            PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary["Item Cart Medium"].prefab.ResourcePath, at, Quaternion.identity);
+            Transform vase = PhotonNetwork.InstantiateRoomObject(RunManager.instance.levelCurrent.ValuablePresets[0].small[0].ResourcePath,
+                at, Quaternion.identity).transform;
+            REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Fairy), at + Vector3.forward * 4f, Quaternion.identity, false);
+            for (int i = 0; i < 600 && Vector3.Distance(vase.position, at) < 2f; i++)
+                StubHost.RunFrame(0.05f);
+            Assert.True(Vector3.Distance(vase.position, at) >= 2f);
+        }
+
         private static void Fx(MonsterBrain brain, byte fx, Vector3 at, string level) =>
             PhotonNetwork.RaiseEvent(MonsterBrain.FxCode,
                 new object[] { brain.Enemy.PhotonView.ViewID, fx, at, Vector3.zero, level },

@@ -69,6 +69,7 @@ namespace UnityEngine
                 while (Time.NextFixedStep())
                 {
                     Send(Targets("FixedUpdate"), "FixedUpdate");
+                    Physics.SendTriggerStays();
                     _fixedSteps++;
                     ResumeCoroutines(Phase.Fixed);
                 }
@@ -284,6 +285,27 @@ namespace UnityEngine
             }
         }
 
+        // A message with its one argument (a physics report) to the object's components that have it.
+        internal static void Send(GameObject go, string message, Collider argument)
+        {
+            foreach (Component c in go._components.ToArray())
+            {
+                MethodInfo method = c._destroyed ? null : FindMessage(c.GetType(), message, typeof(Collider));
+                if (method == null)
+                {
+                    continue;
+                }
+                try
+                {
+                    method.Invoke(c, new object[] { argument });
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException ?? e, c);
+                }
+            }
+        }
+
         internal static void SendToAsset(Object asset, string message)
         {
             MethodInfo method = FindMessage(asset.GetType(), message);
@@ -313,9 +335,9 @@ namespace UnityEngine
         }
 
         // Unity finds messages by name on the script's class or any base class, public or private.
-        private static MethodInfo FindMessage(Type type, string message)
+        private static MethodInfo FindMessage(Type type, string message, Type argument = null)
         {
-            var key = new KeyValuePair<Type, string>(type, message);
+            var key = new KeyValuePair<Type, string>(type, argument == null ? message : message + "(" + argument.Name + ")");
             lock (_messages)
             {
                 if (_messages.TryGetValue(key, out MethodInfo cached))
@@ -325,7 +347,8 @@ namespace UnityEngine
                 MethodInfo found = null;
                 for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
                 {
-                    found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null,
+                        argument == null ? Type.EmptyTypes : new[] { argument }, null);
                     if (found != null && !found.ContainsGenericParameters)
                     {
                         break;

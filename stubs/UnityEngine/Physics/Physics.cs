@@ -91,6 +91,29 @@ namespace UnityEngine
             return result.ToArray();
         }
 
+        // The physics step's trigger report: each trigger that a body's solid collider lies in is
+        // sent to the body's scripts as OnTriggerStay, once per collider pair.
+        internal static void SendTriggerStays()
+        {
+            var triggers = new List<(Collider, PhysicsShape)>();
+            var solids = new List<(Collider, PhysicsShape)>();
+            foreach (Collider collider in Candidates(AllLayers, QueryTriggerInteraction.Collide))
+            {
+                if (!collider.TryGetShape(out PhysicsShape shape)) continue;
+                if (collider.isTrigger) triggers.Add((collider, shape));
+                else if (collider.attachedRigidbody != null) solids.Add((collider, shape));
+            }
+            foreach ((Collider solid, PhysicsShape shape) in solids)
+            {
+                foreach ((Collider trigger, PhysicsShape zone) in triggers)
+                {
+                    if (trigger.attachedRigidbody == solid.attachedRigidbody || !shape.Bounds.Intersects(zone.Bounds)
+                        || !PhysicsShape.Overlaps(shape, zone)) continue;
+                    StubHost.Send(solid.attachedRigidbody.gameObject, "OnTriggerStay", trigger);
+                }
+            }
+        }
+
         private static bool First(RaycastHit[] hits, out RaycastHit hitInfo)
         {
             hitInfo = hits.Length > 0 ? hits[0] : default;
