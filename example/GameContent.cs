@@ -317,6 +317,7 @@ namespace IncreaseHardMod.Example
             CosmeticWorldObjects();
 
             var flamethrower = NewValuable("Valuable Arctic Flamethrower", ValuableVolume.Type.Big, 5000f);
+            flamethrower.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 1f);
             var jet = new GameObject("Flames");
             jet.transform.SetParent(flamethrower.transform, false);
             var flames = jet.AddComponent<SemiZuperFlames>();

@@ -138,13 +138,17 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
+        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMealsAndLeavesTheFlamethrower()
         {
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             Vector3 at = player.transform.position + Vector3.forward * 8f;
             Enemy pig = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Pig), at, Quaternion.identity, false)[0].Enemy;
             StubHost.RunFrames(90);
+            // The flamethrower, too valuable to eat, handled and set down under the pig with its meals.
+            var dear = Object.Instantiate(Resources.Load<GameObject>("Valuables/04 Big/Valuable Arctic Flamethrower"),
+                pig.Rigidbody.rb.position + Vector3.down, Quaternion.identity).GetComponent<PhysGrabObject>();
+            dear.lastPlayerGrabbing = player;
             GameObject vase = RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab;
             for (int meal = 0; meal < 3; meal++)
             {
@@ -157,6 +161,7 @@ namespace IncreaseHardMod.Tests
             }
             StubHost.RunFrames(10);
             Assert.Equal(Mathf.CeilToInt(MonsterRules.PigHealth(3) * EnemyBalance.Health("Golden Pig")), pig.Health.health);
+            Assert.True(dear != null);
         }
 
         [Fact]
