@@ -167,14 +167,17 @@ namespace IncreaseHardMod.Example
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
         }
 
-        /// <summary>The level's rooms: the hall around the spawn and a far room with its level point.</summary>
+        /// <summary>The level's rooms: the hall around the spawn and a far room with its level points.</summary>
         private static void Rooms()
         {
             Room("Room Volume - Hall", new Vector3(0f, 2f, 2f), new Vector3(60f, 4f, 28f));
             RoomVolume far = Room("Room Volume - Far", new Vector3(0f, 2f, 23f), new Vector3(60f, 4f, 14f));
-            var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
-            point.transform.position = new Vector3(20f, 0f, 25f);
-            point.Room = far;
+            foreach (Vector3 at in new[] { new Vector3(20f, 0f, 25f), new Vector3(-20f, 0f, 22.5f), new Vector3(-4f, 0f, 22.5f), new Vector3(12f, 0f, 22.5f) })
+            {
+                var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
+                point.transform.position = at;
+                point.Room = far;
+            }
         }
 
         /// <summary>A death pit at the hall's east side: a trigger box that kills the players who fall in and hurts enemies.</summary>
