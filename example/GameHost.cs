@@ -172,7 +172,7 @@ namespace IncreaseHardMod.Example
         {
             Room("Room Volume - Hall", new Vector3(0f, 2f, 2f), new Vector3(60f, 4f, 28f));
             RoomVolume far = Room("Room Volume - Far", new Vector3(0f, 2f, 23f), new Vector3(60f, 4f, 14f));
-            foreach (Vector3 at in new[] { new Vector3(20f, 0f, 25f), new Vector3(-20f, 0f, 22.5f), new Vector3(-4f, 0f, 22.5f), new Vector3(12f, 0f, 22.5f) })
+            foreach (Vector3 at in new[] { new Vector3(20f, 0f, 25f), new Vector3(-20f, 0f, 22.5f), new Vector3(-4f, 0f, 22.5f), new Vector3(16f, 0f, 22.5f) })
             {
                 var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
                 point.transform.position = at;
