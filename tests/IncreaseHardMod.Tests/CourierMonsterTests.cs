@@ -86,7 +86,8 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             Game.MonstersLeave();
-            var at = new Vector3(-20f, 0.3f, 0f);
+            // Amid the hall's level points, which the fairy roams between.
+            var at = new Vector3(0f, 0.3f, 12f);
             PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary["Item Cart Medium"].prefab.ResourcePath, at, Quaternion.identity);
             Transform vase = PhotonNetwork.InstantiateRoomObject(RunManager.instance.levelCurrent.ValuablePresets[0].small[0].ResourcePath,
                 at, Quaternion.identity).transform;
