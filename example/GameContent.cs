@@ -29,16 +29,22 @@ namespace IncreaseHardMod.Example
             Gun("Item Gun Shockwave", "Shockwave Gun", 9000f, bullet);
             Orb();
             Drone();
-            Grenade("Item Grenade Stun", "Stun Grenade", 1000f).AddComponent<ItemGrenadeStun>();
+            Grenade("Item Grenade Stun", "Stun Grenade", 1000f).AddComponent<ItemGrenadeStun>().stunExplosion = Blast("Stun Explosion", 5f, 0f);
             GameObject explosive = Grenade("Item Grenade Explosive", "Grenade", 1500f);
             explosive.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
             explosive.AddComponent<ItemGrenadeExplosive>();
+            Grenade("Item Grenade Shockwave", "Shockwave Grenade", 1500f).AddComponent<ItemGrenadeShockwave>().shockwavePrefab = Blast("Shockwave", 1f, 10f);
+            GameObject taped = Grenade("Item Grenade Duct Taped", "Duct Taped Grenade", 2500f);
+            taped.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
+            taped.AddComponent<ItemGrenadeDuctTaped>();
             Sword();
             Cart("Item Cart Medium", "C.A.R.T.", 3000f, new Vector3(1f, 0.51f, 1.2f));
             Cart("Item Cart Small", "Small C.A.R.T.", 2000f, new Vector3(0.6f, 0.51f, 0.7f));
             Cannon(bullet);
             Hauler();
             HealthUpgrade();
+            HealthPack();
+            PowerCrystal();
         }
 
         /// <summary>The prefab root with its Item, under the holder so no Awake runs on it.</summary>
@@ -170,6 +176,25 @@ namespace IncreaseHardMod.Example
             return go;
         }
 
+        /// <summary>
+        /// A utility grenade's blast: its effect, gone a moment later, and a hurt collider of its own
+        /// that stuns enemies and pushes what it hits, hurting nobody.
+        /// </summary>
+        private static GameObject Blast(string name, float stun, float push)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<ParticlePrefabExplosion>();
+            HurtCollider hurt = ExplosionHurt(go);
+            hurt.transform.localScale = Vector3.one * 6f;
+            hurt.playerDamage = hurt.enemyDamage = 0;
+            hurt.physImpact = HurtCollider.BreakImpact.None;
+            hurt.enemyStun = true;
+            hurt.enemyStunTime = stun;
+            hurt.enemyHitForce = hurt.physHitForce = push;
+            return go;
+        }
+
         /// <summary>The sword: healthy and broken meshes, a grip, its swing hit box and swing point.</summary>
         private static void Sword()
         {
@@ -191,7 +216,7 @@ namespace IncreaseHardMod.Example
             go.AddComponent<ItemMelee>().hurtCollider = hurt.AddComponent<HurtCollider>();
         }
 
-        /// <summary>A C.A.R.T.: body mesh, floor and walls from floor (y -0.255) to rim, the load box and the handle.</summary>
+        /// <summary>A C.A.R.T.: body mesh, floor and walls from floor (y -0.255) to rim, the load box (tagged Cart) and the handle.</summary>
         private static void Cart(string assetName, string display, float price, Vector3 size)
         {
             var go = NewItem(assetName, display, SemiFunc.itemType.cart, SemiFunc.itemVolume.large_plus, price);
@@ -203,7 +228,7 @@ namespace IncreaseHardMod.Example
             Part(go.transform, "Cart Wall Collider", new Vector3(x, 0f, 0f), new Vector3(0.04f, size.y, size.z), true);
             Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, -z), new Vector3(size.x, size.y, 0.04f), true);
             Part(go.transform, "Cart Wall Collider", new Vector3(0f, 0f, z), new Vector3(size.x, size.y, 0.04f), true);
-            var load = new GameObject("In Cart");
+            var load = new GameObject("In Cart") { tag = "Cart" };
             load.transform.SetParent(go.transform, false);
             var inside = load.AddComponent<BoxCollider>();
             inside.isTrigger = true;
@@ -255,6 +280,23 @@ namespace IncreaseHardMod.Example
             card.GetComponent<MeshRenderer>().sharedMaterial.SetTexture("_MainTex", new Texture2D(4, 4) { name = "Upgrade_Health_Albedo" });
             go.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
         }
+
+        /// <summary>A small health pack: switched on, it heals its user once.</summary>
+        private static void HealthPack()
+        {
+            var go = NewItem("Item Health Pack Small", "Small Health Pack", SemiFunc.itemType.healthPack, SemiFunc.itemVolume.healthPack, 2000f);
+            go.AddComponent<ItemToggle>();
+            Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.25f, 0.15f, 0.15f), true);
+            go.AddComponent<ItemHealthPack>();
+        }
+
+        /// <summary>A power crystal, the charging station's charge.</summary>
+        private static void PowerCrystal()
+        {
+            var go = NewItem("Item Power Crystal", "Power Crystal", SemiFunc.itemType.power_crystal, SemiFunc.itemVolume.small, 1000f);
+            Part(go.transform, "Mesh", Vector3.zero, new Vector3(0.1f, 0.25f, 0.1f), true);
+        }
+
         /// <summary>
         /// The game's valuables and effect prefabs that the plug-in builds on: a plain vase and the
         /// gumball in every run level's valuable preset, the cosmetic boxes, the arctic flamethrower
@@ -275,6 +317,7 @@ namespace IncreaseHardMod.Example
             CosmeticWorldObjects();
 
             var flamethrower = NewValuable("Valuable Arctic Flamethrower", ValuableVolume.Type.Big, 5000f);
+            flamethrower.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 1f);
             var jet = new GameObject("Flames");
             jet.transform.SetParent(flamethrower.transform, false);
             var flames = jet.AddComponent<SemiZuperFlames>();
@@ -335,12 +378,19 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// The gumball, a trap valuable: a hypnosis line prefab it makes one of per player, under
-        /// its own holder.
+        /// its own holder, and a hurt collider that hurts the players who touch it.
         /// </summary>
         private static PrefabRef Gumball()
         {
             var gumball = NewValuable("Valuable Gumball", ValuableVolume.Type.Small, 1000f);
             gumball.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.4f, 0.3f);
+            var hurt = new GameObject("Hurt Collider");
+            hurt.transform.SetParent(gumball.transform, false);
+            var touch = hurt.AddComponent<BoxCollider>();
+            touch.isTrigger = true;
+            touch.size = new Vector3(0.5f, 0.6f, 0.5f);
+            var harm = hurt.AddComponent<HurtCollider>();
+            harm.enemyLogic = harm.physLogic = false;
             var line = new GameObject("Hypnosis Line");
             line.transform.SetParent(_holder.transform, false);
             line.AddComponent<EyeLines>();

@@ -156,6 +156,7 @@ namespace IncreaseHardMod.Example
             }
             new GameObject("Spawn Point").AddComponent<SpawnPoint>().transform.position = Vector3.zero;
             Rooms();
+            DeathPit();
             Truck();
             if (SemiFunc.RunIsShop())
                 BuildShop();
@@ -166,14 +167,30 @@ namespace IncreaseHardMod.Example
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
         }
 
-        /// <summary>The level's rooms: the hall around the spawn and a far room with its level point.</summary>
+        /// <summary>The level's rooms: the hall around the spawn and a far room with its level points.</summary>
         private static void Rooms()
         {
             Room("Room Volume - Hall", new Vector3(0f, 2f, 2f), new Vector3(60f, 4f, 28f));
             RoomVolume far = Room("Room Volume - Far", new Vector3(0f, 2f, 23f), new Vector3(60f, 4f, 14f));
-            var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
-            point.transform.position = new Vector3(20f, 0f, 25f);
-            point.Room = far;
+            foreach (Vector3 at in new[] { new Vector3(20f, 0f, 25f), new Vector3(-20f, 0f, 22.5f), new Vector3(-4f, 0f, 22.5f), new Vector3(16f, 0f, 22.5f) })
+            {
+                var point = new GameObject("Level Point Far").AddComponent<LevelPoint>();
+                point.transform.position = at;
+                point.Room = far;
+            }
+        }
+
+        /// <summary>A death pit at the hall's east side: a trigger box that kills the players who fall in and hurts enemies.</summary>
+        private static void DeathPit()
+        {
+            var pit = new GameObject("Death Pit");
+            pit.transform.position = new Vector3(24f, 0f, -4f);
+            var box = pit.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(3f, 1f, 3f);
+            var hurt = pit.AddComponent<HurtCollider>();
+            hurt.deathPit = true;
+            hurt.playerKill = true;
         }
 
         /// <summary>
@@ -298,7 +315,8 @@ namespace IncreaseHardMod.Example
 
         /// <summary>
         /// The game's own animal enemy: its prefab kept inactive, registered in Photon's pool, and
-        /// its setup as the director's tables list it.
+        /// its setup as the director's tables list it. A despawn hides its enabled child; its body
+        /// needs a grab of its grab force to be held down.
         /// </summary>
         private static EnemySetup Animal()
         {
@@ -310,9 +328,11 @@ namespace IncreaseHardMod.Example
             var enemy = new GameObject("Enemy - Animal");
             enemy.transform.SetParent(prefabs.transform, false);
             enemy.AddComponent<PhotonView>();
-            enemy.AddComponent<EnemyParent>().enemyName = "Animal";
+            var parent = enemy.AddComponent<EnemyParent>();
+            parent.enemyName = "Animal";
             var core = new GameObject("Enable");
             core.transform.SetParent(enemy.transform, false);
+            parent.EnableObject = core;
             core.AddComponent<UnityEngine.AI.NavMeshAgent>();
             core.AddComponent<EnemyNavMeshAgent>();
             core.AddComponent<PhotonView>();
@@ -330,7 +350,7 @@ namespace IncreaseHardMod.Example
             body.AddComponent<PhysGrabObject>();
             body.AddComponent<PhysGrabObjectImpactDetector>();
             body.AddComponent<NotValuableObject>().hasHealth = false;
-            body.AddComponent<EnemyRigidbody>();
+            body.AddComponent<EnemyRigidbody>().grabForceNeeded = ScriptableObject.CreateInstance<GrabForce>();
             const string path = "Enemies/Enemy - Animal";
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = enemy;
             _animal = ScriptableObject.CreateInstance<EnemySetup>();

@@ -86,6 +86,21 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
+        public void FromMoonSixAGrabNoLongerHoldsTheAnimalDown()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            using (Game.KeepRun())
+            {
+                Enemy animal = Animal(new Vector3(3f, 0f, 3f));
+                RunManager.instance.moonLevel = 5;
+                Assert.True(GrabbedDown(animal));
+                RunManager.instance.moonLevel = 6;
+                Assert.False(GrabbedDown(animal));
+            }
+        }
+
+        [Fact]
         public void AKilledEnemyDropsASoulThatBiggerSoulDropsRaises()
         {
             Game.FreshLevel();
@@ -135,13 +150,17 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMeals()
+        public void TheGoldenPigKeepsTheHealthItGrewFromThreeMealsAndLeavesTheFlamethrower()
         {
             Game.FreshLevel();
             PlayerAvatar player = GameHost.LocalPlayer;
             Vector3 at = player.transform.position + Vector3.forward * 8f;
             Enemy pig = REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Pig), at, Quaternion.identity, false)[0].Enemy;
             StubHost.RunFrames(90);
+            // The flamethrower, too valuable to eat, handled and set down under the pig with its meals.
+            var dear = Object.Instantiate(Resources.Load<GameObject>("Valuables/04 Big/Valuable Arctic Flamethrower"),
+                pig.Rigidbody.rb.position + Vector3.down, Quaternion.identity).GetComponent<PhysGrabObject>();
+            dear.lastPlayerGrabbing = player;
             GameObject vase = RunManager.instance.levelCurrent.ValuablePresets[0].small[0].Prefab;
             for (int meal = 0; meal < 3; meal++)
             {
@@ -154,6 +173,7 @@ namespace IncreaseHardMod.Tests
             }
             StubHost.RunFrames(10);
             Assert.Equal(Mathf.CeilToInt(MonsterRules.PigHealth(3) * EnemyBalance.Health("Golden Pig")), pig.Health.health);
+            Assert.True(dear != null);
         }
 
         [Fact]
@@ -200,6 +220,23 @@ namespace IncreaseHardMod.Tests
             soul.GetComponent<PhysGrabObjectImpactDetector>().Break(soul.dollarValueCurrent, at, 2, true);
             StubHost.RunFrames(20);
             return (before - vase.dollarValueCurrent) / vase.dollarValueOriginal;
+        }
+
+        // Whether the local player's grab on the animal's body stuns it.
+        private static bool GrabbedDown(Enemy animal)
+        {
+            SkillGearTests.LookAt(animal.Rigidbody.rb.position);
+            StubHost.PressKey(KeyCode.Mouse0);
+            try
+            {
+                StubHost.RunFrames(3);
+                return animal.IsStunned();
+            }
+            finally
+            {
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrames(30);
+            }
         }
 
         // The game's animal, spawned in the level.
