@@ -3,18 +3,14 @@ using UnityEngine;
 
 public class ItemGrenadeExplosive : MonoBehaviour
 {
-    public ParticleScriptExplosion particleScriptExplosion;
+    public void Start() => ExplodeOnDetonate(this, 75, 160);
 
-    public void Start()
+    // Has the grenade's explosion go off where it is, with these damages, when it detonates.
+    internal static void ExplodeOnDetonate(MonoBehaviour grenade, int playerDamage, int enemyDamage)
     {
-        particleScriptExplosion = GetComponent<ParticleScriptExplosion>();
-        ItemGrenade grenade = GetComponent<ItemGrenade>();
-        if (grenade != null) grenade.onDetonate.AddListener(Explosion);
-    }
-
-    public void Explosion()
-    {
-        if (particleScriptExplosion != null)
-            particleScriptExplosion.Spawn(transform.position, 1.2f, 75, 160, 4f);
+        ParticleScriptExplosion explosion = grenade.GetComponent<ParticleScriptExplosion>();
+        ItemGrenade item = grenade.GetComponent<ItemGrenade>();
+        if (explosion != null && item != null)
+            item.onDetonate.AddListener(() => explosion.Spawn(grenade.transform.position, 1.2f, playerDamage, enemyDamage, 4f));
     }
 }
