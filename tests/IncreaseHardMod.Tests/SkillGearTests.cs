@@ -144,11 +144,44 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             Game.MonstersLeave();
-            float plain = StunFromGrenade(new Vector3(6f, 0f, -6f));
+            float plain = AfterGrenade("Item Grenade Stun", new Vector3(6f, 0f, -6f)).StateStunned.stunTimer;
             Assert.True(plain > 0f);
             using (Game.Owning((SkillCatalog.StunGrenade, 3)))
             {
-                Assert.Equal(plain + 1.5f, StunFromGrenade(new Vector3(-6f, 0f, -6f)), 2);
+                Assert.Equal(plain + 1.5f, AfterGrenade("Item Grenade Stun", new Vector3(-6f, 0f, -6f)).StateStunned.stunTimer, 2);
+            }
+        }
+
+        [Fact]
+        public void TheShockwaveGrenadePerkWidensItsBlast()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            // The plain blast reaches 3 m to the side; rank 3 makes it 30% wider.
+            Assert.Equal(0f, AfterGrenade("Item Grenade Shockwave", new Vector3(6f, 0f, -6f), 3.6f).StateStunned.stunTimer);
+            using (Game.Owning((SkillCatalog.ShockwaveGrenade, 3)))
+            {
+                Assert.True(AfterGrenade("Item Grenade Shockwave", new Vector3(-6f, 0f, -6f), 3.6f).StateStunned.stunTimer > 0f);
+            }
+        }
+
+        [Fact]
+        public void TheDuctTapedGrenadePerkRaisesItsBlastsDamage()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            using var keep = Game.KeepRun();
+            RunManager.instance.levelsCompleted = 10; // monsters with more health than a blast takes
+            int Damage(Vector3 at)
+            {
+                EnemyHealth health = AfterGrenade("Item Grenade Duct Taped", at).Health;
+                return health.health - health.healthCurrent;
+            }
+            int plain = Damage(new Vector3(6f, 0f, -6f));
+            Assert.True(plain > 0);
+            using (Game.Owning((SkillCatalog.ClusterGrenade, 3)))
+            {
+                Assert.Equal(PerkRules.GrenadeDamage(plain, 3), Damage(new Vector3(-6f, 0f, -6f)));
             }
         }
 
@@ -419,17 +452,18 @@ namespace IncreaseHardMod.Tests
 
         // The stun a new animal at that spot takes from a stun grenade the local player armed there
         // and set off.
-        private static float StunFromGrenade(Vector3 at)
+        // The level's animal at the spot, a moment after the local player's grenade of that name went
+        // off the given distance beside it.
+        private static Enemy AfterGrenade(string name, Vector3 at, float beside = 0f)
         {
             Enemy animal = Animal(at);
-            var grenade = Spawn("Item Grenade Stun", at + Vector3.up * 0.2f, Quaternion.identity);
+            var grenade = Spawn(name, at + new Vector3(beside, 0.2f, 0f), Quaternion.identity);
             StubHost.RunFrame();
             grenade.GetComponent<ItemToggle>().ToggleItem(true, GameHost.LocalPlayer.photonView.ViewID);
             StubHost.RunFrame();
             grenade.GetComponent<ItemGrenade>().Detonate();
-            for (int i = 0; i < 5 && animal.StateStunned.stunTimer <= 0f; i++)
-                StubHost.RunFrame();
-            return animal.StateStunned.stunTimer;
+            StubHost.RunFrames(5);
+            return animal;
         }
 
         // The value a valuable loses when it breaks losing the given amount.
