@@ -68,6 +68,18 @@ namespace IncreaseHardMod.Tests
             Assert.True(gem.sharedMaterial.IsKeywordEnabled("_EMISSION"));
         }
 
+        [Fact]
+        public void TheArcticRitualFindsPlacesForItsAltarAndOfferings()
+        {
+            Game.Start();
+            using var keep = Game.KeepRun();
+            var run = RunManager.instance;
+            run.levelCurrent = run.levels.Find(l => l.name == "Level - Arctic");
+            int from = Game.Log.Count;
+            Game.FreshLevel();
+            Assert.True(RunTests.Logged(from, "[Ritual] Placed"));
+        }
+
         // Sets the offering down on the altar and lets the host's scan see it.
         private static void Offer(ValuableArtInstance offering, Transform altar)
         {
