@@ -264,16 +264,30 @@ namespace UnityEngine
             }
         }
 
-        internal static void Send(Component c, string message)
+        internal static void Send(Component c, string message) => Invoke(c, FindMessage(c.GetType(), message));
+
+        // A message with its one argument (a physics report) to the object's components that have it.
+        internal static void Send(GameObject go, string message, Collider argument)
         {
-            MethodInfo method = FindMessage(c.GetType(), message);
+            foreach (Component c in go._components.ToArray())
+            {
+                if (!c._destroyed)
+                {
+                    Invoke(c, FindMessage(c.GetType(), message, typeof(Collider)), argument);
+                }
+            }
+        }
+
+        // Calls the component's message, if it has one, and runs it as a coroutine where it is one.
+        private static void Invoke(Component c, MethodInfo method, params object[] arguments)
+        {
             if (method == null)
             {
                 return;
             }
             try
             {
-                object result = method.Invoke(c, null);
+                object result = method.Invoke(c, arguments.Length == 0 ? null : arguments);
                 if (result is IEnumerator routine && c is MonoBehaviour mb && mb._gameObject.activeInHierarchy)
                 {
                     StartCoroutine(mb, routine);
@@ -282,27 +296,6 @@ namespace UnityEngine
             catch (TargetInvocationException e)
             {
                 Debug.LogException(e.InnerException ?? e, c);
-            }
-        }
-
-        // A message with its one argument (a physics report) to the object's components that have it.
-        internal static void Send(GameObject go, string message, Collider argument)
-        {
-            foreach (Component c in go._components.ToArray())
-            {
-                MethodInfo method = c._destroyed ? null : FindMessage(c.GetType(), message, typeof(Collider));
-                if (method == null)
-                {
-                    continue;
-                }
-                try
-                {
-                    method.Invoke(c, new object[] { argument });
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e, c);
-                }
             }
         }
 
