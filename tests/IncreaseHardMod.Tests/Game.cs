@@ -44,7 +44,8 @@ namespace IncreaseHardMod.Tests
             WaitGenerated();
         }
 
-        private static void WaitGenerated()
+        /// <summary>Runs until the level that is loading is generated.</summary>
+        internal static void WaitGenerated()
         {
             for (int i = 0; i < 120 && (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated); i++)
                 StubHost.RunFrame();

@@ -74,9 +74,7 @@ namespace IncreaseHardMod.Tests
                 StubHost.RunFrame();
                 Assert.Equal(50 - gun.value, SemiFunc.StatGetRunCurrency());
                 RunManager.instance.ChangeLevel(true, false);
-                for (int i = 0; i < 120 && !LevelGenerator.Instance.Generated; i++)
-                    StubHost.RunFrame();
-                StubHost.RunFrame();
+                Game.WaitGenerated();
                 Assert.Contains(Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None), i => i.item == bought && i.GetComponent<RoomVolumeCheck>().inTruck);
             }
             finally
