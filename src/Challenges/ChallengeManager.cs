@@ -1956,7 +1956,7 @@ namespace IncreaseHardMod.Challenges
 
         // *** CULL, WAVES & HUNT (host spawns) ***
 
-        /// <summary>Host. A wave ends when all its monsters are dead; then the next one
+        /// <summary>Host. A wave ends when all its monsters are dead or gone; then the next one
         /// comes after a pause.</summary>
         private static void WavesStep(float now)
         {
@@ -1964,7 +1964,7 @@ namespace IncreaseHardMod.Challenges
             {
                 bool cleared = true;
                 foreach (EnemyParent m in _waveEnemies)
-                    if (m != null && !_waveDead.ContainsKey(m))
+                    if (m != null && !_waveDead.ContainsKey(m) && m.Spawned)
                     {
                         cleared = false;
                         break;

@@ -103,7 +103,7 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void AShrineStartedWithEIsWonByKillsOrLostOnTime()
+        public void AShrineStartedWithEIsWonByKillsOrWavesOrLostOnTime()
         {
             Game.Start();
             string steam = Steamworks.SteamClient.SteamId.Value.ToString();
@@ -120,6 +120,15 @@ namespace IncreaseHardMod.Tests
                 }
                 Assert.True(RunTests.Logged(from, "[Challenge] Cull won (kills)"));
                 Assert.True(RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "));
+
+                // A wave whose monsters leave without dying is over all the same.
+                from = StartShrine("MONSTER WAVES");
+                for (int i = 0; i < 40 && !RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "); i++)
+                {
+                    Game.MonstersLeave();
+                    StubHost.RunFrames(10, 0.1f);
+                }
+                Assert.True(RunTests.Logged(from, "[Challenge] Waves won (waves)"));
 
                 from = StartShrine("TARGET PRACTICE");
                 StubHost.RunFrames(92, 0.5f);
