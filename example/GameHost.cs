@@ -102,7 +102,7 @@ namespace IncreaseHardMod.Example
             var director = new GameObject("Level Directors");
             director.SetActive(false);
             director.AddComponent<GameDirector>();
-            director.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(Animal());
+            director.AddComponent<EnemyDirector>().enemiesDifficulty1.AddRange(new[] { EnemyPrefab("Animal", 100), EnemyPrefab("Gnome", 20) });
             director.AddComponent<ValuableDirector>().cosmeticWorldObjectSetups.AddRange(GameContent.CosmeticSetups);
             director.AddComponent<RoundDirector>();
             director.AddComponent<ShopManager>();
@@ -311,25 +311,26 @@ namespace IncreaseHardMod.Example
             return point;
         }
 
-        private static EnemySetup _animal;
+        private static readonly Dictionary<string, EnemySetup> _enemies = new Dictionary<string, EnemySetup>();
 
         /// <summary>
-        /// The game's own animal enemy: its prefab kept inactive, registered in Photon's pool, and
-        /// its setup as the director's tables list it. A despawn hides its enabled child; its body
-        /// needs a grab of its grab force to be held down.
+        /// One of the game's own enemies (the animal, the gnome): its prefab kept inactive,
+        /// registered in Photon's pool, and its setup as the director's tables list it. A despawn
+        /// hides its enabled child; its body lies on the Enemy layer and needs a grab of its grab
+        /// force to be held down. The gnome's core also carries its attack.
         /// </summary>
-        private static EnemySetup Animal()
+        private static EnemySetup EnemyPrefab(string name, int health)
         {
-            if (_animal != null)
-                return _animal;
+            if (_enemies.TryGetValue(name, out EnemySetup known))
+                return known;
             var prefabs = new GameObject("Game Prefabs");
             prefabs.SetActive(false);
             Object.DontDestroyOnLoad(prefabs);
-            var enemy = new GameObject("Enemy - Animal");
+            var enemy = new GameObject("Enemy - " + name);
             enemy.transform.SetParent(prefabs.transform, false);
             enemy.AddComponent<PhotonView>();
             var parent = enemy.AddComponent<EnemyParent>();
-            parent.enemyName = "Animal";
+            parent.enemyName = name;
             var core = new GameObject("Enable");
             core.transform.SetParent(enemy.transform, false);
             parent.EnableObject = core;
@@ -342,8 +343,10 @@ namespace IncreaseHardMod.Example
             core.AddComponent<EnemyStateChase>();
             core.AddComponent<EnemyStateStunned>();
             core.AddComponent<EnemyStateInvestigate>();
-            core.AddComponent<EnemyHealth>().health = 100;
-            var body = new GameObject("Rigidbody");
+            core.AddComponent<EnemyHealth>().health = health;
+            if (name == "Gnome")
+                core.AddComponent<EnemyGnome>();
+            var body = new GameObject("Rigidbody") { layer = LayerMask.NameToLayer("Enemy") };
             body.transform.SetParent(core.transform, false);
             body.AddComponent<Rigidbody>();
             body.AddComponent<BoxCollider>();
@@ -351,12 +354,13 @@ namespace IncreaseHardMod.Example
             body.AddComponent<PhysGrabObjectImpactDetector>();
             body.AddComponent<NotValuableObject>().hasHealth = false;
             body.AddComponent<EnemyRigidbody>().grabForceNeeded = ScriptableObject.CreateInstance<GrabForce>();
-            const string path = "Enemies/Enemy - Animal";
+            string path = "Enemies/" + enemy.name;
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[path] = enemy;
-            _animal = ScriptableObject.CreateInstance<EnemySetup>();
-            _animal.name = "Enemy - Animal";
-            _animal.spawnObjects.Add(new PrefabRef { PrefabName = enemy.name, ResourcePath = path, Prefab = enemy });
-            return _animal;
+            var setup = ScriptableObject.CreateInstance<EnemySetup>();
+            setup.name = enemy.name;
+            setup.spawnObjects.Add(new PrefabRef { PrefabName = enemy.name, ResourcePath = path, Prefab = enemy });
+            _enemies[name] = setup;
+            return setup;
         }
 
         private static T Widget<T>(GameObject hud, string name, Vector2 anchor, Vector2 at) where T : Component =>

@@ -69,15 +69,20 @@ namespace IncreaseHardMod.Tests
         }
 
         [Fact]
-        public void TheArcticRitualFindsPlacesForItsAltarAndOfferings()
+        public void TheArcticRitualFindsPlacesOnTheFloorForItsAltarAndOfferings()
         {
             Game.Start();
             using var keep = Game.KeepRun();
             var run = RunManager.instance;
             run.levelCurrent = run.levels.Find(l => l.name == "Level - Arctic");
-            int from = Game.Log.Count;
-            Game.FreshLevel();
-            Assert.True(RunTests.Logged(from, "[Ritual] Placed"));
+            // Monsters stand at level points too; the altar goes on the floor, never on one.
+            for (int seed = 0; seed < 10; seed++)
+            {
+                Random.InitState(seed);
+                int from = Game.Log.Count;
+                Game.FreshLevel();
+                lock (Game.Log) Assert.Contains(Game.Log.Skip(from), l => l.Contains("[Ritual] Placed ") && l.Contains(", 0.00, "));
+            }
         }
 
         // Sets the offering down on the altar and lets the host's scan see it.

@@ -239,9 +239,41 @@ namespace IncreaseHardMod.Tests
             }
         }
 
+        [Fact]
+        public void OnMoonSixAGnomesAttackComesBackSooner()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            using (Game.KeepRun())
+            {
+                Spawn("Enemy - Gnome", GameHost.LocalPlayer.transform.position + Vector3.right);
+                int plain = FramesBetweenHits(1);
+                Assert.True(FramesBetweenHits(6) < plain);
+            }
+        }
+
+        // On this moon, the frames of a tenth of a second from one enemy hit on the player to the next.
+        private static int FramesBetweenHits(int moon)
+        {
+            RunManager.instance.moonLevel = moon;
+            PlayerHealth health = GameHost.LocalPlayer.playerHealth;
+            var hits = new System.Collections.Generic.List<int>();
+            for (int frame = 0; frame < 60 && hits.Count < 2; frame++)
+            {
+                int before = health.health;
+                StubHost.RunFrame(0.1f);
+                if (health.health < before)
+                    hits.Add(frame);
+            }
+            Assert.Equal(2, hits.Count);
+            return hits[1] - hits[0];
+        }
+
         // The game's animal, spawned in the level.
-        private static Enemy Animal(Vector3 at) =>
-            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1.First(s => s.name == "Enemy - Animal"),
+        private static Enemy Animal(Vector3 at) => Spawn("Enemy - Animal", at);
+
+        private static Enemy Spawn(string setup, Vector3 at) =>
+            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1.First(s => s.name == setup),
                 at, Quaternion.identity, false)[0].Enemy;
     }
 }
