@@ -81,7 +81,7 @@ public class PhysGrabber : MonoBehaviour
         PhysGrabOverChargeLogic();
     }
 
-    // What the player looks at within reach; holding the grab input grabs it, letting go releases it.
+    // What the player looks at within reach, which finds a valuable; holding the grab input grabs it, letting go releases it.
     public void RayCheck(bool _grab)
     {
         if (grabbed && (!_grab || grabbedPhysGrabObject == null || grabbedPhysGrabObject.grabDisableTimer > 0f)) ReleaseObject(-1);
@@ -94,6 +94,9 @@ public class PhysGrabber : MonoBehaviour
             PhysGrabObject target = hit.collider.GetComponentInParent<PhysGrabObject>();
             if (target == null) return;
             currentlyLookingAtItemAttributes = target.GetComponent<ItemAttributes>();
+            // A valuable looked at within reach is found.
+            ValuableObject valuable = target.GetComponent<ValuableObject>();
+            if (valuable != null) valuable.Discover(ValuableDiscoverGraphic.State.Discover);
             if (_grab && !grabbed && grabDisableTimer <= 0f && target.grabDisableTimer <= 0f)
             {
                 grabbed = true;

@@ -72,10 +72,12 @@ namespace IncreaseHardMod.Tests
                 var loot = ValuableDirector.instance.valuableList.ToList();
                 ValuableObject vase = loot.First(v => v.name.StartsWith("Valuable Vase"));
                 float before = vase.dollarValueCurrent;
-                vase.physGrabObject.playerGrabbing.Add(player.physGrabber);
+                SkillGearTests.LookAt(vase.transform.position);
+                StubHost.PressKey(KeyCode.Mouse0);
                 StubHost.RunFrames(2);
                 vase.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, vase.transform.position, 1, true);
-                vase.physGrabObject.playerGrabbing.Clear();
+                StubHost.ReleaseKey(KeyCode.Mouse0);
+                StubHost.RunFrame();
                 int broken = Mathf.RoundToInt(before - vase.dollarValueCurrent);
                 loot.Remove(vase);
                 int delivered = loot.Sum(v => Mathf.RoundToInt(v.dollarValueCurrent));
@@ -89,6 +91,8 @@ namespace IncreaseHardMod.Tests
 
                 string results = Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Results").text;
                 Assert.Contains($"\n{player.playerName}<pos=38%>${delivered:N0}<pos=58%>${broken:N0}<pos=76%>0", results);
+                // The vase the player grabbed was found.
+                Assert.Contains("UNFOUND (included above): 0 items / $0\n", results);
             }
         }
 
