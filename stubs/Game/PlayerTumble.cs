@@ -17,6 +17,8 @@ public class PlayerTumble : MonoBehaviour
     public int impactHurtDamage;
     public int tumbleSelfDamage = 5;
 
+    private bool _playerStarted;
+
     public void Awake()
     {
         playerAvatar = GetComponentInParent<PlayerAvatar>();
@@ -38,13 +40,19 @@ public class PlayerTumble : MonoBehaviour
 
     public void Update()
     {
-        if (tumbleOverrideTimer > 0f) tumbleOverrideTimer -= Time.deltaTime;
+        if (tumbleOverrideTimer > 0f)
+        {
+            tumbleOverrideTimer -= Time.deltaTime;
+            // A tumble the player didn't start ends when its override time runs out: they get up.
+            if (tumbleOverrideTimer <= 0f && isTumbling && !_playerStarted) TumbleSet(false, false);
+        }
         if (impactHurtTimer > 0f) impactHurtTimer -= Time.deltaTime;
     }
 
     public void TumbleSet(bool _isTumbling, bool _playerInput, bool _forced = false)
     {
         isTumbling = _isTumbling;
+        _playerStarted = _isTumbling && _playerInput;
         if (playerAvatar != null) playerAvatar.isTumbling = _isTumbling;
     }
 

@@ -1,5 +1,6 @@
 using ExitGames.Client.Photon;
 using IncreaseHardMod.Example;
+using IncreaseHardMod.Monsters;
 using IncreaseHardMod.Modifiers;
 using IncreaseHardMod.Networking;
 using IncreaseHardMod.Patches.Effects;
@@ -231,6 +232,24 @@ namespace IncreaseHardMod.Tests
                 Assert.Equal(new Vector3(7.5f, 1.5f, 0f), Dodge(player));
                 Assert.Equal(Vector3.zero, Dodge(player));
             }
+        }
+
+        [Fact]
+        public void APlayerAGorgonTramplesLiesDownThenGetsUpAndDodgesAgain()
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Gorgon),
+                player.transform.position + Vector3.forward * 2f, Quaternion.identity, false);
+            for (int i = 0; i < 300 && !player.isTumbling; i++)
+                StubHost.RunFrame(0.05f);
+            Assert.True(player.isTumbling);
+            Game.MonstersLeave();
+            StubHost.RunFrames(40, 0.05f);
+            Assert.False(player.isTumbling);
+            using (Game.Owning((SkillCatalog.DodgeRoll, 1)))
+                Assert.NotEqual(Vector3.zero, Dodge(player));
         }
 
         // The dead player presses jump once; returns the upward speed it gave the head.
