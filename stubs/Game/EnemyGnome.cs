@@ -1,4 +1,4 @@
-// Stand-in for the game's EnemyGnome: a small enemy that runs to the player to attack, and its attack.
+// Stand-in for the game's EnemyGnome: a small enemy that runs to the player and hits them.
 using UnityEngine;
 
 public class EnemyGnome : MonoBehaviour
