@@ -1964,7 +1964,7 @@ namespace IncreaseHardMod.Challenges
             {
                 bool cleared = true;
                 foreach (EnemyParent m in _waveEnemies)
-                    if (m != null && !_waveDead.ContainsKey(m) && m.Spawned)
+                    if (m != null && !_waveDead.ContainsKey(m) && (m.Spawned || m.DespawnedTimer <= 0f))
                     {
                         cleared = false;
                         break;

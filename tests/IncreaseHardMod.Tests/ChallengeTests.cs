@@ -126,8 +126,10 @@ namespace IncreaseHardMod.Tests
                 Assert.True(RunTests.Logged(from, "[Challenge] Cull won (kills)"));
                 Assert.True(RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "));
 
-                // A wave whose monsters leave without dying is over all the same.
+                // A wave stands until its monsters die or leave; leaving without dying ends it too.
                 from = StartShrine("MONSTER WAVES");
+                StubHost.RunFrames(200, 0.1f);
+                Assert.False(RunTests.Logged(from, "[Challenge] Waves won"));
                 for (int i = 0; i < 40 && !RunTests.Logged(from, "[FocusText] CHALLENGE COMPLETE: "); i++)
                 {
                     Game.MonstersLeave();
