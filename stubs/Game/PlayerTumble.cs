@@ -40,12 +40,9 @@ public class PlayerTumble : MonoBehaviour
 
     public void Update()
     {
-        if (tumbleOverrideTimer > 0f)
-        {
-            tumbleOverrideTimer -= Time.deltaTime;
-            // A tumble the player didn't start ends when its override time runs out: they get up.
-            if (tumbleOverrideTimer <= 0f && isTumbling && !_playerStarted) TumbleSet(false, false);
-        }
+        if (tumbleOverrideTimer > 0f) tumbleOverrideTimer -= Time.deltaTime;
+        // A tumble the player didn't start ends once no override time holds it: they get up.
+        if (tumbleOverrideTimer <= 0f && isTumbling && !_playerStarted) TumbleSet(false, false);
         if (impactHurtTimer > 0f) impactHurtTimer -= Time.deltaTime;
     }
 

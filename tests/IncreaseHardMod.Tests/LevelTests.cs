@@ -85,6 +85,7 @@ namespace IncreaseHardMod.Tests
             Assert.InRange(at.y, 0f, 1f);
             Assert.InRange(Mathf.Abs(at.x), 0f, 30f);
             Assert.InRange(Mathf.Abs(at.z), 0f, 30f);
+            Assert.False(player.isTumbling);
         }
 
         [Fact]

@@ -250,6 +250,7 @@ namespace IncreaseHardMod.Tests
             Assert.False(player.isTumbling);
             using (Game.Owning((SkillCatalog.DodgeRoll, 1)))
                 Assert.NotEqual(Vector3.zero, Dodge(player));
+            StubHost.RunFrames(23, 1f); // the dodge's cooldown is over before another test dodges
         }
 
         // The dead player presses jump once; returns the upward speed it gave the head.

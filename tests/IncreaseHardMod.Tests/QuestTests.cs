@@ -49,7 +49,7 @@ namespace IncreaseHardMod.Tests
             {
                 HostSends(board.ToArray());
                 PlayerAvatar player = GameHost.LocalPlayer;
-                player.tumble.TumbleSet(true, false);
+                player.tumble.TumbleSet(true, true);
                 player.rb.linearVelocity = new Vector3(2f, 0f, 0f);
                 StubHost.RunFrames(150, 0.2f);
                 Assert.False(player.flashlightController.LightActive);
