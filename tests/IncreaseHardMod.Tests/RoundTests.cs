@@ -74,7 +74,7 @@ namespace IncreaseHardMod.Tests
                 float before = vase.dollarValueCurrent;
                 SkillGearTests.LookAt(vase.transform.position);
                 StubHost.PressKey(KeyCode.Mouse0);
-                StubHost.RunFrames(2);
+                StubHost.RunFrames(3); // a physics step after the grab records who holds the vase
                 vase.GetComponent<PhysGrabObjectImpactDetector>().Break(100f, vase.transform.position, 1, true);
                 StubHost.ReleaseKey(KeyCode.Mouse0);
                 StubHost.RunFrame();
