@@ -47,6 +47,16 @@ internal static class ChallengeTex
         return Mathf.Lerp(Mathf.Lerp(a, b, u), Mathf.Lerp(c, d, u), v);
     }
 
+    /// <summary>As Tile, but with separate noise scales along u and v.</summary>
+    static float TileStretched(float u, float v, float scaleU, float scaleV, int octaves, int seed)
+    {
+        var a = Noise(u * scaleU, v * scaleV, octaves, seed);
+        var b = Noise((u - 1f) * scaleU, v * scaleV, octaves, seed);
+        var c = Noise(u * scaleU, (v - 1f) * scaleV, octaves, seed);
+        var d = Noise((u - 1f) * scaleU, (v - 1f) * scaleV, octaves, seed);
+        return Mathf.Lerp(Mathf.Lerp(a, b, u), Mathf.Lerp(c, d, u), v);
+    }
+
     static Texture2D Make(string name, System.Func<float, float, Color> pixel)
     {
         // Mipmaps are on so the small texture stays smooth when tiled far away.
@@ -102,7 +112,7 @@ internal static class ChallengeTex
         (u, v) =>
         {
             // Stretching u and squashing v draws the noise out into horizontal streaks.
-            var plate = Tile(u * 4f, v * 0.25f, 6f, 2, 6);
+            var plate = TileStretched(u, v, 6f * 4f, 6f * 0.25f, 2, 6);
             var bloom = Mathf.Clamp01((Tile(u, v, 5f, 3, 7) - 0.55f) * 4f);
             var copper = Mathf.Lerp(0.5f, 0.75f, plate);
             return Color.Lerp(new Color(copper, copper, copper * 1.03f), new Color(0.45f, 0.28f, 0.16f), bloom * 0.6f);
