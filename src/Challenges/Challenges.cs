@@ -190,19 +190,20 @@ namespace IncreaseHardMod.Challenges
                 .Crystal(ProcMesh.TRS(new Vector3(0, 1.66f, 0), Vector3.zero, new Vector3(0.09f, 0.16f, 0.09f)), sides: 6, bodyBottom: -0.3f, bodyTop: 0.22f)),
                 ChallengeProps.Mat(ChallengeProps.Gold, 0.8f, 0.7f, 0.6f));
 
-            // A 9 by 5 vertex grid holding 8 by 4 quads; the index is row * 9 + col.
-            visual._vertices = new Vector3[(Cols + 1) * (Rows + 1)];
+            // A 9 by 5 vertex grid holding 8 by 4 quads; the index is row * 9 + col. The grid is
+            // stored twice so each side of the banner keeps its own normals.
+            visual._vertices = new Vector3[(Cols + 1) * (Rows + 1) * 2];
             var tris = new List<int>();
             for (int row = 0; row < Rows; row++)
                 for (int col = 0; col < Cols; col++)
                 {
-                    int a = row * (Cols + 1) + col, b = a + 1, c = a + Cols + 1, d = c + 1;
+                    int a = row * (Cols + 1) + col, b = a + 1, c = a + Cols + 1, d = c + 1, n = (Cols + 1) * (Rows + 1);
                     // Each quad is emitted in both windings so the banner shows from both sides
                     // with one material.
                     tris.Add(a); tris.Add(c); tris.Add(b);
                     tris.Add(b); tris.Add(c); tris.Add(d);
-                    tris.Add(a); tris.Add(b); tris.Add(c);
-                    tris.Add(b); tris.Add(d); tris.Add(c);
+                    tris.Add(a + n); tris.Add(b + n); tris.Add(c + n);
+                    tris.Add(b + n); tris.Add(d + n); tris.Add(c + n);
                 }
             visual._cloth = new Mesh { name = "IHM Flag Cloth" };
             // Bend must fill the vertices before SetTriangles, since Unity rejects indices beyond
@@ -232,7 +233,7 @@ namespace IncreaseHardMod.Challenges
                     float wave = Mathf.Sin(time * 5f - u * 5.5f + v * 0.8f) * 0.07f * u;
                     // The free end sags by up to 0.05 m; the banner spans y 1.18 to 1.58 along the
                     // pole.
-                    _vertices[row * (Cols + 1) + col] = new Vector3(u * Width, 1.18f + v * Height - u * u * 0.05f, wave);
+                    _vertices[row * (Cols + 1) + col] = _vertices[row * (Cols + 1) + col + (Cols + 1) * (Rows + 1)] = new Vector3(u * Width, 1.18f + v * Height - u * u * 0.05f, wave);
                 }
             _cloth.vertices = _vertices;
             _cloth.RecalculateNormals();
