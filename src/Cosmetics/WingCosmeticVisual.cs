@@ -33,9 +33,9 @@ internal sealed class WingCosmeticVisual : MonoBehaviour
     void Build()
     {
         var visual = transform.Find("Visuals");
-        // A child named "Part 000" means this instance already has its parts, which keeps Build
-        // idempotent across Awake and the Setup prefix.
-        if (visual == null || string.IsNullOrEmpty(modelKey) || visual.Find("Part 000") != null) return;
+        // A "Part 000" under Visuals or under one of its pivots means this instance already has
+        // its parts, which keeps Build idempotent across Awake and the Setup prefix.
+        if (visual == null || string.IsNullOrEmpty(modelKey) || HasParts(visual)) return;
         var asset = ValuableVisuals.Load(modelKey);
         if (!Cache.TryGetValue(modelKey, out var baked))
         {
@@ -106,6 +106,13 @@ internal sealed class WingCosmeticVisual : MonoBehaviour
             // cloth.
             foreach (var pivot in pivots) if (pivot.Key != "cape") motion.Add(pivot.Value, pivot.Key);
         }
+    }
+
+    static bool HasParts(Transform visual)
+    {
+        if (visual.Find("Part 000") != null) return true;
+        foreach (Transform child in visual) if (child.Find("Part 000") != null) return true;
+        return false;
     }
 
     static Material Template()
