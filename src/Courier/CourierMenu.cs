@@ -526,7 +526,7 @@ internal sealed class CourierMenu
         return new List<Entry>
         {
             new Entry { Text = CourierManager.L("ANIMAL", "ЖИВОТНОЕ"), Note = Value(CourierLook.Name(animal).ToUpperInvariant()),
-                        Enabled = here, Step = s => Apply((animal + s + 16) % 16, main, second, accent) },
+                        Enabled = here, Step = s => Apply(NextOwned(animal, s), main, second, accent) },
             new Entry { Text = CourierManager.L("MAIN COLOUR", "ОСНОВНОЙ ЦВЕТ"), Note = Value(CourierLook.SwatchName(main).ToUpperInvariant()),
                         Enabled = here, Step = s => Apply(animal, CourierRules.NextSwatch(main, s), second, accent) },
             new Entry { Text = CourierManager.L("SECOND COLOUR", "ДОП. ЦВЕТ"), Note = Value(CourierLook.SwatchName(second).ToUpperInvariant()),
@@ -600,6 +600,16 @@ internal sealed class CourierMenu
             IncreaseHardMod.Visuals.ItemAudio.Cue("courier_" + CourierLook.Voice(pulled) + "_happy1", 0.55f).Play(at, 1f, 1f, 1f, 1f);
         }
         catch { }
+    }
+
+    private static int NextOwned(int animal, int step)
+    {
+        for (int i = 1; i <= 16; i++)
+        {
+            int next = ((animal + step * i) % 16 + 16) % 16;
+            if (CourierGacha.Owns(next)) return next;
+        }
+        return animal;
     }
 
     private static bool CanRestyle()
