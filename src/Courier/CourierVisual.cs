@@ -20,7 +20,7 @@ internal sealed class CourierVisual : MonoBehaviour
 
     private Transform _model, _body, _eyesOpen, _eyesHappy, _eyesWide, _eyesSleepy,
         _browsSad, _browsFocus, _armL, _armR, _footL, _footR, _tail;
-    private Vector3 _armLRest, _armRRest, _footLRest, _footRRest, _tailRest, _target, _last;
+    private Vector3 _armLRest, _armRRest, _footLRest, _footRRest, _tailRest, _bodyRest, _target, _last;
     private const float SoulArmLift = 105f;
     private float _yawTarget, _yaw, _speed, _phase, _fly, _carry, _front, _point, _happy, _petBounce, _nextStep, _nextHeart;
     private CourierFlags _flags;
@@ -109,7 +109,7 @@ internal sealed class CourierVisual : MonoBehaviour
         // Rest poses are captured after pivots are applied, and Update offsets the feet from them
         // each frame.
         _armLRest = _armL.localPosition; _armRRest = _armR.localPosition; _tailRest = _tail.localPosition;
-        _footLRest = _footL.localPosition; _footRRest = _footR.localPosition;
+        _footLRest = _footL.localPosition; _footRRest = _footR.localPosition; _bodyRest = _body.localPosition;
         var groups = new Dictionary<string, Transform>
         {
             { "body", _body }, { "eyes_open", _eyesOpen }, { "eyes_happy", _eyesHappy },
@@ -332,7 +332,7 @@ internal sealed class CourierVisual : MonoBehaviour
         float petSquash = _happy * Mathf.Sin(_petBounce * Mathf.PI * 4f) * 0.06f;
         float ghostFloat = (_look & 15) == 14 ? 0.1f + Mathf.Sin(time * 1.7f) * 0.025f : 0f;
         _model.localPosition = new Vector3(0, hover + ghostFloat, 0);
-        _body.localPosition = new Vector3(0, bob + _happy * 0.02f, 0);
+        _body.localPosition = _bodyRest + new Vector3(0, bob + _happy * 0.02f, 0);
         _body.localScale = new Vector3(1f + petSquash * 0.5f, 1f + breathe - petSquash, 1f + petSquash * 0.5f);
 
         int animal = _look & 15;
