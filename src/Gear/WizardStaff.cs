@@ -283,6 +283,7 @@ namespace IncreaseHardMod.Gear
             {
                 RaycastHit[] hits = Physics.RaycastAll(origin, delta.normalized, ray + 0.2f,
                     SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy"), QueryTriggerInteraction.Ignore);
+                System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
                 foreach (RaycastHit hit in hits)
                 {
                     if (hit.collider.transform.IsChildOf(transform)) continue;              // its own fixture
@@ -290,6 +291,9 @@ namespace IncreaseHardMod.Gear
                     EnemyRigidbody body = hit.collider.GetComponentInParent<EnemyRigidbody>();
                     Enemy enemy = body != null ? body.enemy : hit.collider.GetComponentInParent<Enemy>();
                     if (Alive(enemy)) return enemy;
+                    // Solid geometry that is not an enemy, prop or player ends the direct ray.
+                    if (enemy == null && hit.collider.GetComponentInParent<PhysGrabObject>() == null &&
+                        hit.collider.GetComponentInParent<PlayerAvatar>() == null) break;
                 }
             }
 
