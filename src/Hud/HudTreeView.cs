@@ -228,7 +228,7 @@ namespace IncreaseHardMod.Hud
             float start = 960f - (labels.Count * 300f + (labels.Count - 1) * 24f) / 2f + 150f;
             // The 324 step is one button width plus the gap.
             Rebuild(_buttons, labels.Count, i => new Vector2(start + i * 324f, 1040f), new Vector2(300f, 44f), "Button");
-            for (int b = 0; b < _buttons.Count; b++)
+            for (int b = 0; b < labels.Count; b++)
             {
                 // There must be at least as many colours as labels, or indexing fails.
                 Color colour = colours[b];
@@ -249,7 +249,7 @@ namespace IncreaseHardMod.Hud
             // Tabs run right to left from the Right bound on a 70 step with their centres 35 in;
             // with 3 tabs the centres fall at 1665, 1735 and 1805.
             Rebuild(_tabs, labels.Count, i => new Vector2(Right - (labels.Count - i) * 70f + 35f, 70f), new Vector2(58f, 50f), "Tab");
-            for (int t = 0; t < _tabs.Count; t++)
+            for (int t = 0; t < labels.Count; t++)
             {
                 bool on = t == active;
                 bool hover = t == HoveredTab;
