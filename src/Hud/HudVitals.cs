@@ -37,6 +37,8 @@ internal static class HudVitals
 
 		// Registering the same id again replaces the earlier row; rows stay sorted by Order, then
 		// by id.
+		foreach (Row old in Rows)
+			if (old.Spec!.Id == spec.Id && old.Clone != null) UnityEngine.Object.Destroy(old.Clone);
 		Rows.RemoveAll(r => r.Spec.Id == spec.Id);
 		Rows.Add(new Row { Spec = spec });
 		Rows.Sort((a, b) => a.Spec.Order != b.Spec.Order
