@@ -83,7 +83,8 @@ internal static class MonsterAfflictions
                 state.BurnCarry = 0f;
                 break;
             case Affliction.Bleeding:
-                state.BleedLeft = MonsterRules.DotTotal(2f, 4f);
+                state.BleedLeft = MonsterRules.DotTotal(2f,
+                    4f * (1f - PerkRules.DurationResistance(Perk(player, "IHM_ST_Hemostasis"))));
                 state.BleedCarry = 0f;
                 break;
             case Affliction.Venom:
@@ -287,6 +288,7 @@ internal static class MonsterAfflictions
     {
         if (player == null) return;
         if (!Shown.TryGetValue(player, out var local)) Shown[player] = local = new LocalState();
+        var wasActive = local.Until[(byte)kind] > Time.time;
         // Zero or negative seconds clear the timer; index by the enum value assumes Affliction
         // values stay within 0 to 8.
         local.Until[(byte)kind] = seconds > 0 ? Time.time + seconds : 0f;
@@ -296,7 +298,11 @@ internal static class MonsterAfflictions
             .Set(kind, seconds, sourceId);
         if (!IsLocal(player)) return;
         // A fresh constriction resets the struggle meter and lets a new escape request be sent.
-        if (kind == Affliction.Constricted && seconds > 0) { _struggle = 0f; _struggleSent = false; }
+        if (kind == Affliction.Constricted && seconds > 0)
+        {
+            _struggle = 0f; _struggleSent = false;
+            if (!wasActive) _struggleFrom = Time.time;
+        }
         var condition = Condition(kind);
         if (condition == null) return;
         if (seconds > 0) HudConditions.Start(condition.Value, seconds);
@@ -395,6 +401,7 @@ internal static class MonsterAfflictions
 
     private static float _struggle;
     private static bool _struggleSent;
+    private static float _struggleFrom;
     private static Vector3 _lastMove;
 
     internal static void TickLocal()
@@ -497,7 +504,7 @@ internal static class MonsterAfflictions
                 (GameLanguage.Russian ? "ВЫРЫВАЙТЕСЬ: " : "STRUGGLE: ") +
                 Mathf.RoundToInt(Mathf.Clamp01(_struggle / need) * 100f) + "%",
                 HudStyle.Caution, 0.5f);
-            if (_struggle >= need)
+            if (_struggle >= need && now - _struggleFrom >= need * 0.5f)
             {
                 _struggleSent = true; HudNotify.Clear("ihm.struggle");
                 // In singleplayer the host check runs directly, still subject to the half-time

@@ -237,11 +237,7 @@ namespace IncreaseHardMod.Tests
         [Fact]
         public void APlayerAGorgonTramplesLiesDownThenGetsUpAndDodgesAgain()
         {
-            Game.FreshLevel();
-            Game.MonstersLeave();
-            PlayerAvatar player = GameHost.LocalPlayer;
-            REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(MonsterKind.Gorgon),
-                player.transform.position + Vector3.forward * 2f, Quaternion.identity, false);
+            PlayerAvatar player = MonsterBeside(MonsterKind.Gorgon);
             for (int i = 0; i < 300 && !player.isTumbling; i++)
                 StubHost.RunFrame(0.05f);
             Assert.True(player.isTumbling);
@@ -251,6 +247,42 @@ namespace IncreaseHardMod.Tests
             using (Game.Owning((SkillCatalog.DodgeRoll, 1)))
                 Assert.NotEqual(Vector3.zero, Dodge(player));
             StubHost.RunFrames(23, 1f); // the dodge's cooldown is over before another test dodges
+        }
+
+        [Fact]
+        public void APlayerABasiliskHoldsMashesSpaceAndStrugglesFree()
+        {
+            MonsterBeside(MonsterKind.Basilisk);
+            GameObject held = null;
+            for (int i = 0; i < 1200 && held == null; i++)
+            {
+                StubHost.RunFrame();
+                held = GameObject.Find("IHM_ConditionCard_Constricted");
+            }
+            Assert.NotNull(held);
+            // Mashing from the first moment of the five-second hold.
+            for (int i = 0; i < 24; i++)
+            {
+                StubHost.PressKey(KeyCode.Space);
+                StubHost.RunFrame();
+                StubHost.ReleaseKey(KeyCode.Space);
+                StubHost.RunFrames(4);
+            }
+            StubHost.RunFrames(30);
+            bool free = !held.activeSelf;
+            Game.MonstersLeave();
+            Assert.True(free);
+        }
+
+        // A fresh level whose only monster stands 2 m in front of the player; returns the player.
+        private static PlayerAvatar MonsterBeside(MonsterKind kind)
+        {
+            Game.FreshLevel();
+            Game.MonstersLeave();
+            PlayerAvatar player = GameHost.LocalPlayer;
+            REPOLib.Modules.Enemies.SpawnEnemy(MonsterRegistry.SetupOf(kind),
+                player.transform.position + Vector3.forward * 2f, Quaternion.identity, false);
+            return player;
         }
 
         // The dead player presses jump once; returns the upward speed it gave the head.
