@@ -126,7 +126,7 @@ namespace IncreaseHardMod.Monsters
 					Halt();
 					// The first combo hit lands after 0.7 s and hits every player in a narrow 70
 					// degree arc, then chains straight into the wide second hit.
-					if (StateTime >= 0.7f) { Strike(2.3f, 70f, 22, true, false); Announce(Combo2); }
+					if (StateTime >= 0.7f) { Strike(2.3f, 70f, 22, false, false); Announce(Combo2); }
 					break;
 
 				case Combo2:
