@@ -384,10 +384,10 @@ internal sealed class TwinsBrain : MonsterBrain
                 continue;
             pitDistance = d;
             pit = true;
-            // Aim just past the rim on the victim's side.
-            Vector3 outward = Flat(from - edge).normalized;
-            // The aim is 0.7 m past the nearest rim on the victim's side, at the victim's height.
-            point = new Vector3(edge.x, from.y, edge.z) + outward * 0.7f;
+            // Aim just past the rim, inside the pit.
+            Vector3 inward = Flat(edge - from).normalized;
+            // The aim is 0.7 m past the nearest rim into the pit, at the victim's height.
+            point = new Vector3(edge.x, from.y, edge.z) + inward * 0.7f;
         }
         if (pit)
             return MonsterRules.ThrowAim.Pit;
