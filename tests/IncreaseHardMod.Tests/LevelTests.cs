@@ -22,6 +22,8 @@ namespace IncreaseHardMod.Tests
             Game.FreshLevel();
             Level level = RunManager.instance.levelCurrent;
             LevelGenerator before = LevelGenerator.Instance;
+            // The level fails and its players' vote opens; the host restarts from the ESC menu.
+            RunManager.instance.ChangeLevel(false, true);
 
             HostRunControls.RestartLevel();
             for (int i = 0; i < 120 && !LevelGenerator.Instance.Generated; i++)
@@ -30,6 +32,10 @@ namespace IncreaseHardMod.Tests
             Assert.NotSame(before, LevelGenerator.Instance);
             Assert.True(LevelGenerator.Instance.Generated);
             Assert.Same(level, LevelGenerator.Instance.Level);
+            // The old vote ended with the restart and does not restart the new level at its deadline.
+            LevelGenerator restarted = LevelGenerator.Instance;
+            StubHost.RunFrames(60 * 16);
+            Assert.Same(restarted, LevelGenerator.Instance);
         }
 
         [Fact]

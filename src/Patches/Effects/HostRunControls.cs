@@ -183,6 +183,11 @@ namespace IncreaseHardMod.Patches.Effects
         {
             // Our own transition, not the game ending the level: the fail-vote
             // patch lets it through.
+            if (_instance != null && _instance._voting)
+            {
+                _instance._voting = false;
+                _instance.BroadcastClose(Outcome_None);
+            }
             _bypass = true;
             try
             {
