@@ -308,6 +308,14 @@ namespace IncreaseHardMod.Patches.Effects
                 SendOptions.SendReliable);
         }
 
+        private static bool SamePositions(float[] pos)
+        {
+            for (int i = 0; i < Crystals.Count; i++)
+                if (Crystals[i].Pos != new Vector3(pos[i * 4], pos[i * 4 + 1], pos[i * 4 + 2]) ||
+                    Crystals[i].Yaw != pos[i * 4 + 3]) return false;
+            return true;
+        }
+
         internal static void HandleEvent(EventData e)
         {
             if (!(e.CustomData is object[] data) || data.Length != 5) return;
@@ -328,9 +336,9 @@ namespace IncreaseHardMod.Patches.Effects
             for (int i = 0; i < state.Length; i++)
                 if (state[i] > Taken || items[i] == null || items[i].Length > 64) return;
 
-            // When a count or key does not match, the copy is rebuilt instead of patched, and
+            // When a count, key or position does not match, the copy is rebuilt instead of patched, and
             // crystals already taken are drawn without animation or announcement.
-            if (key != _key || Crystals.Count != state.Length)
+            if (key != _key || Crystals.Count != state.Length || !SamePositions(pos))
             {
                 // A new level or a different set: rebuild the local copy from the host's.
                 Clear();
