@@ -274,6 +274,13 @@ namespace IncreaseHardMod.Patches.Effects
             PhotonNetwork.RaiseEvent(EventCode, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         }
 
+        private static bool SameLayout(float[] floats)
+        {
+            for (int i = 0; i < Boxes.Count; i++)
+                if (Boxes[i].Pos != new Vector3(floats[i * 4], floats[i * 4 + 1], floats[i * 4 + 2]) || Boxes[i].Yaw != floats[i * 4 + 3]) return false;
+            return true;
+        }
+
         internal static void HandleEvent(EventData e)
         {
             object[] payload = e.CustomData as object[];
@@ -293,9 +300,9 @@ namespace IncreaseHardMod.Patches.Effects
             {
                 if (states[i] > Opened || points[i] > 3 || names[i] == null || names[i].Length > 64) return;
             }
-            // A new key or a different box count rebuilds the list from scratch; Tick then creates
+            // A new key, a different box count or moved boxes rebuild the list from scratch; Tick then creates
             // the visuals with no animation, so late joiners see opened boxes already empty.
-            if (key != _key || Boxes.Count != states.Length)
+            if (key != _key || Boxes.Count != states.Length || !SameLayout(floats))
             {
                 Clear();
                 _key = key;
