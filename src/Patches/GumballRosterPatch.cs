@@ -62,7 +62,7 @@ namespace IncreaseHardMod.Patches
                 foreach (var candidate in roster)
                 {
                     if (candidate == null) continue;
-                    int index = players?.IndexOf(candidate) ?? -1;
+                    int index = players != null && !ReferenceEquals(players, roster) ? players.IndexOf(candidate) : -1;
                     var existing = index >= 0 && lines != null && index < lines.Count ? lines[index] : null;
                     if (existing == null)
                     {
