@@ -156,7 +156,7 @@ namespace IncreaseHardMod.Patches
             for (int i = 0; i < impulse.Count; i++)
             {
                 var item = impulse[i];
-                if (!IsUpgrade(item)) continue;
+                if (!IsUpgrade(item) && item.itemVolume != SemiFunc.itemVolume.healthPack) continue;
                 ItemVolume target = null;
                 int targetLayer = int.MaxValue;
                 foreach (var u in used)

@@ -43,14 +43,17 @@ namespace IncreaseHardMod.Tests
         {
             Game.Start();
             StatsManager stats = StatsManager.instance;
-            const string handgun = "Item Gun Handgun";
+            const string handgun = "Item Gun Handgun", pack = "Item Health Pack Small";
             stats.itemsPurchased[handgun] = 1;
+            // More health packs than the truck's five slots hold three deep.
+            stats.itemsPurchased[pack] = 21;
             using var courier = Game.Setting(ModConfig.CourierOwned, 1);
             try
             {
                 Game.FreshLevel();
                 ItemGun gun = Object.FindObjectsByType<ItemGun>(FindObjectsSortMode.None).Single();
                 Assert.True(TruckBounds().Contains(gun.transform.position));
+                Assert.Equal(21, Object.FindObjectsByType<ItemHealthPack>(FindObjectsSortMode.None).Length);
 
                 CourierManager.Instance.Request(CourierManager.Op.Fetch, gun.GetComponent<PhotonView>().ViewID, 0);
                 StubHost.RunFrame();
@@ -59,6 +62,7 @@ namespace IncreaseHardMod.Tests
             finally
             {
                 stats.itemsPurchased.Remove(handgun);
+                stats.itemsPurchased.Remove(pack);
             }
         }
 
