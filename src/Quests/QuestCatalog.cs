@@ -254,7 +254,11 @@ namespace IncreaseHardMod.Quests
                 () => BuildFastOpener(ctx, true),
             };
             if (ctx.ValuableCount > 0)
-                builders.Add(() => Harder(BuildIntactExtract(ctx), 1.5f, q => string.Format("Extract {0} valuables undamaged", q.Target)));
+                builders.Add(() =>
+                {
+                    ActiveQuest harder = Harder(BuildIntactExtract(ctx), 1.5f, q => string.Format("Extract {0} valuables undamaged", q.Target));
+                    return harder != null && harder.Target <= ctx.ValuableCount ? harder : null;
+                });
             if (!string.IsNullOrEmpty(ctx.CrownJewel))
                 builders.Add(() => BuildCrownJewel(ctx, true));
             if (ctx.HaulGoal > 0)
