@@ -509,7 +509,12 @@ namespace IncreaseHardMod.Quests
                 // six seconds.
                 w.SpinClock += elapsed;
                 // 1800 degrees is five full turns within the six-second window.
-                if (w.Spin >= 1800f) spunOut = true;
+                if (w.Spin >= 1800f)
+                {
+                    spunOut = true;
+                    w.Spin = 0f;
+                    w.SpinClock = 0f;
+                }
                 if (w.SpinClock >= 6f)
                 {
                     w.Spin = 0f;
@@ -528,7 +533,7 @@ namespace IncreaseHardMod.Quests
                     { nearDeath = true; break; }
                 // Standing up or leaving the spot resets the crouch timer to zero.
                 w.Crouch = (p.isCrouching && nearDeath) ? w.Crouch + elapsed : 0f;
-                if (w.Crouch >= 3f) respecting = true;
+                if (w.Crouch >= 3f) { respecting = true; w.Crouch = 0f; }
 
                 if (spawned != null)
                     foreach (var e in spawned)
