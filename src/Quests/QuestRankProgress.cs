@@ -28,6 +28,7 @@ namespace IncreaseHardMod.Quests
         private const string SaveProperty = "ihm_save";
         private const string GenPrefix = "gen|";
         private static string _published;
+        private static Room _publishedRoom;
 
         /// <summary>
         /// The save name progress is keyed by on this machine: the host's room value for
@@ -85,7 +86,7 @@ namespace IncreaseHardMod.Quests
             string key = CurrentSave();
             // Change-driven: the room property is only set when the key differs from the last one
             // sent, avoiding a network update on every call.
-            if (key == _published)
+            if (key == _published && PhotonNetwork.CurrentRoom == _publishedRoom)
             {
                 return;
             }
@@ -100,11 +101,13 @@ namespace IncreaseHardMod.Quests
             if (room.CustomProperties[SaveProperty] is string current && current == key)
             {
                 _published = key;
+                _publishedRoom = room;
                 return;
             }
 
             room.SetCustomProperties(new Hashtable { [SaveProperty] = key });
             _published = key;
+            _publishedRoom = room;
         }
 
 
@@ -127,8 +130,8 @@ namespace IncreaseHardMod.Quests
             {
                 return;
             }
-            // Set before reading so a missing or unreadable file is not retried on every call; the
-            // ledger then starts empty.
+            // Set before reading so a missing file is not retried on every call; the ledger then
+            // starts empty. An unreadable file is retried on a later call.
             _loaded = true;
 
             try
@@ -162,11 +165,16 @@ namespace IncreaseHardMod.Quests
             catch (Exception e)
             {
                 Plugin.Log.LogWarning($"[Quests] Could not read quest ranks: {e.Message}");
+                _loaded = false;
             }
         }
 
         private static void Save()
         {
+            if (!_loaded)
+            {
+                return;
+            }
             try
             {
                 List<string> lines = new List<string>(Completions.Count);
