@@ -100,7 +100,7 @@ namespace IncreaseHardMod.Skills
             int mapLevel = Math.Min(Get(oldLevels, OldMapId), MapLadder.Length);
             for (int i = 0; i < mapLevel; i++)
                 foreach (var nodeId in MapLadder[i])
-                    Grant(loadout, nodeId, 1);
+                    Grant(loadout, nodeId, loadout.BoughtLevel(nodeId) + 1);
             if (mapLevel > 0) result.Lines.Add($"{OldMapId} {mapLevel}/{MapLadder.Length} -> {mapLevel} map feature level(s)");
 
             // Grant every requirement of a bought node, repeating until nothing new is granted.
