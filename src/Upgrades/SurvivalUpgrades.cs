@@ -178,7 +178,6 @@ namespace IncreaseHardMod.Upgrades
                     ? 1f - Mathf.Min(0.8f, ModConfig.OverchargeBuildupPerLevel.Value * level) : 1f)
                     / Mathf.Max(0.1f, tax);
                 _amount *= scale;
-                _multiplier *= scale;
             }
 
             [HarmonyPostfix]
