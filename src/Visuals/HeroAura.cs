@@ -22,7 +22,7 @@ internal sealed class HeroAura : MonoBehaviour
     private Light _light = null!;
     private ParticleSystem _sparks = null!;
     private ItemEquippable? _equippable;
-    private bool _pingOnly, _soul;
+    [SerializeField] private bool _pingOnly, _soul;
     private float _radius = 0.3f;
     private float _shown;
     private Color Tint => _soul ? SoulTint : HeroTint;
