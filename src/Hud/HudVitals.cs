@@ -98,7 +98,7 @@ internal static class HudVitals
 		if (row.Clone != null) UnityEngine.Object.Destroy(row.Clone);
 		row.Clone = null;
 
-		GameObject source = ((Component)energy).gameObject;
+		GameObject source = energy.gameObject;
 		GameObject clone = UnityEngine.Object.Instantiate(source, source.transform);
 		clone.name = RowPrefix + row.Spec!.Id;
 
@@ -196,7 +196,7 @@ internal static class HudVitals
 			: 0f;
 		if (spacing < 1f)
 		{
-			RectTransform? rect = ((Component)target).GetComponent<RectTransform>();
+			RectTransform? rect = target.GetComponent<RectTransform>();
 			spacing = rect != null && rect.rect.height > 1f ? rect.rect.height : 50f;
 		}
 
