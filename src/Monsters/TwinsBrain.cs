@@ -387,7 +387,7 @@ internal sealed class TwinsBrain : MonsterBrain
             // Aim just past the rim, inside the pit.
             Vector3 inward = Flat(edge - from).normalized;
             // The aim is 0.7 m past the nearest rim into the pit, at the victim's height.
-            point = new Vector3(edge.x, from.y, edge.z) + inward * 0.7f;
+            point = new Vector3(edge.x, from.y, edge.z) + inward * MonsterRules.TwinsPitMargin;
         }
         if (pit)
             return MonsterRules.ThrowAim.Pit;
