@@ -108,10 +108,9 @@ internal static class InventorySlotsUpgrade
             battery.batteryPercent = 100f;
             battery.currentBars = battery.batteryBars;
             spot.stateStart = true;
-            float zeroOffset;
             // The offsets are zeroed so LayoutSetup positions the clone from scratch instead of
             // inheriting the first slot's shift.
-            spot.appliedLayoutOffsetX = spot.layoutOffsetX = zeroOffset = 0f;
+            spot.appliedLayoutOffsetX = spot.layoutOffsetX = 0f;
             foreach (var glyph in root.GetComponentsInChildren<InputGlyphText>(true))
             {
                 glyph.enabled = false;
