@@ -79,15 +79,15 @@ namespace IncreaseHardMod.Patches
 
             var pool = new List<ItemVolume>();
             foreach (var v in __instance.itemManager.itemVolumes) if (v != null) pool.Add(v);
-            var impulse = new List<Item>(__instance.itemManager.purchasedItems);
+            var unplaced = new List<Item>(__instance.itemManager.purchasedItems);
             var used = new List<ItemVolume>();
             var layers = new Dictionary<ItemVolume, int>();
             int exact = 0, larger = 0, stacked = 0;
 
             // Pass 0: a perfect match.
-            for (int i = 0; i < impulse.Count; i++)
+            for (int i = 0; i < unplaced.Count; i++)
             {
-                var item = impulse[i];
+                var item = unplaced[i];
                 var exactSlot = pool.Find(v => v.itemVolume == item.itemVolume);
                 if (exactSlot == null) continue;
 
@@ -96,15 +96,15 @@ namespace IncreaseHardMod.Patches
                 Spawn(__instance, item, exactSlot, 0f, _spawns);
                 pool.Remove(exactSlot);
                 used.Add(exactSlot);
-                impulse.RemoveAt(i--);
+                unplaced.RemoveAt(i--);
                 exact++;
             }
 
             // Pass 1: a larger empty slot for anything still unplaced, in the
             // listed order of sizes.
-            for (int i = 0; i < impulse.Count; i++)
+            for (int i = 0; i < unplaced.Count; i++)
             {
-                var item = impulse[i];
+                var item = unplaced[i];
                 if (!Bigger.TryGetValue(item.itemVolume, out var sizes)) continue;
                 ItemVolume bigSlot = null;
                 foreach (var size in sizes)
@@ -117,14 +117,14 @@ namespace IncreaseHardMod.Patches
                 Spawn(__instance, item, bigSlot, 0f, _spawns);
                 pool.Remove(bigSlot);
                 used.Add(bigSlot);
-                impulse.RemoveAt(i--);
+                unplaced.RemoveAt(i--);
                 larger++;
             }
 
             // Pass 2: stack on slots already used, lowest layer first.
-            for (int i = 0; i < impulse.Count; i++)
+            for (int i = 0; i < unplaced.Count; i++)
             {
-                var item = impulse[i];
+                var item = unplaced[i];
                 var step = StackStep(item.itemVolume);
                 if (step <= 0f) continue;
 
@@ -148,14 +148,14 @@ namespace IncreaseHardMod.Patches
                 // base item at offset 0.
                 layers[target] = targetLayer + 1;
                 Spawn(__instance, item, target, step * (targetLayer + 1), _spawns);
-                impulse.RemoveAt(i--);
+                unplaced.RemoveAt(i--);
                 stacked++;
             }
 
             // Pass 3: remaining upgrades and health packs stack on any layered slot.
-            for (int i = 0; i < impulse.Count; i++)
+            for (int i = 0; i < unplaced.Count; i++)
             {
-                var item = impulse[i];
+                var item = unplaced[i];
                 if (!IsUpgrade(item) && item.itemVolume != SemiFunc.itemVolume.healthPack) continue;
                 ItemVolume target = null;
                 int targetLayer = int.MaxValue;
@@ -171,13 +171,13 @@ namespace IncreaseHardMod.Patches
                 if (target == null) continue;
                 layers[target] = targetLayer + 1;
                 Spawn(__instance, item, target, StackStep(SemiFunc.itemVolume.upgrade) * (targetLayer + 1), _spawns);
-                impulse.RemoveAt(i--);
+                unplaced.RemoveAt(i--);
                 stacked++;
             }
 
-            if (larger + stacked > 0 || impulse.Count > 0)
+            if (larger + stacked > 0 || unplaced.Count > 0)
                 Plugin.Log.LogInfo($"[Truck] Placed {exact + larger + stacked} bought item(s): {exact} in their own slots, {larger} in bigger slots, {stacked} stacked"
-                    + (impulse.Count > 0 ? $"; no room for {impulse.Count}: {string.Join(", ", impulse.ConvertAll(x => x.itemName))}." : "."));
+                    + (unplaced.Count > 0 ? $"; no room for {unplaced.Count}: {string.Join(", ", unplaced.ConvertAll(x => x.itemName))}." : "."));
 
             // Every slot volume is destroyed after placement, used or not, as the replaced native
             // routine would leave none.
