@@ -19,30 +19,30 @@ namespace IncreaseHardMod.Patches.Effects
         {
             // From moon 5 up, damage is raised even without the modifier: factor becomes 2, or
             // twice the config factor when it is active.
-            bool tiredTip = ExtendedMoons.Current >= 5;
+            bool lateMoon = ExtendedMoons.Current >= 5;
             float factor = ModifierManager.Current.Has(ModifierType.SoulsExplodeHarder)
                 ? Mathf.Max(1f, ModConfig.SoulsExplodeHarderFactor.Value) : 1f;
 
-            if (tiredTip)
+            if (lateMoon)
                 factor *= 2f;
 
-            if (factor <= 1f && !tiredTip)
+            if (factor <= 1f && !lateMoon)
                 return;
 
             Transform root = __instance.transform.root;
-            int pped = 0;
+            int boostedExplosions = 0;
             foreach (ParticlePrefabExplosion ppe in root.GetComponentsInChildren<ParticlePrefabExplosion>(true))
             {
-                if (tiredTip)
+                if (lateMoon)
                     ppe.explosionDamageEnemy = Mathf.RoundToInt(ppe.explosionDamageEnemy * 0.5f);
                 if (ppe.explosionDamage > 0)
                 {
                     ppe.explosionDamage = Mathf.RoundToInt(ppe.explosionDamage * factor);
-                    pped++;
+                    boostedExplosions++;
                 }
             }
             // HurtColliders owned by a ParticlePrefabExplosion are skipped; only standalone ones are scaled.
-            int hcd = 0;
+            int boostedColliders = 0;
             // Colliders a particle explosion sets up itself are collected first so they are not
             // scaled twice, once through explosionDamage and once here.
             HashSet<HurtCollider> ownedByParticles = new HashSet<HurtCollider>();
@@ -55,15 +55,15 @@ namespace IncreaseHardMod.Patches.Effects
             {
                 if (ownedByParticles.Contains(hc))
                     continue;
-                if (tiredTip)
+                if (lateMoon)
                     hc.enemyDamage = Mathf.RoundToInt(hc.enemyDamage * 0.5f);
                 if (hc.playerDamage <= 0)
                     continue; // nothing to amplify
                 hc.playerDamage = Mathf.RoundToInt(hc.playerDamage * factor);
-                hcd++;
+                boostedColliders++;
             }
             Plugin.Log.LogInfo($"[SoulsExplodeHarder] Boosted soul explosion x{factor} " +
-                               $"(ParticlePrefabExplosions={pped}, HurtColliders={hcd}).");
+                               $"(ParticlePrefabExplosions={boostedExplosions}, HurtColliders={boostedColliders}).");
         }
     }
 }
