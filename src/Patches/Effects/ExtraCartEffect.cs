@@ -18,9 +18,9 @@ internal static class ExtraCartEffect
     [HarmonyPostfix]
     private static void Postfix()
     {
-        LevelModifiers restricted = ModifierManager.Current;
-        bool wantSmall = restricted.Has(ModifierType.ExtraSmallCart);
-        bool wantBig = restricted.Has(ModifierType.ExtraBigCart);
+        LevelModifiers current = ModifierManager.Current;
+        bool wantSmall = current.Has(ModifierType.ExtraSmallCart);
+        bool wantBig = current.Has(ModifierType.ExtraBigCart);
         if (!wantSmall && !wantBig)
             return;
 
