@@ -581,10 +581,10 @@ namespace IncreaseHardMod.Networking
                     LevelModifiers received = (LevelModifiers)LevelModifiers.Deserialize(raw);
                     // Host actor and revision identify the snapshot.
                     int revision = raw.Length > 5 && raw[5] is int r ? r : -1;
-                    long role = revision >= 0
+                    long snapshot = revision >= 0
                         ? ((long)photonEvent.Sender << 32) | (uint)revision
                         : -1;
-                    ModifierManager.ApplyReceived(received, role);
+                    ModifierManager.ApplyReceived(received, snapshot);
                 }
                 return;
             }

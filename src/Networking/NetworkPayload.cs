@@ -70,7 +70,7 @@ namespace IncreaseHardMod.Networking
         }
 
         /// <summary>
-        /// The white index may be -1 or any valid index into options, so with three options it
+        /// The locked winner index may be -1 or any valid index into options, so with three options it
         /// ranges over -1..2.
         /// </summary>
         internal static bool Candidates(object raw, out object[] data)
@@ -82,8 +82,8 @@ namespace IncreaseHardMod.Networking
                 && options.Length > 0 && options.Length <= 6
                 && data[2] is float remaining && Finite(remaining) && remaining >= 0f
                 && data[3] is bool
-                && data[4] is int white
-                && white >= -1 && white < options.Length))
+                && data[4] is int lockedWinner
+                && lockedWinner >= -1 && lockedWinner < options.Length))
                 return false;
             // Each option must be non-empty and at most 256 characters; a single bad entry rejects
             // the whole list.
