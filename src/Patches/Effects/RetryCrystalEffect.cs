@@ -158,12 +158,12 @@ namespace IncreaseHardMod.Patches.Effects
 
         internal static void Tick()
         {
-            bool single = SemiFunc.IsMasterClientOrSingleplayer();
+            bool host = SemiFunc.IsMasterClientOrSingleplayer();
             // Nothing runs until the level has finished generating, because Place needs level
             // points and floor hits.
             if (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated) return;
 
-            if (single && _placePending)
+            if (host && _placePending)
             {
                 try { Place(); }
                 catch (Exception e) { Plugin.Log.LogError($"[Crystals] Placement failed: {e}"); Clear(); }
@@ -182,7 +182,7 @@ namespace IncreaseHardMod.Patches.Effects
                     c.Visual.SetState(c.State, false);
                 }
 
-            if (!single) return;
+            if (!host) return;
             // Proximity is checked about seven times a second rather than every frame, because
             // each check searches the scene for batteries.
             if (Time.time >= _nextScan)

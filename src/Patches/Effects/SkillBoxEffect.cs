@@ -198,14 +198,14 @@ namespace IncreaseHardMod.Patches.Effects
 
         private static void Announce(Box box)
         {
-            Color gold = new Color(0.35f, 0.9f, 1f);
+            Color cyan = new Color(0.35f, 0.9f, 1f);
             bool ru = Localization.GameLanguage.Russian;
             string number = ru ? "+" + box.Points + " " + Quests.QuestText.Plural(box.Points, "ОЧКО", "ОЧКА", "ОЧКОВ") + " НАВЫКОВ"
                 : box.Points == 1 ? "+1 SKILL POINT" : "+" + box.Points + " SKILL POINTS";
             if (Mine(box))
-                SemiFunc.UIFocusText(box.Points > 0 ? (ru ? "ЯЩИК НАВЫКОВ: " : "SKILL BOX: ") + number : ru ? "ЯЩИК НАВЫКОВ ПУСТ" : "SKILL BOX: EMPTY", gold, Color.white, 3f);
+                SemiFunc.UIFocusText(box.Points > 0 ? (ru ? "ЯЩИК НАВЫКОВ: " : "SKILL BOX: ") + number : ru ? "ЯЩИК НАВЫКОВ ПУСТ" : "SKILL BOX: EMPTY", cyan, Color.white, 3f);
             else if (box.Points > 0)
-                SemiFunc.UIFocusText(box.OpenerName.ToUpperInvariant() + (ru ? " ПОЛУЧАЕТ " : " FOUND ") + number, gold, Color.white, 3f);
+                SemiFunc.UIFocusText(box.OpenerName.ToUpperInvariant() + (ru ? " ПОЛУЧАЕТ " : " FOUND ") + number, cyan, Color.white, 3f);
         }
 
         internal static bool TryAim(Ray ray, float maxDistance, out Vector3 marker, out float distance)
