@@ -473,7 +473,7 @@ namespace IncreaseHardMod.Patches.Effects
 
         // Finds a flat floor under the point with room for the box, open on at least three
         // sides and without a low ceiling above.
-        internal static bool TryFloor(Vector3 point, Vector3 Size, out Vector3 floor, out float yaw)
+        internal static bool TryFloor(Vector3 point, Vector3 size, out Vector3 floor, out float yaw)
         {
             floor = default;
             // The yaw is always a multiple of 90 degrees, so the box lines up with the four side
@@ -498,8 +498,8 @@ namespace IncreaseHardMod.Patches.Effects
             Quaternion yawRot = Quaternion.Euler(0f, yaw, 0f);
             // The check volume is lifted 0.08 m so the floor itself does not count as a hit. It is
             // padded 0.15 m on each horizontal side and tested against every layer.
-            if (Physics.CheckBox(floor + Vector3.up * (Size.y * 0.5f + 0.08f),
-                new Vector3(Size.x * 0.5f + 0.15f, Size.y * 0.5f, Size.z * 0.5f + 0.15f),
+            if (Physics.CheckBox(floor + Vector3.up * (size.y * 0.5f + 0.08f),
+                new Vector3(size.x * 0.5f + 0.15f, size.y * 0.5f, size.z * 0.5f + 0.15f),
                 yawRot, ~0, QueryTriggerInteraction.Ignore))
             {
                 return false;

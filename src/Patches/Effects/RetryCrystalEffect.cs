@@ -118,16 +118,16 @@ namespace IncreaseHardMod.Patches.Effects
                     break;
                 }
 
-            var candidates = new List<(Vector3 pos, float top)>();
+            var candidates = new List<(Vector3 pos, float yaw)>();
             foreach (LevelPoint lp in levelPoints)
             {
                 // Truck, start-room and extraction points are never candidates, so a crystal
                 // cannot be used before leaving the truck.
                 if (lp == null || lp.Truck || lp.inStartRoom) continue;
                 if (lp.Room != null && (lp.Room.Truck || lp.Room.Extraction)) continue;
-                if (MysteryBoxEffect.TryFloor(lp.transform.position, Size, out Vector3 floor, out float top) &&
+                if (MysteryBoxEffect.TryFloor(lp.transform.position, Size, out Vector3 floor, out float yaw) &&
                     FarEnough(floor, taken))
-                    candidates.Add((floor, top));
+                    candidates.Add((floor, yaw));
             }
 
             while (Crystals.Count < want && candidates.Count > 0)
