@@ -628,7 +628,7 @@ namespace IncreaseHardMod.Patches.Effects
         }
 
         // Inset of the soul search volume from the box's sides.
-        private const float OwnPathInset = 0.07f;
+        private const float SoulSearchInset = 0.07f;
 
         // One query for the whole box footprint, so a soul is consumed at most once.
         private static bool TryConsumeSoul(Box b)
@@ -636,8 +636,8 @@ namespace IncreaseHardMod.Patches.Effects
             Quaternion rotation = Quaternion.Euler(0f, b.Yaw, 0f);
             // The search volume is inset from the box sides so colliders just outside the box are
             // not counted.
-            Vector3 halfExtents = new Vector3(Size.x * 0.5f - OwnPathInset,
-                Size.y * 0.5f, Size.z * 0.5f - OwnPathInset);
+            Vector3 halfExtents = new Vector3(Size.x * 0.5f - SoulSearchInset,
+                Size.y * 0.5f, Size.z * 0.5f - SoulSearchInset);
             Collider[] hits = Physics.OverlapBox(
                 b.Pos + Vector3.up * (Size.y * 0.5f + 0.05f), halfExtents,
                 rotation, ~0, QueryTriggerInteraction.Ignore);

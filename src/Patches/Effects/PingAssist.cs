@@ -201,9 +201,9 @@ namespace IncreaseHardMod.Patches.Effects
             float fade = Mathf.Clamp01((ping.Expire - Time.time) / 0.35f);
             float pulse = 0.8f + 0.2f * Mathf.Sin(Time.time * 6f);
             arrow.color = new Color(color.r, color.g, color.b, fade * pulse);
-            TextMeshProUGUI count = _arrowLabels[index];
-            if (text == null) { count.gameObject.SetActive(false); return; }
-            Place(count, position - direction * 40f * Scale(), text, ping);
+            TextMeshProUGUI arrowLabel = _arrowLabels[index];
+            if (text == null) { arrowLabel.gameObject.SetActive(false); return; }
+            Place(arrowLabel, position - direction * 40f * Scale(), text, ping);
         }
 
         private static Texture2D Chevron()
