@@ -162,8 +162,8 @@ internal sealed class ValuableGuard : MonoBehaviour
         if (_relocated)
             return;
         // Dead valuables and ones in a cart are not stuck candidates.
-        bool destroyed = _pgo.dead || (_pgo.impactDetector != null && _pgo.impactDetector.inCart);
-        if (destroyed)
+        bool excluded = _pgo.dead || (_pgo.impactDetector != null && _pgo.impactDetector.inCart);
+        if (excluded)
         {
             _stuckTimer = 0f;
             _pullPending = false;

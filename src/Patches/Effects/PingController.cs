@@ -440,12 +440,12 @@ namespace IncreaseHardMod.Patches.Effects
                 // Pings from other senders, or of another type, are never replaced by this one;
                 // local and network pings with the same sender stay separate too.
                 if (old.Sender != sender || old.Local != local || old.Type != type) continue;
-                bool samePrefab = physGrab != null && old.Graphic != null && old.Graphic.target == physGrab;
+                bool sameObject = physGrab != null && old.Graphic != null && old.Graphic.target == physGrab;
                 bool samePlayer = player != null && old.Graphic != null && old.Graphic.PlayerTarget == player;
                 // Props and locations have no grab object to compare, so anything within 30 cm
                 // (0.09 squared) counts as the same spot.
                 bool sameProp = (type == PingType.Location || PingTargets.IsProp(type)) && (old.Pos - pos).sqrMagnitude < 0.09f;
-                if (samePrefab || samePlayer || sameProp) Remove(old);
+                if (sameObject || samePlayer || sameProp) Remove(old);
             }
             // Runs after de-duplication so a replaced ping frees its slot before the cap is
             // checked.

@@ -219,15 +219,15 @@ namespace IncreaseHardMod.Patches.Effects
             }
 
             // Totals cover every player, not just the rows on the current page.
-            int team = 0, broke = 0, dn = 0, rv = 0;
+            int team = 0, broke = 0, deaths = 0, revives = 0;
             foreach (var row in ranked)
             {
                 team += row.Delivered;
                 broke += row.BrokenValue;
-                dn += row.Deaths;
-                rv += row.Revives;
+                deaths += row.Deaths;
+                revives += row.Revives;
             }
-            sb.Append($"<color=#{Hex(Gold)}>{(ru ? "КОМАНДА" : "TEAM")}<pos=38%>${team:N0}<pos=58%>${broke:N0}<pos=76%>{dn}<pos=88%>{rv}</color>\n");
+            sb.Append($"<color=#{Hex(Gold)}>{(ru ? "КОМАНДА" : "TEAM")}<pos=38%>${team:N0}<pos=58%>${broke:N0}<pos=76%>{deaths}<pos=88%>{revives}</color>\n");
             sb.Append($"\n<color=#BBBBBB>{ModConfig.RoundResultsKey.Value} / ESC  {(ru ? "ЗАКРЫТЬ" : "CLOSE")}");
             // The page footer appears only when the rows need more than one page.
             if (rows.Count > PageSize)
