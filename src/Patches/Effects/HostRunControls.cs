@@ -795,7 +795,7 @@ namespace IncreaseHardMod.Patches.Effects
                 }
             }
 
-            private static void Build(MenuPageEsc __instance)
+            private static void Build(MenuPageEsc page)
             {
                 bool inLevel = false, inRun = false;
                 try
@@ -812,20 +812,20 @@ namespace IncreaseHardMod.Patches.Effects
                 bool upgrades = ModConfig.PlayerUpgradesEnabled.Value;
                 bool call = inLevel && SemiFunc.IsMultiplayer() && ModConfig.PlayerRestartVoteEnabled.Value;
                 // With no row to add, no QUIT to copy, or no run, the page is left untouched.
-                if ((!host && !upgrades && !call) || __instance.quitButton == null || !inRun)
+                if ((!host && !upgrades && !call) || page.quitButton == null || !inRun)
                 {
                     // One line, so a bug report always says why.
                     if (!_loggedSkip)
                     {
                         Plugin.Log.LogInfo($"[Esc] No mod buttons: enabled={ModConfig.HostRunControlsEnabled.Value}, host={HostRunControls.Host}, "
-                            + $"quit={(__instance.quitButton != null ? __instance.quitButton.name : "none")}, inRun={inRun}.");
+                            + $"quit={(page.quitButton != null ? page.quitButton.name : "none")}, inRun={inRun}.");
                     }
                     // The skip is logged once per session, not once per page.
                     _loggedSkip = true;
                     return;
                 }
 
-                MenuButton quit = __instance.quitButton;
+                MenuButton quit = page.quitButton;
                 var actions = new List<(string Text, Action Act, bool Confirm)>();
                 bool ru = GameLanguage.Russian;
                 if (upgrades)
@@ -854,14 +854,14 @@ namespace IncreaseHardMod.Patches.Effects
                 int added = 0;
                 // All rows share ONE free slot set: weighing them one at a time would
                 // stack them all into the same gap, one button over the next.
-                List<float> freeRows = grouped ? null : FreeRows(__instance, quit, step, actions.Count);
+                List<float> freeRows = grouped ? null : FreeRows(page, quit, step, actions.Count);
                 // No room: lift the native buttons above QUIT one row at a time until
                 // the free slots are enough, and undo the lift if they never are.
                 int shifts = 0;
                 List<MenuButton> upper = null;
                 if (freeRows == null && !grouped)
                 {
-                    upper = ButtonsAbove(__instance, quit, step);
+                    upper = ButtonsAbove(page, quit, step);
                     // The lift is capped at one row per new button. The loop stops early if no
                     // native button sits above QUIT.
                     while (freeRows == null && shifts < actions.Count && upper.Count > 0)
@@ -871,7 +871,7 @@ namespace IncreaseHardMod.Patches.Effects
                         {
                             Move(b, b.transform.localPosition + new Vector3(0f, step, 0f));
                         }
-                        freeRows = FreeRows(__instance, quit, step, actions.Count, topDown: true);
+                        freeRows = FreeRows(page, quit, step, actions.Count, topDown: true);
                     }
                     if (freeRows == null && shifts > 0)
                     {
@@ -900,7 +900,7 @@ namespace IncreaseHardMod.Patches.Effects
                         Move(go.GetComponent<MenuButton>(), new Vector3(basePos.x, freeRows[k], basePos.z));
                         added++;
                     }
-                    __instance.StartCoroutine(Report(__instance, added, grouped, step));
+                    page.StartCoroutine(Report(page, added, grouped, step));
                     return;
                 }
                 // Fallback: into the layout group, or in QUIT's place with QUIT pushed
@@ -931,12 +931,12 @@ namespace IncreaseHardMod.Patches.Effects
                     Move(quit, basePos - new Vector3(0f, step * added, 0f));
                     // The buttons above are lifted by the same number of rows, so the stack grows
                     // both up and down around the new rows.
-                    foreach (MenuButton b in upper ?? ButtonsAbove(__instance, quit, step))
+                    foreach (MenuButton b in upper ?? ButtonsAbove(page, quit, step))
                     {
                         Move(b, b.transform.localPosition + new Vector3(0f, step * added, 0f));
                     }
                 }
-                __instance.StartCoroutine(Report(__instance, added, grouped, step));
+                page.StartCoroutine(Report(page, added, grouped, step));
             }
 
             // Keeps MenuButton.originalButtonPosition in sync: it is the home the

@@ -143,15 +143,15 @@ internal sealed class MapVoteController : MonoBehaviour
 
         // For example 3 levels completed, counter 1: (3 << 8) ^ 1 = 769, then mixed with the tick
         // count.
-        int seed = (RunManager.instance.levelsCompleted << 8) ^ ++_sessionCounter
+        int sessionId = (RunManager.instance.levelsCompleted << 8) ^ ++_sessionCounter
                    ^ System.Environment.TickCount;
         float seconds = Mathf.Max(1f, ModConfig.MapVoteSeconds.Value);
-        MapVoteState.StartSession(seed, names, seconds);
+        MapVoteState.StartSession(sessionId, names, seconds);
         _voteStartTime = Time.time;
         _rebroadcastTimer = RebroadcastInterval;
 
         ModNetwork.Instance?.BroadcastMapVoteCandidates(
-            seed, names, seconds, closed: false, lockedWinner: -1);
+            sessionId, names, seconds, closed: false, lockedWinner: -1);
     }
 
     private void HandleVoteInput()
