@@ -449,16 +449,15 @@ namespace IncreaseHardMod.Patches.Effects
             // how tall they are, and page counts depend on both.
             PositionMods(mapInfo);
 
-            TextMeshProUGUI rarityLabel = _modsLabel;
-            if (rarityLabel != null && rarityLabel.enabled)
+            if (_modsLabel != null && _modsLabel.enabled)
             {
-                rarityLabel.overflowMode = TextOverflowModes.Page;
-                rarityLabel.ForceMeshUpdate();
-                int mapRarityPages = Mathf.Max(1, rarityLabel.textInfo.pageCount);
+                _modsLabel.overflowMode = TextOverflowModes.Page;
+                _modsLabel.ForceMeshUpdate();
+                int modsPages = Mathf.Max(1, _modsLabel.textInfo.pageCount);
                 // End cycles the name pages and wraps back to page 1. For example, with 3 pages it
                 // goes 1, 2, 3, 1.
                 if (TabOpen && SemiFunc.NoTextInputsActive() && Input.GetKeyDown(KeyCode.End))
-                    rarityLabel.pageToDisplay = rarityLabel.pageToDisplay % mapRarityPages + 1;
+                    _modsLabel.pageToDisplay = _modsLabel.pageToDisplay % modsPages + 1;
             }
             RenderDetails();
             ReportHiddenOnce(mapInfo);
@@ -496,12 +495,12 @@ namespace IncreaseHardMod.Patches.Effects
             {
                 // Size the mod names from the game's upgrades header when it exists.
                 TextMeshProUGUI statsHeader = StatsUI.instance != null ? StatsUI.instance.upgradesHeader : null;
-                TextMeshProUGUI modParent = statsHeader != null ? statsHeader : template;
-                _modsLabel = CreateLabel("IHM_LevelMods", modParent, ModColor,
+                TextMeshProUGUI modTemplate = statsHeader != null ? statsHeader : template;
+                _modsLabel = CreateLabel("IHM_LevelMods", modTemplate, ModColor,
                     TextAlignmentOptions.TopRight, new Vector2(1f, 1f), Vector2.zero, 300f);
                 // The header's on-screen size is converted into HUDCanvas units and then reduced
                 // to 55%.
-                _modsLabel.fontSize = modParent.fontSize * OnScreenScale(modParent) * ModNameScale;
+                _modsLabel.fontSize = modTemplate.fontSize * OnScreenScale(modTemplate) * ModNameScale;
                 float modCanvasHeight = HUDCanvas.instance.rect.rect.height;
                 // The size is kept between 2% and 3.4% of the canvas height. On a 1080-unit canvas
                 // that is about 21.6 to 36.7.

@@ -93,10 +93,10 @@ internal static class LevelUICompact
         // For example an original heading of 40 gives 24.8, a counter of 27.28 and a moon label of
         // about 15.4.
         float headingSize = o.Heading * HeadingScale;
-        const TextAlignmentOptions Wrapping = TextAlignmentOptions.MidlineRight;
+        const TextAlignmentOptions Alignment = TextAlignmentOptions.MidlineRight;
 
-        Text(heading, headingSize, Wrapping);
-        Text(number, headingSize * NumberScale, Wrapping);
+        Text(heading, headingSize, Alignment);
+        Text(number, headingSize * NumberScale, Alignment);
 
         // Reserve room on the heading's right for the counter plus a small gap.
         Vector2 numberValues = number.GetPreferredValues(number.text);
@@ -124,7 +124,7 @@ internal static class LevelUICompact
         if (ui.objectMoon == null || !ui.objectMoon.activeSelf || ui.textMoon == null) return;
 
         float moonSize = headingSize * MoonScale;
-        Text(ui.textMoon, moonSize, Wrapping);
+        Text(ui.textMoon, moonSize, Alignment);
         Vector2 moonValues = ui.textMoon.GetPreferredValues(ui.textMoon.text);
         Vector3 moonRight = headingRight
                             - headingRect.up * ((headingSize * HeadingScale + moonSize * 0.75f) * headingUnit);
