@@ -42,8 +42,7 @@ namespace IncreaseHardMod.Hud
             // The offset is read before this panel claims its own slot, so it counts only the
             // panels ahead of it in this corner.
             float offset = layout.OffsetFor(id, order, frame);
-            Vector2 corner2D;
-            corner2D = corner switch
+            Vector2 corner2D = corner switch
             {
                 HudCorner.TopRight => new Vector2(1f, 1f),
                 HudCorner.TopLeft => new Vector2(0f, 1f),

@@ -511,9 +511,8 @@ namespace IncreaseHardMod.Hud
             Image image = Box("Pointer", _surface.Panel, Vector2.zero, new Vector2(30f, 30f), colour);
             image.sprite = HudIcons.Pointer;
             // Pivoted on its top-left corner, so the tip sits exactly on the pointer position.
-            Graphic graphic = image;
-            graphic.rectTransform.anchorMin = graphic.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
-            graphic.rectTransform.pivot = new Vector2(0f, 1f);
+            image.rectTransform.anchorMin = image.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
+            image.rectTransform.pivot = new Vector2(0f, 1f);
             return image;
         }
 

@@ -48,8 +48,7 @@ namespace IncreaseHardMod.Networking
         {
             if (!PhotonNetwork.InRoom) return;
             object[] data = { op, nodeId ?? "", count };
-            object[] checkedData;
-            if (!NetworkPayload.SkillRequest(data, out checkedData)) return;
+            if (!NetworkPayload.SkillRequest(data, out _)) return;
             PhotonNetwork.RaiseEvent(SkillRequestEventCode, data, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
         }
 
@@ -166,7 +165,7 @@ namespace IncreaseHardMod.Networking
             if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
             RaiseEventOptions options = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
             // Appended fields are optional on the receiving side.
-            object[] data = (object[])modifiers.Serialize();
+            object[] data = modifiers.Serialize();
             Array.Resize(ref data, 9);
             data[5] = ModifierManager.Revision;
             data[6] = EnemyBalance.Capture();
@@ -578,7 +577,7 @@ namespace IncreaseHardMod.Networking
                 {
                     if (raw.Length >= 9 && raw[6] is float[] table && raw[7] is string mainName &&
                         raw[8] is bool mainLocked) EnemyBalance.Apply(table, mainName, mainLocked);
-                    LevelModifiers received = (LevelModifiers)LevelModifiers.Deserialize(raw);
+                    LevelModifiers received = LevelModifiers.Deserialize(raw);
                     // Host actor and revision identify the snapshot.
                     int revision = raw.Length > 5 && raw[5] is int r ? r : -1;
                     long snapshot = revision >= 0

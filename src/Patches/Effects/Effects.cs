@@ -479,7 +479,7 @@ namespace IncreaseHardMod.Patches.Effects
             // The yaw is always a multiple of 90 degrees, so the box lines up with the four side
             // rays below.
             yaw = 90f * UnityEngine.Random.Range(0, 4);
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
 
             // The ray starts 1.2 m above the point and reaches 4 m down, so it can find floor up
             // to 2.8 m below.

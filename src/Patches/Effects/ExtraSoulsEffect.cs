@@ -20,7 +20,6 @@ internal static class ExtraSoulsEffect
             return;
 
         // Keep the enemy's own cap when it is already higher than the level's value.
-        int total = Mathf.Max(__instance.spawnValuableMax, active.ExtraSouls);
-        __instance.spawnValuableMax = total;
+        __instance.spawnValuableMax = Mathf.Max(__instance.spawnValuableMax, active.ExtraSouls);
     }
 }

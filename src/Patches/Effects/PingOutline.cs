@@ -149,9 +149,8 @@ internal sealed class PingOutline : MaskableGraphic
                 var luminance = (byte)Mathf.Max(pixel.r, Mathf.Max(pixel.g, pixel.b));
                 pixels[index] = new Color32(luminance, luminance, luminance, pixel.a);
             }
-            var bright = new Texture2D(source.width, source.height, TextureFormat.RGBA32, true)
+            result = new Texture2D(source.width, source.height, TextureFormat.RGBA32, true)
             { name = source.name + " (white)", wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave };
-            result = bright;
             result.SetPixels32(pixels);
             result.Apply(updateMipmaps: true, makeNoLongerReadable: false);
         }
