@@ -536,7 +536,7 @@ namespace IncreaseHardMod.Hud
             node.Fill.rectTransform.anchorMin = node.Fill.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
             node.Fill.rectTransform.anchoredPosition = Vector2.zero;
             // The name size follows the row height, held between Small and just over 23.
-            float nameHeight = Mathf.Clamp(rowHeight * 0.46f, HudStyle.Small, 23.099998f);
+            float nameHeight = Mathf.Clamp(rowHeight * 0.46f, HudStyle.Small, HudStyle.Body * 1.05f);
             node.Name = Text("Name", nameHeight, TextAlignmentOptions.Left, Vector2.zero,
                 new Vector2(size.x - 92f, size.y - 4f), Color.white, node.Box);
             node.Name.textWrappingMode = TextWrappingModes.Normal;
