@@ -404,7 +404,7 @@ namespace IncreaseHardMod.Networking
 
         public void OnEvent(ExitGames.Client.Photon.EventData photonEvent)
         {
-            if (photonEvent != null && photonEvent.Code == 197)
+            if (photonEvent != null && photonEvent.Code == LevelInfoHud.StateEventCode)
             {
                 LevelInfoHud.HandleStateEvent(photonEvent);
                 return;
@@ -412,33 +412,33 @@ namespace IncreaseHardMod.Networking
 
             if (photonEvent == null || !PhotonNetwork.InRoom) return;
             // Monster state, effects and afflictions.
-            if (photonEvent.Code == 154)
+            if (photonEvent.Code == MonsterBrain.StateCode)
             {
                 MonsterBrain.OnStateEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 153)
+            if (photonEvent.Code == MonsterBrain.FxCode)
             {
                 MonsterBrain.OnFxEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 155)
+            if (photonEvent.Code == MonsterAfflictions.EventCode)
             {
                 MonsterAfflictions.OnEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 156)
+            if (photonEvent.Code == MonsterAfflictions.StruggleCode)
             {
                 MonsterAfflictions.OnStruggle(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 158)
+            if (photonEvent.Code == MapRitual.EventCode)
             {
                 if (!PhotonNetwork.IsMasterClient && HostSender(photonEvent))
                     MapRitual.Receive(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 159)
+            if (photonEvent.Code == LateJoinProgress.RequestCode)
             {
                 // Late-join progress request, identified by the Photon sender.
                 LateJoinProgress.OnRequest(photonEvent.Sender);
@@ -454,7 +454,7 @@ namespace IncreaseHardMod.Networking
                 return;
             }
             // Host-authoritative sticky beam; only the host's events are accepted.
-            if (photonEvent.Code == 157)
+            if (photonEvent.Code == StickyRoot.EventCode)
             {
                 if (PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null &&
                     photonEvent.Sender == PhotonNetwork.MasterClient.ActorNumber)
@@ -587,17 +587,17 @@ namespace IncreaseHardMod.Networking
                 }
                 return;
             }
-            if (photonEvent.Code == 199)
+            if (photonEvent.Code == MysteryBoxEffect.EventCode)
             {
                 if (HostSender(photonEvent)) MysteryBoxEffect.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 175)
+            if (photonEvent.Code == SkillBoxEffect.EventCode)
             {
                 if (HostSender(photonEvent)) SkillBoxEffect.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 176)
+            if (photonEvent.Code == RetryCrystalEffect.EventCode)
             {
                 if (HostSender(photonEvent)) RetryCrystalEffect.HandleEvent(photonEvent);
                 return;
@@ -707,53 +707,53 @@ namespace IncreaseHardMod.Networking
                 }
                 return;
             }
-            if (photonEvent.Code == 167)
+            if (photonEvent.Code == BuffPerks.EventCode)
             {
                 // Host-authoritative buff-perk events.
                 if (HostSender(photonEvent)) BuffPerks.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 166)
+            if (photonEvent.Code == ChallengeManager.StartRequestCode)
             {
                 // Challenge start requests are handled by the host.
                 if (PhotonNetwork.IsMasterClient) ChallengeManager.HandleStartRequest(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 163)
+            if (photonEvent.Code == CourierManager.StateCode)
             {
                 // Host-broadcast courier state.
                 if (HostSender(photonEvent)) CourierManager.HandleState(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 162)
+            if (photonEvent.Code == CourierManager.RequestCode)
             {
                 if (PhotonNetwork.IsMasterClient) CourierManager.HandleRequest(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 164)
+            if (photonEvent.Code == CostumeRewards.EventCode)
             {
                 // Host draws, clients show; events from others are ignored.
                 if (HostSender(photonEvent)) CostumeRewards.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 165)
+            if (photonEvent.Code == RespawnList.EventCode)
             {
                 // Host owns the respawn list; clients show its state.
                 if (HostSender(photonEvent)) RespawnList.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 168)
+            if (photonEvent.Code == ChallengeManager.EventCode)
             {
                 if (HostSender(photonEvent)) ChallengeManager.HandleEvent(photonEvent);
                 return;
             }
-            if (photonEvent.Code == 169)
+            if (photonEvent.Code == LootNoticeEventCode)
             {
                 if (HostSender(photonEvent) && NetworkPayload.LootNotice(photonEvent.CustomData, out object[] n))
                     LootSafetyNet.ShowNotice((int)n[0], (int)n[1], (bool)n[2]);
                 return;
             }
-            if (photonEvent.Code == 185)
+            if (photonEvent.Code == RepairEventCode)
             {
                 // Trusts only the host's absolute value, clamped to the original value.
                 if (!HostSender(photonEvent) || !NetworkPayload.Repair(photonEvent.CustomData, out object[] data)) return;
