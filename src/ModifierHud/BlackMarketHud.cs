@@ -107,7 +107,7 @@ internal sealed class BlackMarketHud : MonoBehaviour
         {
             // The last byte is 0 for a block; Step sends 1 for down and 2 for up, and Toggle sends
             // 3.
-            Networking.ModNetwork.Instance?.RequestBan((byte)kind, id, 0);
+            Networking.ModNetwork.Instance?.RequestBan((byte)kind, id, Networking.ModNetwork.MarketBlock);
             _message = Ru ? "Запрос отправлен..." : "Requested...";
         }
     }
@@ -130,7 +130,7 @@ internal sealed class BlackMarketHud : MonoBehaviour
             _message = Text(BlackMarket.TryStep(id, down));
         else
         {
-            Networking.ModNetwork.Instance?.RequestBan(0, id, down ? (byte)1 : (byte)2);
+            Networking.ModNetwork.Instance?.RequestBan(0, id, down ? Networking.ModNetwork.MarketStepDown : Networking.ModNetwork.MarketStepUp);
             _message = Ru ? "Запрос отправлен..." : "Requested...";
         }
     }
@@ -150,7 +150,7 @@ internal sealed class BlackMarketHud : MonoBehaviour
             _message = Text(BlackMarket.TryToggle(id));
         else
         {
-            Networking.ModNetwork.Instance?.RequestBan(0, id, 3);
+            Networking.ModNetwork.Instance?.RequestBan(0, id, Networking.ModNetwork.MarketToggle);
             _message = Ru ? "Запрос отправлен..." : "Requested...";
         }
     }

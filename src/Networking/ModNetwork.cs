@@ -241,7 +241,7 @@ namespace IncreaseHardMod.Networking
 
         // Any client files requests with the host; the host updates one shared list
         // and broadcasts it. op is one of the Market* commands.
-        public void RequestBan(byte kind, string id, byte op = 0)
+        public void RequestBan(byte kind, string id, byte op = MarketBlock)
         {
             if (!PhotonNetwork.InRoom) return;
             PhotonNetwork.RaiseEvent(BanRequestEventCode, new object[] { kind, id, op },
@@ -654,7 +654,7 @@ namespace IncreaseHardMod.Networking
                 if (!PhotonNetwork.IsMasterClient) return;
                 if (!(photonEvent.CustomData is object[] d) || d.Length < 2 || d.Length > 3 ||
                     !(d[0] is byte kind) || !(d[1] is string id)) return;
-                byte op = d.Length > 2 && d[2] is byte b ? b : (byte)0;
+                byte op = d.Length > 2 && d[2] is byte b ? b : MarketBlock;
                 if (kind <= 2)
                 {
                     if (id.Length >= 48) return;
