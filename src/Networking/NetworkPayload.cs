@@ -180,14 +180,14 @@ namespace IncreaseHardMod.Networking
         internal static bool QuestState(object raw, out object[] data)
         {
             if (!(
-                Envelope(raw, 1, 1 + 6 * 15, out data)
+                Envelope(raw, 1, 1 + 6 * Quests.QuestManager.QuestFields, out data)
                 && data[0] is int count
                 && count >= 0 && count <= 6
-                && data.Length == 1 + count * 15))
+                && data.Length == 1 + count * Quests.QuestManager.QuestFields))
                 return false;
             // i steps to the start of each record; the exact-length check above keeps i + 14 in
             // bounds.
-            for (int i = 1; i < data.Length; i += 15)
+            for (int i = 1; i < data.Length; i += Quests.QuestManager.QuestFields)
             {
                 if (!(data[i] is int peer && data[i + 1] is byte stage
                     && data[i + 2] is byte role && data[i + 3] is byte activeRole

@@ -66,7 +66,7 @@ internal static class LateJoinBattery
         foreach (var item in Pending)
         {
             // A snapshot older than 10 seconds is discarded even if its battery never appears.
-            if (PhotonNetwork.Time - item.Value.Sent > 10 || Apply(item.Value))
+            if (PhotonNetwork.Time - item.Value.Sent > LateJoinBatteryRules.MaxAge || Apply(item.Value))
                 Done.Add(item.Key);
         }
         foreach (var view in Done)

@@ -294,11 +294,11 @@ namespace IncreaseHardMod.Patches.Effects
             if (key == null || key.Length > 256 || floats == null || states == null || points == null || openers == null || names == null) return;
             // A payload is rejected whole if it holds more than five boxes or its arrays disagree
             // in length, e.g. 3 states need exactly 12 floats.
-            if (states.Length > 5 || floats.Length != states.Length * 4 || points.Length != states.Length || openers.Length != states.Length || names.Length != states.Length) return;
+            if (states.Length > SkillBoxRules.MaxBoxes || floats.Length != states.Length * 4 || points.Length != states.Length || openers.Length != states.Length || names.Length != states.Length) return;
             for (int i = 0; i < floats.Length; i++) if (!NetworkPayload.Finite(floats[i]) || Mathf.Abs(floats[i]) > 100000f) return;
             for (int i = 0; i < states.Length; i++)
             {
-                if (states[i] > Opened || points[i] > 3 || names[i] == null || names[i].Length > 64) return;
+                if (states[i] > Opened || points[i] > SkillBoxRules.MaxPoints || names[i] == null || names[i].Length > 64) return;
             }
             // A new key, a different box count or moved boxes rebuild the list from scratch; Tick then creates
             // the visuals with no animation, so late joiners see opened boxes already empty.
