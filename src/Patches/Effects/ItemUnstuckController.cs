@@ -179,7 +179,7 @@ internal sealed class ValuableGuard : MonoBehaviour
             _stuckTimer = 0f;
         _pullPending = false;
 
-        var slow = _rb == null || _rb.linearVelocity.sqrMagnitude < 0.35f * 0.35f;
+        var slow = _rb == null || _rb.linearVelocity.sqrMagnitude < RestSpeed * RestSpeed;
         var embedded = IsEmbedded();
         if (embedded && slow)
         {
@@ -307,7 +307,7 @@ internal sealed class ValuableGuard : MonoBehaviour
         // Held candidates follow the pull, optionally with an upward or sideways bias; unheld ones
         // try the axes and upward diagonals.
         var directions = held
-            ? new[] { pull, (pull + Vector3.up * RestSpeed).normalized, (pull + Vector3.Cross(Vector3.up, pull) * 0.4f).normalized, (pull - Vector3.Cross(Vector3.up, pull) * 0.4f).normalized }
+            ? new[] { pull, (pull + Vector3.up * 0.35f).normalized, (pull + Vector3.Cross(Vector3.up, pull) * 0.4f).normalized, (pull - Vector3.Cross(Vector3.up, pull) * 0.4f).normalized }
             : new[] { Vector3.up, Vector3.right, Vector3.left, Vector3.forward, Vector3.back, (Vector3.up + Vector3.right).normalized, (Vector3.up + Vector3.left).normalized, (Vector3.up + Vector3.forward).normalized, (Vector3.up + Vector3.back).normalized };
 
         // Searches distances from 0.25 to 2 m, nearest first, so the smallest clear move wins.
