@@ -13,7 +13,7 @@ namespace IncreaseHardMod.Monsters
         /// Expiry times indexed by the Affliction byte value; this sizing assumes every Affliction
         /// value is below 9.
         /// </summary>
-        readonly float[] _until = new float[9];
+        readonly float[] _until = new float[MonsterRules.AfflictionCount];
 
         // Separate slots per effect so overlapping afflictions do not erase
         // one another.

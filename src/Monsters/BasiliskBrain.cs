@@ -125,7 +125,7 @@ namespace IncreaseHardMod.Monsters
         {
             if (_victim != null) MonsterAfflictions.End(_victim, Affliction.Constricted);
             _victim = null;
-            _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(8f);
+            _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.BasiliskGrabCooldown);
         }
 
         void Provoke()
@@ -213,7 +213,7 @@ namespace IncreaseHardMod.Monsters
                     if (Target == null) { SetState(Hide); break; }
                     Face(Target.transform.position, 12f);
                     // The 0.8 s rattle is the warning window before a lunge.
-                    if (StateTime >= 0.8f) Announce(Lunge);
+                    if (StateTime >= MonsterRules.BasiliskRattleSeconds) Announce(Lunge);
                     break;
                 case Lunge:
                     if (Target == null) { Announce(Retreat); break; }
@@ -224,14 +224,14 @@ namespace IncreaseHardMod.Monsters
                     {
                         if (MayAttack(Target)
                             && MonsterAfflictions.Apply(Target, Affliction.Constricted,
-                                5f, E))
+                                MonsterRules.ConstrictMax, E))
                         {
                             _victim = Target;
                             Announce(Constrict);
                         }
                         else
                         {
-                            _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(5f);
+                            _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.BasiliskMissCooldown);
                             Announce(Retreat);
                         }
                     }
@@ -239,7 +239,7 @@ namespace IncreaseHardMod.Monsters
                     {
                         // A blocked strike ends the stalk instead of spinning
                         // forever next to a fast-backpedalling player.
-                        _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(5f);
+                        _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.BasiliskMissCooldown);
                         Announce(Retreat);
                     }
                     break;
@@ -259,17 +259,17 @@ namespace IncreaseHardMod.Monsters
                     Halt();
                     if (Target == null) { SetState(Hide); break; }
                     Face(Target.transform.position, 14f);
-                    if (StateTime >= 0.35f)
+                    if (StateTime >= MonsterRules.BasiliskBiteWindup)
                     {
                         // The bite cooldown starts even when the bite misses, so a dodged bite
                         // cannot be retried at once.
-                        _biteReady = Time.time + Economy.ExtendedMoons.Cooldown(10f);
+                        _biteReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.BasiliskBiteCooldown);
                         if (InReach(Target, 2.1f) && MayAttack(Target))
                         {
-                            Fx(5, BodyPosition, Vector3.zero);
-                            MonsterAfflictions.Damage(Target, 16, E, false);
+                            Fx(MonsterFx.Bite, BodyPosition, Vector3.zero);
+                            MonsterAfflictions.Damage(Target, MonsterRules.VenomBiteDamage, E, false);
                             MonsterAfflictions.Apply(Target, Affliction.Venom,
-                                6f, E);
+                                MonsterRules.VenomSeconds, E);
                         }
                         Announce(Retreat);
                     }

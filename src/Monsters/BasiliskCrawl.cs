@@ -55,7 +55,7 @@ namespace IncreaseHardMod.Monsters
             { Release(); return false; }
 
             bool ceilingAbove = false;
-            float clientFloor = actual.min.y;
+            float lastFloorY = actual.min.y;
             // Samples the floor every 0.2 units up to slightly past the distance; each sample is
             // clamped to the distance so the last one lands on the end point. With distance 1,
             // samples fall at 0, 0.2, 0.4, 0.6, 0.8 and 1.
@@ -64,13 +64,13 @@ namespace IncreaseHardMod.Monsters
                 Vector3 point = actual.center + direction * Mathf.Min(probe, distance);
                 // A sample fails with no floor within 0.35 below a point 0.18 above the last
                 // floor, a slope steeper than a normal y of 0.7, or a step of more than 0.15.
-                if (!Physics.Raycast(new Vector3(point.x, clientFloor + 0.18f, point.z),
+                if (!Physics.Raycast(new Vector3(point.x, lastFloorY + 0.18f, point.z),
                     Vector3.down, out RaycastHit floor, 0.35f, clipMask,
                     QueryTriggerInteraction.Ignore) || floor.normal.y < 0.7f
-                    || Mathf.Abs(floor.point.y - clientFloor) > 0.15f) { Release(); return false; }
+                    || Mathf.Abs(floor.point.y - lastFloorY) > 0.15f) { Release(); return false; }
                 // The reference height follows each sample, so a gentle ramp passes while any
                 // single step over 0.15 does not.
-                clientFloor = floor.point.y;
+                lastFloorY = floor.point.y;
                 // One hit within 1.4 above the top of the body at any sample is enough to count as
                 // low-ceilinged.
                 ceilingAbove |= Physics.Raycast(point + Vector3.up * actual.extents.y, Vector3.up,

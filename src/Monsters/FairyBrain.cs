@@ -149,7 +149,7 @@ namespace IncreaseHardMod.Monsters
                     Face(_item.midPoint, 8f);
                     // Picks the drop point only after 0.8 seconds of lift, using where the item is
                     // at that moment.
-                    if (StateTime >= 0.8f)
+                    if (StateTime >= MonsterRules.FairyLiftSeconds)
                     {
                         _tookAt = _item.midPoint;
                         _dropAt = PickDropPoint();
@@ -162,10 +162,10 @@ namespace IncreaseHardMod.Monsters
                 case Carry:
                     // A lost or broken item ends the carry with the same 14 second cooldown as a
                     // drop.
-                    if (_item == null || _item.dead || _item.rb == null) { _item = null; _nextTheft = Time.time + 14f; SetState(Flit); break; }
+                    if (_item == null || _item.dead || _item.rb == null) { _item = null; _nextTheft = Time.time + MonsterRules.FairyCooldown; SetState(Flit); break; }
                     _carried += dt;
                     bool heldByPlayer = _item.playerGrabbing.Count > 0;
-                    PlayerAvatar witness = NearestVisible(2.2f);
+                    PlayerAvatar witness = NearestVisible(MonsterRules.FairyStartleRange);
                     float distance = Vector3.Distance(Flat(_item.midPoint), Flat(_tookAt));
                     // Arrival also needs 1.5 seconds of carry, so a drop point picked right next
                     // to the body does not end the theft at once.
@@ -176,7 +176,7 @@ namespace IncreaseHardMod.Monsters
                         // An item taken by a player is let go without touching its velocity;
                         // otherwise it is set to sink gently.
                         Release(!heldByPlayer);
-                        _nextTheft = Time.time + 14f;
+                        _nextTheft = Time.time + MonsterRules.FairyCooldown;
                         if (panic) Announce(Flee);
                         else Announce(Giggle);
                     }
@@ -196,7 +196,7 @@ namespace IncreaseHardMod.Monsters
                     PlayerAvatar pursuer = NearestVisible(10f);
                     if (pursuer != null) Move(AwayFrom(pursuer.transform.position, 8f), 4.6f, 12f);
                     else Roam(3.4f);
-                    if (StateTime > 3f) SetState(Flit);
+                    if (StateTime > MonsterRules.FairyFleeSeconds) SetState(Flit);
                     break;
             }
         }
@@ -236,9 +236,9 @@ namespace IncreaseHardMod.Monsters
         private PhysGrabObject FindLoot()
         {
             PhysGrabObject best = null;
-            float bestDist = 14f;
+            float bestDist = MonsterRules.FairySearchRange;
             // Searches all layers within 14 units; ties keep the first item found.
-            Collider[] near = Physics.OverlapSphere(BodyPosition, 14f, ~0, QueryTriggerInteraction.Ignore);
+            Collider[] near = Physics.OverlapSphere(BodyPosition, MonsterRules.FairySearchRange, ~0, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < near.Length; i++)
             {
                 PhysGrabObject pgo = near[i].GetComponentInParent<PhysGrabObject>();
@@ -258,8 +258,8 @@ namespace IncreaseHardMod.Monsters
             RoomVolumeCheck rvc = pgo.roomVolumeCheck;
             // The inCart flag of the impact detector is what is passed as the item being in a
             // cart.
-            bool inRound = pgo.impactDetector != null && pgo.impactDetector.inCart;
-            return MonsterRules.FairyMayLift(pgo.rb.mass, pgo.playerGrabbing.Count > 0, inRound,
+            bool inCart = pgo.impactDetector != null && pgo.impactDetector.inCart;
+            return MonsterRules.FairyMayLift(pgo.rb.mass, pgo.playerGrabbing.Count > 0, inCart,
                 rvc != null && rvc.inExtractionPoint, rvc != null && rvc.inTruck);
         }
 

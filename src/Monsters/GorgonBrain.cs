@@ -13,7 +13,7 @@ namespace IncreaseHardMod.Monsters
         private PlayerAvatar _victim;
         private Vector3 _dir;
         private readonly System.Collections.Generic.HashSet<PlayerAvatar> _hit = new();
-        private float _tramplReady, _chargeReady;
+        private float _trampleReady, _chargeReady;
 
         internal override MonsterPose Pose => State switch
         {
@@ -61,7 +61,7 @@ namespace IncreaseHardMod.Monsters
         protected override void OnHurt()
         {
             if (State != Patrol) return;
-            PlayerAvatar who = Notice(20f, true);
+            PlayerAvatar who = Notice(MonsterRules.GorgonHurtNotice, true);
             if (who != null)
             {
                 Target = who; SetState(Hunt);
@@ -102,7 +102,7 @@ namespace IncreaseHardMod.Monsters
             {
                 case Patrol:
                     Roam(2.2f);
-                    PlayerAvatar near = Notice(4.5f, false);
+                    PlayerAvatar near = Notice(MonsterRules.GorgonCloseNotice, false);
                     if (near != null)
                     {
                         Target = near; SetState(Hunt);
@@ -122,7 +122,7 @@ namespace IncreaseHardMod.Monsters
                     Halt();
                     if (Target == null) { SetState(Patrol); break; }
                     Face(Target.transform.position, 6f);
-                    if (StateTime >= 1f)
+                    if (StateTime >= MonsterRules.RoarSeconds)
                     {
                         // The direction is locked at the end of the roar; if the target stands on
                         // top of the body it falls back to the current facing.
@@ -160,12 +160,12 @@ namespace IncreaseHardMod.Monsters
 
             // Trample fires under 3 units with a 4s cooldown and returns early, so the same tick
             // never also starts a charge.
-            if (d < 3f && Time.time >= _tramplReady && InReach(Target, 3f) && MayAttack(Target))
+            if (d < 3f && Time.time >= _trampleReady && InReach(Target, 3f) && MayAttack(Target))
             {
-                _tramplReady = Time.time + ExtendedMoons.Cooldown(4f);
-                MonsterAfflictions.Damage(Target, 15, E, false);
+                _trampleReady = Time.time + ExtendedMoons.Cooldown(4f);
+                MonsterAfflictions.Damage(Target, MonsterRules.TrampleDamage, E, false);
                 Knock(Target, Flat(Target.transform.position - BodyPosition) + Vector3.up * 0.4f, 9f);
-                Fx(6, BodyPosition, Vector3.zero);
+                Fx(MonsterFx.Trample, BodyPosition, Vector3.zero);
                 return;
             }
 
@@ -174,9 +174,9 @@ namespace IncreaseHardMod.Monsters
                 float dy = Target.transform.position.y - E.transform.position.y;
                 // A charge needs a small height gap, distance 3.5 to 14, the 8s cooldown elapsed
                 // and a clear lane; closer targets are left to the trample.
-                if (MonsterRules.InReach(Kind, 0f, dy, 0f, 1f) && d >= 3.5f && d <= 14f && Time.time >= _chargeReady && ClearRun(Target))
+                if (MonsterRules.InReach(Kind, 0f, dy, 0f, 1f) && d >= MonsterRules.ChargeMinDistance && d <= 14f && Time.time >= _chargeReady && ClearRun(Target))
                 {
-                    _chargeReady = Time.time + ExtendedMoons.Cooldown(8f);
+                    _chargeReady = Time.time + ExtendedMoons.Cooldown(MonsterRules.ChargeCooldown);
                     Announce(Acquire);
                     return;
                 }
@@ -219,7 +219,7 @@ namespace IncreaseHardMod.Monsters
             E.Rigidbody.DisableFollowPosition(0.25f, 5f);
             // Horizontal speed is forced to 7.5 along _dir each tick; vertical velocity is kept so
             // gravity still acts.
-            rb.linearVelocity = new Vector3(_dir.x * 7.5f, rb.linearVelocity.y, _dir.z * 7.5f);
+            rb.linearVelocity = new Vector3(_dir.x * MonsterRules.ChargeSpeed, rb.linearVelocity.y, _dir.z * MonsterRules.ChargeSpeed);
             E.transform.rotation = Quaternion.LookRotation(_dir);
 
             Vector3 nose = rb.position + _dir * 0.9f;
@@ -236,7 +236,7 @@ namespace IncreaseHardMod.Monsters
                 if (!MayAttack(p)) continue;
                 // Only the first player caught is carried; later ones, or one whose drag fails to
                 // apply, take 15 damage and are knocked aside.
-                if (_victim == null && MonsterAfflictions.Apply(p, Affliction.Dragged, 2.4f, E))
+                if (_victim == null && MonsterAfflictions.Apply(p, Affliction.Dragged, MonsterRules.ChargeMaxSeconds, E))
                 {
                     _victim = p;
                 }
@@ -265,7 +265,7 @@ namespace IncreaseHardMod.Monsters
                              wall.collider.attachedRigidbody.mass > 60f;
                 if (solid)
                 {
-                    Fx(2, wall.point, Vector3.zero);
+                    Fx(MonsterFx.WallDust, wall.point, Vector3.zero);
                     rb.linearVelocity = new Vector3(0f, rb.linearVelocity.y, 0f);
                     // Warping the agent to the rigidbody keeps navigation in step with where
                     // physics left the body, since the agent was disabled during the run.
@@ -280,7 +280,7 @@ namespace IncreaseHardMod.Monsters
                     }
                     else
                     {
-                        if (E.HasStateStunned) IncreaseHardMod.Economy.ExtendedMoons.SelfStun(E.StateStunned, 3f);
+                        if (E.HasStateStunned) IncreaseHardMod.Economy.ExtendedMoons.SelfStun(E.StateStunned, MonsterRules.GorgonStunSeconds);
                         Announce(Recover);
                     }
                     return;
@@ -289,7 +289,7 @@ namespace IncreaseHardMod.Monsters
 
             // After 2.4s without a wall, the run slows to 30% and any captive takes 15 and is
             // released; 2.4 matches the drag duration given in Apply.
-            if (StateTime >= 2.4f)
+            if (StateTime >= MonsterRules.ChargeMaxSeconds)
             {
                 rb.linearVelocity = new Vector3(rb.linearVelocity.x * 0.3f, rb.linearVelocity.y, rb.linearVelocity.z * 0.3f);
                 E.NavMeshAgent.Warp(rb.position, false);

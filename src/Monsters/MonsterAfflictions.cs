@@ -73,8 +73,8 @@ internal static class MonsterAfflictions
         switch (kind)
         {
             case Affliction.Burning:
-                state.BurnRate = 2f;
-                var burnSeconds = 3f *
+                state.BurnRate = MonsterRules.BurnDotPerSecond;
+                var burnSeconds = MonsterRules.BurnDotSeconds *
                     (1f - PerkRules.DurationResistance(Perk(player, "IHM_ST_ThermalProtection")));
                 // The burn total comes from the resisted duration: with no resistance, 2 per
                 // second over 3 s gives a budget of DotTotal(2, 3).
@@ -83,12 +83,12 @@ internal static class MonsterAfflictions
                 state.BurnCarry = 0f;
                 break;
             case Affliction.Bleeding:
-                state.BleedLeft = MonsterRules.DotTotal(2f,
-                    4f * (1f - PerkRules.DurationResistance(Perk(player, "IHM_ST_Hemostasis"))));
+                state.BleedLeft = MonsterRules.DotTotal(MonsterRules.BleedPerSecond,
+                    MonsterRules.BleedSeconds * (1f - PerkRules.DurationResistance(Perk(player, "IHM_ST_Hemostasis"))));
                 state.BleedCarry = 0f;
                 break;
             case Affliction.Venom:
-                state.VenomLeft = MonsterRules.DotTotal(4f, seconds);
+                state.VenomLeft = MonsterRules.DotTotal(MonsterRules.VenomPerSecond, seconds);
                 state.VenomCarry = 0f;
                 break;
         }
@@ -180,12 +180,12 @@ internal static class MonsterAfflictions
             }
             if (state.BleedLeft > 0)
             {
-                var amount = MonsterRules.DotTick(ref state.BleedCarry, 2f, dt, ref state.BleedLeft);
+                var amount = MonsterRules.DotTick(ref state.BleedCarry, MonsterRules.BleedPerSecond, dt, ref state.BleedLeft);
                 if (amount > 0) Damage(player, amount, state.Source, bypassBurning: true);
             }
             if (state.VenomLeft > 0 && state.Timers.Active(Affliction.Venom, now))
             {
-                var amount = MonsterRules.DotTick(ref state.VenomCarry, 4f, dt, ref state.VenomLeft);
+                var amount = MonsterRules.DotTick(ref state.VenomCarry, MonsterRules.VenomPerSecond, dt, ref state.VenomLeft);
                 if (amount > 0) Damage(player, amount, state.Source, bypassBurning: true);
             }
             else state.VenomLeft = 0;
@@ -193,7 +193,7 @@ internal static class MonsterAfflictions
             {
                 // Electrified wins over constricted when both are active, at 3 damage per second
                 // instead of 5.
-                var rate = state.Timers.Active(Affliction.Electrified, now) ? 3f : 5f;
+                var rate = state.Timers.Active(Affliction.Electrified, now) ? MonsterRules.LevitatePerSecond : MonsterRules.ConstrictPerSecond;
                 // The hold damage has no total cap; a large budget keeps DotTick going for as long
                 // as the hold lasts.
                 var unlimited = 1000;
@@ -206,7 +206,7 @@ internal static class MonsterAfflictions
                 // Every second, active timers are re-broadcast to others only (cacheOnly skips the
                 // local Receive), so late or out-of-sync clients catch up without restarting
                 // host-side HUD timers.
-                for (byte i = 0; i <= 8; i++)
+                for (byte i = 0; i < MonsterRules.AfflictionCount; i++)
                 {
                     var kind = (Affliction)i;
                     if (state.Timers.Active(kind, now))
@@ -277,7 +277,7 @@ internal static class MonsterAfflictions
 
     private sealed class LocalState
     {
-        public readonly float[] Until = new float[9];
+        public readonly float[] Until = new float[MonsterRules.AfflictionCount];
         public int SourceId;
         public Enemy? Source;
     }
@@ -415,7 +415,7 @@ internal static class MonsterAfflictions
         var petrified = state.Until[(byte)Affliction.Petrified] > now;
         var pulled = state.Until[(byte)Affliction.Dragged] > now;
         var slowed = state.Until[(byte)Affliction.Slowed] > now;
-        var knocked = state.Until[(byte)Affliction.Seized] > now;
+        var seized = state.Until[(byte)Affliction.Seized] > now;
         if (player.isDisabled || player.deadSet)
         {
             // A disabled or dead local player drops all shown effects at once.
@@ -423,7 +423,7 @@ internal static class MonsterAfflictions
             return;
         }
         // Monsters should not be a shortcut: no jumps or climbing while grabbed.
-        if (electric || constricted || petrified || pulled || knocked)
+        if (electric || constricted || petrified || pulled || seized)
         {
             // Speed is overridden for short windows each tick, so the limit lapses by itself once
             // the effect ends.
@@ -433,7 +433,7 @@ internal static class MonsterAfflictions
             controller.JumpInputBuffer = 0f;
         }
         else if (slowed)
-            controller.OverrideSpeed(0.35f, 0.12f);
+            controller.OverrideSpeed(MonsterRules.StareSlowFactor, 0.12f);
         if (petrified && PhysGrabber.instance != null)
         {
             PhysGrabber.instance.OverrideGrabDisable(0.2f);
@@ -450,37 +450,35 @@ internal static class MonsterAfflictions
             if (electric)
             {
                 // Hover above the ground below instead of using fall physics.
-                var hit = Physics.Raycast(rb.position + Vector3.up * 0.2f, Vector3.down,
-                    out var ray, 4f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore)
-                    ? ray.point.y : rb.position.y - 1.4f;
+                var groundY = Physics.Raycast(rb.position + Vector3.up * 0.2f, Vector3.down,
+                    out var hit, 4f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore)
+                    ? hit.point.y : rb.position.y - MonsterRules.LevitateHeight;
                 // Example: ground at y 2 gives a target of 3.4 m, bobbing 0.1 m; the vertical
                 // speed is capped at 3 m/s.
-                var wanted = hit + 1.4f + 0.1f * Mathf.Sin(now*6f);
+                var wanted = groundY + MonsterRules.LevitateHeight + 0.1f * Mathf.Sin(now*6f);
                 rb.linearVelocity = new Vector3(rb.linearVelocity.x * 0.5f,
                     Mathf.Clamp((wanted - rb.position.y) * 6f, -3f, 3f), rb.linearVelocity.z * 0.5f);
             }
             else if (pulled && enemy != null)
             {
                 // Pull toward a point in front of the enemy, not into its centre.
-                var t = enemy;
                 // Only horizontal distance is pulled, at 10 times the offset capped at 9 m/s, so a
                 // player 0.5 m away moves at 5 m/s.
-                var wanted = t.position + t.forward * 1.6f - rb.position;
+                var wanted = enemy.position + enemy.forward * 1.6f - rb.position;
                 wanted.y = 0f;
                 rb.linearVelocity = new Vector3(Mathf.Clamp(wanted.x * 10f, -9f, 9f), rb.linearVelocity.y,
                     Mathf.Clamp(wanted.z * 10f, -9f, 9f));
             }
-            else if (knocked && enemy != null)
+            else if (seized && enemy != null)
             {
                 // A push does not eject the player like an explosion; keep them in front of the enemy.
-                var t = enemy;
-                var wanted = t.position + t.forward * 0.9f + Vector3.up * 0.45f +
-                    t.right * (Mathf.Sin(now * 15.7f) * 0.4f) - rb.position;
+                var wanted = enemy.position + enemy.forward * 0.9f + Vector3.up * 0.45f +
+                    enemy.right * (Mathf.Sin(now * 15.7f) * 0.4f) - rb.position;
                 
                 rb.linearVelocity = new Vector3(Mathf.Clamp(wanted.x * 10f, -8f, 8f),
                     Mathf.Clamp(wanted.y * 8f, -4f, 4f), Mathf.Clamp(wanted.z * 10f, -8f, 8f));
             }
-            else if (constricted || petrified || knocked)
+            else if (constricted || petrified || seized)
             {
                 // Only downward velocity is kept, so a held player can fall but not drift or rise.
                 rb.linearVelocity = new Vector3(0f, Mathf.Min(rb.linearVelocity.y, 0f), 0f);

@@ -17,7 +17,7 @@ internal static class MonsterAnimRules
     };
 
     // Straining against a grip is the whole of a held monster's life, so it has to read.
-    internal static float Struggle(bool dead, bool stunned, bool held) => dead || !held ? 0f : stunned ? FlinchSeconds : 1f;
+    internal static float Struggle(bool dead, bool stunned, bool held) => dead || !held ? 0f : stunned ? 0.4f : 1f;
     // A wind-up is only shown while the monster is free to act.
     internal static bool AttackAnimShown(bool dead, bool stunned, bool held) => !dead && !stunned && !held;
 

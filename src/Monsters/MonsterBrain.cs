@@ -151,7 +151,7 @@ internal abstract class MonsterBrain : MonoBehaviour
             OnSpawned();
             // SetState ignores the current state, so if State is already 0 no immediate send
             // happens here; the heartbeat in Sync covers it.
-            SetState((byte)0);
+            SetState(0);
         }
     }
 
@@ -637,7 +637,7 @@ internal abstract class MonsterBrain : MonoBehaviour
         {
             // Only a moving, non-zero kind that the game tells to leave, with a player close,
             // starts a walk-away.
-            if ((byte)Kind == 0 || Pose != MonsterPose.Move || !SemiFunc.EnemyForceLeave(E))
+            if (Kind == MonsterKind.Pig || Pose != MonsterPose.Move || !SemiFunc.EnemyForceLeave(E))
                 return false;
             if (!Parent.playerClose) return false;
             // The search prefers a point 25 to 50 m from players and falls back to the point
@@ -650,7 +650,7 @@ internal abstract class MonsterBrain : MonoBehaviour
                 return false;
             _leaveTo = hit.position;
             _leaving = true;
-            _leaveUntil = Time.time + 20f;
+            _leaveUntil = Time.time + MonsterRules.LeaveMaxSeconds;
             _leaveStuck = 0f;
             // Leaving drops the target and returns to state 0.
             Target = null;

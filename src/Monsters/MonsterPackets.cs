@@ -14,8 +14,8 @@ internal static class MonsterPackets
         // stamped with another level name is dropped, so messages from a previous level cannot
         // touch this one.
         if (data is not object[] a || a.Length != 7 || a[0] is not int id || id <= 0 ||
-            a[1] is not byte k || a[2] is not float v || a[3] is not double sent || a[4] is not string afterLevel ||
-            afterLevel != level || a[5] is not int last || a[6] is not bool clear ||
+            a[1] is not byte k || a[2] is not float v || a[3] is not double sent || a[4] is not string levelKey ||
+            levelKey != level || a[5] is not int sourceId || a[6] is not bool bypass ||
             float.IsNaN(v) || float.IsInfinity(v) || double.IsNaN(sent) || double.IsInfinity(sent)) return false;
         // Kind 255 is a separate case outside the affliction range. Its value must lie in (0, 200]
         // and is not reduced by wire time.
@@ -35,7 +35,7 @@ internal static class MonsterPackets
                 if (v <= 0f) return false;
             }
         }
-        (viewId, kind, value, extra, flag) = (id, k, v, last, clear);
+        (viewId, kind, value, extra, flag) = (id, k, v, sourceId, bypass);
         return true;
     }
     internal static bool ReadState(object data, string? level, out int viewId, out byte kind, out byte state, out int target, out float extra)

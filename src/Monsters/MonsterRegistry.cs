@@ -47,7 +47,7 @@ internal static class MonsterRegistry
         {
             Kind = MonsterKind.Witch, Name = "Witch", NameRu = "Ведьма",
             Difficulty = EnemyParent.Difficulty.Medium, Health = 150, Mass = 70f, Height = 1.8f,
-            Speed = 2.2f, Hover = 2.5f, GrabForce = 3f, Art = "monster_witch"
+            Speed = 2.2f, Hover = MonsterRules.WitchHover, GrabForce = 3f, Art = "monster_witch"
         },
         new()
         {
@@ -70,13 +70,13 @@ internal static class MonsterRegistry
         new()
         {
             Kind = MonsterKind.Fairy, Name = "Mischief Fairy", NameRu = "Шкодная фея",
-            Difficulty = EnemyParent.Difficulty.Easy, Health = 45, Mass = 6f, Height = 0.55f,
-            Speed = 3f, Hover = 1.5f, GrabForce = 0.6f, Art = "monster_fairy"
+            Difficulty = EnemyParent.Difficulty.Easy, Health = MonsterRules.FairyHealth, Mass = 6f, Height = 0.55f,
+            Speed = 3f, Hover = MonsterRules.FairyHover, GrabForce = 0.6f, Art = "monster_fairy"
         },
         new()
         {
             Kind = MonsterKind.Twins, Name = "Hansel and Gretel", NameRu = "Гензель и Гретель",
-            Difficulty = EnemyParent.Difficulty.Medium, Health = 150, Mass = 55f, Height = 1.2f,
+            Difficulty = EnemyParent.Difficulty.Medium, Health = MonsterRules.TwinsHealth, Mass = 55f, Height = 1.2f,
             Speed = 3.2f, Hover = 0f, GrabForce = 3f, Art = "monster_twins"
         }
     };

@@ -86,7 +86,7 @@ internal static class MonsterRules
     /// Level 1 gives 2.4 × 0.85 = 2.04 s, level 2 gives 2.4 × 0.7 = 1.68 s, and level 3 or above
     /// gives 1.32 s.
     /// </summary>
-    internal static float EscapeSeconds(int evasionLevel) => ConstrictEscapeSeconds * (1f - Level(evasionLevel, 0.15f, ReleaseGraceSeconds, 0.45f));
+    internal static float EscapeSeconds(int evasionLevel) => ConstrictEscapeSeconds * (1f - Level(evasionLevel, 0.15f, 0.3f, 0.45f));
     internal static bool SpecialReady(float now, float lastSpecialEnd) => now >= lastSpecialEnd + SpecialRecovery;
     internal static bool InArc(float forwardX, float forwardZ, float toX, float toZ, float distance, float range, float arcDegrees)
     {
@@ -150,18 +150,18 @@ internal static class MonsterRules
     {
         // Being this close is noticed at any angle: within 2 m while crouching or crawling, 3.5 m
         // standing.
-        if (distance <= (crouching || crawling ? 2f : ChargeMinDistance)) return true;
+        if (distance <= (crouching || crawling ? 2f : 3.5f)) return true;
         if (!InViewCone(dot, crouching, crawling)) return false;
         // A standing player in the cone is seen at once. A crouching player must be watched for
         // 0.5 s, a crawling one for 1 s.
         return watchedSeconds >= (crawling ? 1f : crouching ? 0.5f : 0f);
     }
     internal static bool HoldImpactArms(bool held, float sinceRelease, float speed) => !held && sinceRelease <= ReleaseGraceSeconds && speed >= SwingHurtSpeed;
-    internal static float GroundedSeconds(float seconds, int level) => seconds * (1f - Level(level, NewMonsterChance, 0.35f, 0.5f));
+    internal static float GroundedSeconds(float seconds, int level) => seconds * (1f - Level(level, 0.2f, 0.35f, 0.5f));
     // A flame dot's pull, shortened by level.
-    internal static float ThermalDot(float perSecond, int level) => perSecond * (1f - Level(level, NewMonsterChance, 0.35f, 0.5f));
+    internal static float ThermalDot(float perSecond, int level) => perSecond * (1f - Level(level, 0.2f, 0.35f, 0.5f));
     // Carrying one shortens a gaze or a venom that arrives.
-    internal static float AntidoteSeconds(float seconds, int level) => seconds * (1f - Level(level, NewMonsterChance, 0.4f, 0.6f));
+    internal static float AntidoteSeconds(float seconds, int level) => seconds * (1f - Level(level, 0.2f, 0.4f, 0.6f));
     /// <summary>
     /// Level 3 and above has the shortest cooldown, at 14 s.
     /// </summary>
@@ -188,16 +188,16 @@ internal static class MonsterRules
     /// Feeds are clamped to 0..10, so health runs from 60 to 180, mass from 18 to 75, and scale
     /// from 1 to 2.2.
     /// </summary>
-    internal static int PigHealth(int feeds) => 60 + 12 * Clamp(feeds, 0, 10);
-    internal static float PigMass(int feeds) => 18f + 57f * Clamp(feeds, 0, 10) / 10f;
-    internal static float PigScale(int feeds) => 1f + 1.2f * Clamp(feeds, 0, 10) / 10f;
+    internal static int PigHealth(int feeds) => 60 + 12 * Clamp(feeds, 0, PigMaxFeeds);
+    internal static float PigMass(int feeds) => 18f + 57f * Clamp(feeds, 0, PigMaxFeeds) / PigMaxFeeds;
+    internal static float PigScale(int feeds) => 1f + 1.2f * Clamp(feeds, 0, PigMaxFeeds) / PigMaxFeeds;
     internal static bool PigCanFinish(int feeds) => feeds >= PigMinFeeds;
     internal static int PigSoul(int feeds, float consumedValue, int teamSoulHunter)
     {
         // Under 3 feeds only the 2000 base is paid. With 4 feeds and 1000 consumed, min(2000,
         // 1500) adds 1500 for 3500. The total is capped at 7000 before the hunter factor.
-        feeds = Clamp(feeds, 0, 10); var percentage = feeds < 3 ? 0f : Math.Min(500f * feeds, 1.5f * Math.Max(0f, consumedValue)); return (int)Math.Round(Math.Min(7000f, 2000f + percentage) * SoulHunterFactor(teamSoulHunter));
+        feeds = Clamp(feeds, 0, PigMaxFeeds); var bonus = feeds < PigMinFeeds ? 0f : Math.Min(500f * feeds, 1.5f * Math.Max(0f, consumedValue)); return (int)Math.Round(Math.Min(7000f, 2000f + bonus) * SoulHunterFactor(teamSoulHunter));
     }
-    internal static void PigRewards(int feeds, float roll, out bool souvenir, out bool upgrade) { souvenir = feeds >= 3; upgrade = feeds >= 10 && roll < 0.1f; }
+    internal static void PigRewards(int feeds, float roll, out bool souvenir, out bool upgrade) { souvenir = feeds >= PigMinFeeds; upgrade = feeds >= PigMaxFeeds && roll < 0.1f; }
     private static int Clamp(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
 }

@@ -356,8 +356,8 @@ namespace IncreaseHardMod.Monsters
             {
                 // Both loops and the head hang rely on Hang ignoring missing groups, so a short
                 // basilisk chain only links what exists.
-                for (int i = 7; i < tail; i++) Hang("tail" + i, "tail" + (i - 1));
-                for (int i = 5; i >= 0; i--) Hang("tail" + i, "tail" + (i + 1));
+                for (int i = BasiliskRoot + 1; i < tail; i++) Hang("tail" + i, "tail" + (i - 1));
+                for (int i = BasiliskRoot - 1; i >= 0; i--) Hang("tail" + i, "tail" + (i + 1));
                 Hang("head", "tail0");
             }
             else
@@ -475,13 +475,13 @@ namespace IncreaseHardMod.Monsters
             _spark.useWorldSpace = true;
             // Seven points match SparkPoints and the 0..6 loops in Effects, which divide by 6 for
             // even spacing.
-            _spark.positionCount = 7;
+            _spark.positionCount = SparkPoints;
             _spark.sharedMaterial = MonsterFx.Additive();
-            _spark.startWidth = NagaTrail;
-            _spark.endWidth = NagaTrail;
-            bool mending = _kind == MonsterKind.Fairy;
-            _spark.startColor = mending ? new Color(1f, .9f, .45f) : new Color(.74f, .62f, 1f);
-            _spark.endColor = mending ? new Color(1f, .7f, .9f) : new Color(.5f, .85f, 1f);
+            _spark.startWidth = .035f;
+            _spark.endWidth = .035f;
+            bool fairy = _kind == MonsterKind.Fairy;
+            _spark.startColor = fairy ? new Color(1f, .9f, .45f) : new Color(.74f, .62f, 1f);
+            _spark.endColor = fairy ? new Color(1f, .7f, .9f) : new Color(.5f, .85f, 1f);
             _spark.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             _spark.receiveShadows = false;
             _spark.enabled = false;
@@ -559,7 +559,7 @@ namespace IncreaseHardMod.Monsters
                 ? new Color(1f, .25f, .2f, .85f + .15f * Mathf.Sin(Time.time * 18f))
                 : new Color(1f, .55f, .3f, .4f);
             _ring.startColor = _ring.endColor = colour;
-            _ring.startWidth = _ring.endWidth = struck ? .06f : NagaTrail;
+            _ring.startWidth = _ring.endWidth = struck ? .06f : .035f;
             _ring.enabled = true;
             Vector3 at = transform.position + Vector3.up * .04f;
             for (int i = 0; i < 48; i++)
@@ -602,7 +602,7 @@ namespace IncreaseHardMod.Monsters
                 {
                     return _head.T.position;
                 }
-                return transform.position + Vector3.up * (_height * BasiliskRattle);
+                return transform.position + Vector3.up * (_height * .8f);
             }
         }
         internal void Flash()
@@ -1231,7 +1231,7 @@ namespace IncreaseHardMod.Monsters
             // The orbit radius is 18% of height, clamped to 0.14–0.4. A monster 1 unit tall gets
             // 0.18.
             float orbit = Mathf.Clamp(_height * .18f, .14f, .4f);
-            _stars.position = at + Vector3.up * (orbit * 1.3f + TwinsLead);
+            _stars.position = at + Vector3.up * (orbit * 1.3f + .12f);
             Transform view = Camera.main != null ? Camera.main.transform : null;
             for (int i = 0; i < _starList.Count; i++)
             {
@@ -1240,7 +1240,7 @@ namespace IncreaseHardMod.Monsters
                 float theta = t * 3.2f + i * Mathf.PI * 2f / _starList.Count;
                 Transform star = _starList[i];
                 star.position = _stars.position + new Vector3(
-                    Mathf.Cos(theta), Mathf.Sin(t * 4f + i) * TwinsLead, Mathf.Sin(theta)) * orbit;
+                    Mathf.Cos(theta), Mathf.Sin(t * 4f + i) * .12f, Mathf.Sin(theta)) * orbit;
                 if (view != null)
                 {
                     // Each star faces away from the camera and spins about its facing axis, so the
@@ -1329,7 +1329,7 @@ namespace IncreaseHardMod.Monsters
                     for (int i = 0; i < _tail.Length; i++)
                     {
                         // Index 6 is BasiliskRoot, the link both halves of the chain hang from.
-                        if (i != 6)                         // the joint carrying the head stays put
+                        if (i != BasiliskRoot)                         // the joint carrying the head stays put
                         {
                             Add(_tail[i], Mathf.Sin(t * 7f - i * .5f) * 4f * w, Mathf.Sin(t * 9f) * 3f * w, 0f, 0f);
                         }
@@ -1542,9 +1542,9 @@ namespace IncreaseHardMod.Monsters
                 case MonsterAnim.ZapPrep:    // both arms rise to gather the bolt
                     float zPrep = 1.6f, charge = Mathf.Clamp01(_brain.StateTime / zPrep);
                     float bow = MonsterAnimRules.Ease(_brain.StateTime / (zPrep * .6f));
-                    // The left arm follows the right by TwinsLead seconds, so the hands rise one
+                    // The left arm follows the right by 0.12 seconds, so the hands rise one
                     // after the other.
-                    float left = MonsterAnimRules.Ease((_brain.StateTime - TwinsLead) / (zPrep * .6f));
+                    float left = MonsterAnimRules.Ease((_brain.StateTime - .12f) / (zPrep * .6f));
                     float flex = MonsterAnimRules.Ease((_brain.StateTime - (zPrep - .3f)) / .3f);
                     float shake = Mathf.Sin(t * 13f) * 1.2f * charge;
                     rArm = Mathf.Lerp(rArm, -165f, bow) + shake;
@@ -1565,7 +1565,7 @@ namespace IncreaseHardMod.Monsters
                     rZ = Mix(22f, -10f, zap);
                     lZ = -rZ;
                     head = Mix(-12f, 8f, zap);
-                    _volt = BasiliskRattle + .2f * Mathf.Sin(t * 29f);
+                    _volt = .8f + .2f * Mathf.Sin(t * 29f);
                     _tilt = Quaternion.Euler(Mix(-11f, 6f, zap), 0f, burst * 1.2f);
                     pace = 28f;
                     break;
@@ -1615,20 +1615,20 @@ namespace IncreaseHardMod.Monsters
                     float presented = MonsterAnimRules.Ease((st - (BasiliskRattle - .22f)) / .22f);
                     // The rear-up is a 0 to 1 rise, with a small extra rise as the head is
                     // presented in the last 0.22 s of the rattle.
-                    rise = out_ + TwinsLead * presented;
+                    rise = out_ + .12f * presented;
                     jaw = (24f + 4f * Mathf.Sin(st * 11f)) * out_ + 14f * presented;
                     fangs = true;
                     arch = 3f;
                     headYaw = Mathf.Sin(st * 5f) * 12f * out_ * (1f - presented);
                     nudge = 6f * out_ - 8f * presented;
                     reach = -.05f * presented;
-                    _eye = BasiliskRattle + .2f * Mathf.Sin(t * 14f);
+                    _eye = .8f + .2f * Mathf.Sin(t * 14f);
                     break;
                 case MonsterAnim.BitePrep:   // snaps the head up, then strikes forward
                     float snap = MonsterAnimRules.Strike(st, BasiliskBite, BasiliskBiteLead);
                     rise = Mix(.4f, .25f, snap);
                     swivel = MonsterAnimRules.Ease(st / .2f) * (1f - Mathf.Clamp01(snap));
-                    jaw = Mix(44f * MonsterAnimRules.Ease(st / TwinsLead), 8f, snap);
+                    jaw = Mix(44f * MonsterAnimRules.Ease(st / .12f), 8f, snap);
                     nudge = 8f * snap;
                     reach = .14f * snap;
                     arch = 2f;
@@ -1655,7 +1655,7 @@ namespace IncreaseHardMod.Monsters
                     }
                     break;
                 case MonsterAnim.Lunge:
-                    float lunge = MonsterAnimRules.Ease(st / TwinsLead);
+                    float lunge = MonsterAnimRules.Ease(st / .12f);
                     // A lunge straight out of the rattle drops from the reared height. Otherwise
                     // it starts low.
                     rise = was == MonsterAnim.Rattle ? 1.12f * (1f - lunge) : 0f;
@@ -1783,7 +1783,7 @@ namespace IncreaseHardMod.Monsters
             float jaw = 0f;
             float lean = 0f;     // toward the charge's gallop
             float paw = 0f;      // the front left hoof pawing the ground
-            float moo = 0f;      // the pawing cycle
+            float pawCycle = 0f;      // the pawing cycle
             float pace = 14f;
 
             _eye = .2f;
@@ -1804,7 +1804,7 @@ namespace IncreaseHardMod.Monsters
                     look = Mathf.Sin(_brain.StateTime * 5.2f) * 7f * open;
                     jaw = 30f * wind - 14f * lick + Mathf.Sin(_brain.StateTime * 9f) * 3f * open;
                     paw = open;
-                    moo = Mathf.Repeat(_brain.StateTime * 1.8f, 1f);
+                    pawCycle = Mathf.Repeat(_brain.StateTime * 1.8f, 1f);
                     _eye = Mathf.Lerp(.45f, .75f, wind);
                     _tilt = Quaternion.Euler(Mathf.Lerp(-2.5f, 4f, wind) - 8f * lick,
                         0f, Mathf.Sin(_brain.StateTime * 19f) * .5f * open);
@@ -1820,7 +1820,7 @@ namespace IncreaseHardMod.Monsters
                     _eye = .9f;
                     _tilt = Quaternion.Euler(Mathf.Lerp(-6f, 10f, take) + pound * 5f * take,
                         0f, Mathf.Sin(_phase * 1.5f) * 2f * take);
-                    _shift = (Vector3.up * (pound * pound * BasiliskBiteLead * take)
+                    _shift = (Vector3.up * (pound * pound * .09f * take)
                         + Vector3.forward * Mathf.Lerp(-.08f, .05f, take)) * _modelScale;
                     Glow(_head != null ? _head.T : null, new Color(1f, .25f, .05f), 1.4f, 3f);
                     break;
@@ -1829,7 +1829,7 @@ namespace IncreaseHardMod.Monsters
                     nod = -16f;
                     jaw = 6f;
                     _eye = Mathf.Lerp(.5f, 1f, stir) * (.85f + .15f * Mathf.Sin(t * (8f + 10f * stir)));
-                    _tilt = Quaternion.Euler(-3f, 0f, Mathf.Sin(t * 30f) * stir * BasiliskRattle);
+                    _tilt = Quaternion.Euler(-3f, 0f, Mathf.Sin(t * 30f) * stir * .8f);
                     Glow(_head != null ? _head.T : null, new Color(1f, .2f, .05f), 3.2f * stir, 5f);
                     break;
                 case MonsterAnim.Daze:      // a charge ended in a jolt, then a wobble
@@ -1880,16 +1880,16 @@ namespace IncreaseHardMod.Monsters
             }
 
             // The pawing hoof: quick down, slow back.
-            float plant = moo < .28f ? MonsterAnimRules.Ease(moo / .28f)
-                : 1f - MonsterAnimRules.Ease((moo - .28f) / .72f);
+            float plant = pawCycle < .28f ? MonsterAnimRules.Ease(pawCycle / .28f)
+                : 1f - MonsterAnimRules.Ease((pawCycle - .28f) / .72f);
             foreach ((Joint j, bool left, bool front) in _legs)
             {
                 float opposite = ((front ^ left) ? 0f : Mathf.PI);
                 float trot = Mathf.Sin(_phase * 2f + opposite) * 30f * move;
                 float gallop = Mathf.Sin(_phase * 3f + (front ? 0f : 2.2f)
-                    + (left ? BasiliskBite : 0f)) * 58f;
+                    + (left ? .35f : 0f)) * 58f;
                 // The lean blends trot into gallop. The gallop puts the hind legs 2.2 rad behind
-                // the front and the left side a further BasiliskBite rad off.
+                // the front and the left side a further 0.35 rad off.
                 float swing = Mathf.Lerp(trot, gallop, lean);
                 if (front && left)
                 {
@@ -2060,7 +2060,7 @@ namespace IncreaseHardMod.Monsters
                     _eye = Mathf.Lerp(.3f, 1f, fix)
                         * (.85f + .15f * Mathf.Sin(t * (8f + 12f * fix)));
                     _tilt = Quaternion.Euler(-7f * fix, 0f, 0f);
-                    _shift = Vector3.up * (TwinsLead * fix);
+                    _shift = Vector3.up * (.12f * fix);
                     Glow(_head != null ? _head.T : null, new Color(1f, .85f, .2f), 3f * fix, 5f);
                     break;
                 case MonsterAnim.Exposed: // arms hanging open after the sweep
@@ -2124,9 +2124,9 @@ namespace IncreaseHardMod.Monsters
                     Rot(_tail[i], 4f, 26f + 3f * Mathf.Sin(t * 1.3f - i * .4f), 0f, 6f);
                     continue;
                 }
-                // The four neck-side links sway at BasiliskBite of the yaw amplitude and the rest
+                // The four neck-side links sway at 0.35 of the yaw amplitude and the rest
                 // at full, so the tail whips more than the body.
-                float front = i < 4 ? yaw * BasiliskBite : yaw;
+                float front = i < 4 ? yaw * .35f : yaw;
                 Rot(_tail[i], 0f, front * Mathf.Sin(_phase * 0.9f - i * 0.55f), 0f, 10f);
             }
         }
@@ -2374,7 +2374,7 @@ namespace IncreaseHardMod.Monsters
                 if (fairyLit)
                 {
                     _orbMaterial.color = new Color(1f, .88f, .4f, .95f);
-                    _orbR.localScale = Vector3.one * ((.05f + BasiliskBiteLead * _fire)
+                    _orbR.localScale = Vector3.one * ((.05f + .09f * _fire)
                         * (1f + .15f * Mathf.Sin(t * 41f)));
                 }
                 if (_tethered)
@@ -2385,16 +2385,16 @@ namespace IncreaseHardMod.Monsters
                     // The tether jitter is 12% of the distance, capped at 0.12, so long tethers
                     // stay readable.
                     float reach = Mathf.Min(.12f, Vector3.Distance(from, to) * .12f);
-                    for (int i = 0; i < 7; i++)
+                    for (int i = 0; i < SparkPoints; i++)
                     {
-                        Vector3 legPoint = Vector3.Lerp(from, to, i / 6f);
+                        Vector3 point = Vector3.Lerp(from, to, i / (SparkPoints - 1f));
                         // The endpoints stay fixed on the hand and the target; only the five inner
                         // points jitter.
-                        if (i > 0 && i < 6)
+                        if (i > 0 && i < SparkPoints - 1)
                         {
-                            legPoint += UnityEngine.Random.insideUnitSphere * reach;
+                            point += UnityEngine.Random.insideUnitSphere * reach;
                         }
-                        _spark.SetPosition(i, legPoint);
+                        _spark.SetPosition(i, point);
                     }
                 }
             }
@@ -2431,10 +2431,10 @@ namespace IncreaseHardMod.Monsters
                     Vector3 from = _handL.position;
                     Vector3 to = _handR.position;
                     float reach = Vector3.Distance(from, to) * .22f;
-                    for (int i = 0; i < 7; i++)
+                    for (int i = 0; i < SparkPoints; i++)
                     {
-                        Vector3 p = Vector3.Lerp(from, to, i / 6f);
-                        if (i > 0 && i < 6)
+                        Vector3 p = Vector3.Lerp(from, to, i / (SparkPoints - 1f));
+                        if (i > 0 && i < SparkPoints - 1)
                         {
                             p += UnityEngine.Random.insideUnitSphere * reach;
                         }

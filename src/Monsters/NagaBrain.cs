@@ -106,7 +106,7 @@ namespace IncreaseHardMod.Monsters
 		/// The bleed cut waits a cooldown from the end of the previous one; the -99 start makes the
 		/// first one ready at once.
 		/// </summary>
-		private bool SpecialReady => Time.time >= _lastSpecialEnd + ExtendedMoons.Cooldown(7f);
+		private bool SpecialReady => Time.time >= _lastSpecialEnd + ExtendedMoons.Cooldown(MonsterRules.SpecialRecovery);
 		private float _lastSpecialEnd = -99f;
 
 		protected override void HostTick(float dt)
@@ -114,7 +114,7 @@ namespace IncreaseHardMod.Monsters
 			switch (State)
 			{
 				case Guard:
-					Roam(1.8f);
+					Roam(MonsterRules.NagaPatrolSpeed);
 					var noticed = Notice(4.5f, force: false);
 					if (noticed != null) { Target = noticed; SetState(Hunt); }
 					break;
@@ -126,17 +126,17 @@ namespace IncreaseHardMod.Monsters
 					Halt();
 					// The first combo hit lands after 0.7 s and hits every player in a narrow 70
 					// degree arc, then chains straight into the wide second hit.
-					if (StateTime >= 0.7f) { Strike(2.3f, 70f, 22, false, false); Announce(Combo2); }
+					if (StateTime >= MonsterRules.ComboFirstWindup) { Strike(MonsterRules.ComboFirstRange, MonsterRules.ComboFirstAngle, MonsterRules.ComboHitDamage, false, false); Announce(Combo2); }
 					break;
 
 				case Combo2:
 					Halt();
-					if (StateTime >= 0.85f)
+					if (StateTime >= MonsterRules.ComboSecondWindup)
 					{
 						// The second hit sweeps 170 degrees at longer reach, then leaves the
 						// serpent exposed before it can attack again.
-						Strike(3.2f, 170f, 22, false, false);
-						_comboReady = Time.time + ExtendedMoons.Cooldown(4f);
+						Strike(MonsterRules.ComboSecondRange, MonsterRules.ComboSecondAngle, MonsterRules.ComboHitDamage, false, false);
+						_comboReady = Time.time + ExtendedMoons.Cooldown(MonsterRules.ComboCooldown);
 						Announce(Vulnerable);
 					}
 					break;
@@ -145,16 +145,16 @@ namespace IncreaseHardMod.Monsters
 					Halt();
 					// The exposed window scales with the same cooldown factor as the attack
 					// timers.
-					if (StateTime >= ExtendedMoons.Cooldown(2.5f)) SetState(Reposition);
+					if (StateTime >= ExtendedMoons.Cooldown(MonsterRules.ComboVulnerableSeconds)) SetState(Reposition);
 					break;
 
 				case Bleed:
 					if (Target != null) Face(Target.transform.position, 8f);
 					Halt();
-					if (StateTime >= 1.0f)
+					if (StateTime >= MonsterRules.BleedWindup)
 					{
-						Strike(2.6f, 90f, 10, single: true, bleed: true);
-						_comboReady = Time.time + ExtendedMoons.Cooldown(4f);
+						Strike(2.6f, 90f, MonsterRules.BleedHitDamage, single: true, bleed: true);
+						_comboReady = Time.time + ExtendedMoons.Cooldown(MonsterRules.ComboCooldown);
 						_lastSpecialEnd = Time.time;
 						_bleedNext = false;
 						SetState(Reposition);
@@ -176,8 +176,8 @@ namespace IncreaseHardMod.Monsters
 
 			// Sight must be lost for more than 2.5 s in a row before the target is dropped; any
 			// sighting resets the count.
-			if (Sees(Target, 10f)) LostSight = 0f;
-			else if ((LostSight += dt) > 2.5f) { Target = null; SetState(Guard); return; }
+			if (Sees(Target, MonsterRules.NagaSight)) LostSight = 0f;
+			else if ((LostSight += dt) > MonsterRules.NagaLoseSight) { Target = null; SetState(Guard); return; }
 
 			if (DistanceTo(Target) <= 2.2f && MayAttack(Target))
 			{
@@ -198,14 +198,14 @@ namespace IncreaseHardMod.Monsters
 				}
 				return;
 			}
-			Move(Target.transform.position, 3.4f, 10f);
+			Move(Target.transform.position, MonsterRules.NagaChaseSpeed, 10f);
 		}
 
 		private void Strike(float range, float arc, int damage, bool single, bool bleed)
 		{
 			var forward = E.transform.forward;
 			// The swipe effect packs range into the forward x/z and the arc angle into y.
-			Fx(3, BodyPosition, new Vector3(forward.x * range, arc, forward.z * range));
+			Fx(MonsterFx.Swipe, BodyPosition, new Vector3(forward.x * range, arc, forward.z * range));
 
 			PlayerAvatar closest = null;
 			float best = float.MaxValue;
@@ -235,7 +235,7 @@ namespace IncreaseHardMod.Monsters
 
 			if (!single || closest == null) return;
 			MonsterAfflictions.Damage(closest, damage, E, false);
-			if (bleed) MonsterAfflictions.Apply(closest, Affliction.Bleeding, 4f, E);
+			if (bleed) MonsterAfflictions.Apply(closest, Affliction.Bleeding, MonsterRules.BleedSeconds, E);
 		}
 	}
 }

@@ -135,7 +135,7 @@ namespace IncreaseHardMod.Monsters
 					Roam(1.8f);
 					if (UnityEngine.Random.value < dt * 0.15f) MonsterAudio.Play(MonsterAudio.Cue.Oink, BodyPosition, pitch: 0.6f);
 					// A pig fed enough to finish that goes 25 s without a meal lands on its own.
-					if (MonsterRules.PigCanFinish(_feeds) && Time.time - _lastMeal > 25f) { Finish(); break; }
+					if (MonsterRules.PigCanFinish(_feeds) && Time.time - _lastMeal > MonsterRules.PigSatedAfter) { Finish(); break; }
 
 					if (Time.time >= _scan)
 					{
@@ -154,7 +154,7 @@ namespace IncreaseHardMod.Monsters
 					{ _food = null; SetState(Fly); break; }
 
 					Move(_food.transform.position, 2.6f, 12f);
-					if (Vector3.Distance(Flat(_food.transform.position), Flat(BodyPosition)) <= 1.6f)
+					if (Vector3.Distance(Flat(_food.transform.position), Flat(BodyPosition)) <= MonsterRules.PigEatRange)
 						Announce(Eat);
 					break;
 
@@ -170,7 +170,7 @@ namespace IncreaseHardMod.Monsters
 							Consume(_food);
 						_food = null;
 						// Ten meals is the cap; the pig lands at once.
-						if (_feeds >= 10) Finish();
+						if (_feeds >= MonsterRules.PigMaxFeeds) Finish();
 						else SetState(Fly);
 					}
 					break;
@@ -300,7 +300,7 @@ namespace IncreaseHardMod.Monsters
 				if (pgo == null || pgo.dead || pgo.lastPlayerGrabbing == null || pgo.GetComponent<ValuableObject>() == null) continue;
 				// Every pass refreshes the window, so an item stays offered for 30 s after it was
 				// last seen in range.
-				_offered[pgo] = now + 30f;
+				_offered[pgo] = now + MonsterRules.PigOfferSeconds;
 			}
 		}
 

@@ -163,7 +163,7 @@ internal sealed class TwinsBrain : MonsterBrain
                 // rush or reach.
                 if (Target == null) { SetState(Wander); break; }
                 Face(Target.transform.position, 6f);
-                if (StateTime >= 1.6f)
+                if (StateTime >= MonsterRules.TwinsLureSeconds)
                     Announce(Rush);
                 break;
 
@@ -171,10 +171,10 @@ internal sealed class TwinsBrain : MonsterBrain
                 if (Target == null) { SetState(Wander); break; }
                 // The rush chases the live position each tick, so a dodging player must break 1.35
                 // m within 2 seconds to cause a miss.
-                Move(Target.transform.position, 3.8f, 30f);
+                Move(Target.transform.position, MonsterRules.TwinsRushSpeed, 30f);
                 if (DistanceTo(Target) <= 1.35f)
                     Announce(Reach);
-                else if (StateTime > 2f)
+                else if (StateTime > MonsterRules.TwinsRushMax)
                     Miss();
                 break;
 
@@ -182,11 +182,11 @@ internal sealed class TwinsBrain : MonsterBrain
                 Halt();
                 if (Target == null) { Miss(); break; }
                 Face(Target.transform.position, 10f);
-                if (StateTime >= 1.0f)
+                if (StateTime >= MonsterRules.TwinsReachSeconds)
                 {
                     // Range, sight, permission and control are checked again after the 1-second
                     // windup; the seize only counts when Apply succeeds, otherwise it is a miss.
-                    if (InReach(Target, 1.5f)
+                    if (InReach(Target, MonsterRules.TwinsReach)
                         && MonsterRules.TwinsGrabLands(DistanceTo(Target), Sees(Target, 4f),
                             MayAttack(Target), MonsterAfflictions.CanControl(Target))
                         && MonsterAfflictions.Apply(Target, Affliction.Seized, 1.6f, E))
@@ -210,14 +210,14 @@ internal sealed class TwinsBrain : MonsterBrain
                     Miss();
                     break;
                 }
-                if (StateTime >= 1.2f)
+                if (StateTime >= MonsterRules.TwinsHoldSeconds)
                 {
                     Hurl(_victim);
                     // The victim is cleared right after Hurl so a later LetGo does not end an
                     // affliction Hurl already ended.
                     _victim = null;
                     // A landed throw cools for 12 seconds, twice a miss.
-                    _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(12f);
+                    _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.TwinsCooldown);
                     Announce(Throw);
                 }
                 break;
@@ -265,7 +265,7 @@ internal sealed class TwinsBrain : MonsterBrain
 
     private void Miss()
     {
-        _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(6f);
+        _grabReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.TwinsMissCooldown);
         Announce(Skip);
     }
 
@@ -300,7 +300,7 @@ internal sealed class TwinsBrain : MonsterBrain
             // Wall damage is left to the tumble impact, 25 over 2 seconds, so it only hurts if the
             // body reaches the wall.
             if (victim.tumble != null)
-                victim.tumble.ImpactHurtSet(2.0f, 25);
+                victim.tumble.ImpactHurtSet(2.0f, MonsterRules.TwinsWallDamage);
         }
         else
             MonsterAfflictions.Damage(victim, MonsterRules.ThrowDamage(aim), E);
@@ -368,7 +368,7 @@ internal sealed class TwinsBrain : MonsterBrain
             }
         }
         bool pit = false;
-        float pitDistance = 8f;
+        float nearest = MonsterRules.TwinsThrowSearch;
         foreach (Collider col in _pits)
         {
             // Disabled or destroyed pits stay cached and are skipped here.
@@ -380,9 +380,9 @@ internal sealed class TwinsBrain : MonsterBrain
                 continue; // standing in the pit already
             Vector3 edge = b.ClosestPoint(new Vector3(from.x, b.center.y, from.z));
             float d = Vector3.Distance(Flat(edge), Flat(from));
-            if (d >= pitDistance)
+            if (d >= nearest)
                 continue;
-            pitDistance = d;
+            nearest = d;
             pit = true;
             // Aim just past the rim, inside the pit.
             Vector3 inward = Flat(edge - from).normalized;
@@ -396,7 +396,7 @@ internal sealed class TwinsBrain : MonsterBrain
         bool monster = false;
         // The same 8 m limit applies to monsters, using full 3D distance rather than the flat
         // distance used for pits.
-        pitDistance = 8f;
+        nearest = MonsterRules.TwinsThrowSearch;
         if (EnemyDirector.instance != null)
         {
             foreach (EnemyParent enemy in EnemyDirector.instance.enemiesSpawned)
@@ -418,9 +418,9 @@ internal sealed class TwinsBrain : MonsterBrain
                 Vector3 at = enemy.Enemy.HasRigidbody
                     ? enemy.Enemy.Rigidbody.rb.position : enemy.Enemy.transform.position;
                 float d = Vector3.Distance(at, from);
-                if (d >= pitDistance)
+                if (d >= nearest)
                     continue;
-                pitDistance = d;
+                nearest = d;
                 monster = true;
                 point = at;
             }
@@ -430,19 +430,19 @@ internal sealed class TwinsBrain : MonsterBrain
 
         // Wall: the nearest solid obstruction within 6 m.
         bool wall = false;
-        pitDistance = 6f;
+        nearest = 6f;
         Vector3 eye = from + Vector3.up * 0.9f;
         // Sixteen rays at 22.5 degrees give a full circle at chest height; the nearest static hit
         // within 6 m wins.
         for (int step = 0; step < 16; step++)
         {
             Vector3 dir = Quaternion.Euler(0f, step * 22.5f, 0f) * Vector3.forward;
-            var hits = Physics.RaycastAll(eye, dir, pitDistance,
+            var hits = Physics.RaycastAll(eye, dir, nearest,
                 SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
             foreach (RaycastHit hit in hits)
             {
                 Collider col = hit.collider;
-                if (hit.distance >= pitDistance)
+                if (hit.distance >= nearest)
                     continue;
                 if (col.GetComponentInParent<PlayerAvatar>() != null)
                     continue;
@@ -453,7 +453,7 @@ internal sealed class TwinsBrain : MonsterBrain
                 // Loose physics props are not walls; kinematic or static colliders are.
                 if (col.attachedRigidbody != null && !col.attachedRigidbody.isKinematic)
                     continue;
-                pitDistance = hit.distance;
+                nearest = hit.distance;
                 wall = true;
                 point = hit.point;
             }

@@ -43,9 +43,9 @@ internal sealed class WitchBrain : MonsterBrain
         if (Time.time >= _ceilingCheck)
         {
             _ceilingCheck = Time.time + 0.5f;
-            float ceiling = 6f;
+            float ceiling = MonsterRules.WitchCeilingProbe;
             foreach (RaycastHit hit in Physics.RaycastAll(E.transform.position + Vector3.up * 0.3f, Vector3.up,
-                         6f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+                         MonsterRules.WitchCeilingProbe, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
             {
                 // Her own colliders and players overhead are not ceiling; a hit adds 0.3 m for the
                 // ray's raised origin.
@@ -181,7 +181,7 @@ internal sealed class WitchBrain : MonsterBrain
         switch (State)
         {
             case Patrol:
-                Roam(1.6f);
+                Roam(MonsterRules.WitchPatrolSpeed);
                 // She looks for people while she wanders.
                 if (Time.time >= _spotCheck)
                 {
@@ -196,7 +196,7 @@ internal sealed class WitchBrain : MonsterBrain
                 break;
 
             case Search:
-                Move(Destination, 2.2f);
+                Move(Destination, MonsterRules.WitchMoveSpeed);
                 // Search ends after 8 seconds or within 1.2 m of the spot, yet a player seen this
                 // tick still overrides that.
                 if (StateTime > 8f || Vector3.Distance(Flat(E.transform.position), Flat(Destination)) < 1.2f)
@@ -222,10 +222,10 @@ internal sealed class WitchBrain : MonsterBrain
                     break;
                 }
                 Face(Target.transform.position);
-                if (StateTime >= 1.8f)
+                if (StateTime >= MonsterRules.FireballPrepare)
                 {
                     // The fire cooldown starts when the windup ends even if the cast is cancelled.
-                    _fireReady = Time.time + Economy.ExtendedMoons.Cooldown(9f);
+                    _fireReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.FireballCooldown);
                     if (Sees(Target, 18f) && MayAttack(Target))
                     {
                         Launch(Target);
@@ -249,10 +249,10 @@ internal sealed class WitchBrain : MonsterBrain
                     break;
                 }
                 Face(Target.transform.position);
-                if (StateTime >= 1.6f)
+                if (StateTime >= MonsterRules.LevitatePrepare)
                 {
                     if (Sees(Target, 13f) && MayAttack(Target)
-                        && MonsterAfflictions.Apply(Target, Affliction.Electrified, 2.5f, E))
+                        && MonsterAfflictions.Apply(Target, Affliction.Electrified, MonsterRules.LevitateSeconds, E))
                     {
                         _zapTarget = Target;
                         Announce(Zap);
@@ -281,15 +281,15 @@ internal sealed class WitchBrain : MonsterBrain
                 if (_zapTarget == null || !MonsterAfflictions.Has(_zapTarget, Affliction.Electrified))
                 {
                     _zapTarget = null;
-                    _zapReady = Time.time + Economy.ExtendedMoons.Cooldown(22f);
+                    _zapReady = Time.time + Economy.ExtendedMoons.Cooldown(MonsterRules.LevitateCooldown);
                     Announce(Reposition);
                 }
                 break;
 
             case Reposition:
                 if (Target != null)
-                    Move(AwayFrom(Target.transform.position, 5f), 2.6f);
-                if (StateTime > 2.5f)
+                    Move(AwayFrom(Target.transform.position, 5f), MonsterRules.WitchRetreatSpeed);
+                if (StateTime > MonsterRules.WitchRepositionSeconds)
                     SetState(Target != null ? Hunt : Patrol);
                 break;
         }
@@ -320,10 +320,10 @@ internal sealed class WitchBrain : MonsterBrain
         float distance = DistanceTo(Target);
         // She holds 6 to 10 m from the target: backs off when closer, closes in when farther or
         // unseen.
-        if (distance < 6f)
-            Move(AwayFrom(Target.transform.position, 4f), 2.6f);
-        else if (distance > 10f || !seen)
-            Move(Target.transform.position, 2.2f);
+        if (distance < MonsterRules.WitchKeepMin)
+            Move(AwayFrom(Target.transform.position, 4f), MonsterRules.WitchRetreatSpeed);
+        else if (distance > MonsterRules.WitchKeepMax || !seen)
+            Move(Target.transform.position, MonsterRules.WitchMoveSpeed);
         else
         {
             Halt();
@@ -356,9 +356,9 @@ internal sealed class WitchBrain : MonsterBrain
         Vector3 start = BodyPosition + Vector3.up * 0.7f + E.transform.forward * 0.5f;
         // Balls fly straight at 6 m/s toward the chest at launch and do not home, so moving dodges
         // them.
-        Vector3 velocity = (Chest(target) - start).normalized * 6f;
+        Vector3 velocity = (Chest(target) - start).normalized * MonsterRules.FireballSpeed;
         _balls.Add(new Ball {Position = start, Velocity = velocity});
-        Fx(0, start, velocity);
+        Fx(MonsterFx.FireLaunch, start, velocity);
     }
 
     private void TickBalls(float dt)
@@ -380,8 +380,8 @@ internal sealed class WitchBrain : MonsterBrain
                 if (DistanceToSegment(Chest(player), ball.Position, ball.Position + step) < 0.55f
                     || DistanceToSegment(player.transform.position + Vector3.up * 0.4f, ball.Position, ball.Position + step) < 0.5f)
                 {
-                    MonsterAfflictions.Damage(player, 14, E);
-                    MonsterAfflictions.Apply(player, Affliction.Burning, 4f, E);
+                    MonsterAfflictions.Damage(player, MonsterRules.FireballDamage, E);
+                    MonsterAfflictions.Apply(player, Affliction.Burning, MonsterRules.BurnVulnerableSeconds, E);
                     expire = true;
                     impact = ball.Position;
                     break;
@@ -400,7 +400,7 @@ internal sealed class WitchBrain : MonsterBrain
             {
                 _balls.RemoveAt(i);
                 // A zero impact point means expiry by age, so the effect plays where the ball is.
-                Fx(1, impact == Vector3.zero ? ball.Position : impact, Vector3.zero);
+                Fx(MonsterFx.FireBurst, impact == Vector3.zero ? ball.Position : impact, Vector3.zero);
             }
         }
     }
