@@ -136,7 +136,7 @@ namespace IncreaseHardMod.Drones
             LinkConvoy.Tick();
         }
 
-        internal static IEnumerable<(PhysGrabObject cargo, PhysGrabObject lead, PlayerAvatar grabber, PlayerAvatar lastPlayer)> CargoLinks()
+        internal static IEnumerable<(PhysGrabObject cargo, PhysGrabObject lead, PlayerAvatar playerA, PlayerAvatar playerB)> CargoLinks()
         {
             foreach (var link in Links.Values)
             {
@@ -331,14 +331,14 @@ namespace IncreaseHardMod.Drones
                     rbB.WakeUp();
                     var moving = grabbedA ? rbB : rbA;
                     // натянутый трос подтягивает свободный конец к удерживаемому
-                    var mallNormal = (grabbedA ? ptA : ptB) - (grabbedA ? ptB : ptA);
+                    var toHeldEnd = (grabbedA ? ptA : ptB) - (grabbedA ? ptB : ptA);
                     // Only when the rope is taut (within 5 cm of the limit) and the ends are more
                     // than CompactLength apart; kinematic bodies cannot take forces.
-                    if (!moving.isKinematic && dist >= l.limit - 0.05f && mallNormal.magnitude > CompactLength)
+                    if (!moving.isKinematic && dist >= l.limit - 0.05f && toHeldEnd.magnitude > CompactLength)
                     {
                         var velocity = moving.GetPointVelocity(moving.worldCenterOfMass);
                         var desiredVelocity = Vector3.MoveTowards(
-                            velocity, mallNormal.normalized * ReelSpeed, 20f * dt);
+                            velocity, toHeldEnd.normalized * ReelSpeed, 20f * dt);
                         moving.AddForce(desiredVelocity - velocity, ForceMode.VelocityChange);
                     }
                 }

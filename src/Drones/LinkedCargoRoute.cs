@@ -97,8 +97,8 @@ internal sealed class LinkedCargoRoute
 
         // The safe point is the mesh point raised by half the height plus 0.15, so the cargo
         // floats just clear of the floor.
-        var sealedCargo = cargoNav.position + Vector3.up * (half + 0.15f);
-        _safe = sealedCargo;
+        var safePoint = cargoNav.position + Vector3.up * (half + 0.15f);
+        _safe = safePoint;
         _hasSafe = true;
         _repath -= dt;
         if (_repath <= 0f)
@@ -118,7 +118,7 @@ internal sealed class LinkedCargoRoute
             }
         }
         Blocked = _corners == null;
-        var target = sealedCargo;
+        var target = safePoint;
         var radius = Mathf.Max(bounds.extents.x, bounds.extents.z);
         var distance = Vector3.Distance(cargoNav.position, goal);
         // Within 1.5 m of the goal the cargo just holds its own safe spot.

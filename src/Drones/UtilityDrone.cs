@@ -38,7 +38,7 @@ internal sealed class UtilityDrone : MonoBehaviour
         // Rates are set two frames after Start so these values overwrite what the drone and
         // battery set up for themselves.
         yield return null; yield return null;
-        float drain = LinkRouteRules.DrainRate(180f);
+        float drain = LinkRouteRules.DrainRate(Gear.UtilityGearRules.GhostSilencerSeconds);
         if (Drone != null) Drone.batteryDrainRate = drain;
         var battery = GetComponent<ItemBattery>();
         if (battery != null) battery.batteryDrainRate = drain;
@@ -47,9 +47,9 @@ internal sealed class UtilityDrone : MonoBehaviour
     private IEnumerator SetLinkBattery()
     {
         yield return null; yield return null;
-        if (Drone != null) Drone.batteryDrainRate = LinkRouteRules.DrainRate(300f);
+        if (Drone != null) Drone.batteryDrainRate = LinkRouteRules.DrainRate(LinkRouteRules.ActiveSeconds);
         var battery = GetComponent<ItemBattery>();
-        if (battery != null) battery.batteryDrainRate = LinkRouteRules.DrainRate(300f);
+        if (battery != null) battery.batteryDrainRate = LinkRouteRules.DrainRate(LinkRouteRules.ActiveSeconds);
     }
     private IEnumerator DisablePassiveDrain()
     {
@@ -236,7 +236,7 @@ internal sealed class UtilityDrone : MonoBehaviour
     {
         RefreshZones();
         // Overlapping zones do not stack; the first match returns a single multiplier.
-        foreach (var zone in Zones) { var bounds = zone.Bounds; if (bounds.Contains(position)) return ModConfig.SilencerNoiseMultiplier.Value; }
+        foreach (var zone in Zones) { if (zone.Bounds.Contains(position)) return ModConfig.SilencerNoiseMultiplier.Value; }
         return 1f;
     }
     public static bool IsPlayerSilenced(PlayerAvatar player)

@@ -59,7 +59,7 @@ internal static class CartDrivingView
 
 		float target = HandleLift(player.physGrabber);
 		// Crouching scales the lift by the same factor, e.g. 0.6 becomes 0.36.
-		if (player.isCrouching) target *= FlameLift;
+		if (player.isCrouching) target *= 0.6f;
 
 		// Nothing to show and nothing left to relax: one dictionary lookup.
 		if (target <= 0f && !Views.TryGetValue(__instance, out _)) return;

@@ -286,12 +286,12 @@ internal static class CustomCarts
 		if (stretched == 0)
 		foreach (var f in filters)
 		{
-			var mesh0 = f.sharedMesh;
-			if (mesh0 == null) continue;
+			var sharedMesh = f.sharedMesh;
+			if (sharedMesh == null) continue;
 			// The change goes into a copy, because the shared mesh may also be used by vanilla
 			// carts.
-			var copy = Object.Instantiate(mesh0);
-			copy.name = mesh0.name + " (IHM tall walls)";
+			var copy = Object.Instantiate(sharedMesh);
+			copy.name = sharedMesh.name + " (IHM tall walls)";
 			var vertices = copy.vertices;
 			Transform parent = f.transform;
 			for (int i = 0; i < vertices.Length; i++)
@@ -335,12 +335,12 @@ internal static class CustomCarts
 	/// </summary>
 	private static void LiftHandleDisplay(GameObject go, Transform body, System.Func<float, float> liftAt)
 	{
-		var pair = go.GetComponent<PhysGrabCart>();
-		if (pair == null || pair.grabMesh == null) return;
+		var cart = go.GetComponent<PhysGrabCart>();
+		if (cart == null || cart.grabMesh == null) return;
 
 		Transform parent = go.transform;
 		var roots = new List<Transform>();
-		foreach (var g in pair.grabMesh)
+		foreach (var g in cart.grabMesh)
 		{
 			// Grab meshes inside the body have already moved with it, and duplicates are skipped
 			// so no root is lifted twice.
@@ -398,14 +398,14 @@ internal static class CustomCarts
 			// from the original rim up to it.
 			float depth = max.y - WallTop;   // up to the original rim
 			if (depth < 0.05f) continue;
-			Vector3 he = max - min;
-			if (Mathf.Max(he.x, he.z) < 0.5f) continue;   // too short for a pane
+			Vector3 extent = max - min;
+			if (Mathf.Max(extent.x, extent.z) < 0.5f) continue;   // too short for a pane
 
 			// The pane spans the rim across the wall's long axis and a couple of centimetres deep.
-			bool alongX = he.x >= he.z;
+			bool alongX = extent.x >= extent.z;
 			// The frame is 1 cm longer along the wall and 3 cm wider across it than the 2 cm pane,
 			// so it overhangs the glass.
-			Vector3 size = new Vector3(alongX ? he.x : 0.02f, depth, alongX ? 0.02f : he.z);
+			Vector3 size = new Vector3(alongX ? extent.x : 0.02f, depth, alongX ? 0.02f : extent.z);
 			Vector3 centre = new Vector3((min.x + max.x) / 2f, WallTop + depth / 2f, (min.z + max.z) / 2f);
 			Block(root, "Glass", centre, size, glass);
 			Block(root, "Glass Frame", new Vector3(centre.x, max.y - 0.012f, centre.z),

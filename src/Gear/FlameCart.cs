@@ -114,12 +114,12 @@ internal sealed class FlameCart : MonoBehaviour
     private Quaternion AimRotation()
     {
         // Cart-relative: 0 = straight ahead; clamped to the turret's traverse (no wrap, +/-115 deg).
-        var flatOld = Quaternion.Euler(0, transform.eulerAngles.y, 0);
+        var cartHeading = Quaternion.Euler(0, transform.eulerAngles.y, 0);
         var op = Operator();
         Transform view = null;
         try { view = op != null && op.localCamera != null ? op.localCamera.GetOverrideTransform() : null; }
         catch { view = null; }
-        if (view == null) return flatOld; // no camera: flat aim along the cart
+        if (view == null) return cartHeading; // no camera: flat aim along the cart
 
         var origin = head != null ? head.position : transform.position + Vector3.up;
         var target = CrosshairPoint(view) - origin;
@@ -129,9 +129,9 @@ internal sealed class FlameCart : MonoBehaviour
         var euler = Quaternion.LookRotation(target).eulerAngles;
         // The yaw is measured relative to the cart's heading and clamped, so the turret never
         // wraps past its traverse limit.
-        float yaw = Mathf.Clamp(Mathf.DeltaAngle(flatOld.eulerAngles.y, euler.y), -115f, MaxTraverse);
+        float yaw = Mathf.Clamp(Mathf.DeltaAngle(cartHeading.eulerAngles.y, euler.y), -MaxTraverse, MaxTraverse);
         return Quaternion.Euler(Mathf.Clamp(Mathf.DeltaAngle(0, euler.x), MinPitch, MaxPitch),
-            flatOld.eulerAngles.y + yaw, 0);
+            cartHeading.eulerAngles.y + yaw, 0);
     }
 
     private void Update()
@@ -339,7 +339,7 @@ internal sealed class FlameCart : MonoBehaviour
             targetPitch = -Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg;
         }
         // Ease the angles toward the aim, or back to center when idle.
-        _turretYaw = Mathf.SmoothDampAngle(_turretYaw, Mathf.Clamp(targetYaw, -115f, MaxTraverse),
+        _turretYaw = Mathf.SmoothDampAngle(_turretYaw, Mathf.Clamp(targetYaw, -MaxTraverse, MaxTraverse),
             ref _yawSpeed, 0.045f, 540f);
         _headPitch = Mathf.SmoothDampAngle(_headPitch, Mathf.Clamp(targetPitch, MinPitch, MaxPitch),
             ref _pitchSpeed, 0.05f, 360f);
@@ -538,7 +538,7 @@ internal sealed class FlameCart : MonoBehaviour
         if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
         // A destination blend of 1 (One) gives additive fire, and 10 (OneMinusSrcAlpha) gives
         // alpha-blended smoke.
-        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", additive ? 1 : 10);
+        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", additive ? (int)UnityEngine.Rendering.BlendMode.One : (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
         if (m.HasProperty("_ZWrite")) m.SetInt("_ZWrite", 0);
         m.DisableKeyword("_ALPHATEST_ON");
         m.EnableKeyword("_ALPHABLEND_ON");

@@ -228,18 +228,18 @@ namespace IncreaseHardMod.Gear
             _righting = false;
 
             // The first pusher drives the cart.
-            var target = _grabbers[0];
-            if (target == null || target.playerAvatar == null) return;
-            var avatar = target.playerAvatar;
+            var driver = _grabbers[0];
+            if (driver == null || driver.playerAvatar == null) return;
+            var avatar = driver.playerAvatar;
 
             // Overrides are short-lived and must be reapplied every physics step while pushed.
             _pgo.OverrideMass(4f, 0.1f);
-            target.OverridePhysGrabForcesDisable(0.1f);
+            driver.OverridePhysGrabForcesDisable(0.1f);
 
-            var walkSpeed = 2.0f;
-            var runSpeed = 2.5f;
+            var walkDistance = 2.0f;
+            var runDistance = 2.5f;
             // Whether the driver moves along the cart's forward direction.
-            var driverVelocity = target.isLocal && PlayerController.instance != null && PlayerController.instance.rb != null
+            var driverVelocity = driver.isLocal && PlayerController.instance != null && PlayerController.instance.rb != null
                 ? PlayerController.instance.rb.linearVelocity
                 : avatar.rbVelocityRaw;
             // Only sprinting toward the cart's forward widens the follow distance to 3..4 m.
@@ -247,10 +247,10 @@ namespace IncreaseHardMod.Gear
             var avatarSpeed = avatar.isSprinting ? 7f : 5f;
             if (avatar.isSprinting && movingForward)
             {
-                walkSpeed = 3f;
-                runSpeed = 4f;
+                walkDistance = 3f;
+                runDistance = 4f;
             }
-            var walkForward = target.transform.forward;
+            var walkForward = driver.transform.forward;
             walkForward.y = 0f;
             // A grabber forward that is nearly vertical falls back to the avatar's facing.
             if (walkForward.sqrMagnitude < 0.01f) walkForward = avatar.transform.forward; // holding from beside the handle
@@ -258,7 +258,7 @@ namespace IncreaseHardMod.Gear
             var walkAlignment = Mathf.Clamp01(Vector3.Dot(_rb.linearVelocity, walkForward) / avatarSpeed);
             // Follow distance blends from walk to run as cart speed along the walk direction nears
             // the avatar's top speed.
-            var followDistance = Mathf.Lerp(walkSpeed, runSpeed, walkAlignment);
+            var followDistance = Mathf.Lerp(walkDistance, runDistance, walkAlignment);
             var targetPosition = avatar.transform.position + walkForward * followDistance;
             targetPosition.y = transform.position.y;
             // Beyond 1 m from target the pull is full strength; nearer, it scales down to stop

@@ -283,7 +283,7 @@ namespace IncreaseHardMod.Gear
             }
             // Destruction happens after the loop because destroying children while enumerating
             // go.transform would change the collection being walked.
-            foreach (var go2 in doomed) UnityEngine.Object.DestroyImmediate(go2);
+            foreach (var child in doomed) UnityEngine.Object.DestroyImmediate(child);
         }
 
         private static (Transform turret, Transform head) BuildModel(GameObject go, Material template, int layer)
@@ -321,7 +321,7 @@ namespace IncreaseHardMod.Gear
             Box(holder, "Control box", new Vector3(0.24f, 0.29f, 0.47f), new Vector3(0.17f, 0.14f, 0.15f), layer);
             Box(holder, "Arm", new Vector3(0f, 0.5f, 0.28f), new Vector3(0.26f, 0.5f, 0.24f), layer);
             Box(holder, "Gun head", new Vector3(0f, 0.83f, 0.62f), new Vector3(0.3f, 0.2f, 0.62f), layer);
-            Box(holder, "Fuel tanks", new Vector3(0f, 1f, 0.17f), new Vector3(StorageHeight, 0.26f, 0.3f), layer);
+            Box(holder, "Fuel tanks", new Vector3(0f, 1f, 0.17f), new Vector3(0.36f, 0.26f, 0.3f), layer);
 
             // pull the pivot down into the wheelbase so the cart rides/turns flat
             var com = new GameObject("Center of Mass").transform;
@@ -332,13 +332,13 @@ namespace IncreaseHardMod.Gear
 
             // Walls around the loot area.
             float wallY = BoxMount.y + 0.18f;
-            float zn = BoxMount.z;
+            float wallZ = BoxMount.z;
             // Side walls sit at ±0.335 and are 0.67 long, exactly twice StorageHalf, so the four
             // walls close around the scaled box footprint.
-            Box(holder, "Storage wall L", new Vector3(-StorageHalf, wallY, zn), new Vector3(0.03f, StorageHeight, 0.67f), layer);
-            Box(holder, "Storage wall R", new Vector3(StorageHalf, wallY, zn), new Vector3(0.03f, StorageHeight, 0.67f), layer);
-            Box(holder, "Storage wall back", new Vector3(0f, wallY, zn - StorageHalf), new Vector3(0.67f, StorageHeight, 0.03f), layer);
-            Box(holder, "Storage wall front", new Vector3(0f, wallY, zn + StorageHalf), new Vector3(0.67f, StorageHeight, 0.03f), layer);
+            Box(holder, "Storage wall L", new Vector3(-StorageHalf, wallY, wallZ), new Vector3(0.03f, StorageHeight, 0.67f), layer);
+            Box(holder, "Storage wall R", new Vector3(StorageHalf, wallY, wallZ), new Vector3(0.03f, StorageHeight, 0.67f), layer);
+            Box(holder, "Storage wall back", new Vector3(0f, wallY, wallZ - StorageHalf), new Vector3(0.67f, StorageHeight, 0.03f), layer);
+            Box(holder, "Storage wall front", new Vector3(0f, wallY, wallZ + StorageHalf), new Vector3(0.67f, StorageHeight, 0.03f), layer);
         }
 
         // The pullable red hand on the box's back wall.

@@ -85,15 +85,15 @@ namespace IncreaseHardMod.Gear
                 if (StatsManager.instance.itemDictionary.TryGetValue("Item Melee Sword", out Item swordBase) && swordBase?.prefab?.Prefab != null)
                 {
                     bool ru = Localization.GameLanguage.Russian;
-                    var ka = Clone(swordBase, "Item Melee Katana", ru ? "Катана" : "Katana",
+                    var katana = Clone(swordBase, "Item Melee Katana", ru ? "Катана" : "Katana",
                         swordBase.value.valueMin * 2.7f, swordBase.value.valueMax * 2.7f, new Color(0.62f, 0.45f, 0.24f),
                         ru ? $"Точный удар на {150} урона по монстрам. Узкая зона удара, пауза между взмахами и быстрый износ."
                            : $"A precise {150}-damage cut against monsters. Narrow strikes, recovery between swings and fast wear.",
                         _ => false, false);
                     // Item2 is the cloned prefab root and Item3 its ItemAttributes, following the
                     // tuple order Clone returns.
-                    Katana.Configure(ka.Item2);
-                    Register(ka.Item3, "Item Melee Katana");
+                    Katana.Configure(katana.root);
+                    Register(katana.attributes, "Item Melee Katana");
                 }
                 else Plugin.Log.LogWarning("[Gear] Vanilla sword not found; Katana disabled.");
             }

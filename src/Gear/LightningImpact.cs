@@ -293,12 +293,12 @@ namespace IncreaseHardMod.Gear
                 }
 
                 // Odd arcs are a wide, faint blue glow; the others are thin, bright cores.
-                bool bright = n % 2 == 1;
-                float width = (bright ? 0.11f : 0.022f) * (0.4f + 0.6f * k);
+                bool glow = n % 2 == 1;
+                float width = (glow ? 0.11f : 0.022f) * (0.4f + 0.6f * k);
                 arc.startWidth = width;
                 arc.endWidth = width * 0.5f;
-                Color color = bright ? Glow : Core;
-                color.a = (bright ? 0.38f : 1f) * k;
+                Color color = glow ? Glow : Core;
+                color.a = (glow ? 0.38f : 1f) * k;
                 arc.startColor = arc.endColor = color;
             }
 

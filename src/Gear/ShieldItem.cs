@@ -43,7 +43,7 @@ namespace IncreaseHardMod.Gear
             if (mode == ShieldMode.ProtectionOrb)
             {
                 // For the orb, the existing rate is multiplied by 1.5, not replaced.
-                Battery.batteryDrainRate *= 1.5f;
+                Battery.batteryDrainRate *= UtilityGearRules.ProtectionDrain;
             }
             else if (mode == ShieldMode.DefenceDrone)
             {
@@ -66,7 +66,7 @@ namespace IncreaseHardMod.Gear
                 _orb.batteryDrainRate = Battery.batteryDrainRate;
                 // Enlarges the orb's base radius by 25% once, after the drain rate has been copied
                 // to it.
-                _orb.orbRadiusOriginal *= 1.25f;
+                _orb.orbRadiusOriginal *= UtilityGearRules.OrbRadius;
             }
         }
 

@@ -86,10 +86,10 @@ internal static class Shock
             if (player != _controller) { _controller = player; _lastEnergy = player != null ? player.EnergyCurrent : 0f; }
             if (player == null) { return; }
             float energy = player.EnergyCurrent;
-            float drop = energy - _lastEnergy;
+            float gain = energy - _lastEnergy;
             // Only gains under 20 per frame are halved, so larger jumps such as refills pass
             // through; a gain of 4 becomes 2.
-            if (LocalShocked && drop > 0f && drop < 20f) { energy -= drop * StaminaFactor; player.EnergyCurrent = energy; }
+            if (LocalShocked && gain > 0f && gain < 20f) { energy -= gain * StaminaFactor; player.EnergyCurrent = energy; }
             // The baseline stores the reduced value, so the next frame measures only fresh regain.
             _lastEnergy = energy;
         }

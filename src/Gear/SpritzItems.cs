@@ -78,22 +78,22 @@ internal static class SpritzItems
                 }
                 ItemArt.LoadModel("spritz");
 
-                var item2 = UnityEngine.Object.Instantiate(donor);
-                item2.name = AssetName;
-                item2.itemName = "Spritz";
-                item2.itemNameLocalized = null;
-                item2.description = "Single-use tranquilizer injector. Stuns a monster or knocks out a player at close range. Consumed on use, even if you miss. Free to try in the shop.";
-                item2.value = UnityEngine.Object.Instantiate(donor.value);
-                item2.value.valueMin = item2.value.valueMax = PriceThousands * 1000f;
-                item2.maxAmount = 3;
-                item2.maxAmountInShop = 1;
-                item2.maxPurchase = false;
-                item2.minPlayerCount = 1;
+                var spritz = UnityEngine.Object.Instantiate(donor);
+                spritz.name = AssetName;
+                spritz.itemName = "Spritz";
+                spritz.itemNameLocalized = null;
+                spritz.description = "Single-use tranquilizer injector. Stuns a monster or knocks out a player at close range. Consumed on use, even if you miss. Free to try in the shop.";
+                spritz.value = UnityEngine.Object.Instantiate(donor.value);
+                spritz.value.valueMin = spritz.value.valueMax = PriceThousands * 1000f;
+                spritz.maxAmount = 3;
+                spritz.maxAmountInShop = 1;
+                spritz.maxPurchase = false;
+                spritz.minPlayerCount = 1;
 
                 instance = UnityEngine.Object.Instantiate(donor.prefab.Prefab, DroneItems.EnsureHolder().transform);
                 instance.name = AssetName;
                 var attributes = instance.GetComponent<ItemAttributes>();
-                attributes.item = item2;
+                attributes.item = spritz;
 
                 var gun = instance.GetComponent<ItemGun>();
                 if (gun == null || gun.bulletPrefab == null) throw new InvalidOperationException("Incomplete native tranq donor.");

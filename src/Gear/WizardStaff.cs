@@ -116,7 +116,7 @@ namespace IncreaseHardMod.Gear
                     if (share > 0 && player.playerHealth != null) player.playerHealth.HurtOther(share, path[i + 1], false);
                     // The shock is applied whenever a shock duration is configured,
                     // even when the player's damage share rounds to nothing.
-                    if (shock > 0f) ModNetwork.BroadcastPlayerStatus(player, 2, shock);
+                    if (shock > 0f) ModNetwork.BroadcastPlayerStatus(player, ModNetwork.StatusShocked, shock);
                 }
                 IncreaseHardMod.Plugin.Log.LogInfo($"[Staff] Bolt struck {hit.Count} player(s).");
             }
@@ -146,7 +146,7 @@ namespace IncreaseHardMod.Gear
                     // coincide, the zero vector can't be normalized, so the barrel direction is
                     // used instead.
                     targets[i].Health.Hurt(share, from.sqrMagnitude > 0.0001f ? from.normalized : forward);
-                    if (shock > 0f) ModNetwork.BroadcastEnemyStatus(targets[i], 3, shock);
+                    if (shock > 0f) ModNetwork.BroadcastEnemyStatus(targets[i], Shock.EnemyKind, shock);
                 }
             }
             else
@@ -232,16 +232,16 @@ namespace IncreaseHardMod.Gear
             if (list == null) return null;
             // Seeding best with the chain range means only candidates within range qualify. Each
             // closer one then tightens the limit, so the nearest unblocked player wins.
-            PlayerAvatar best = null; float best2 = chainRange;
+            PlayerAvatar best = null; float bestDistance = chainRange;
             foreach (var cand in list)
             {
                 if (cand == null || cand == shooter || cand.isDisabled || struck.Contains(cand)) continue;
                 Vector3 to = PlayerCenter(cand);
                 float d = Vector3.Distance(from, to);
-                if (d > best2) continue;
+                if (d > bestDistance) continue;
                 if (Physics.Linecast(from, to,
                         SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player"), QueryTriggerInteraction.Ignore)) continue;
-                best2 = d; best = cand;
+                bestDistance = d; best = cand;
             }
             return best;
         }
@@ -353,7 +353,7 @@ namespace IncreaseHardMod.Gear
                 // obstructions that are essentially AT the far end as the thing
                 // being hit rather than something in the way, or a ground
                 // strike that started at the earth blocks its own chain.
-                if (hit.distance >= len - StrikeJab) continue;
+                if (hit.distance >= len - 0.35f) continue;
                 return true;
             }
             return false;
@@ -420,7 +420,7 @@ namespace IncreaseHardMod.Gear
                 Vector3 a = s == 0 && _gun != null && _gun.gunMuzzle != null ? _gun.gunMuzzle.position : _points[s];
                 if (rejag) Jag(line, a, _points[s + 1], glow ? 0.075f : 0.06f);
                 // Brightens as it strikes, then dies — the fade is on the way out.
-                float w = (glow ? 0.15f : 0.03f) * (StrikeJab + (1f - StrikeJab) * f);
+                float w = (glow ? 0.15f : 0.03f) * (0.35f + (1f - 0.35f) * f);
                 line.startWidth = w; line.endWidth = w * 0.7f;
                 Color c = glow ? Glow : Core; c.a = (glow ? 0.45f : 1f) * f;
                 line.startColor = line.endColor = c;
@@ -432,12 +432,12 @@ namespace IncreaseHardMod.Gear
                 LineRenderer branch = _branches[i];
                 // Three forks belong to each segment, matching the allocation in EnsureVisuals.
                 // Each fork branches off that segment's core line.
-                int segment = i / 3;
+                int segment = i / BranchesPerSegment;
                 bool shown = live && segment < segments;
                 branch.enabled = shown && Random.value > 0.12f;    // an occasional dropout is the flicker
                 if (!shown) continue;
                 if (rejag) Fork(branch, _lines[segment * 2]);
-                float w = 0.02f * (StrikeJab + (1f - StrikeJab) * f);
+                float w = 0.02f * (0.35f + (1f - 0.35f) * f);
                 branch.startWidth = w; branch.endWidth = w * 0.25f;
                 Color c = Core; c.a = 0.75f * f;
                 branch.startColor = c; c.a = 0f; branch.endColor = c;
@@ -508,7 +508,7 @@ namespace IncreaseHardMod.Gear
         {
             // The pools only grow. A shorter later bolt leaves the extra objects in place, and
             // Update keeps them disabled.
-            while (_branches.Count < segments * 3)
+            while (_branches.Count < segments * BranchesPerSegment)
             {
                 GameObject o = new GameObject("IHM Staff Bolt Fork"); o.transform.SetParent(transform, false);
                 LineRenderer line = o.AddComponent<LineRenderer>();
