@@ -152,7 +152,7 @@ namespace IncreaseHardMod.Challenges
                 // The decision is made once, on the first active tick. Someone walking up later is
                 // never rooted, and someone who walks off is not released.
                 _rootDecided = true;
-                _rooted = Near(me, 6f);
+                _rooted = Near(me, ChallengeRules.RootRadius);
             }
             if (!_rooted || me == null || me.isDisabled)
                 return;
@@ -375,7 +375,7 @@ namespace IncreaseHardMod.Challenges
                 return false;
 
             var found = new List<EscortRoute.Point>();
-            if (!EscortRoute.Plan(start.position, points, 25f, 55f, 5f,
+            if (!EscortRoute.Plan(start.position, points, ChallengeRules.EscortMinPath, ChallengeRules.EscortMaxPath, ChallengeRules.EscortFollowRadius,
                 found, out Vector3 home, out int score))
                 return false;
 
@@ -471,7 +471,7 @@ namespace IncreaseHardMod.Challenges
             if (_phase != ChallengePhase.Ready)
                 return;
             PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
-            if (!Near(me, 2f))
+            if (!Near(me, ChallengeRules.StartRadius))
                 return;
             bool typing = ChatManager.instance != null && ChatManager.instance.chatActive;
             if (typing || Skills.SkillTreeScreen.IsOpen
@@ -515,7 +515,7 @@ namespace IncreaseHardMod.Challenges
                     _total = 1;
                     break;
                 case ChallengeKind.Waves:
-                    _total = 3;
+                    _total = ChallengeRules.WaveCount;
                     _nextWaveAt = Time.time + 3f;
                     _waveEnemies.Clear();
                     _waveDead.Clear();
@@ -554,7 +554,7 @@ namespace IncreaseHardMod.Challenges
             }
             // Fewer than five mushrooms, or a flag whose base could not be planned (stage -1),
             // turns into a 40 second vigil. The flag stage is reset so clients do not see -1.
-            if (_kind == ChallengeKind.Mushrooms && _props.Count < 5
+            if (_kind == ChallengeKind.Mushrooms && _props.Count < ChallengeRules.MushroomMinCount
                 || _kind == ChallengeKind.Flag && _flagStage < 0)
             {
                 _kind = ChallengeKind.Vigil;
@@ -576,7 +576,7 @@ namespace IncreaseHardMod.Challenges
             // Targets and crates need at least six props. With fewer, it becomes a cull sized by
             // the living players.
             if ((_kind == ChallengeKind.Targets || _kind == ChallengeKind.Smash)
-                && _props.Count < 6)
+                && _props.Count < ChallengeRules.MinProps)
             {
                 _kind = ChallengeKind.Cull;
                 _props.Clear();
@@ -601,7 +601,7 @@ namespace IncreaseHardMod.Challenges
             int mask = SemiFunc.LayerMaskGetVisionObstruct();
             List<Vector3> eyes = new List<Vector3> { _shrine + Vector3.up * 1.4f };
             foreach (PlayerAvatar p in Living())
-                if (Near(p, 6f))
+                if (Near(p, ChallengeRules.RootRadius))
                     eyes.Add(p.transform.position + Vector3.up * 1.5f);
 
             // With at most 240 random tries, a cramped room can end with fewer props than asked,
@@ -715,7 +715,7 @@ namespace IncreaseHardMod.Challenges
                         && col.gameObject.activeInHierarchy;
                     Rigidbody body = col.attachedRigidbody;
                     bool thrown = body != null && body.GetComponentInParent<PhysGrabObject>() != null
-                        && body.linearVelocity.magnitude >= 4f;
+                        && body.linearVelocity.magnitude >= ChallengeRules.CrateImpactSpeed;
                     // A plain OR is used; both checks are cheap and have no side effects.
                     if (swung | thrown)
                     {
@@ -783,7 +783,7 @@ namespace IncreaseHardMod.Challenges
         {
             bool escorted = false;
             // Past the last point, the default escort radius of 5 m applies.
-            float radius = _pathIndex < _pathRadius.Count ? _pathRadius[_pathIndex] : 5f;
+            float radius = _pathIndex < _pathRadius.Count ? _pathRadius[_pathIndex] : ChallengeRules.EscortFollowRadius;
             foreach (PlayerAvatar p in Living())
                 if ((p.transform.position + Vector3.up * 0.6f - _wisp).sqrMagnitude <= radius * radius)
                 {
@@ -800,10 +800,10 @@ namespace IncreaseHardMod.Challenges
             }
             if (!escorted)
                 return;
-            _wisp = Vector3.MoveTowards(_wisp, _path[_pathIndex], 2.4f * Time.deltaTime);
+            _wisp = Vector3.MoveTowards(_wisp, _path[_pathIndex], ChallengeRules.EscortSpeed * Time.deltaTime);
             // A point counts as reached within 0.7 m. The wisp moves at 2.4 m/s only while someone
             // is in range.
-            if ((_wisp - _path[_pathIndex]).sqrMagnitude < 0.7f * 0.7f)
+            if ((_wisp - _path[_pathIndex]).sqrMagnitude < ChallengeRules.EscortArriveRadius * ChallengeRules.EscortArriveRadius)
                 _pathIndex++;
         }
 
@@ -819,12 +819,12 @@ namespace IncreaseHardMod.Challenges
             float heading = Random.Range(0f, 360f);
             Vector3 eye = shrine + Vector3.up * 1.6f;
 
-            foreach (float gap in new[] { 1.7f, 1.38f })
+            foreach (float gap in new[] { ChallengeRules.MushroomSpacing, 1.38f })
                 for (int attempt = 0; attempt < 16; attempt++)
                 {
                     _mushroomLayout.Clear();
                     Quaternion along = Quaternion.Euler(0f, heading + attempt * 22.5f, 0f);
-                    for (int k = 0; k < 7; k++)
+                    for (int k = 0; k < ChallengeRules.MushroomCount; k++)
                     {
                         // The first three spots (k = 0..2) form a front row at across -1, 0, +1
                         // gaps. The next four (k = 3..6) form a back row at -1.5, -0.5, +0.5, +1.5
@@ -851,7 +851,7 @@ namespace IncreaseHardMod.Challenges
                     }
                     // A partial row is discarded; the next heading or the tighter gap starts from
                     // an empty layout.
-                    if (_mushroomLayout.Count == 7)
+                    if (_mushroomLayout.Count == ChallengeRules.MushroomCount)
                         return true;
                 }
             // On failure the layout is left empty. Place checks for that to fall back to Vigil.
@@ -871,11 +871,11 @@ namespace IncreaseHardMod.Challenges
 
         private static void StartMushrooms()
         {
-            _total = 3;
+            _total = ChallengeRules.MushroomRounds;
             _step = _mistakes = 0;
             _seq.Clear();
             _occupiedMushrooms = 0;
-            if (_props.Count < 5)
+            if (_props.Count < ChallengeRules.MushroomMinCount)
                 return;
             // The first round's length comes from the rules. Each won round adds one mushroom.
             for (int k = 0; k < ChallengeRules.MushroomLength(1); k++)
@@ -990,7 +990,7 @@ namespace IncreaseHardMod.Challenges
                 _mistakes++;
                 // The third mistake loses; the earlier ones replay the sequence from its first
                 // step.
-                if (_mistakes >= 3)
+                if (_mistakes >= ChallengeRules.MushroomMistakes)
                 {
                     Finish(false, "mistakes");
                     return;
@@ -1067,7 +1067,7 @@ namespace IncreaseHardMod.Challenges
                     walked += Vector3.Distance(scratch.corners[i - 1], scratch.corners[i]);
                 // The distance is along the path corners, not in a straight line. Example: corners
                 // 10 m and 15 m apart give 25 m, which is accepted.
-                if (walked < 22f || walked > 50f)
+                if (walked < ChallengeRules.FlagMinPath || walked > ChallengeRules.FlagMaxPath)
                     continue;
                 _home = floor.position;
                 return true;
@@ -1125,7 +1125,7 @@ namespace IncreaseHardMod.Challenges
                 {
                     foreach (PlayerAvatar p in Living())
                         if ((p.transform.position + Vector3.up * 0.9f - _wisp).sqrMagnitude
-                            <= 1.4f * 1.4f)
+                            <= ChallengeRules.FlagPickupRadius * ChallengeRules.FlagPickupRadius)
                         {
                             _carrier = p;
                             _carrierView = p.photonView != null ? p.photonView.ViewID : 0;
@@ -1153,7 +1153,7 @@ namespace IncreaseHardMod.Challenges
                 Vector3 delta = _carrier.transform.position - _home;
                 // The flag is planted within 2.5 m across and 2 m in height of the base.
                 if (Mathf.Abs(delta.y) < 2f && delta.x * delta.x + delta.z * delta.z
-                    <= 2.5f * 2.5f)
+                    <= ChallengeRules.FlagBaseRadius * ChallengeRules.FlagBaseRadius)
                 {
                     // The flag is planted: the second stage counts from that moment.
                     _flagStage = 2;
@@ -1177,17 +1177,17 @@ namespace IncreaseHardMod.Challenges
             float held = now - _startedAt;
             _progress = Mathf.FloorToInt(held);       // whole seconds held
 
-            if (held >= 120f)
+            if (held >= ChallengeRules.FlagDefendSeconds)
             {
                 Finish(true, "held");
                 return;
             }
             if (now >= _nextFlagWave)
             {
-                _nextFlagWave = now + 30f;
+                _nextFlagWave = now + ChallengeRules.FlagWaveEvery;
                 // Wave size grows with the time held: 1 at 0 s, 2 from 30 s, 3 from 60 s and
                 // later.
-                SpawnWave(Mathf.Min(3, 1 + Mathf.FloorToInt(held / 30f)), _home);
+                SpawnWave(Mathf.Min(3, 1 + Mathf.FloorToInt(held / ChallengeRules.FlagWaveEvery)), _home);
             }
             if (now >= _nextLure)
             {
@@ -1227,7 +1227,7 @@ namespace IncreaseHardMod.Challenges
         private static float RemainingNow(float now)
         {
             return _kind == ChallengeKind.Flag && _flagStage == 2
-                ? Mathf.Max(0f, 120f - (now - _startedAt))
+                ? Mathf.Max(0f, ChallengeRules.FlagDefendSeconds - (now - _startedAt))
                 : ChallengeRules.Remaining(_startedAt, now, _kind);
         }
 
@@ -1409,10 +1409,8 @@ namespace IncreaseHardMod.Challenges
                 || !(d[1] is float[] sh) || sh.Length != 4
                 || !(d[2] is int[] ints) || ints.Length != 7)
                 return;
-            object leftRaw = d[3];
-            if (!(leftRaw is float))
+            if (!(d[3] is float left))
                 return;
-            float left = (float)leftRaw;
             if (!(d[4] is float[] wp) || wp.Length != 6
                 || !(d[5] is float[] p) || !(d[6] is byte[] f)
                 || p.Length != f.Length * 4 || f.Length > 20
@@ -1438,7 +1436,7 @@ namespace IncreaseHardMod.Challenges
                     return;
             // ints[0] < 11 bounds the cast to ChallengeKind, ints[1] <= 3 the phase, ints[5] <= 4
             // the reward; all are cast without further checks below.
-            if (!NetworkPayload.Finite(left) || ints[0] < 0 || ints[0] >= 11
+            if (!NetworkPayload.Finite(left) || ints[0] < 0 || ints[0] >= ChallengeRules.KindCount
                 || ints[1] < 0 || ints[1] > 3 || ints[5] < 0 || ints[5] > 4)
                 return;
 
@@ -1589,7 +1587,7 @@ namespace IncreaseHardMod.Challenges
             {
                 if (_ringVisual == null)
                     _ringVisual = FloorRingVisual.Create(_shrine,
-                        _kind == ChallengeKind.Vigil ? 4f : 3f,
+                        _kind == ChallengeKind.Vigil ? ChallengeRules.VigilRadius : ChallengeRules.OfferingRadius,
                         _kind == ChallengeKind.Vigil ? ChallengeProps.Wisp : ChallengeProps.Gold);
             }
             else if (_ringVisual != null)
@@ -1657,7 +1655,7 @@ namespace IncreaseHardMod.Challenges
             {
                 if (_baseVisual == null)
                 {
-                    _baseVisual = FloorRingVisual.Create(_home, 2.5f,
+                    _baseVisual = FloorRingVisual.Create(_home, ChallengeRules.FlagBaseRadius,
                         ChallengeProps.Hunt);
                     ChallengeProps.MapDot(_baseVisual.gameObject, ChallengeProps.Hunt);
                 }
@@ -1711,7 +1709,7 @@ namespace IncreaseHardMod.Challenges
                 : (Russian ? "ШАГ " : "STEP ") + (_step + 1) + "/" + _seq.Count;
             return status + "  " + state + "  "
                 + (Russian ? "ОШИБКИ" : "MISSES") + " " + _mistakes + "/"
-                + 3;
+                + ChallengeRules.MushroomMistakes;
         }
 
         /// <summary>Light the cap of the slot being shown, off again once all have
@@ -1862,7 +1860,7 @@ namespace IncreaseHardMod.Challenges
         private static string ShrineLabel()
         {
             string name = ChallengeRules.Name(_kind, Russian).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
-            if (!Near(SemiFunc.PlayerAvatarLocal(), 3.5f))
+            if (!Near(SemiFunc.PlayerAvatarLocal(), ChallengeRules.PromptRadius))
                 return name;
             string key;
             try { key = SemiFunc.InputDisplayReplaceTags("[interact]", "", ""); }
@@ -1986,7 +1984,7 @@ namespace IncreaseHardMod.Challenges
                     Finish(true, "waves");
                     return;
                 }
-                _nextWaveAt = now + 5f;
+                _nextWaveAt = now + ChallengeRules.WaveBreak;
                 Broadcast(true);
                 return;
             }
@@ -2004,7 +2002,7 @@ namespace IncreaseHardMod.Challenges
                     Finish(true, "waves");
                     return;
                 }
-                _nextWaveAt = now + 5f;
+                _nextWaveAt = now + ChallengeRules.WaveBreak;
             }
         }
 
@@ -2159,7 +2157,7 @@ namespace IncreaseHardMod.Challenges
         {
             bool anyHere = false;
             foreach (PlayerAvatar p in Living())
-                if (Near(p, 4f))
+                if (Near(p, ChallengeRules.VigilRadius))
                 {
                     anyHere = true;
                     break;
@@ -2198,7 +2196,7 @@ namespace IncreaseHardMod.Challenges
             }
             foreach (LevelPoint p in order)
             {
-                if (_props.Count >= 8)
+                if (_props.Count >= ChallengeRules.SparkCount)
                     break;
                 if (p == null || p.Truck || p.inStartRoom)
                     continue;
@@ -2206,7 +2204,7 @@ namespace IncreaseHardMod.Challenges
                     continue;
                 Vector3 at = p.transform.position + Vector3.up * 1.1f;
                 float d = Vector3.Distance(at, _shrine);
-                if (d < 8f || d > 45f)
+                if (d < ChallengeRules.SparkMinDistance || d > ChallengeRules.SparkMaxDistance)
                     continue;
                 bool apart = true;
                 foreach (Vector4 q in _props)
@@ -2226,7 +2224,7 @@ namespace IncreaseHardMod.Challenges
         private static void ScanSparks()
         {
             List<PlayerAvatar> living = Living();
-            float grabSquared = 1.4f * 1.4f;
+            float grabSquared = ChallengeRules.SparkRadius * ChallengeRules.SparkRadius;
             for (int i = 0; i < _props.Count; i++)
             {
                 if (_propDone[i])
@@ -2257,7 +2255,7 @@ namespace IncreaseHardMod.Challenges
         private static void ScanOffering()
         {
             float worth = 0f;
-            float radiusSquared = 3f * 3f;
+            float radiusSquared = ChallengeRules.OfferingRadius * ChallengeRules.OfferingRadius;
             foreach (ValuableObject valuable in
                 Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
             {
@@ -2353,7 +2351,7 @@ namespace IncreaseHardMod.Challenges
                     if (along < 0f || along > length + 0.5f)
                         continue;
                     if ((ray.GetPoint(along) - at).sqrMagnitude
-                        <= 0.45f * 0.45f)
+                        <= ChallengeRules.TargetHitRadius * ChallengeRules.TargetHitRadius)
                         BreakProp(i);
                 }
                 else
@@ -2361,7 +2359,7 @@ namespace IncreaseHardMod.Challenges
                     // Exact hit instead of a fixed-length segment that could pass just
                     // short of a wall's face when fired from behind it.
                     if (PingTargets.RayBox(ray, new Vector3(p.x, p.y, p.z), p.w,
-                        CrateVisual.Size + Vector3.one * ScanInterval, length + 0.5f, out _))
+                        CrateVisual.Size + Vector3.one * 0.1f, length + 0.5f, out _))
                         BreakProp(i);
                 }
             }

@@ -41,7 +41,7 @@ namespace IncreaseHardMod.Challenges
         public const float FlagMinPath = 22f, FlagMaxPath = 50f;
 
         public static ChallengeKind Kind(double roll) =>
-            (ChallengeKind)(byte)Math.Min(MaxProps, (int)(Clamp01(roll) * KindCount)); // a shrine challenge
+            (ChallengeKind)(byte)Math.Min(KindCount - 1, (int)(Clamp01(roll) * KindCount)); // a shrine challenge
 
         public static float Seconds(ChallengeKind kind) => kind switch
         {
@@ -50,8 +50,8 @@ namespace IncreaseHardMod.Challenges
             ChallengeKind.Hunt => 150f,
             ChallengeKind.Cull => 150f,
             ChallengeKind.Waves => 240f,
-            ChallengeKind.Vigil => FlagDefendSeconds,
-            ChallengeKind.Sparks => FlagDefendSeconds,
+            ChallengeKind.Vigil => 120f,
+            ChallengeKind.Sparks => 120f,
             ChallengeKind.Offering => 180f,
             ChallengeKind.Mushrooms => 150f,
             ChallengeKind.Flag => 150f,
@@ -130,7 +130,7 @@ namespace IncreaseHardMod.Challenges
                 return expected;
             // Otherwise the lowest newly pressed index among the first seven is reported as the
             // wrong one.
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < MushroomCount; i++)
                 if ((pressed & (1 << i)) != 0)
                     return i;
             return -1;

@@ -114,8 +114,8 @@ internal static class ChallengeTex
             // Stretching u and squashing v draws the noise out into horizontal streaks.
             var plate = TileStretched(u, v, 6f * 4f, 6f * 0.25f, 2, 6);
             var bloom = Mathf.Clamp01((Tile(u, v, 5f, 3, 7) - 0.55f) * 4f);
-            var copper = Mathf.Lerp(0.5f, 0.75f, plate);
-            return Color.Lerp(new Color(copper, copper, copper * 1.03f), new Color(0.45f, 0.28f, 0.16f), bloom * 0.6f);
+            var grey = Mathf.Lerp(0.5f, 0.75f, plate);
+            return Color.Lerp(new Color(grey, grey, grey * 1.03f), new Color(0.45f, 0.28f, 0.16f), bloom * 0.6f);
         });
 
     /// <summary>A weathered target face: alternating red and cream rings inside a brown rim.</summary>
@@ -129,8 +129,8 @@ internal static class ChallengeTex
             var r = Mathf.Sqrt(dx * dx + dy * dy) * 2f;
             var red = new Color(0.72f, 0.12f, 0.1f);
             var cream = new Color(0.88f, 0.84f, 0.74f);
-            var ivory = new Color(0.5f, 0.36f, 0.22f);
-            var band = r < 0.16f ? red : r < 0.34f ? cream : r < 0.52f ? red : r < 0.72f ? cream : r < 0.9f ? red : ivory;
+            var rim = new Color(0.5f, 0.36f, 0.22f);
+            var band = r < 0.16f ? red : r < 0.34f ? cream : r < 0.52f ? red : r < 0.72f ? cream : r < 0.9f ? red : rim;
             var weather = Tile(u, v, 10f, 3, 8);
             // Only noise above 0.6 darkens the face, reaching 55% brightness at about 0.93.
             return Color.Lerp(band, band * 0.55f, Mathf.Clamp01((weather - 0.6f) * 3f));

@@ -58,7 +58,7 @@ namespace IncreaseHardMod.Challenges
             visual._body = new GameObject("Body").transform;
             visual._body.SetParent(go.transform, false);
 
-            const float height = 0.55f, radius = 0.5f;
+            const float height = ChallengeRules.MushroomCapHeight, radius = ChallengeRules.MushroomCapRadius;
             // Chunky toadstool: crystal stem, wide crystal cap and pillow spots.
             ChallengeProps.Part(visual._body, "Stem", ChallengeProps.Mesh("MushroomStem", m => m
                 .Crystal(ProcMesh.TRS(new Vector3(0, height * 0.5f, 0), Vector3.zero, new Vector3(0.30f, height, 0.30f)), sides: 10, bodyBottom: -0.5f, bodyTop: 0.5f)

@@ -96,26 +96,26 @@ internal static class EscortRoute
         for (var i = 1; i < fine.Count; i++)
             cumulative[i] = cumulative[i - 1] + Vector3.Distance(fine[i - 1], fine[i]);
 
-        int first = 0;
+        int score = 0;
         route.Add(new Point(Hover(fine[0]), followRadius));
-        var i0 = 0;
-        while (i0 < fine.Count - 1)
+        var at = 0;
+        while (at < fine.Count - 1)
         {
             var best = -1;
-            // Scans from the farthest point (up to 40 ahead) back toward i0, so the longest valid
+            // Scans from the farthest point (up to 40 ahead) back toward fine[at], so the longest valid
             // crossing wins. A crossing must skip at least three fine points.
-            for (var j = Mathf.Min(fine.Count - 1, i0 + 40); j > i0 + 2; j--)
+            for (var j = Mathf.Min(fine.Count - 1, at + 40); j > at + 2; j--)
             {
-                var span = Flat(fine[j] - fine[i0]).magnitude;
+                var span = Flat(fine[j] - fine[at]).magnitude;
                 // Worth nothing once the walk is barely longer than the straight line.
                 if (span > MaxCross)
                     continue;
                 // A shortcut is taken only where the walk is much longer than the straight line.
                 // For a 4 m span the path between the two points must be at least 4 * 2.2 + 2 =
                 // 10.8 m.
-                if (cumulative[j] - cumulative[i0] < span * MaxDrop + 2f)
+                if (cumulative[j] - cumulative[at] < span * 2.2f + 2f)
                     continue;
-                if (!Cross(fine[i0], fine[j], out var wisp))
+                if (!Cross(fine[at], fine[j], out var wisp))
                     continue;
                 best = j;
                 foreach (var point in wisp)
@@ -125,20 +125,20 @@ internal static class EscortRoute
             if (best >= 0)
             {
                 // A crossing scores 3, ahead of any single climb or low-ceiling step.
-                first += 3;
-                i0 = best;
+                score += 3;
+                at = best;
                 continue;
             }
-            i0++;
-            var prev = fine[i0 - 1];
-            var cur = fine[i0];
+            at++;
+            var prev = fine[at - 1];
+            var cur = fine[at];
             if (Mathf.Abs(cur.y - prev.y) > 0.45f)
-                first++;
+                score++;
             if (Headroom(cur) < Stand)
-                first++;
+                score++;
             route.Add(new Point(Hover(cur), followRadius));
         }
-        return first;
+        return score;
     }
 
     // Wisp points across a short hole, each seated on the floor with at most a small climb and

@@ -65,7 +65,7 @@ internal sealed class ShrineVisual : MonoBehaviour
         }), gold);
 
         // The gem: a bright gold core inside a translucent amber shell, lit by its own lamp.
-        var aurora = ChallengeProps.Glass(new(1f, 0.72f, 0.28f, 0.5f), new(0.45f, 0.28f, 0.06f));
+        var shell = ChallengeProps.Glass(new(1f, 0.72f, 0.28f, 0.5f), new(0.45f, 0.28f, 0.06f));
         _gem = new GameObject("Gem").transform;
         _gem.SetParent(transform, false);
         _gem.localPosition = new(0f, 1.25f, 0f);
@@ -73,7 +73,7 @@ internal sealed class ShrineVisual : MonoBehaviour
             .Crystal(ProcMesh.TRS(Vector3.zero, Vector3.zero, new(0.08f, 0.20f, 0.08f)), 6, -0.3f, 0.22f)),
             ChallengeProps.Mat(ChallengeProps.Gold, 1.1f, 0.6f, 0.2f));
         ChallengeProps.Part(_gem, "Shell", ChallengeProps.Mesh("ShrineShell", m => m
-            .Crystal(ProcMesh.TRS(Vector3.zero, Vector3.zero, new(0.20f, 0.36f, 0.20f)), 6, -0.3f, 0.22f)), aurora);
+            .Crystal(ProcMesh.TRS(Vector3.zero, Vector3.zero, new(0.20f, 0.36f, 0.20f)), 6, -0.3f, 0.22f)), shell);
         _light = ChallengeProps.Lamp(transform, new(0f, 1.25f, 0f), ChallengeProps.Gold, 3.5f, 1f);
 
         // Dust motes rising from the steps and the gem, and the text.
