@@ -130,7 +130,7 @@ namespace IncreaseHardMod.Courier
                         continue;
                     float dx = at.x - origin.x;
                     float dz = at.z - origin.z;
-                    if (dx * dx + dz * dz > 16f * 16f)
+                    if (dx * dx + dz * dz > CourierRules.DangerRadius * CourierRules.DangerRadius)
                         continue;
                     found = true;
                     // While suppressed, an enemy is not added to the set. It can still chime
@@ -200,28 +200,28 @@ namespace IncreaseHardMod.Courier
             _mark.SetTriangles(triangles, 0);
             _mark.RecalculateBounds();
 
-            var hv = new List<Vector3> { Vector3.zero };
+            var haloVertices = new List<Vector3> { Vector3.zero };
             // The centre is opaque white and the rim alpha is 0, so the additive halo fades out
             // toward its 0.62 radius.
-            var hc = new List<Color> { Color.white };
-            var ht = new List<int>();
-            const int hstep = 24;
-            for (int i = 0; i < hstep; i++)
+            var haloColors = new List<Color> { Color.white };
+            var haloTriangles = new List<int>();
+            const int haloSteps = 24;
+            for (int i = 0; i < haloSteps; i++)
             {
-                float a = i * Mathf.PI * 2f / hstep;
-                hv.Add(new Vector3(Mathf.Cos(a) * 0.62f, Mathf.Sin(a) * 0.62f));
-                hc.Add(new Color(1f, 1f, 1f, 0f));
+                float a = i * Mathf.PI * 2f / haloSteps;
+                haloVertices.Add(new Vector3(Mathf.Cos(a) * 0.62f, Mathf.Sin(a) * 0.62f));
+                haloColors.Add(new Color(1f, 1f, 1f, 0f));
             }
-            for (int i = 0; i < hstep; i++)
+            for (int i = 0; i < haloSteps; i++)
             {
                 int a = 1 + i;
-                int b = 1 + (i + 1) % hstep;
-                ht.AddRange(new[] { 0, a, b, 0, b, a });
+                int b = 1 + (i + 1) % haloSteps;
+                haloTriangles.AddRange(new[] { 0, a, b, 0, b, a });
             }
             _halo = new Mesh { name = "IHM courier danger halo", hideFlags = HideFlags.HideAndDontSave };
-            _halo.SetVertices(hv);
-            _halo.SetColors(hc);
-            _halo.SetTriangles(ht, 0);
+            _halo.SetVertices(haloVertices);
+            _halo.SetColors(haloColors);
+            _halo.SetTriangles(haloTriangles, 0);
             _halo.RecalculateBounds();
 
             _alarm = new Sound();

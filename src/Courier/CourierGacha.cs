@@ -55,8 +55,8 @@ namespace IncreaseHardMod.Courier
             {
                 ModConfig.CourierOwned.Value = Owned | (1 << animal);
                 // Новое существо сразу становится текущим видом курьера.
-                CourierRules.UnpackLook(CourierLook.Local, out _, out int h, out int a, out int c);
-                CourierLook.Local = CourierRules.PackLook(animal, h, a, c);
+                CourierRules.UnpackLook(CourierLook.Local, out _, out int main, out int second, out int accent);
+                CourierLook.Local = CourierRules.PackLook(animal, main, second, accent);
             }
             else
             {
@@ -81,12 +81,12 @@ namespace IncreaseHardMod.Courier
         {
             if (!HasCourier) return -1;
             int packed = CourierLook.Local;
-            CourierRules.UnpackLook(packed, out int animal, out int h, out int a, out int color);
+            CourierRules.UnpackLook(packed, out int animal, out int main, out int second, out int accent);
             if (Owns(animal)) return packed;
             for (int i = 0; i < CourierLook.Keys.Length; i++)
             {
                 if (!Owns(i)) continue;
-                CourierLook.Local = CourierRules.PackLook(i, h, a, color);
+                CourierLook.Local = CourierRules.PackLook(i, main, second, accent);
                 return CourierLook.Local;
             }
             return -1;

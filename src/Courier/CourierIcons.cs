@@ -57,9 +57,9 @@ namespace IncreaseHardMod.Courier
                     bool stand = Box(u, v, -0.85f, 0.62f, -0.68f, 0.95f) ||
                                  Box(u, v, 0.68f, 0.62f, 0.85f, 0.95f) ||
                                  Box(u, v, -0.85f, 0.82f, 0.85f, 0.95f);
-                    bool carcass = Box(u, v, -0.12f, 0.02f, 0.12f, 0.45f);
-                    bool pot = Tri(u, v, -0.42f, 0.4f, 0.42f, 0.4f, 0f, 0.74f);
-                    return stand || carcass || pot;
+                    bool shaft = Box(u, v, -0.12f, 0.02f, 0.12f, 0.45f);
+                    bool head = Tri(u, v, -0.42f, 0.4f, 0.42f, 0.4f, 0f, 0.74f);
+                    return stand || shaft || head;
                 }, 128);
             }
         }

@@ -50,7 +50,7 @@ namespace IncreaseHardMod.Courier
         /// Slot 31 is labelled as the natural colour. Other slots are clamped into the swatch list.
         /// </summary>
         internal static string SwatchName(int slot) =>
-            slot == 31
+            slot == CourierRules.DefaultSwatch
                 ? (Localization.GameLanguage.Russian ? "Родной" : "Natural")
                 : (Localization.GameLanguage.Russian ? SwatchRu : SwatchEn)[
                     Mathf.Clamp(slot, 0, Swatches.Length - 1)];

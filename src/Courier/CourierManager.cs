@@ -307,7 +307,7 @@ internal sealed class CourierManager : MonoBehaviour
             var said = sim.Tick(dt, point);
             if (said.HasValue)
             {
-                Notify(sim.Actor, said.Value.Item1, said.Value.Item2);
+                Notify(sim.Actor, said.Value.notice, said.Value.arg);
             }
         }
 
@@ -626,7 +626,7 @@ internal sealed class CourierManager : MonoBehaviour
 
         // Routes longer than 512 corners are not sent at all, so the receiver's size check never
         // has to reject a well-formed route.
-        if (!PhotonNetwork.InRoom || route.Length > 512)
+        if (!PhotonNetwork.InRoom || route.Length > CourierHeadRoute.MaxCorners)
         {
             return;
         }
@@ -764,7 +764,7 @@ internal sealed class CourierManager : MonoBehaviour
             ShowNotice(actor, (CourierNotice)notice, arg);
         }
         else if (kind == 2 && data.Length == 3 && data[1] is int headView && data[2] is float[] flat
-          && flat.Length is >= 3 and <= 1536 && flat.Length % 3 == 0 && InWorld())
+          && flat.Length is >= 3 and <= CourierHeadRoute.MaxCorners * 3 && flat.Length % 3 == 0 && InWorld())
         {
             // The route to a teammate's head, from the host that found it.
             if (!SemiFunc.RunIsLevel())

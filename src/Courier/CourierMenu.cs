@@ -262,7 +262,7 @@ internal sealed class CourierMenu
     {
         var camera = Patches.Effects.PingController.ActiveCamera();
         if (camera == null) return null;
-        if (!Patches.Effects.PingController.TryAim(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f)), 8f, out var hit)) return null;
+        if (!Patches.Effects.PingController.TryAim(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f)), CourierRules.ChargeTargetRange, out var hit)) return null;
         var item = hit.collider.GetComponentInParent<PhysGrabObject>();
         return item != null && !item.grabbed ? item : null;
     }
@@ -418,7 +418,7 @@ internal sealed class CourierMenu
     private List<Entry> BackpackPage(CourierManager m)
     {
         var rows = new List<Entry>();
-        var info = m.Infos.TryGetValue(CourierManager.LocalActor, out var i) ? i : default;
+        var info = m.Infos.TryGetValue(CourierManager.LocalActor, out var found) ? found : default;
         bool level = SemiFunc.RunIsLevel();
         var held = Held();
         string[] stash = info.Stash ?? new string[0];
@@ -435,14 +435,14 @@ internal sealed class CourierMenu
             Pick = () => m.Request(CourierManager.Op.Stash, held.photonView.ViewID, 0)
         });
 
-        for (int i2 = 0; i2 < stash.Length; i2++)
+        for (int i = 0; i < stash.Length; i++)
         {
             // A copy of the index is made so each lambda keeps its own slot number and not the
             // final value of the loop.
-            int index = i2;
+            int index = i;
             rows.Add(new Entry
             {
-                Text = CourierManager.L("TAKE OUT: ", "ДОСТАТЬ: ") + stash[i2].ToUpperInvariant(),
+                Text = CourierManager.L("TAKE OUT: ", "ДОСТАТЬ: ") + stash[i].ToUpperInvariant(),
                 Pick = () => m.Request(CourierManager.Op.Unstash, index, 0)
             });
         }
@@ -555,7 +555,7 @@ internal sealed class CourierMenu
         // show 60%, 20% and 20%, and the rounded figures need not add up to 100.
         foreach (int w in CourierRules.GachaWeights) total += w;
         // The loop assumes exactly 16 weights, one per animal.
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < CourierRules.Animals; i++)
         {
             int chance = Mathf.RoundToInt(100f * CourierRules.GachaWeights[i] / total);
             bool owned = CourierGacha.Owns(i);
@@ -604,9 +604,9 @@ internal sealed class CourierMenu
 
     private static int NextOwned(int animal, int step)
     {
-        for (int i = 1; i <= 16; i++)
+        for (int i = 1; i <= CourierRules.Animals; i++)
         {
-            int next = ((animal + step * i) % 16 + 16) % 16;
+            int next = ((animal + step * i) % CourierRules.Animals + CourierRules.Animals) % CourierRules.Animals;
             if (CourierGacha.Owns(next)) return next;
         }
         return animal;

@@ -134,7 +134,7 @@ namespace IncreaseHardMod.Courier
         {
             // Each level cuts 10 s from 45, floored at 10: level 3 gives 15 and level 4 or more
             // gives 10.
-            return Math.Max(RecoveryPerLevel, RespawnSeconds - RecoveryPerLevel * Math.Max(0, recoveryLevel));
+            return Math.Max(10f, RespawnSeconds - RecoveryPerLevel * Math.Max(0, recoveryLevel));
         }
 
         public static float FindChance(int luckLevel)
@@ -151,13 +151,13 @@ namespace IncreaseHardMod.Courier
         public static float Health(int healthLevel)
         {
             // Health is capped at 200, reached at level 5.
-            return MaxHealth * Math.Min(2f, 1f + 0.2f * Math.Max(0, healthLevel));
+            return MaxHealth * Math.Min(2f, 1f + HealthPerLevel * Math.Max(0, healthLevel));
         }
 
         public static float Aggression(int lowProfileLevel)
         {
             // Aggression is floored at 0.2, reached at level 4.
-            return Math.Max(0.2f, 1f - 0.2f * Math.Max(0, lowProfileLevel));
+            return Math.Max(0.2f, 1f - AggressionPerLevel * Math.Max(0, lowProfileLevel));
         }
 
         public static int Slots(int backpackLevel)

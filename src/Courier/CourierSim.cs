@@ -36,7 +36,7 @@ internal sealed class CourierSim {
     internal PlayerAvatar Owner;
     internal Vector3 Pos;
     internal float Yaw;
-    internal float Hp = 100f;
+    internal float Hp = CourierRules.MaxHealth;
     internal bool Down;
     internal bool Flying;
     internal float DownUntil;
@@ -373,8 +373,8 @@ internal sealed class CourierSim {
         if (Time.time < DashReadyAt) {
             return CourierReason.Cooldown;
         }
-        DashUntil = Time.time + 6f;
-        DashReadyAt = Time.time + 30f;
+        DashUntil = Time.time + CourierRules.DashSeconds;
+        DashReadyAt = Time.time + CourierRules.DashCooldown;
         return null;
     }
 
@@ -558,7 +558,7 @@ internal sealed class CourierSim {
                 }
                 // He jumps only when more than 28 m behind and off the local camera, so nobody
                 // sees him teleport.
-                if (!ownerDown && Vector3.Distance(Pos, owner) > 28f && !Visible(Pos)) {
+                if (!ownerDown && Vector3.Distance(Pos, owner) > CourierRules.CatchUpDistance && !Visible(Pos)) {
                     Pos = Ground(spot); // too far behind and out of sight: catch up at once
                 }
                 return null;
@@ -650,7 +650,7 @@ internal sealed class CourierSim {
                     BeginChargeReturn(null);
                 } else if (chargeArea == null) {
                     BeginChargeReturn(CourierReason.NoStation);
-                } else if (Time.time - _chargeStarted > 45f) {
+                } else if (Time.time - _chargeStarted > CourierRules.ChargeTimeout) {
                     BeginChargeReturn(CourierReason.ChargeTimedOut);
                 } else {
                     Hold(_item, chargeArea.position, dt);
@@ -666,9 +666,9 @@ internal sealed class CourierSim {
                 if (!_warnArrived) {
                     // a courier who cannot reach the spot in time warns from where he is
                     if (MoveTo(_warnSpot, speed * 1.25f, 0.35f)
-                        || Time.time - _warnStarted > 8f) {
+                        || Time.time - _warnStarted > CourierRules.WarnRunSeconds) {
                         _warnArrived = true;
-                        _warnUntil = Time.time + 3f;
+                        _warnUntil = Time.time + CourierRules.WarnPointSeconds;
                     }
                     return null;
                 }
@@ -794,7 +794,7 @@ internal sealed class CourierSim {
 
         EnemyParent nearest = null;
         Vector3 monster = default;
-        float distance = 16f;
+        float distance = CourierRules.DangerRadius;
         foreach (EnemyParent parent in director.enemiesSpawned) {
             if (parent == null || !parent.Spawned || parent.Enemy == null ||
                 parent.GetComponentInChildren<PigBrain>() != null) {
@@ -820,7 +820,7 @@ internal sealed class CourierSim {
         if (nearest == null) {
             return;
         }
-        WarnedUntil[nearest] = Time.time + 60f;
+        WarnedUntil[nearest] = Time.time + CourierRules.WarnRepeatSeconds;
 
         // he faces along the path toward the monster; with a doorway close on that path he
         // stands just before it, far enough from the monster, facing through it.
@@ -830,14 +830,14 @@ internal sealed class CourierSim {
         // through a wall.
         _warnLook = route != null && route.Length > 1 ? Flat(route[1] - route[0]) : Flat(monster - Pos);
         if (CourierHeadRoute.FirstDoorway(route, out Vector3 doorway, out Vector3 across,
-                out float doorwayDistance) && doorwayDistance <= 14f) {
+                out float doorwayDistance) && doorwayDistance <= CourierRules.WarnMaxRun) {
             across.Normalize();
             // He stands half a metre before the doorway, moved further back until he is at least
             // 4.5 m from the monster on the ground plane.
             Vector3 sideOfTheMonster = doorway - across * 0.5f;
             float fromHim = Flat(monster - sideOfTheMonster).magnitude;
-            if (fromHim < 4.5f) {
-                sideOfTheMonster -= across * (4.5f - fromHim);
+            if (fromHim < CourierRules.WarnKeepAway) {
+                sideOfTheMonster -= across * (CourierRules.WarnKeepAway - fromHim);
             }
             _warnSpot = Ground(sideOfTheMonster);
             _warnLook = across;
@@ -911,7 +911,7 @@ internal sealed class CourierSim {
                 continue;
             }
             Vector3 eye = hatch.boxChecker.transform.position;
-            if (Flat(eye - Pos).magnitude <= 15f &&
+            if (Flat(eye - Pos).magnitude <= CourierRules.SoulCartRange &&
                 Mathf.Abs(eye.y - Pos.y) < 3f) {
                 hatches.Add(hatch);
             }
@@ -924,19 +924,19 @@ internal sealed class CourierSim {
         PhysGrabObject pick = null;
         ItemValuableBox box = null;
         ValuableObject valuable = null;
-        float pickDistance = 12f;
+        float pickDistance = CourierRules.SoulPickupRange;
         foreach (EnemyValuable enemyValuable in UnityEngine.Object.FindObjectsByType<EnemyValuable>(
                      FindObjectsSortMode.None)) {
             PhysGrabObject soul = enemyValuable != null ? enemyValuable.GetComponent<PhysGrabObject>() : null;
             if (soul == null || SoulsOnTheWay.ContainsKey(soul) || !CanPickUp(soul)) {
                 continue;
             }
-            ValuableObject attack = SoulCartHatch.SoulValue(soul);
-            if (attack == null) {
+            ValuableObject soulValue = SoulCartHatch.SoulValue(soul);
+            if (soulValue == null) {
                 continue;
             }
-            float progress = Flat(soul.midPoint - Pos).magnitude;
-            if (progress >= pickDistance || Mathf.Abs(soul.midPoint.y - Pos.y) > 2.5f) {
+            float distance = Flat(soul.midPoint - Pos).magnitude;
+            if (distance >= pickDistance || Mathf.Abs(soul.midPoint.y - Pos.y) > 2.5f) {
                 continue;
             }
             ItemValuableBox aim = null;
@@ -952,7 +952,7 @@ internal sealed class CourierSim {
                 }
                 // Each soul goes to the nearest nearby hatch that fits it, and among those pairs
                 // the soul nearest to him wins, within 12 m and 2.5 m of height.
-                if (soulDistance < aimDistance && Fits(candidate, attack, null)) {
+                if (soulDistance < aimDistance && Fits(candidate, soulValue, null)) {
                     aim = candidate;
                     aimDistance = soulDistance;
                 }
@@ -961,10 +961,10 @@ internal sealed class CourierSim {
             if (crowded || aim == null) {
                 continue;
             }
-            pickDistance = progress;
+            pickDistance = distance;
             pick = soul;
             box = aim;
-            valuable = attack;
+            valuable = soulValue;
         }
         if (pick == null) {
             return;
@@ -1006,7 +1006,7 @@ internal sealed class CourierSim {
         }
         ValuableObject valuable = SoulCartHatch.SoulValue(_item);
         if (valuable == null || _soulBox == null || _soulBox.boxChecker == null ||
-            !Fits(_soulBox, valuable, _item) || Time.time - _jobStarted > 40f) {
+            !Fits(_soulBox, valuable, _item) || Time.time - _jobStarted > CourierRules.SoulJobSeconds) {
             // the hatch filled or went away, or it is taking too long
             Cancel();
             return null;
@@ -1049,7 +1049,7 @@ internal sealed class CourierSim {
             MoveTo(eye, speed, 1f);
         }
         // After 4 s holding it at the hatch he gives up the job, whether or not the soul went in.
-        if (Time.time - _atHatchSince > 4f) {
+        if (Time.time - _atHatchSince > CourierRules.SoulHatchSeconds) {
             Cancel();
         }
         return null;
@@ -1146,22 +1146,22 @@ internal sealed class CourierSim {
             Enemy enemy = parent.Enemy;
             Vector3 at = MonsterAt(parent);
             float distance = Flat(at - Pos).magnitude;
-            if (distance < 14f) {
+            if (distance < CourierRules.NoticeRadius) {
                 nearby = true;
             }
-            if (distance > 1.7f || Mathf.Abs(at.y - Pos.y) > 1.8f || enemy.IsStunned()) {
+            if (distance > CourierRules.HitRange || Mathf.Abs(at.y - Pos.y) > 1.8f || enemy.IsStunned()) {
                 continue;
             }
             if (_monsterCooldown.TryGetValue(parent, out float until) && Time.time < until) {
                 continue;
             }
-            _monsterCooldown[parent] = Time.time + 1.6f;
+            _monsterCooldown[parent] = Time.time + CourierRules.HitCooldown;
             // A monster that gets close enough bites with chance 0.55 times the aggression, then
             // waits 1.6 s before it can try again.
             if (Random.value > 0.55f * aggression) {
                 continue;
             }
-            (CourierNotice notice, string arg)? bitten = Hurt(30f, at);
+            (CourierNotice notice, string arg)? bitten = Hurt(CourierRules.HitDamage, at);
             if (bitten != null) {
                 return bitten;
             }
@@ -1169,8 +1169,8 @@ internal sealed class CourierSim {
         // A monster within 14 m may, every 18 s and with chance 0.35 times the aggression, send
         // enemies to investigate his position.
         if (nearby && Time.time >= _nextNotice) {
-            _nextNotice = Time.time + 18f;
-            if (Random.value < 0.35f * aggression) {
+            _nextNotice = Time.time + CourierRules.NoticeEvery;
+            if (Random.value < CourierRules.NoticeChance * aggression) {
                 director.SetInvestigate(Pos + Vector3.up * 0.3f, 6f, false);
             }
         }
