@@ -30,8 +30,8 @@ internal static class ContractPerks
     private static float NoiseScale(PlayerAvatar player)
     {
         var factor = 1f;
-        // Silent Night reuses the 0.6 constant as a flat noise multiplier.
-        if (Has(ModifierType.SilentNight)) factor *= CalmPerLevel;
+        // Silent Night applies 0.6 as a flat noise multiplier.
+        if (Has(ModifierType.SilentNight)) factor *= 0.6f;
         if (Has(ModifierType.LoudFacility)) factor *= 1.5f;
         var soft = SkillEffects.Level(player, "IHM_ST_SoftSteps");
         // For example, Soft Steps at level 2 gives a factor of 0.7.

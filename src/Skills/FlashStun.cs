@@ -64,7 +64,7 @@ namespace IncreaseHardMod.Skills
                 return;
             }
             var owner = PlayerAvatar.instance;
-            if (owner == null || owner.isDisabled || !Usable(owner, out int level))
+            if (owner == null || owner.isDisabled || !Usable(owner, out _))
             {
                 return;
             }
@@ -159,16 +159,16 @@ namespace IncreaseHardMod.Skills
                 return;
             }
             // Players are keyed by photon view ID; an avatar without a view shares the key 0.
-            int actor = who.photonView != null ? who.photonView.ViewID : 0;
+            int viewId = who.photonView != null ? who.photonView.ViewID : 0;
             // Requests up to half a second early still pass, so small timing differences between
             // client and host do not drop a legitimate flash.
-            if (HostReadyAt.TryGetValue(actor, out float readyAt) && Time.time < readyAt - 0.5f)
+            if (HostReadyAt.TryGetValue(viewId, out float readyAt) && Time.time < readyAt - 0.5f)
             {
                 return;
             }
             // The host keeps its own cooldown per player, so one player gets one
             // area stun per interval even if the client skips its own check.
-            HostReadyAt[actor] = Time.time + Mathf.Max(5f, ModConfig.FlashStunCooldown.Value);
+            HostReadyAt[viewId] = Time.time + Mathf.Max(5f, ModConfig.FlashStunCooldown.Value);
             // Range and half angle come from the client and are clamped to 1..30 m and 5..60
             // degrees before use.
             range = Mathf.Clamp(range, 1f, MaxRange);
@@ -289,7 +289,7 @@ namespace IncreaseHardMod.Skills
             hurt.enemyStun = true;
             // Example: a 3 s stun at rank 4 becomes min(5, 8) = 5 s; an existing 10 s stun stays
             // 10 s.
-            hurt.enemyStunTime = Mathf.Min(current + 0.5f * rank, Mathf.Max(current, 8f));
+            hurt.enemyStunTime = Mathf.Min(current + PerkRules.GrenadeStunPerRank * rank, Mathf.Max(current, 8f));
             // Keeps at least 0.25 s between enemy hits from the boosted collider.
             hurt.enemyDamageCooldown = Mathf.Max(0.25f, hurt.enemyDamageCooldown);
         }

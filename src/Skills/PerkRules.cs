@@ -28,11 +28,11 @@ namespace IncreaseHardMod.Skills
         /// <summary>
         /// Rank is clamped to 0..3, so the result runs from 1 up to 1.25.
         /// </summary>
-        internal static float FireRate(int rank) => 1f + MeleeAlignmentPerRank * Math.Clamp(rank, 0, 3) / 3f;
+        internal static float FireRate(int rank) => 1f + 0.25f * Math.Clamp(rank, 0, 3) / 3f;
 
         /// <summary>20%, 35%, then 50% from rank 3 on.</summary>
         internal static float DurationResistance(int rank)
-            => rank <= 0 ? 0f : rank == 1 ? 0.2f : rank == 2 ? LaserDamageCap : 0.5f;
+            => rank <= 0 ? 0f : rank == 1 ? 0.2f : rank == 2 ? 0.35f : 0.5f;
 
         /// <summary>Levels 1..3 give factors of 0.85, 0.75 and 0.65.</summary>
         internal static float SapperFactor(int rank)
@@ -42,7 +42,7 @@ namespace IncreaseHardMod.Skills
         internal static float BasketLift(int rank) => 1f + 0.1f * Math.Clamp(rank, 0, 5);
 
         /// <summary>Configured medic rate, bounded to 0..0.12.</summary>
-        internal static float MedicRate(float configured) => Math.Clamp(configured, 0f, GunAccuracyPerRank);
+        internal static float MedicRate(float configured) => Math.Clamp(configured, 0f, 0.12f);
 
         /// <summary>
         /// Damage over time takes priority; a monster hit with positive original damage always
@@ -72,13 +72,13 @@ namespace IncreaseHardMod.Skills
         /// <summary>
         /// Ten percent more radius per rank, with no cap; rank 3 gives 1.3.
         /// </summary>
-        internal static float GrenadeRadius(int rank) => 1f + 0.1f * rank;
+        internal static float GrenadeRadius(int rank) => 1f + GrenadeRadiusPerRank * rank;
 
         /// <summary>Zero-damage grenades get five damage per rank; all others grow by
         /// 10% per rank, rounded away from zero.</summary>
         internal static int GrenadeDamage(int damage, int rank)
             => damage <= 0 ? GrenadeUtilityDamagePerRank * rank
-                : (int)Math.Round(damage * (1f + 0.1f * rank), MidpointRounding.AwayFromZero);
+                : (int)Math.Round(damage * (1f + GrenadeDamagePerRank * rank), MidpointRounding.AwayFromZero);
 
         /// <summary>
         /// Returns 0 unless desperation is active; the reduction is perLevel times level, capped at
@@ -107,7 +107,7 @@ namespace IncreaseHardMod.Skills
         /// <summary>
         /// Levels are clamped to 1..3, giving cooldowns of 60, 45 and 30 s.
         /// </summary>
-        public static float BuffCooldown(int level) => 75f - FovCap * Math.Max(1, Math.Min(3, level));
+        public static float BuffCooldown(int level) => 75f - 15f * Math.Max(1, Math.Min(3, level));
 
         /// <summary>Increases by five percentage points per adrenaline level.</summary>
         public static float SurgeShare(int level) => 0.05f * Math.Max(1, Math.Min(3, level));
@@ -185,7 +185,7 @@ namespace IncreaseHardMod.Skills
                 return 1f;
             }
             // The floor is 0.25.
-            return Math.Max(MeleeAlignmentPerRank, 1f - Math.Max(0f, perLevel) * level);
+            return Math.Max(0.25f, 1f - Math.Max(0f, perLevel) * level);
         }
 
         /// <summary>Self-heal bonus is applied to the already native-reduced heal.</summary>

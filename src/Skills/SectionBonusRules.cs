@@ -24,7 +24,7 @@ namespace IncreaseHardMod.Skills
             => stat == Strength || stat == Health || stat == Stamina || stat == DeathHeadBattery ? 5 : 3;
 
         /// <summary>Floor, never round: every fifth spent point gives one native level.</summary>
-        internal static int Levels(string stat, int pageSpent) => Math.Min(MaxLevel(stat), Math.Max(0, pageSpent) / 5);
+        internal static int Levels(string stat, int pageSpent) => Math.Min(MaxLevel(stat), Math.Max(0, pageSpent) / PointsPerLevel);
 
         /// <summary>
         /// Returns the largest stat cap on the page, or 0 for a page with no stats.

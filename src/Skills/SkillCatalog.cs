@@ -545,38 +545,38 @@ namespace IncreaseHardMod.Skills
                 new (Fx, float)[] { (Fx.Noise, 0.70f), (Fx.CrouchSpeed, 1.15f), (Fx.DamageTaken, 1.30f) });
 
             // Жизнь → Разведка
-            SkillPage v = SkillPage.Recon;
-            AddTradeOff(v, 1,
+            SkillPage razvedka = SkillPage.Recon;
+            AddTradeOff(razvedka, 1,
                 Floodlight, "Floodlight", "Широкий луч",
                 "Flashlight beam 40% wider", "Beam 25% dimmer and shorter",
                 "Луч фонарика на 40% шире", "Луч на 25% тусклее и короче",
                 new (Fx, float)[] { (Fx.FlashWidth, 1.4f), (Fx.FlashRange, 0.75f), (Fx.FlashBright, 0.75f) });
-            AddTradeOff(v, 1,
+            AddTradeOff(razvedka, 1,
                 Spotlight, "Spotlight", "Дальний луч",
                 "Flashlight reaches 40% farther and is 25% brighter", "Beam 30% narrower",
                 "Фонарик светит на 40% дальше и на 25% ярче", "Луч на 30% уже",
                 new (Fx, float)[] { (Fx.FlashRange, 1.4f), (Fx.FlashBright, 1.25f), (Fx.FlashWidth, 0.7f) });
-            AddTradeOff(v, 2,
+            AddTradeOff(razvedka, 2,
                 Scout, "Scout", "Разведчик",
                 "+50% Autoscan reach", "Monsters hear you 15% more",
                 "+50% радиуса автоскана", "Монстры слышат вас на 15% лучше",
                 new (Fx, float)[] { (Fx.AutoscanReach, 1.5f), (Fx.Noise, 1.15f) });
             // This has an empty effect list. Both sides rely entirely on Special handling.
-            AddTradeOff(v, 2,
+            AddTradeOff(razvedka, 2,
                 EchoPing, "Echo Ping", "Эхо-пинг",
                 "Your pings show monsters within 8 m on your map while the ping lasts",
                 "Monsters near the spot you ping come to look",
                 "Пока действует метка, на карте видны монстры в радиусе 8 м от неё",
                 "Монстры поблизости идут проверить отмеченное место",
                 new (Fx, float)[] { }).Special = true;
-            AddTradeOff(v, 3,
+            AddTradeOff(razvedka, 3,
                 Oracle, "Oracle", "Оракул",
                 "Your map shows every valuable on the level, found or not",
                 "+20% damage taken",
                 "Ваша карта показывает все ценности уровня, найденные или нет",
                 "+20% получаемого урона",
                 new (Fx, float)[] { (Fx.DamageTaken, 1.2f) }).Special = true;
-            AddTradeOff(v, 3,
+            AddTradeOff(razvedka, 3,
                 HuntersEye, "Hunter's Eye", "Глаз охотника",
                 "Monster dots on your map and monster HP on your pings, as if you had both perks",
                 "Crouching and crawling no longer hide you from monsters' eyes",

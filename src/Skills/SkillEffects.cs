@@ -87,8 +87,8 @@ namespace IncreaseHardMod.Skills
         internal static float WeaponDamageMax(string node) => node switch
         {
             "IHM_ST_HandgunDamage" => 0.80f,
-            "IHM_ST_FlameCartDamage" => PerkRules.CappedWeaponBonus(ModConfig.SkillWeaponDamageMax.Value, 0.30f),
-            "IHM_ST_LaserGunDamage" => PerkRules.CappedWeaponBonus(ModConfig.SkillWeaponDamageMax.Value, 0.35f),
+            "IHM_ST_FlameCartDamage" => PerkRules.CappedWeaponBonus(ModConfig.SkillWeaponDamageMax.Value, PerkRules.FlameDamageCap),
+            "IHM_ST_LaserGunDamage" => PerkRules.CappedWeaponBonus(ModConfig.SkillWeaponDamageMax.Value, PerkRules.LaserDamageCap),
             _ => Mathf.Max(0f, ModConfig.SkillWeaponDamageMax.Value),
         };
 
@@ -165,10 +165,10 @@ namespace IncreaseHardMod.Skills
                         : held.GetComponent<PhysGrabObject>()?.lastPlayerGrabbing);
                 return Weapon.HandheldLaser;
             }
-            var visor = collider.GetComponentInParent<ItemCartLaser>();
-            if (visor != null)
+            var cartLaser = collider.GetComponentInParent<ItemCartLaser>();
+            if (cartLaser != null)
             {
-                var grab = visor.GetComponent<PhysGrabObject>();
+                var grab = cartLaser.GetComponent<PhysGrabObject>();
                 // Only playerCausingHurt is consulted here, not the override, before falling back
                 // to the last grabber.
                 shooter = collider.playerCausingHurt != null ? collider.playerCausingHurt : grab != null ? grab.lastPlayerGrabbing : null;
@@ -298,8 +298,8 @@ namespace IncreaseHardMod.Skills
                 // Example: with roots at 3 s, poison at 10 s drops to 8 s rather than 7 s, and net
                 // at 4 s rises to 7 s. A value already past 8 s in its own direction is left
                 // alone.
-                if (poison && value > 8f) value = Mathf.Max(8f, value - roots);
-                else if (!poison && value < 8f) value = Mathf.Min(8f, value + roots);
+                if (poison && value > SkillCatalog.StatusCapSeconds) value = Mathf.Max(SkillCatalog.StatusCapSeconds, value - roots);
+                else if (!poison && value < SkillCatalog.StatusCapSeconds) value = Mathf.Min(SkillCatalog.StatusCapSeconds, value + roots);
             }
             return TradeOffs.StatusSeconds(shooter, value);
         }

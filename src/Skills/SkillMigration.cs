@@ -142,8 +142,7 @@ namespace IncreaseHardMod.Skills
         {
             // A grant never lowers a level that is already bought. Find is not null-checked, so
             // each id must exist in the catalog.
-            int grant = Math.Min(SkillCatalog.Find(id).MaxLevel, Math.Max(loadout.BoughtLevel(id), level));
-            loadout.Bought[id] = grant;
+            loadout.Bought[id] = Math.Min(SkillCatalog.Find(id).MaxLevel, Math.Max(loadout.BoughtLevel(id), level));
         }
     }
 }

@@ -182,8 +182,8 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_WideView":
                     // The 5 degrees per level and the 15 at max are fixed numbers here. They do
                     // not read the catalog's level count.
-                    return "Your camera sees " + 5f.ToString("0", CultureInfo.InvariantCulture)
-                        + " degrees wider per level (+" + 15f.ToString("0", CultureInfo.InvariantCulture)
+                    return "Your camera sees " + PerkRules.FovPerRank.ToString("0", CultureInfo.InvariantCulture)
+                        + " degrees wider per level (+" + PerkRules.FovCap.ToString("0", CultureInfo.InvariantCulture)
                         + " at max). Sprint, map and other zooms still work. Right-click to turn it off or on; only your screen changes.";
                 case "IHM_ST_Brawler":
                     return "+" + Pct(roll) + " melee, grenade and tumble damage.";
@@ -203,9 +203,9 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_DecoyGrenade":
                     return "+" + Pct(0.10f) + " lure radius and +1 s of lure per rank.";
                 case "IHM_ST_GunAccuracy":
-                    return "-" + Pct(0.12f) + " shot spread and recoil per rank.";
+                    return "-" + Pct(PerkRules.GunAccuracyPerRank) + " shot spread and recoil per rank.";
                 case "IHM_ST_MeleeAccuracy":
-                    return "Hits follow the swing more closely. Whips gain +" + Pct(0.10f) + " catch radius per rank.";
+                    return "Hits follow the swing more closely. Whips gain +" + Pct(PerkRules.WhipRadiusPerRank) + " catch radius per rank.";
                 case "IHM_ST_Vampirism":
                     // The heal per level is the configured maximum divided by the node's levels.
                     // For example, a maximum of 0.15 over 3 levels gives "5% ... per level (15% at
@@ -237,37 +237,37 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_CourierHeadFetch":
                     return "Your courier can bring you a fallen teammate's head from up to three rooms away.";
                 case "IHM_ST_CourierLoad":
-                    return "Your courier lifts heavier items: +" + 2.5f.ToString("0.#")
-                        + " kg per level (base " + 3f.ToString("0.#") + " kg).";
+                    return "Your courier lifts heavier items: +" + Courier.CourierRules.LoadPerLevel.ToString("0.#")
+                        + " kg per level (base " + Courier.CourierRules.BaseLoad.ToString("0.#") + " kg).";
                 case "IHM_ST_CourierSpeed":
-                    return "Your courier moves " + Pct(0.15f) + " faster per level.";
+                    return "Your courier moves " + Pct(Courier.CourierRules.SpeedPerLevel) + " faster per level.";
                 case "IHM_ST_CourierDash":
                     return "Unlocks Dash: your courier runs " + Pct(0.80f) + " faster for "
-                        + 6f.ToString("0", CultureInfo.InvariantCulture) + " s. Cooldown "
-                        + 30f.ToString("0", CultureInfo.InvariantCulture) + " s.";
+                        + Courier.CourierRules.DashSeconds.ToString("0", CultureInfo.InvariantCulture) + " s. Cooldown "
+                        + Courier.CourierRules.DashCooldown.ToString("0", CultureInfo.InvariantCulture) + " s.";
                 case "IHM_ST_CourierFlight":
                     return "Your courier can fly: it hovers over gaps and obstacles and goes straight where walking has no way through.";
                 case "IHM_ST_CourierArmor":
                     // The at-max figure is 10% times the catalog's level count. For example, 3
                     // levels shows "30% at max".
-                    return "Your courier takes " + Pct(0.10f) + " less damage per level (" + Pct(0.10f * SkillCatalog.Find(id).MaxLevel) + " at max).";
+                    return "Your courier takes " + Pct(Courier.CourierRules.ArmorPerLevel) + " less damage per level (" + Pct(Courier.CourierRules.ArmorPerLevel * SkillCatalog.Find(id).MaxLevel) + " at max).";
                 case "IHM_ST_CourierHealth":
-                    return "Your courier has " + Pct(0.20f) + " more health per level (double at max).";
+                    return "Your courier has " + Pct(Courier.CourierRules.HealthPerLevel) + " more health per level (double at max).";
                 case "IHM_ST_CourierStealth":
-                    return "Monsters notice and go for your courier " + Pct(0.20f) + " less per level.";
+                    return "Monsters notice and go for your courier " + Pct(Courier.CourierRules.AggressionPerLevel) + " less per level.";
                 case "IHM_ST_CourierPack":
-                    return "+1 backpack slot per level: your courier carries up to " + 3.ToString() + " stashed items (base " + 1.ToString() + ").";
+                    return "+1 backpack slot per level: your courier carries up to " + Courier.CourierRules.MaxSlots.ToString() + " stashed items (base " + Courier.CourierRules.BaseSlots.ToString() + ").";
                 case "IHM_ST_CourierSouls":
                     return "Your courier carries monster souls lying nearby into a Soul C.A.R.T. within "
-                        + 15f.ToString("0", CultureInfo.InvariantCulture)
+                        + Courier.CourierRules.SoulCartRange.ToString("0", CultureInfo.InvariantCulture)
                         + " m, but only a soul whose whole value still fits under the cart's limit. If monsters knock it out on the way, the soul breaks.";
                 case "IHM_ST_CourierRecovery":
                     return "A knocked-out courier comes back to the truck "
-                        + 10f.ToString("0", CultureInfo.InvariantCulture)
+                        + Courier.CourierRules.RecoveryPerLevel.ToString("0", CultureInfo.InvariantCulture)
                         + " s sooner per level (base "
-                        + 45f.ToString("0", CultureInfo.InvariantCulture) + " s).";
+                        + Courier.CourierRules.RespawnSeconds.ToString("0", CultureInfo.InvariantCulture) + " s).";
                 case "IHM_ST_CourierLuck":
-                    return "+" + Pct(0.02f) + " chance per level that your courier finds a random upgrade on a level (base " + Pct(0.02f) + ").";
+                    return "+" + Pct(Courier.CourierRules.LuckPerLevel) + " chance per level that your courier finds a random upgrade on a level (base " + Pct(Courier.CourierRules.BaseFindChance) + ").";
                 case "IHM_ST_MeleeDamage":
                     // Same rescaling as grenade damage, using the melee settings.
                     return "+" + Pct(PerLevel(ModConfig.MeleeDamagePercentPerLevel.Value,
@@ -476,20 +476,20 @@ namespace IncreaseHardMod.Skills
         /// </summary>
         private static string GrenadeSpecialisation(bool russian, bool utility)
         {
-            var radius = Pct(0.10f);
-            var damage = Pct(0.10f);
+            var radius = Pct(PerkRules.GrenadeRadiusPerRank);
+            var damage = Pct(PerkRules.GrenadeDamagePerRank);
             if (russian)
             {
                 var text = "+" + radius + " к радиусу, +" + damage + " к урону по монстрам и +"
-                    + SecRu(0.5f) + " оглушения за ранг.";
+                    + SecRu(PerkRules.GrenadeStunPerRank) + " оглушения за ранг.";
                 return utility ? text + " Если у взрыва нет базового урона, он наносит "
-                    + 5.ToString()
+                    + PerkRules.GrenadeUtilityDamagePerRank.ToString()
                     + " урона за ранг." : text;
             }
             var value = "+" + radius + " blast radius, +" + damage + " monster damage and +"
-                + Sec(0.5f) + " of stun per rank.";
+                + Sec(PerkRules.GrenadeStunPerRank) + " of stun per rank.";
             return utility ? value + " A blast with no base damage deals "
-                + 5.ToString()
+                + PerkRules.GrenadeUtilityDamagePerRank.ToString()
                 + " damage per rank." : value;
         }
 
@@ -571,8 +571,8 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_BeamColour":
                     return "Выберите цвет луча, его видит и команда. Нажмите ещё раз, чтобы сменить.";
                 case "IHM_ST_WideView":
-                    return "Обзор камеры шире на " + 5f.ToString("0", CultureInfo.InvariantCulture)
-                        + " градусов за уровень (+" + 15f.ToString("0", CultureInfo.InvariantCulture)
+                    return "Обзор камеры шире на " + PerkRules.FovPerRank.ToString("0", CultureInfo.InvariantCulture)
+                        + " градусов за уровень (+" + PerkRules.FovCap.ToString("0", CultureInfo.InvariantCulture)
                         + " на максимуме). Приближение при беге, карте и прочем работает как обычно. Правый клик включает и выключает навык; меняется только ваш экран.";
                 case "IHM_ST_Brawler":
                     return "+" + Pct(roll) + " к урону в ближнем бою, гранатами и кувырком.";
@@ -588,9 +588,9 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_DecoyGrenade":
                     return "+" + Pct(0.10f) + " к радиусу приманки и +1 с действия за ранг.";
                 case "IHM_ST_GunAccuracy":
-                    return "-" + Pct(0.12f) + " к разбросу и отдаче за ранг.";
+                    return "-" + Pct(PerkRules.GunAccuracyPerRank) + " к разбросу и отдаче за ранг.";
                 case "IHM_ST_MeleeAccuracy":
-                    return "Зона удара точнее следует за замахом. У хлыста +" + Pct(0.10f) + " к радиусу захвата за ранг.";
+                    return "Зона удара точнее следует за замахом. У хлыста +" + Pct(PerkRules.WhipRadiusPerRank) + " к радиусу захвата за ранг.";
                 case "IHM_ST_Vampirism":
                     var vampireNode = SkillCatalog.Find(id);
                     var vampireMax = ModConfig.SkillVampireMax.Value;
@@ -616,35 +616,35 @@ namespace IncreaseHardMod.Skills
                 case "IHM_ST_CourierHeadFetch":
                     return "Курьер принесёт голову павшего союзника, если до неё не больше трёх комнат.";
                 case "IHM_ST_CourierLoad":
-                    return "Курьер поднимает предметы тяжелее: +" + 2.5f.ToString("0.#")
-                        + " кг за уровень (база " + 3f.ToString("0.#") + " кг).";
+                    return "Курьер поднимает предметы тяжелее: +" + Courier.CourierRules.LoadPerLevel.ToString("0.#")
+                        + " кг за уровень (база " + Courier.CourierRules.BaseLoad.ToString("0.#") + " кг).";
                 case "IHM_ST_CourierSpeed":
-                    return "Курьер двигается на " + Pct(0.15f) + " быстрее за уровень.";
+                    return "Курьер двигается на " + Pct(Courier.CourierRules.SpeedPerLevel) + " быстрее за уровень.";
                 case "IHM_ST_CourierDash":
                     return "Открывает рывок: курьер бежит на " + Pct(0.80f) + " быстрее "
-                        + 6f.ToString("0", CultureInfo.InvariantCulture) + " с. Перезарядка "
-                        + 30f.ToString("0", CultureInfo.InvariantCulture) + " с.";
+                        + Courier.CourierRules.DashSeconds.ToString("0", CultureInfo.InvariantCulture) + " с. Перезарядка "
+                        + Courier.CourierRules.DashCooldown.ToString("0", CultureInfo.InvariantCulture) + " с.";
                 case "IHM_ST_CourierFlight":
                     return "Курьер умеет летать: парит над провалами и препятствиями и летит напрямик, где пешком не пройти.";
                 case "IHM_ST_CourierArmor":
-                    return "Курьер получает на " + Pct(0.10f) + " меньше урона за уровень (" + Pct(0.10f * SkillCatalog.Find(id).MaxLevel) + " на максимуме).";
+                    return "Курьер получает на " + Pct(Courier.CourierRules.ArmorPerLevel) + " меньше урона за уровень (" + Pct(Courier.CourierRules.ArmorPerLevel * SkillCatalog.Find(id).MaxLevel) + " на максимуме).";
                 case "IHM_ST_CourierHealth":
-                    return "У курьера на " + Pct(0.20f) + " больше здоровья за уровень (вдвое больше на максимуме).";
+                    return "У курьера на " + Pct(Courier.CourierRules.HealthPerLevel) + " больше здоровья за уровень (вдвое больше на максимуме).";
                 case "IHM_ST_CourierStealth":
-                    return "Монстры замечают курьера и бросаются на него на " + Pct(0.20f) + " реже за уровень.";
+                    return "Монстры замечают курьера и бросаются на него на " + Pct(Courier.CourierRules.AggressionPerLevel) + " реже за уровень.";
                 case "IHM_ST_CourierPack":
-                    return "+1 слот рюкзака за уровень: курьер носит до " + 3.ToString() + " спрятанных предметов (база " + 1.ToString() + ").";
+                    return "+1 слот рюкзака за уровень: курьер носит до " + Courier.CourierRules.MaxSlots.ToString() + " спрятанных предметов (база " + Courier.CourierRules.BaseSlots.ToString() + ").";
                 case "IHM_ST_CourierSouls":
                     return "Курьер сам относит лежащие рядом души монстров в Soul C.A.R.T. в пределах "
-                        + 15f.ToString("0", CultureInfo.InvariantCulture)
+                        + Courier.CourierRules.SoulCartRange.ToString("0", CultureInfo.InvariantCulture)
                         + " м, но только если душа целиком влезает в лимит тележки. Если монстры выбьют курьера по дороге, душа разобьётся.";
                 case "IHM_ST_CourierRecovery":
                     return "Выбитый курьер возвращается к машине на "
-                        + 10f.ToString("0", CultureInfo.InvariantCulture)
+                        + Courier.CourierRules.RecoveryPerLevel.ToString("0", CultureInfo.InvariantCulture)
                         + " с раньше за уровень (база "
-                        + 45f.ToString("0", CultureInfo.InvariantCulture) + " с).";
+                        + Courier.CourierRules.RespawnSeconds.ToString("0", CultureInfo.InvariantCulture) + " с).";
                 case "IHM_ST_CourierLuck":
-                    return "+" + Pct(0.02f) + " к шансу за уровень, что курьер найдёт на уровне случайное улучшение (база " + Pct(0.02f) + ").";
+                    return "+" + Pct(Courier.CourierRules.LuckPerLevel) + " к шансу за уровень, что курьер найдёт на уровне случайное улучшение (база " + Pct(Courier.CourierRules.BaseFindChance) + ").";
                 case "IHM_ST_MeleeDamage":
                     return "+" + Pct(PerLevel(ModConfig.MeleeDamagePercentPerLevel.Value,
                         ModConfig.MeleeDamageMaxLevel.Value, id)) + " к урону в ближнем бою за уровень.";

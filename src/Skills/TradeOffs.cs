@@ -83,7 +83,7 @@ namespace IncreaseHardMod.Skills
         {
             var factor = Factor(player, Fx.StatusLength);
             // A sum below 8 seconds is raised to 8, so lengthening can always reach at least 8 s.
-            var cap = Math.Max(8f, Sum(player, Fx.StatusCapSeconds));
+            var cap = Math.Max(SkillCatalog.StatusCapSeconds, Sum(player, Fx.StatusCapSeconds));
             return TradeOffRules.StatusSeconds(seconds, factor, cap);
         }
 
