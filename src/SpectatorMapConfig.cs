@@ -24,13 +24,13 @@ namespace IncreaseHardMod
         internal static SpectatorMapConfig Bind(ConfigFile cfg)
         {
             var orphans = cfg.OrphanedEntries;
-            var enabledKey = new ConfigDefinition("Spectator Map", "HoldKey");
+            var holdKey = new ConfigDefinition("Spectator Map", "HoldKey");
             // Orphaned entries are ones in the file not yet bound; both places are checked so an
             // existing user setting is never overwritten.
             bool hasEnabled =
                 cfg.ContainsKey(ModulesDefinition) || (orphans?.ContainsKey(ModulesDefinition) ?? false);
             bool hasKey =
-                cfg.ContainsKey(enabledKey) || (orphans?.ContainsKey(enabledKey) ?? false);
+                cfg.ContainsKey(holdKey) || (orphans?.ContainsKey(holdKey) ?? false);
             bool? legacyOld =
                 LegacyEnabled(cfg, orphans, "DeadMapAccess", "Dead Map Access");
             bool? legacyNew =

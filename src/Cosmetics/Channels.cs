@@ -41,12 +41,12 @@ namespace IncreaseHardMod.Cosmetics
                     var tag = __instance.GetComponent<CostumeChannelTag>();
                     // Only channels 1 and 2 are recoloured; channel 0 keeps the slot's ordinary
                     // colour.
-                    if (tag == null || tag.channel is < 1 or > 2) return;
+                    if (tag == null || tag.channel is < 1 or > Extra) return;
                     var cosmetics = __instance.cosmetic != null ? __instance.cosmetic.playerCosmetics : null;
                     var colours = cosmetics != null ? ColoursOf(cosmetics) : null;
                     int slot = (int)__instance.cosmeticType;
                     int colour = colours != null && slot >= 0 && slot < Slots
-                        ? colours[slot * 2 + tag.channel - 1] : -1;
+                        ? colours[slot * Extra + tag.channel - 1] : -1;
                     var palette = MetaManager.instance != null ? MetaManager.instance.colors : null;
                     // An index past the current palette falls back to the natural colour rather
                     // than throwing.
@@ -210,7 +210,7 @@ namespace IncreaseHardMod.Cosmetics
                 // Malformed or out-of-range entries are skipped; the slot and channel keep -1.
                 if (parts.Length != 3 || !int.TryParse(parts[0], out int s) || !int.TryParse(parts[1], out int c)
                     || !int.TryParse(parts[2], out int colour)) continue;
-                if (s >= 0 && s < Slots && c is >= 1 and <= 2 && colour is >= 0 and <= 253)
+                if (s >= 0 && s < Slots && c is >= 1 and <= Extra && colour is >= 0 and <= 253)
                     all[s * Extra + c - 1] = colour;
             }
             return all;
@@ -310,7 +310,7 @@ namespace IncreaseHardMod.Cosmetics
                     // Tinted materials always count, clamped to 0..2; untinted ones count only on
                     // channel 1 or 2.
                     int c = mat.tint ? Mathf.Clamp(mat.channel, 0, Extra)
-                        : (mat.channel is >= 1 and <= 2 ? mat.channel : -1);
+                        : (mat.channel is >= 1 and <= Extra ? mat.channel : -1);
                     if (c >= 0 && !result.Contains(c)) result.Add(c);
                 }
                 result.Sort();

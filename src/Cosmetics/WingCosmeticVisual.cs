@@ -95,7 +95,7 @@ internal sealed class WingCosmeticVisual : MonoBehaviour
                 var tag = part.AddComponent<CostumeChannelTag>();
                 // Channels above 2 are clamped to 2; untinted materials mark the channel tag as
                 // optional.
-                tag.channel = Mathf.Min(materialData.channel, 2); tag.optional = !materialData.tint;
+                tag.channel = Mathf.Min(materialData.channel, CostumeChannels.Extra); tag.optional = !materialData.tint;
                 tag.natural = materialData.color; tag.emission = materialData.emission;
             }
         }

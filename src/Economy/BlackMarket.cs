@@ -197,9 +197,9 @@ internal static class BlackMarket
         {
             if (!Odds.ContainsKey(id))
             {
-                Odds[id] = -3;
+                Odds[id] = BlackMarketRules.MinLevel;
                 // 5 is -3 plus OddsStatOffset.
-                run[OddsPrefix + id] = 5;
+                run[OddsPrefix + id] = BlackMarketRules.MinLevel + OddsStatOffset;
             }
             // Zeroed rows are then skipped by the <= 0 check on the next load.
             run["ihm_ban:a:" + id] = 0;
@@ -223,7 +223,7 @@ internal static class BlackMarket
 
     // An out-of-range save (a hand edit, or a value from a future build) can
     // not widen a step while the Director is reading the live table.
-    private static int ClampLevel(int level) => System.Math.Max(-3, System.Math.Min(3, level));
+    private static int ClampLevel(int level) => System.Math.Max(BlackMarketRules.MinLevel, System.Math.Min(BlackMarketRules.MaxLevel, level));
 
     /// <summary>Replace this client's bans with the host's.</summary>
     public static void SetFromNetwork(string[] keys)
@@ -357,7 +357,7 @@ internal static class BlackMarket
         tier = EconomyTier.Mixed;
         // Defaults are set before any early return, so out values are always assigned.
         if (string.IsNullOrEmpty(id)
-            || (int)kind < (int)Kind.Modifier || (int)kind > (int)Kind.ShopEconomy) return false;
+            || kind < Kind.Modifier || kind > Kind.ShopEconomy) return false;
 
         switch (kind)
         {

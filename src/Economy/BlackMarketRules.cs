@@ -16,7 +16,7 @@ public static class BlackMarketRules
         level = Math.Max(MinLevel, Math.Min(MaxLevel, level));
         return level switch
         {
-            <= -3 => 0f,
+            <= MinLevel => 0f,
             -2 => 0.25f,
             -1 => 0.5f,
             0 => 1f,

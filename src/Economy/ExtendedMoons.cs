@@ -41,7 +41,7 @@ namespace IncreaseHardMod.Economy
         {
             if (health == null || !health.spawnValuable) return false;
             // Below moon 6 the game's own count limit decides.
-            if (Current < 6) return health.spawnValuableCurrent < health.spawnValuableMax;
+            if (Current < MoonRules.RandomSouls) return health.spawnValuableCurrent < health.spawnValuableMax;
             // The roll is made once per life and cached, so repeated checks on the same death
             // agree; NewLife clears it on respawn.
             return Deaths.GetValue(health, _ => new DeathRoll
@@ -81,7 +81,7 @@ namespace IncreaseHardMod.Economy
             {
                 // A default state (null health) tells the finalizer there is nothing to restore.
                 __state = default;
-                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < 6
+                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < MoonRules.RandomSouls
                     || __instance.Enemy == null || !__instance.Enemy.HasHealth) return;
                 EnemyHealth health = __instance.Enemy.Health;
                 if (health.healthCurrent > 0) return; // only deaths
@@ -113,12 +113,12 @@ namespace IncreaseHardMod.Economy
             [HarmonyPriority(Priority.Last)]
             private static void Prefix(EnemyHealth __instance, ref int _damage)
             {
-                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < 5
+                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < MoonRules.First
                     || _damage <= 0 || __instance.dead || __instance.healthCurrent <= 0) return;
                 Guard guard = Guards.GetValue(__instance, _ => new Guard());
                 bool active = MoonRules.GuardProcs(Current, UnityEngine.Time.time, guard.Ready, UnityEngine.Random.value);
                 // Ready marks the guard's next possible use, 75 s after it fires.
-                if (active) guard.Ready = UnityEngine.Time.time + 75f;
+                if (active) guard.Ready = UnityEngine.Time.time + MoonRules.GuardCooldown;
                 _damage = MoonRules.Damage(_damage, Current, active);
             }
         }
@@ -130,7 +130,7 @@ namespace IncreaseHardMod.Economy
             [HarmonyPrefix]
             private static bool Prefix(EnemyStateStunned __instance, ref float time)
             {
-                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < 7 || time <= 0f) return true;
+                if (!SemiFunc.IsMasterClientOrSingleplayer() || Current < MoonRules.Resistant || time <= 0f) return true;
                 // Very short stuns are left alone: they are neither shortened nor resisted.
                 if (time <= 0.1f) return true;
                 time *= MoonRules.StunFactor(Current);
@@ -139,7 +139,7 @@ namespace IncreaseHardMod.Economy
                 // and is never resisted.
                 if (time <= __instance.stunTimer) return true; // extending an ongoing stun
                 // Returning false skips Set, so the stun is resisted 10% of the time.
-                return UnityEngine.Random.value >= 0.1f;       // resists a new stun
+                return UnityEngine.Random.value >= MoonRules.StunResistChance;       // resists a new stun
             }
         }
 

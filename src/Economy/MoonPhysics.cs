@@ -92,7 +92,7 @@ internal static class MoonPhysics
                 return;
 
             // Run early so this argument is doubled first. Clamp to the object's current value.
-            valueLost = Mathf.Min(__instance.valuableObject.dollarValueCurrent, valueLost * 2f);
+            valueLost = Mathf.Min(__instance.valuableObject.dollarValueCurrent, valueLost * MoonRules.SoulDanger);
         }
     }
 

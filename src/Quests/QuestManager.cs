@@ -695,8 +695,7 @@ namespace IncreaseHardMod.Quests
                     q.RewardItem = GrantTeamUpgrade(q, false) ?? "upgrade";
                     break;
                 case RewardType.Cosmetic:
-                    string cosmetic = QuestRewards.SpawnCosmetic(q.Rank);
-                    q.RewardItem = cosmetic ?? "cosmetic";
+                    q.RewardItem = QuestRewards.SpawnCosmetic(q.Rank) ?? "cosmetic";
                     break;
                 case RewardType.Costume:
                     Cosmetics.CostumeRewards.GrantToAll("quest " + q.Title);
@@ -706,8 +705,7 @@ namespace IncreaseHardMod.Quests
                     QuestRewards.HealAll(q.RewardAmount);
                     break;
                 case RewardType.ShopItem:
-                    string shopItem = QuestRewards.SpawnGeneralItem();
-                    q.RewardItem = shopItem ?? "item";
+                    q.RewardItem = QuestRewards.SpawnGeneralItem() ?? "item";
                     break;
                 case RewardType.ExactUpgrade:
                     q.RewardItem = GrantTeamUpgrade(q, true) ?? UpgradeTierInfo.Label(q.RewardTier) + " upgrade";

@@ -168,12 +168,12 @@ namespace IncreaseHardMod.Upgrades
                     __instance.enemyDamage = Scale(__instance.enemyDamage, EnemyBalance.PitDamage);
                     return;
                 }
-                SkillEffects.Weapon weapon = SkillEffects.WeaponHit(__instance, out PlayerAvatar trader, out bool transient);
+                SkillEffects.Weapon weapon = SkillEffects.WeaponHit(__instance, out PlayerAvatar trader, out bool tranq);
                 // Skill weapons return early, so the laser, tumble and melee branches below never
                 // apply to them.
                 if (weapon != SkillEffects.Weapon.None)
                 {
-                    if (transient && __instance.enemyStun && __instance.enemyStunTime > 0f)
+                    if (tranq && __instance.enemyStun && __instance.enemyStunTime > 0f)
                     {
                         __instance.enemyStunTime = TradeOffStun(trader,
                             SkillEffects.StatusSeconds(trader, SkillEffects.Status.Tranq, __instance.enemyStunTime), 0f);

@@ -20,7 +20,7 @@ internal static class InventorySlotsUpgrade
     internal static void Register()
     {
         if (!ModConfig.PlayerUpgradesEnabled.Value || !ModConfig.InventorySlotsEnabled.Value) return;
-        PlayerUpgradeRegistry.Define(new() { Id = Id, DisplayName = "Inventory Slot", MaxLevel = 4 });
+        PlayerUpgradeRegistry.Define(new() { Id = Id, DisplayName = "Inventory Slot", MaxLevel = InventorySlotsUpgrade.MaxLevel });
     }
     internal static int SlotCount(PlayerAvatar? avatar)
     {

@@ -104,19 +104,18 @@ namespace IncreaseHardMod.Upgrades
 
             if (Upgrades.TryGetUpgrade(UpgradeId, out var upgrade))
             {
-                var def2 = PlayerUpgradeRegistry.FindDefinition(UpgradeId);
-                if (def2 == null)
+                if (def == null)
                     return;
                 // Shared upgrades count from the team level, so one purchase moves everyone and
                 // the cap applies to the team.
                 int now = TruckUpgrades.IsShared(UpgradeId)
                     ? TruckUpgrades.TeamLevel(UpgradeId)
                     : upgrade.GetLevel(avatar);
-                if (now >= def2.MaxLevel)
+                if (now >= def.MaxLevel)
                     return;
                 // e.g. MaxLevel 3 with current level 2 stamps 3; the check above already rejects
                 // level 3, so a use never exceeds the cap.
-                int stamp = Mathf.Min(def2.MaxLevel, now + 1);
+                int stamp = Mathf.Min(def.MaxLevel, now + 1);
                 upgrade.SetLevel(avatar, stamp);
                 // The team store is updated with the same value so later reads of TeamLevel agree
                 // with the player's level.

@@ -77,7 +77,7 @@ internal sealed class CollectionPhysics : MonoBehaviour {
                 var changes = (_rootBody.linearVelocity - _lastVelocity).magnitude + _rootBody.angularVelocity.magnitude * .12f;
                 _lastVelocity = _rootBody.linearVelocity;
                 if (_slosh <= 0 && changes > .2f && _parts.Any(p => !p.released)) {
-                    _sound?.Emit(8, Mathf.Clamp(changes * .025f, .025f, .09f)); _slosh = .65f;
+                    _sound?.Emit(ValuableFoley.Drip, Mathf.Clamp(changes * .025f, .025f, .09f)); _slosh = .65f;
                 }
                 var contact = node.gameObject.AddComponent<CentrifugeSampleContact>();
                 contact.owner = this; contact.index = i;
@@ -203,7 +203,7 @@ internal sealed class CollectionPhysics : MonoBehaviour {
     internal void SampleHit(int index, float speed) {
         if (!_tubes || !SemiFunc.IsMasterClientOrSingleplayer() || index < 0 || index >= _parts.Count ||
             !ValuableDynamics.Finite(speed)) return;
-        if (speed > .24f) _sound.Emit(2, Mathf.Clamp(speed * .08f, .045f, .2f));
+        if (speed > .24f) _sound.Emit(ValuableFoley.Glass, Mathf.Clamp(speed * .08f, .045f, .2f));
         if (!_parts[index].released && speed > 1.25f) LoseTubeKit(index);
     }
 
@@ -226,7 +226,7 @@ internal sealed class CollectionPhysics : MonoBehaviour {
             part.body.linearVelocity = _rootBody.GetPointVelocity(part.node.position);
             part.body.angularVelocity = _rootBody.angularVelocity;
         }
-        _sound.Emit(2, .18f); _send = 0; ApplyTubePenalty();
+        _sound.Emit(ValuableFoley.Glass, .18f); _send = 0; ApplyTubePenalty();
     }
 
     private void ApplyTubePenalty() {

@@ -97,7 +97,7 @@ internal sealed class CorgiPlushMotion : MonoBehaviour
         }
         // Excitement rises at 3 per second and falls at Fall (1.4) per second, so it reaches full
         // in about 0.33 s and drains in about 0.7 s.
-        _excite = Mathf.MoveTowards(_excite, _held ? 1f : 0f, (_held ? 3f : Fall) * dt);
+        _excite = Mathf.MoveTowards(_excite, _held ? 1f : 0f, (_held ? Rise : Fall) * dt);
 
         var p = _frame.position;
         // On the first frame there is no previous position, so velocity and acceleration start at

@@ -35,7 +35,7 @@ internal sealed class CorgiVoice : MonoBehaviour
         // A newly added holder always yelps, bypassing the cooldown.
         if (holders > _holders)
         {
-            Say(UnityEngine.Random.value < 0.55f ? 12 : 13, 0.3f, true);
+            Say(UnityEngine.Random.value < 0.55f ? ValuableFoley.DogBark : ValuableFoley.DogArf, 0.3f, true);
         }
         _holders = holders;
 
@@ -48,7 +48,7 @@ internal sealed class CorgiVoice : MonoBehaviour
         {
             // Clearing jerk after a yelp means the next yelp needs a fresh spike above 22.
             _jerk = 0f;
-            Say(UnityEngine.Random.value < 0.35f ? 14 : (UnityEngine.Random.value < 0.5f ? 15 : 13), 0.26f);
+            Say(UnityEngine.Random.value < 0.35f ? ValuableFoley.DogWhine : (UnityEngine.Random.value < 0.5f ? ValuableFoley.DogYip : ValuableFoley.DogArf), 0.26f);
         }
     }
 
@@ -62,11 +62,11 @@ internal sealed class CorgiVoice : MonoBehaviour
         // A player bump needs only 0.8 m/s of impact; anything else needs 3.5.
         if (collision.collider != null && collision.collider.GetComponentInParent<PlayerAvatar>() != null && impact > 0.8f)
         {
-            Say(UnityEngine.Random.value < 0.5f ? 15 : 14, 0.24f);
+            Say(UnityEngine.Random.value < 0.5f ? ValuableFoley.DogYip : ValuableFoley.DogWhine, 0.24f);
         }
         else if (impact > 3.5f)
         {
-            Say(15, 0.22f);
+            Say(ValuableFoley.DogYip, 0.22f);
         }
     }
 

@@ -162,7 +162,7 @@ internal sealed class FloorPropMotion : MonoBehaviour
         if (moved && _soundDelay <= 0f)
         {
             _soundDelay = _art.assetKey == "robot_vacuum" ? 0.65f : 0.34f;
-            _sound?.Emit(_art.assetKey == "robot_vacuum" ? 6 : 5, 0.065f);
+            _sound?.Emit(_art.assetKey == "robot_vacuum" ? ValuableFoley.Motor : ValuableFoley.Roll, 0.065f);
         }
     }
 }
@@ -315,7 +315,7 @@ internal sealed class CannonWheelMotion : MonoBehaviour
             if (Mathf.Abs(degrees) > 0.05f && _rollCue <= 0f)
             {
                 _rollCue = 0.35f;
-                GetComponent<ValuableFoley>()?.Emit(5, 0.07f);
+                GetComponent<ValuableFoley>()?.Emit(ValuableFoley.Roll, 0.07f);
             }
         }
     }

@@ -36,7 +36,7 @@ namespace IncreaseHardMod.Valuables
             if (value < 1000) return "$" + value.ToString(CultureInfo.InvariantCulture);
             // Rounds down to one decimal of thousands: 1999 gives $1.9K and 12050 gives $12K,
             // since "0.#" drops a zero decimal.
-            double k = System.Math.Floor((double)(value / 100f)) / 10.0;
+            double k = System.Math.Floor(value / 100f) / 10.0;
             return "$" + k.ToString("0.#", CultureInfo.InvariantCulture) + "K";
         }
 

@@ -10,14 +10,14 @@ namespace IncreaseHardMod.Valuables
     {
         private Transform _paw;
 
-        internal const double PeriodSeconds = 2.6666666666666665;
+        internal const double PeriodSeconds = 8.0 / 3.0;
 
         /// <summary>Paw pitch in degrees at the given clock time; one beckon per PeriodSeconds.</summary>
         internal static float AngleAt(double time)
         {
             // The factor is 2π divided by PeriodSeconds, so one cosine cycle is one beckon; the
             // pitch swings between -12 and 18 degrees.
-            return 3f - 15f * Mathf.Cos((float)(time % PeriodSeconds * 2.356194490192345));
+            return 3f - 15f * Mathf.Cos((float)(time % PeriodSeconds * (2 * System.Math.PI / PeriodSeconds)));
         }
 
         private void Start()

@@ -39,7 +39,7 @@ namespace IncreaseHardMod.Valuables
                 // Rewards share the cube's weight, value and fragility; adding a key to
                 // RitualRewardRules.Keys adds an entry here.
                 foreach (string key in RitualRewardRules.Keys)
-                    yield return new CollectionEntry(key, LootMap.None, 4.0f, 250000f, 250000f, LootFragility.Reinforced);
+                    yield return new CollectionEntry(key, LootMap.None, 4.0f, RitualRewardRules.Value, RitualRewardRules.Value, LootFragility.Reinforced);
                 for (int i = 0; i < SkeletonCount; i++)
                     yield return new CollectionEntry(SkeletonKey(i), LootMap.None, 2.2f, 4200f, 5200f, LootFragility.Sturdy);
             }

@@ -129,7 +129,7 @@ internal static class ValuableVisuals
         {
             // Switches Standard to its transparent mode, with premultiplied blending (One,
             // OneMinusSrcAlpha), no depth writes, and the transparent render queue.
-            material.SetFloat("_Mode", 3f); material.SetInt("_SrcBlend", 1); material.SetInt("_DstBlend", 10);
+            material.SetFloat("_Mode", 3f); material.SetInt("_SrcBlend", (int)BlendMode.One); material.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
             material.SetInt("_ZWrite", 0); material.EnableKeyword("_ALPHAPREMULTIPLY_ON"); material.renderQueue = 3000;
         }
         return material;

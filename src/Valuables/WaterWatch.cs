@@ -84,7 +84,7 @@ internal sealed class WaterWatch : MonoBehaviour
 		// packets and compensate for travel time.
 		if (_broadcast <= 0f) { _broadcast = 0.5f; var pv = GetComponent<PhotonView>(); if (GameManager.Multiplayer() && pv != null) pv.RPC("IHM_WatchLiquid", RpcTarget.Others, _upper, _phaseEpoch, _flowPhase, stamp); }
 		_drip -= Time.deltaTime;
-		if (LiquidFlow.Flowing(_upper, Upright) && _drip <= 0f) { _drip = 1.4f; GetComponent<ValuableFoley>()?.Emit(8, 0.055f); }
+		if (LiquidFlow.Flowing(_upper, Upright) && _drip <= 0f) { _drip = 1.4f; GetComponent<ValuableFoley>()?.Emit(ValuableFoley.Drip, 0.055f); }
 	}
 
 	internal void Advance(float dt)

@@ -88,8 +88,8 @@ internal static class WheeledPropPhysics
 		Vector3 groundSpeed = Vector3.ProjectOnPlane(body.linearVelocity, groundNormal);
 		// Steers ground velocity toward 1.6 times the pull direction, with acceleration capped at
 		// 4.
-		Vector3 deired = Vector3.ClampMagnitude((moveable * 1.6f - groundSpeed) * 4f, 4f);
-		body.AddForce(deired, ForceMode.Acceleration);
+		Vector3 desired = Vector3.ClampMagnitude((moveable * 1.6f - groundSpeed) * 4f, 4f);
+		body.AddForce(desired, ForceMode.Acceleration);
 		float turn = Vector3.SignedAngle(Vector3.ProjectOnPlane(body.transform.forward, groundNormal), moveable, groundNormal);
 		// Turns over 90 degrees are flipped so the prop can roll backward instead of spinning
 		// round.

@@ -67,7 +67,7 @@ internal sealed class EnemyStatusVisual : MonoBehaviour
         // Prefers the health mesh parent when there is one so that only the visible body is
         // gathered, otherwise the whole enemy hierarchy.
         var parent = _enemy.HasHealth && _enemy.Health != null ? _enemy.Health.meshParent : null;
-        var source = parent != null ? (Component)parent : transform;
+        var source = parent != null ? parent : transform;
         var all = source.GetComponentsInChildren<Renderer>(true);
         var body = new List<Renderer>();
         foreach (var r in all)

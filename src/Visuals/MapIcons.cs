@@ -34,11 +34,11 @@ namespace IncreaseHardMod.Visuals
         {
             if (Textures.TryGetValue(kind, out var texture) && texture != null) return texture;
             // Each shape maps u and v in 0..1, with v = 0 at the bottom row, to inside or outside.
-            System.Func<float, float, bool> shape = kind == Kind.Shrine ? (System.Func<float, float, bool>)Shrine
+            System.Func<float, float, bool> shape = kind == Kind.Shrine ? Shrine
                 : kind == Kind.Crystal ? Crystal
-                : kind == Kind.Player ? (System.Func<float, float, bool>)Figure
+                : kind == Kind.Player ? Figure
                 : DeathHead;
-            const int size = 128;
+            const int size = MonsterIcons.Size;
             var pixels = new Color32[size * size];
             for (int y = 0; y < size; y++) for (int x = 0; x < size; x++)
                 if (shape((x + .5f) / size, (y + .5f) / size))

@@ -66,7 +66,7 @@ internal sealed class NetDrape : MonoBehaviour
     {
         // Maps a grid coordinate 0..9 to a chunk 0..2 on each axis, for example 4 * 3 / 10 = 1 and
         // 9 * 3 / 10 = 2; the clamp to 2 keeps the last row in the last chunk.
-        static int ChunkOf(int across, int along) => Mathf.Min(2, across * Chunks / Grid) * Chunks + Mathf.Min(2, along * Chunks / Grid);
+        static int ChunkOf(int across, int along) => Mathf.Min(Chunks - 1, across * Chunks / Grid) * Chunks + Mathf.Min(Chunks - 1, along * Chunks / Grid);
         if (_rope is null) _rope = Lit("IHM Net Rope", new Color(0.86f, 0.79f, 0.62f), 0.12f, 0f);
         if (_iron is null) _iron = Lit("IHM Net Weight", new Color(0.28f, 0.29f, 0.31f), 0.55f, 0.6f);
 
