@@ -36,20 +36,14 @@ internal static class ChallengeTex
         return sum;
     }
 
-    static float Tile(float u, float v, float scale, int octaves, int seed)
-    {
-        // Blending samples offset by one texture width and height makes the left and right, top
-        // and bottom edges match, so the texture tiles under Repeat wrapping.
-        var a = Noise(u * scale, v * scale, octaves, seed);
-        var b = Noise((u - 1f) * scale, v * scale, octaves, seed);
-        var c = Noise(u * scale, (v - 1f) * scale, octaves, seed);
-        var d = Noise((u - 1f) * scale, (v - 1f) * scale, octaves, seed);
-        return Mathf.Lerp(Mathf.Lerp(a, b, u), Mathf.Lerp(c, d, u), v);
-    }
+    static float Tile(float u, float v, float scale, int octaves, int seed) =>
+        TileStretched(u, v, scale, scale, octaves, seed);
 
     /// <summary>As Tile, but with separate noise scales along u and v.</summary>
     static float TileStretched(float u, float v, float scaleU, float scaleV, int octaves, int seed)
     {
+        // Blending samples offset by one texture width and height makes the left and right, top
+        // and bottom edges match, so the texture tiles under Repeat wrapping.
         var a = Noise(u * scaleU, v * scaleV, octaves, seed);
         var b = Noise((u - 1f) * scaleU, v * scaleV, octaves, seed);
         var c = Noise(u * scaleU, (v - 1f) * scaleV, octaves, seed);
