@@ -72,9 +72,9 @@ namespace IncreaseHardMod.Patches
                         existing.SetActive(false);
                     }
                     // Sight flags carry over only for players found in a separate list. If players
-                    // was the roster itself, its indexes may not match the old flags, so they
-                    // start false.
-                    bool preserve = index >= 0 && !ReferenceEquals(players, roster);
+                    // was the roster itself, its indexes may not match the old flags, so index is
+                    // -1 above and they start false.
+                    bool preserve = index >= 0;
                     nextPlayers.Add(candidate);
                     nextLines.Add(existing);
                     nextInSight.Add(preserve && inSight != null && index < inSight.Count && inSight[index]);
