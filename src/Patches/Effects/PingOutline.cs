@@ -446,8 +446,6 @@ internal sealed class PingOutline : MaskableGraphic
                     commands.DrawRenderer(renderer, _maskMaterial, submesh, 0);
         Graphics.ExecuteCommandBuffer(commands);
         commands.Release();
-        _maskWidth = width;
-        _maskHeight = height;
         // The async request leaves _pending set, which blocks new captures until its callback
         // runs.
         if (!synchronous && !_synchronousFallback && SystemInfo.supportsAsyncGPUReadback)
