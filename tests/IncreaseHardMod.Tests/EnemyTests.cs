@@ -140,6 +140,8 @@ namespace IncreaseHardMod.Tests
         {
             Game.FreshLevel();
             Game.MonstersLeave();
+            // Loose loot is spared until first grabbed; the guard would join the vase at any moment.
+            using (Game.Setting(ModConfig.ValuableInvulnerableUntilGrab, false))
             using (Game.KeepRun())
             {
                 float plain = BlastLoss();
